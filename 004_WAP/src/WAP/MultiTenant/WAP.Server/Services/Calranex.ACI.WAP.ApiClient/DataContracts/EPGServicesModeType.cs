@@ -1,0 +1,4 @@
+namespace Calranex.ACI.WAP.ApiClient.DataContracts
+{
+    public enum EPGServicesModeType { NAT, LB, ILB };
+}

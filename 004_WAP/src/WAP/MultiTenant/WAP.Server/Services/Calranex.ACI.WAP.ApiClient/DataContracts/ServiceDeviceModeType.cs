@@ -1,0 +1,4 @@
+namespace Calranex.ACI.WAP.ApiClient.DataContracts
+{
+    public enum ServiceDeviceModeType { DynamicPAT, StaticPAT, ReverseNAT };
+}
