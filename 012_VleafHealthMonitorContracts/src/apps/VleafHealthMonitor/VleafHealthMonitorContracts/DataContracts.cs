@@ -62,6 +62,10 @@ namespace Calranex.ACI.vLeaf.Contracts
         [EnumMember]
         CONNECTED,
         [EnumMember]
-        DISCONNECTED
+        DISCONNECTED,
+
+        // Names the resource provider reads the same states by.
+        OPENED = CONNECTED,
+        TERMINATED = DISCONNECTED
     }
 }

@@ -101,7 +101,14 @@ namespace Calranex.ACI.Utils.Logger
             LOG_SOURCE_WAP_ADMIN_EXTN = 4,
             LOG_SOURCE_WAP_TENANT_EXTN = 5,
             LOG_SOURCE_TEST_SERVICE = 6,
-            LOG_SOURCE_SCVMM_SERVICE_ERROR = 7
+            LOG_SOURCE_SCVMM_SERVICE_ERROR = 7,
+
+            // Names that callers of other versions use for the same sources.
+            HyperV = LOG_SOURCE_HYPERV_AGENT,
+            ACI_APIC_PLUGIN = LOG_SOURCE_SCVMM_SERVICE,
+            Device = LOG_SOURCE_SCVMM_SERVICE,
+            ACIAdmin = LOG_SOURCE_WAP_ADMIN_EXTN,
+            TEp = LOG_SOURCE_WAP_TENANT_EXTN
         };
 
         #region native_extern_calls
@@ -169,7 +176,7 @@ namespace Calranex.ACI.Utils.Logger
                     {
                         for (int s = ELogCurrentFileMaxCount - 1; s < files.Length; s++)
                         {
-                            File.Delete(files[s].DirectoryName + '\\' + files[s].Name);
+                            File.Delete(files[s].DirectoryName + Path.DirectorySeparatorChar + files[s].Name);
                         }
                     }
 
@@ -202,7 +209,7 @@ namespace Calranex.ACI.Utils.Logger
                 {
                     if (ELogFilestream == null)
                     {
-                        ELogFilestream = new FileStream(ELogFilePath + '\\' + ELogFileName, FileMode.Append,
+                        ELogFilestream = new FileStream(ELogFilePath + Path.DirectorySeparatorChar + ELogFileName, FileMode.Append,
                                                    FileAccess.Write, FileShare.Read);
 
                         ELogCurrentPosition = 0;
@@ -490,6 +497,13 @@ namespace Calranex.ACI.Utils.Logger
             return unicodeString;
         }
 
+        // Parameter names that callers of other versions use: uniqueObjectId is the guid returned for a string
+        // that can't be made English; a string that has to be safe in the logs is always converted.
+        public static String GetEnglishString(String unicodeString, bool loggerPrintMode = false, String uniqueObjectId = "", bool isLogSafeString = false)
+        {
+            return GetEnglishString(unicodeString, isLogSafeString, uniqueObjectId);
+        }
+
         public static bool IsValidGuid(String str)
         {
             try
@@ -549,7 +563,7 @@ namespace Calranex.ACI.Utils.Logger
                     break;
 
                 default:
-                    LogFilePath = AppDomain.CurrentDomain.BaseDirectory + "\\Logs";
+                    LogFilePath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Logs");
                     if (!Directory.Exists(LogFilePath))
                     {
                         Directory.CreateDirectory(LogFilePath);
@@ -680,7 +694,7 @@ namespace Calranex.ACI.Utils.Logger
             {
                 if (Filestream == null)
                 {
-                    Filestream = new FileStream(LogFilePath + '\\' + LogFileName, FileMode.Append,
+                    Filestream = new FileStream(LogFilePath + Path.DirectorySeparatorChar + LogFileName, FileMode.Append,
                                                FileAccess.Write, FileShare.Read);
                     CurrentPosition = 0;
                     Filestream.Seek(CurrentPosition, SeekOrigin.End);
@@ -741,7 +755,7 @@ namespace Calranex.ACI.Utils.Logger
                 {
                     for (int s = CurrentFileMaxCount-1; s < files.Length; s++)
                     {
-                        File.Delete(files[s].DirectoryName + '\\' + files[s].Name);
+                        File.Delete(files[s].DirectoryName + Path.DirectorySeparatorChar + files[s].Name);
                     }
                 }
 
