@@ -1,0 +1,408 @@
+// Stand-in for the APIC controller: its tree of managed objects (MOs), kept in memory by DN.
+// POSTed XML trees are merged into it (attributes by DN, children by rn, status="deleted" removes the MO
+// and its subtree); queries select MOs by DN or class with the APIC query options the project's ApicClient sends.
+// Like the APIC, it keeps one vmmEpPD per EPG attached (fvRsDomAtt) to a VMM domain, its VLAN taken from the
+// domain's VLAN pool (vmmDomP/infraRsVlanNs -> fvnsVlanInstP/fvnsEncapBlk).
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Text.RegularExpressions;
+using System.Xml.Linq;
+
+namespace ApicStandIn
+{
+    class Mo
+    {
+        public string Class;
+        public string Dn;
+        public Dictionary<string, string> Attrs = new Dictionary<string, string>();
+
+        public string Get(string attr)
+        {
+            string value;
+            if (attr == "dn")
+            {
+                return Dn;
+            }
+            return Attrs.TryGetValue(attr, out value) ? value : "";
+        }
+    }
+
+    class MoTree
+    {
+        // rn of a posted child that carries neither dn nor rn, from its class and naming attributes.
+        // Other classes: "<class>-<name>", or "<class>" when it has no name.
+        static readonly Dictionary<string, string> RnFormats = new Dictionary<string, string>
+        {
+            { "polUni", "uni" }, { "infraInfra", "infra" }, { "compUni", "comp" }, { "aaaUserEp", "userext" },
+            { "fvTenant", "tn-{name}" }, { "fvAp", "ap-{name}" }, { "fvAEPg", "epg-{name}" }, { "fvBD", "BD-{name}" },
+            { "fvCtx", "ctx-{name}" }, { "fvSubnet", "subnet-[{ip}]" }, { "fvCepNetCfgPol", "cepNetCfgPol-{name}" },
+            { "fvRsBd", "rsbd" }, { "fvRsCtx", "rsctx" }, { "fvRsCons", "rscons-{tnVzBrCPName}" },
+            { "fvRsProv", "rsprov-{tnVzBrCPName}" }, { "fvRsConsIf", "rsconsIf-{tnVzCPIfName}" },
+            { "fvRsDomAtt", "rsdomAtt-[{tDn}]" }, { "fvRsPathAtt", "rspathAtt-[{tDn}]" },
+            { "fvOrchsInfo", "Orchs-{name}" }, { "fvOrchsLBCfg", "LBCfg-{name}" }, { "fvOptedPlanSrvc", "srvc-{name}" },
+            { "fvnsAddrInst", "addrinst-{name}" }, { "fvnsUcastAddrBlk", "fromaddr-[{from}]-toaddr-[{to}]" },
+            { "fvnsVlanInstP", "vlanns-[{name}]-{allocMode}" }, { "fvnsEncapBlk", "from-[{from}]-to-[{to}]" },
+            { "infraRsVlanNs", "rsvlanNs" },
+            { "vzBrCP", "brc-{name}" }, { "vzSubj", "subj-{name}" }, { "vzRsSubjFiltAtt", "rssubjFiltAtt-{tnVzFilterName}" },
+            { "vzFilter", "flt-{name}" }, { "vzEntry", "e-{name}" }, { "vzCPIf", "cif-{name}" }, { "vzRsIf", "rsif" },
+            { "l3extOut", "out-{name}" }, { "l3extInstP", "instP-{name}" }, { "l3extRsEctx", "rsectx" },
+            { "vmmProvP", "vmmp-{vendor}" }, { "vmmDomP", "dom-{name}" }, { "vmmCtrlrP", "ctrlr-{name}" },
+            { "vmmPlInf", "plInf-[{epgPKey}]" }, { "vmmOrchsProv", "orchs-{name}" }, { "vmmOrchsProvPlan", "plan-{name}" },
+            { "vmmOrchsProvPlanLB", "lb-{name}" }, { "vmmOrchsProvPlanFW", "fw-{name}" }, { "vmmOrchsProvPlanSrvc", "srvc-{name}" },
+            { "vmmOrchsExtTenant", "exttenant-{guid}" },
+            { "compProv", "prov-{name}" }, { "compCtrlr", "ctrlr-[{domName}]-{name}" }, { "compHv", "hv-{oid}" },
+            { "compHpNic", "hpnic-{oid}" }, { "compMgmtNic", "mgmtnic-{oid}" }, { "compVm", "vm-{oid}" },
+            { "compVNic", "vnic-{oid}" }, { "compIp", "ip-[{addr}]" }, { "compLabelDef", "lbldef-{oid}" },
+            { "compLabelVal", "lblval-{oid}" }, { "compRsHv", "rshv" }, { "compRsDlPol", "rsdlPol" },
+            { "compRsUlPol", "rsulPol" }, { "compRsMgmtPol", "rsmgmtPol" }, { "compRsDef", "rsdef" },
+            { "hvsLNode", "sw-{oid}" }, { "hvsExtPol", "extpol-{oid}" },
+            { "aaaUser", "user-{name}" }, { "aaaUserCert", "usercert-{name}" }, { "aaaVMMCertificateRule", "vmmcertrule-{name}" },
+            { "vnsParamInst", "param-{name}" },
+        };
+
+        readonly SortedDictionary<string, Mo> mos = new SortedDictionary<string, Mo>(StringComparer.Ordinal);
+        readonly HashSet<string> derivedEpPDs = new HashSet<string>();
+
+        public bool Exists(string dn, string cls)
+        {
+            Mo mo;
+            return mos.TryGetValue(dn, out mo) && mo.Class == cls;
+        }
+
+        // DN of the parent: the DN up to its last '/' outside brackets ("dom-[a/b]" is one rn).
+        public static string ParentDn(string dn)
+        {
+            int depth = 0, last = -1;
+            for (int i = 0; i < dn.Length; i++)
+            {
+                if (dn[i] == '[') depth++;
+                else if (dn[i] == ']') depth--;
+                else if (dn[i] == '/' && depth == 0) last = i;
+            }
+            return last < 0 ? "" : dn.Substring(0, last);
+        }
+
+        static string Attr(XElement el, string name)
+        {
+            XAttribute a = el.Attribute(name);
+            return a == null ? null : a.Value;
+        }
+
+        static string RnOf(XElement el)
+        {
+            string cls = el.Name.LocalName, format;
+            if (RnFormats.TryGetValue(cls, out format))
+            {
+                return Regex.Replace(format, @"\{(\w+)\}", m => Attr(el, m.Groups[1].Value) ?? "");
+            }
+            string name = Attr(el, "name");
+            return String.IsNullOrEmpty(name) ? cls : cls + "-" + name;
+        }
+
+        // Merges a posted document: one MO tree, or <imdata> holding several. A top MO without dn is placed at
+        // the DN of the URL (or below it, by its rn); polUni is always "uni".
+        public void Post(XElement root, string urlDn)
+        {
+            IEnumerable<XElement> tops = root.Name.LocalName == "imdata" ? root.Elements() : new[] { root };
+            foreach (XElement el in tops.ToList())
+            {
+                string dn = Attr(el, "dn");
+                if (dn == null)
+                {
+                    string rn = Attr(el, "rn") ?? RnOf(el);
+                    if (rn == "uni" || urlDn == "" || urlDn == rn || urlDn.EndsWith("/" + rn))
+                    {
+                        dn = rn == "uni" ? "uni" : (urlDn == "" ? rn : urlDn);
+                    }
+                    else
+                    {
+                        dn = urlDn + "/" + rn;
+                    }
+                }
+                Merge(el, dn);
+            }
+            DeriveEpPDs();
+        }
+
+        void Merge(XElement el, string dn)
+        {
+            string status = Attr(el, "status") ?? "";
+            if (status.Contains("deleted"))
+            {
+                Delete(dn);
+                return;
+            }
+            Mo mo;
+            if (!mos.TryGetValue(dn, out mo))
+            {
+                mo = new Mo { Dn = dn };
+                mos[dn] = mo;
+            }
+            mo.Class = el.Name.LocalName;
+            foreach (XAttribute a in el.Attributes())
+            {
+                string name = a.Name.LocalName;
+                if (a.IsNamespaceDeclaration || a.Name.Namespace != XNamespace.None || name == "dn" || name == "rn" || name == "status")
+                {
+                    continue;
+                }
+                mo.Attrs[name] = a.Value;
+            }
+            foreach (XElement child in el.Elements())
+            {
+                Merge(child, Attr(child, "dn") ?? dn + "/" + (Attr(child, "rn") ?? RnOf(child)));
+            }
+        }
+
+        // DELETE /api/mo/<dn>
+        public void DeleteMo(string dn)
+        {
+            Delete(dn);
+            DeriveEpPDs();
+        }
+
+        void Delete(string dn)
+        {
+            foreach (string key in mos.Keys.Where(k => k == dn || k.StartsWith(dn + "/")).ToList())
+            {
+                mos.Remove(key);
+                derivedEpPDs.Remove(key);
+            }
+        }
+
+        IEnumerable<Mo> Children(string dn)
+        {
+            return mos.Values.Where(m => ParentDn(m.Dn) == dn);
+        }
+
+        // GET /api/mo/<dn> (cls == null) or /api/class/<cls>, then query-target, target-subtree-class, query-target-filter.
+        public List<Mo> Select(string dn, string cls, string queryTarget, HashSet<string> targetClasses, Func<Mo, bool> filter)
+        {
+            IEnumerable<Mo> bases = cls == null
+                ? mos.Values.Where(m => m.Dn == dn)
+                : mos.Values.Where(m => m.Class == cls);
+            var result = new List<Mo>();
+            foreach (Mo b in bases.ToList())
+            {
+                IEnumerable<Mo> found;
+                if (queryTarget == "children")
+                {
+                    found = Children(b.Dn);
+                }
+                else if (queryTarget == "subtree")
+                {
+                    found = new[] { b }.Concat(mos.Values.Where(m => m.Dn.StartsWith(b.Dn + "/")));
+                }
+                else
+                {
+                    found = new[] { b };
+                }
+                if (queryTarget == "children" || queryTarget == "subtree")
+                {
+                    found = found.Where(m => targetClasses == null || targetClasses.Contains(m.Class));
+                }
+                result.AddRange(found.Where(m => filter(m) && !result.Contains(m)));
+            }
+            return result;
+        }
+
+        // An MO as the APIC writes it: element named by its class, attributes with dn; with rsp-subtree its children nested.
+        public XElement ToXml(Mo mo, string rspSubtree, HashSet<string> rspClasses)
+        {
+            var x = new XElement(mo.Class, new XAttribute("dn", mo.Dn), mo.Attrs.Select(a => new XAttribute(a.Key, a.Value)));
+            if (rspSubtree == "children" || rspSubtree == "full")
+            {
+                foreach (Mo child in Children(mo.Dn).ToList())
+                {
+                    XElement cx = ToXml(child, rspSubtree == "full" ? "full" : "no", rspClasses);
+                    if (rspClasses == null || rspClasses.Contains(child.Class) || (rspSubtree == "full" && cx.HasElements))
+                    {
+                        x.Add(cx);
+                    }
+                }
+            }
+            return x;
+        }
+
+        // The APIC's own work on EPG-to-domain attachments: one vmmEpPD "<domDn>/eppd-[<epgDn>]" per fvRsDomAtt of an
+        // fvAEPg naming an existing vmmDomP; encap from fvRsDomAtt.encap, else kept, else the first free VLAN of the pool.
+        void DeriveEpPDs()
+        {
+            var wanted = new HashSet<string>();
+            foreach (Mo att in mos.Values.Where(m => m.Class == "fvRsDomAtt").ToList())
+            {
+                string epgDn = ParentDn(att.Dn), domDn = att.Get("tDn");
+                string[] rns = epgDn.Split('/');
+                if (rns.Length != 4 || !Exists(epgDn, "fvAEPg") || !Exists(domDn, "vmmDomP"))
+                {
+                    continue;
+                }
+                string dn = domDn + "/eppd-[" + epgDn + "]";
+                wanted.Add(dn);
+                Mo pd;
+                if (!mos.TryGetValue(dn, out pd))
+                {
+                    pd = new Mo { Class = "vmmEpPD", Dn = dn };
+                    mos[dn] = pd;
+                    derivedEpPDs.Add(dn);
+                }
+                string encap = att.Get("encap");
+                if (encap == "" || encap == "unknown")
+                {
+                    encap = pd.Get("encap") != "" && pd.Get("encap") != "unknown" ? pd.Get("encap") : FreeVlan(domDn);
+                }
+                pd.Attrs["name"] = rns[1].Substring(3) + "|" + rns[2].Substring(3) + "|" + rns[3].Substring(4);
+                pd.Attrs["epgPKey"] = epgDn;
+                pd.Attrs["eppDn"] = "uni/epp/fv-[" + epgDn + "]";
+                pd.Attrs["encap"] = encap;
+                pd.Attrs["encapMode"] = att.Get("encapMode") == "" ? "auto" : att.Get("encapMode");
+                pd.Attrs["primaryEncap"] = att.Get("primaryEncap") == "" ? "unknown" : att.Get("primaryEncap");
+                pd.Attrs["customEpgName"] = att.Get("customEpgName");
+                pd.Attrs["operDelimiter"] = "|";
+                pd.Attrs["pcEnfPref"] = mos[epgDn].Get("pcEnfPref") == "" ? "unenforced" : mos[epgDn].Get("pcEnfPref");
+                pd.Attrs["type"] = "Regular";
+            }
+            foreach (string dn in derivedEpPDs.Where(d => !wanted.Contains(d)).ToList())
+            {
+                Delete(dn);
+            }
+        }
+
+        string FreeVlan(string domDn)
+        {
+            Mo rsVlanNs = Children(domDn).FirstOrDefault(m => m.Class == "infraRsVlanNs");
+            if (rsVlanNs == null)
+            {
+                return "unknown";
+            }
+            var used = new HashSet<string>(mos.Values.Where(m => m.Class == "vmmEpPD" && m.Dn.StartsWith(domDn + "/")).Select(m => m.Get("encap")));
+            foreach (Mo blk in Children(rsVlanNs.Get("tDn")).Where(m => m.Class == "fvnsEncapBlk"))
+            {
+                int from, to;
+                if (!int.TryParse(blk.Get("from").Replace("vlan-", ""), out from) || !int.TryParse(blk.Get("to").Replace("vlan-", ""), out to))
+                {
+                    continue;
+                }
+                for (int vlan = from; vlan <= to; vlan++)
+                {
+                    if (!used.Contains("vlan-" + vlan))
+                    {
+                        return "vlan-" + vlan;
+                    }
+                }
+            }
+            return "unknown";
+        }
+    }
+
+    // query-target-filter: eq(cls.attr,"v"), ne(...), wcard(cls.attr,"pattern"), and(...), or(...), not(...).
+    // A condition on cls.attr holds only for MOs of class cls.
+    class Filter
+    {
+        readonly string s;
+        int pos;
+
+        Filter(string text)
+        {
+            s = text;
+        }
+
+        public static Func<Mo, bool> Parse(string text)
+        {
+            if (String.IsNullOrWhiteSpace(text))
+            {
+                return m => true;
+            }
+            var f = new Filter(text.Trim());
+            Func<Mo, bool> result = f.Expr();
+            if (f.pos != f.s.Length)
+            {
+                throw new FormatException("unexpected text at " + f.pos + " in filter " + text);
+            }
+            return result;
+        }
+
+        Func<Mo, bool> Expr()
+        {
+            int open = s.IndexOf('(', pos);
+            if (open < 0)
+            {
+                throw new FormatException("expected '(' in filter " + s);
+            }
+            string op = s.Substring(pos, open - pos).Trim();
+            pos = open + 1;
+            if (op == "and" || op == "or" || op == "not")
+            {
+                var parts = new List<Func<Mo, bool>>();
+                do
+                {
+                    parts.Add(Expr());
+                    SkipWs();
+                }
+                while (Next() == ',');
+                if (op == "and") return m => parts.All(p => p(m));
+                if (op == "or") return m => parts.Any(p => p(m));
+                return m => !parts[0](m);
+            }
+            int comma = s.IndexOf(',', pos);
+            if (comma < 0)
+            {
+                throw new FormatException("expected ',' in filter " + s);
+            }
+            string[] prop = s.Substring(pos, comma - pos).Trim().Split('.');
+            pos = comma + 1;
+            SkipWs();
+            if (Next() != '"')
+            {
+                throw new FormatException("expected a quoted value in filter " + s);
+            }
+            int close = s.IndexOf('"', pos);
+            string value = s.Substring(pos, close - pos);
+            pos = close + 1;
+            SkipWs();
+            if (Next() != ')' || prop.Length != 2)
+            {
+                throw new FormatException("bad condition in filter " + s);
+            }
+            string cls = prop[0], attr = prop[1];
+            switch (op)
+            {
+                case "eq": return m => m.Class == cls && m.Get(attr) == value;
+                case "ne": return m => m.Class == cls && m.Get(attr) != value;
+                case "wcard": return m => m.Class == cls && Wcard(m.Get(attr), value);
+                default: throw new FormatException("unknown filter operator " + op);
+            }
+        }
+
+        static bool Wcard(string text, string pattern)
+        {
+            if (text.Contains(pattern))
+            {
+                return true;
+            }
+            try
+            {
+                return Regex.IsMatch(text, pattern);
+            }
+            catch (ArgumentException)
+            {
+                return false;
+            }
+        }
+
+        char Next()
+        {
+            if (pos >= s.Length)
+            {
+                throw new FormatException("unexpected end of filter " + s);
+            }
+            return s[pos++];
+        }
+
+        void SkipWs()
+        {
+            while (pos < s.Length && Char.IsWhiteSpace(s[pos])) pos++;
+        }
+    }
+}
