@@ -5,6 +5,9 @@ using System.Reflection;
 using Calranex.ACI.Utils.Logger;
 using Xunit;
 
+// The Logger, the registry and the stand-ins are shared by the whole process: tests run one at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace Calranex.ACI.Tests
 {
     public class LoggerTests

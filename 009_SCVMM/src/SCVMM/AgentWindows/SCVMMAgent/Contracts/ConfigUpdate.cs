@@ -84,7 +84,21 @@ namespace Calranex.ACI.SCVMM.Contracts
         [EnumMember]
         STATUS_FAULTED, // Operation is faulted
         [EnumMember]
-        STATUS_PENDING_DELETE // Delete is pending
+        STATUS_PENDING_DELETE, // Delete is pending
+        // names used by other versions of the code
+        PENDING = STATUS_PENDING,
+        Pending = STATUS_PENDING,
+        PendingCreate = STATUS_PENDING,
+        PendingModify = STATUS_PENDING,
+        STATUS_PENDING_SCVMM_CREATE = STATUS_PENDING,
+        SUCCESS = STATUS_COMPLETE,
+        SUCCEEDED = STATUS_COMPLETE,
+        UNCHANGED = STATUS_COMPLETE,
+        BadConfiguration = STATUS_FAULTED,
+        PENDING_DELETE = STATUS_PENDING_DELETE,
+        PendingDelete = STATUS_PENDING_DELETE,
+        STATUS_PENDING_SCVMM_DELETE = STATUS_PENDING_DELETE,
+        DELETED = STATUS_PENDING_DELETE
     }
 
     [DataContract(Namespace = "")]
@@ -99,7 +113,23 @@ namespace Calranex.ACI.SCVMM.Contracts
         [EnumMember]
         VM_NETWORK,
         [EnumMember]
-        LOGICAL_SWITCH_EXTENSION
+        LOGICAL_SWITCH_EXTENSION,
+        // names used by other versions of the code
+        LogicalNetwork = LOGICAL_NETWORK,
+        LogicalSwitch = LOGICAL_SWITCH,
+        VMNetwork = VM_NETWORK,
+        VmNetwork = VM_NETWORK,
+        VirtualNetwork = VM_NETWORK,
+        TYPE_FABRIC_VMNETWORK = VM_NETWORK
+    }
+
+    // vmmCtrlr_msftConfigIssues flags of a VmmDomain
+    public enum SCVMMConfigErrors
+    {
+        InvalidRootContainerDN = 0x1,
+        MissIngHostGroupInCloud = 0x4,
+        MissingRootContainerDN = 0x8,
+        InvalidObjectInRootContainer = 0x40
     }
 
     [DataContract(Namespace = "")]

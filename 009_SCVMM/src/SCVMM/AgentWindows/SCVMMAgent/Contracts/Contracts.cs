@@ -137,6 +137,14 @@ namespace Calranex.ACI.SCVMM.Contracts
         STATUS_PENDING_DETACH,
         [EnumMember]
         STATUS_COMPLETE_VM_DETACH,
+        // names used by other versions of the code
+        DELETE_PENDING,
+        ATTACH_PENDING = STATUS_PENDING_VM_ATTACHED,
+        STATUS_PENDING = STATUS_PENDING_VM_ATTACHED,
+        STATUS_COMPLETED = STATUS_COMPLETE_VM_ATTACHED,
+        DETACH_PENDING = STATUS_PENDING_DETACH,
+        STATUS_PENDING_SCVMM_VM_DETACH = STATUS_PENDING_DETACH,
+        STATUS_DETACHED_SCVMM_VM = STATUS_COMPLETE_VM_DETACH,
     }
 
     [DataContract(Namespace = "")]
@@ -162,7 +170,20 @@ namespace Calranex.ACI.SCVMM.Contracts
       [EnumMember]
       VIRTUALPRIVATECLOUD,
       [EnumMember]
-      VIRTUALPRIVATECLOUDCOMMON
+      VIRTUALPRIVATECLOUDCOMMON,
+      // names used by other versions of the code
+      None = UNKNOWN,
+      Invalid = UNKNOWN,
+      UNDEFINED = UNKNOWN,
+      WAPEPGTYPE_NONE = UNKNOWN,
+      CrudServiceDomain0 = UNKNOWN,
+      EPGWithDefaultBDInCommonTenant = SHAREDINFRASTRUCTURE,
+      EPGWithBDInUserTenant = VIRTUALPRIVATECLOUD,
+      PrivateBD = VIRTUALPRIVATECLOUD,
+      WAPEPGTYPE_DEFAULT_EVA = VIRTUALPRIVATECLOUD,
+      EPGWithNonDefaultBDInCommonTenant = VIRTUALPRIVATECLOUDCOMMON,
+      VPCInfraBD = VIRTUALPRIVATECLOUDCOMMON,
+      WAPEPGTYPE_VPC_NON_CUSTOM = VIRTUALPRIVATECLOUDCOMMON
     }
 
     [DataContract(Namespace = "")]
@@ -257,7 +278,11 @@ namespace Calranex.ACI.SCVMM.Contracts
         [EnumMember]
         ENCAPT_VXLAN,
         [EnumMember]
-        ENCAPT_NVGRE
+        ENCAPT_NVGRE,
+        // names used by other versions of the code
+        VLAN = ENCAPT_VLAN,
+        VXLAN = ENCAPT_VXLAN,
+        NVGRE = ENCAPT_NVGRE
     }
 
     [DataContract]
@@ -290,7 +315,12 @@ namespace Calranex.ACI.SCVMM.Contracts
         [EnumMember]
         ENABLED,
         [EnumMember]
-        DISABLED
+        DISABLED,
+        // names used by other versions of the code
+        Active = ENABLED,
+        Enable = ENABLED,
+        Disable = DISABLED,
+        Off = DISABLED
     }
 
     [DataContract]
