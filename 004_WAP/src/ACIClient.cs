@@ -10,7 +10,7 @@ using System.Threading.Tasks;
 
 namespace Calranex.ACI.WAP.ApiClient
 {
-    public class ACIClient
+    public partial class ACIClient
     {
         public Uri BaseEndpoint { get; set; }
 
@@ -62,29 +62,6 @@ namespace Calranex.ACI.WAP.ApiClient
                 }
 
                 return ret;
-        }
-
-
-        public async Task<AdminSettings> GetAdminSettingsAsync()
-        {
-            Uri endpoint = new Uri(BaseEndpoint, AdminSettings);
-
-            HttpResponseMessage response =
-                await this.httpClient.GetAsync(endpoint);
-
-            await CheckErrors.CheckForResponseErrorsAsync(response);
-
-            return await response.Content.ReadAsAsync<AdminSettings>();
-        }
-
-        public async Task UpdateAdminSettingsAsync(AdminSettings newSettings)
-        {
-            Uri endpoint = new Uri(BaseEndpoint, AdminSettings);
-
-            HttpResponseMessage response =
-                await this.httpClient.PostAsync(endpoint, new ObjectContent<AdminSettings>(newSettings, new JsonMediaTypeFormatter()));
-
-            await CheckErrors.CheckForResponseErrorsAsync(response);
         }
 
 
@@ -160,135 +137,6 @@ namespace Calranex.ACI.WAP.ApiClient
             return await response.Content.ReadAsAsync<HAConfiguration>();
         }
 
-        public async Task UpdateHAConfiguration(HAConfiguration HaConfig)
-        {
-            Uri endpoint = new Uri(BaseEndpoint, RegisteredServiceName + "/haPairing");
-            HttpResponseMessage response = await this.httpClient.PutAsync(endpoint, new ObjectContent<HAConfiguration>(HaConfig, new JsonMediaTypeFormatter()));
-
-            await CheckErrors.CheckForResponseErrorsAsync(response);
-        }
-
-        #endregion
-
-        #region Device Operations
-
-        public async Task UpdateLBDevice(LBDevice device)
-        {
-            Uri endpoint = new Uri(BaseEndpoint, RegisteredServiceName + "/devices");
-            HttpResponseMessage response = await this.httpClient.PostAsync(endpoint, new ObjectContent<LBDevice>(device, new JsonMediaTypeFormatter()));
-
-            await CheckErrors.CheckForResponseErrorsAsync(response);
-        }
-
-        #endregion
-
-        public async Task<List<HostOpflexInfo>> GetOpflexInfo()
-        {
-            Uri endpoint = new Uri(BaseEndpoint, RegisteredServiceName + "/opflex");
-
-            HttpResponseMessage response = null;
-            response = await this.httpClient.GetAsync(endpoint);
-
-            await CheckErrors.CheckForResponseErrorsAsync(response);
-
-            return await response.Content.ReadAsAsync<List<HostOpflexInfo>>();
-        }
-
-        public async Task OpflexUpdate(OpflexOperation opflexOperation)
-        {
-            Uri endpoint = new Uri(BaseEndpoint, RegisteredServiceName + "/opflex");
-            HttpResponseMessage response = await this.httpClient.PostAsync(endpoint, new ObjectContent<OpflexOperation>(opflexOperation, new JsonMediaTypeFormatter()));
-
-            await CheckErrors.CheckForResponseErrorsAsync(response);
-        }
-
-
-        #region Plan Operations
-
-        public async Task<List<ACIPlan>> GetACIPlans()
-        {
-            Uri endpoint = new Uri(BaseEndpoint, RegisteredServiceName + "/plans");
-
-            HttpResponseMessage response = null;
-            response = await this.httpClient.GetAsync(endpoint);
-
-            await CheckErrors.CheckForResponseErrorsAsync(response);
-
-            return await response.Content.ReadAsAsync<List<ACIPlan>>();
-        }
-
-        public async Task UpdateACIPlan(ACIPlan sub)
-        {
-            Uri endpoint = new Uri(BaseEndpoint, RegisteredServiceName + "/plans");
-            HttpResponseMessage response = await this.httpClient.PutAsync(endpoint, new ObjectContent<ACIPlan>(sub, new JsonMediaTypeFormatter()));
-
-            await CheckErrors.CheckForResponseErrorsAsync(response);
-        }
-
-        public async Task DeleteACIPlan(ACIPlan sub)
-        {
-            Uri endpoint = new Uri(BaseEndpoint, RegisteredServiceName + "/plans");
-            HttpResponseMessage response = await this.httpClient.PostAsync(endpoint, new ObjectContent<ACIPlan>(sub, new JsonMediaTypeFormatter()));
-
-            await CheckErrors.CheckForResponseErrorsAsync(response);
-        }
-
-        #endregion
-
-        #region Service Pool Operations
-
-        public async Task<List<ACIServicesResourcePool>> GetACIServicesResourcePools()
-        {
-            Uri endpoint = new Uri(BaseEndpoint, RegisteredServiceName + "/servicesResourcePools");
-
-            HttpResponseMessage response = null;
-            response = await this.httpClient.GetAsync(endpoint);
-
-            await CheckErrors.CheckForResponseErrorsAsync(response);
-
-            return await response.Content.ReadAsAsync<List<ACIServicesResourcePool>>();
-        }
-
-        #endregion
-
-        #region Service Operations
-
-        public async Task<ACISharedServiceContractEntry> PopulateFilterForContract(ACISharedServiceContractQuery query)
-        {
-            Uri endpoint = new Uri(BaseEndpoint, RegisteredServiceName + "/plans/sharedServices/populateFilter");
-
-            HttpResponseMessage response = null;
-            response = await this.httpClient.PutAsync(endpoint, new ObjectContent<ACISharedServiceContractQuery>(query, new JsonMediaTypeFormatter()));
-
-            await CheckErrors.CheckForResponseErrorsAsync(response);
-
-            return await response.Content.ReadAsAsync<ACISharedServiceContractEntry>();
-        }
-
-        #endregion
-
-        #region Shared Service Operations
-
-        public async Task UpdateTenantConsumedServices(ACITenantPlan tenantPlan)
-        {
-            Uri endpoint = new Uri(BaseEndpoint, RegisteredServiceName + "/tenantPlans/consumedSharedService");
-            HttpResponseMessage response = await this.httpClient.PostAsync(endpoint, new ObjectContent<ACITenantPlan>(tenantPlan, new JsonMediaTypeFormatter()));
-
-            await CheckErrors.CheckForResponseErrorsAsync(response);
-        }
-
-
-
-        public async Task<List<TenantSharedService>> FindSharedServiceConsumers(SharedService planSrvc)
-        {
-            Uri endpoint = new Uri(BaseEndpoint, RegisteredServiceName + "/plans/sharedServices/consumers");
-            HttpResponseMessage response = await this.httpClient.PostAsync(endpoint, new ObjectContent<SharedService>(planSrvc, new JsonMediaTypeFormatter()));
-
-            await CheckErrors.CheckForResponseErrorsAsync(response);
-
-            return await response.Content.ReadAsAsync<List<TenantSharedService>>();
-        }
-
         #endregion
 
         #region ACIObject operations
@@ -304,48 +152,6 @@ namespace Calranex.ACI.WAP.ApiClient
             await CheckErrors.CheckForResponseErrorsAsync(response);
 
             return await response.Content.ReadAsAsync<List<ACIGenericObject>>();
-        }
-
-        public async Task<List<ACIGenericObject>> GetACIObjectsByType(String objectType)
-        {
-            String uriString = RegisteredServiceName + "/objectsByType?objectType=" + objectType;
-            Uri endpoint = new Uri(BaseEndpoint, uriString);
-
-            HttpResponseMessage response = null;
-            response = await this.httpClient.GetAsync(endpoint);
-
-            await CheckErrors.CheckForResponseErrorsAsync(response);
-
-            return await response.Content.ReadAsAsync<List<ACIGenericObject>>();
-        }
-
-        #endregion
-
-        #region Tenant Operations
-
-        public async Task<ACITenantPlan> FindTenantPlan(String subscriptionId, ACITenantPlan plan)
-        {
-            Uri endpoint = new Uri(BaseEndpoint, RegisteredServiceName + "/tenantPlans/" + subscriptionId + "/find");
-
-            HttpResponseMessage response = null;
-            response = await this.httpClient.PutAsync(endpoint, new ObjectContent<ACITenantPlan>(plan, new JsonMediaTypeFormatter()));
-
-            await CheckErrors.CheckForResponseErrorsAsync(response);
-
-            return await response.Content.ReadAsAsync<ACITenantPlan>();
-        }
-
-        public async Task<ACITenantPlan> UpdateConsumedSharedServices(String subscriptionId, ACITenantPlan plan)
-        {
-            Uri endpoint = new Uri(BaseEndpoint, RegisteredServiceName + "/tenantPlans/" + subscriptionId + "/update");
-
-            HttpResponseMessage response = null;
-            response = await this.httpClient.PutAsync(endpoint, new ObjectContent<ACITenantPlan>(plan, new JsonMediaTypeFormatter()));
-
-            await CheckErrors.CheckForResponseErrorsAsync(response);
-
-            return await response.Content.ReadAsAsync<ACITenantPlan>();
-
         }
 
         #endregion
@@ -392,14 +198,6 @@ namespace Calranex.ACI.WAP.ApiClient
             await CheckErrors.CheckForResponseErrorsAsync(response);
         }
 
-
-        public async Task UpdateContractEntry(String subscriptionId, ACIContractEntry entry)
-        {
-            Uri endpoint = new Uri(BaseEndpoint, RegisteredServiceName + "/connectivityContracts/" + subscriptionId);
-            HttpResponseMessage response = await this.httpClient.PostAsync(endpoint, new ObjectContent<ACIContractEntry>(entry, new JsonMediaTypeFormatter()));
-
-            await CheckErrors.CheckForResponseErrorsAsync(response);
-        }
 
         #endregion
 
@@ -469,44 +267,5 @@ namespace Calranex.ACI.WAP.ApiClient
         #endregion
 
 
-        #region LBConfiguration Operations
-
-        public async Task<List<LBConfiguration>> GetLBConfigurations(String subscriptionId)
-        {
-            Uri endpoint = new Uri(BaseEndpoint, RegisteredServiceName + "/lbConfigs/" + subscriptionId);
-
-            HttpResponseMessage response = null;
-            response = await this.httpClient.GetAsync(endpoint);
-
-            await CheckErrors.CheckForResponseErrorsAsync(response);
-
-            return await response.Content.ReadAsAsync<List<LBConfiguration>>();
-        }
-
-        public async Task UpdateLBConfiguration(String subscriptionId, LBConfiguration lbConfig)
-        {
-            Uri endpoint = new Uri(BaseEndpoint, RegisteredServiceName + "/lbConfigs/" + subscriptionId);
-            HttpResponseMessage response = await this.httpClient.PutAsync(endpoint, new ObjectContent<LBConfiguration>(lbConfig, new JsonMediaTypeFormatter()));
-
-            await CheckErrors.CheckForResponseErrorsAsync(response);
-        }
-
-        #endregion
-
-        #region Subnet Operations
-
-        public async Task<List<BDSubnet>> ListAllBDSubnets(String subscriptionId, String planId)
-        {
-            Uri endpoint = new Uri(BaseEndpoint, RegisteredServiceName + "/subnets/" + subscriptionId + "/" + planId);
-
-            HttpResponseMessage response = null;
-            response = await this.httpClient.GetAsync(endpoint);
-
-            await CheckErrors.CheckForResponseErrorsAsync(response);
-
-            return await response.Content.ReadAsAsync<List<BDSubnet>>();
-        }
-
-        #endregion
     }
 }

@@ -37,7 +37,7 @@ namespace Calranex.ACI.WAP.Powershell
 
             try
             {
-                c.CreateEndPointGroup(endpointGroup.SubscriptionId, endpointGroup).Wait();
+                c.AddEndPointGroup(endpointGroup.SubscriptionId, endpointGroup).Wait();
             }
             catch (Exception e)
             {

@@ -13,7 +13,7 @@ namespace Calranex.ACI.WAP.Powershell
             ACIClient c = AdminUtils.GetSessionAciClient(this);
             try
             {
-                HAConfiguration haConfig = c.GetHAConfiguration().Result;
+                HAConfiguration haConfig = c.GetHAConfigurationAsync().Result;
                 WriteObject(haConfig, true);
             }
             catch (Exception e)

@@ -18,7 +18,7 @@ namespace Calranex.ACI.WAP.Powershell
             ACIClient c = AdminUtils.GetSessionAciClient(this);
             try
             {
-                List<EndPointGroup> epList = c.GetTenantList().Result;
+                List<EndPointGroup> epList = c.GetEPgsBasedOnTyperAsync().Result;
                 WriteObject(epList, true);
             }
             catch (Exception e)

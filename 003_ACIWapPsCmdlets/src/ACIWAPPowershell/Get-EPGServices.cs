@@ -27,7 +27,7 @@ namespace Calranex.ACI.WAP.Powershell
                 einfo.App = epgData.ApName;
                 einfo.Epg = epgData.Name;
 
-                EPGExtInfo einfo1 = c.GetEPGExtNetInfo(epgData.SubscriptionId, einfo).Result;
+                EPGExtInfo einfo1 = c.GetEpgExtInfo(epgData.SubscriptionId, einfo).Result;
                 Subscription subSc = TenantUtils.GetSubscription(epgData.SubscriptionId, this);
                 einfo1.PlanId = subSc.PlanId;
 

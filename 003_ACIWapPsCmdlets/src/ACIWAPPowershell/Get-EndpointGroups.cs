@@ -38,7 +38,7 @@ namespace Calranex.ACI.WAP.Powershell
                     SubscriptionList subList = TenantUtils.GetSubscriptionList(this);
                     foreach (Subscription sc in subList)
                     {
-                        List<EndPointGroup> epList = c.ListEndPointGroups(sc.SubscriptionID).Result;
+                        List<EndPointGroup> epList = c.GetEndpointGroupsInfo(sc.SubscriptionID).Result;
                         WriteObject(epList, true);
                     }
                 }
@@ -47,11 +47,11 @@ namespace Calranex.ACI.WAP.Powershell
                     List<EndPointGroup> epgList = new List<EndPointGroup>();
                     if (TenantBd == null)
                     {
-                        epgList = c.ListEndPointGroups(subscriptionId).Result;
+                        epgList = c.GetEndpointGroupsInfo(subscriptionId).Result;
                     }
                     else
                     {
-                        epgList = c.ListEndPointGroups(subscriptionId, TenantBd).Result;
+                        epgList = c.GetEndpointGroupsInfo(subscriptionId, TenantBd).Result;
                     }
 
                     WriteObject(epgList, true);

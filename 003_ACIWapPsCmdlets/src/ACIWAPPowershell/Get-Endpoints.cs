@@ -32,13 +32,13 @@ namespace Calranex.ACI.WAP.Powershell
                     SubscriptionList subList = TenantUtils.GetSubscriptionList(this);
                     foreach (Subscription sc in subList)
                     {
-                        List<Endpoint> epList = c.ListEndpoints(sc.SubscriptionID).Result;
+                        List<Endpoint> epList = c.GetEndPointsInfo(sc.SubscriptionID).Result;
                         WriteObject(epList, true);
                     }
                 }
                 else
                 {
-                    List<Endpoint> epList = c.ListEndpoints(subscriptionId).Result;
+                    List<Endpoint> epList = c.GetEndPointsInfo(subscriptionId).Result;
                     WriteObject(epList, true);
                 }
             }

@@ -30,7 +30,7 @@ namespace Calranex.ACI.WAP.Powershell
             try
             {
                 Epg.Action = "delete";
-                c.DeleteEndpointGroup(endpointGroup.SubscriptionId, endpointGroup).Wait();
+                c.DeleteEndPointGroup(endpointGroup.SubscriptionId, endpointGroup).Wait();
             }
             catch (Exception e)
             {

@@ -35,7 +35,7 @@ namespace Calranex.ACI.WAP.Powershell
                 contract.Protocol = ACIClient.GetApicProtocol(contract.Protocol);
 
                 // Validate the networks specified are either external or in the same subnet
-                List<EndPointGroup> existingEpgs = c.ListEndPointGroups(subscriptionId).Result;
+                List<EndPointGroup> existingEpgs = c.GetEndpointGroupsInfo(subscriptionId).Result;
                 if (string.Compare(contract.FromEpgName, "external", true) != 0)
                 {
                     EndPointGroup fromEpg = null, toEpg = null;

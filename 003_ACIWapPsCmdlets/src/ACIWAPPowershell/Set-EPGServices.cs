@@ -37,15 +37,15 @@ namespace Calranex.ACI.WAP.Powershell
 
                 if (!String.IsNullOrEmpty(epgExtInfoData.ServicesMode))
                 {
-                    c.ConnectEPGToExtNet(epgData.SubscriptionId, epgExtInfoData).Wait();
+                    c.ConnectEpgToExtNet(epgData.SubscriptionId, epgExtInfoData).Wait();
                 }
 
                 else
                 {
-                    EPGExtInfo einfo = c.GetEPGExtNetInfo(epgData.SubscriptionId, epgExtInfoData).Result;
+                    EPGExtInfo einfo = c.GetEpgExtInfo(epgData.SubscriptionId, epgExtInfoData).Result;
                     if (!String.IsNullOrEmpty(einfo.ServicesMode)) 
                     {
-                        c.DisconnectEPGFromExtNet(epgData.SubscriptionId, epgExtInfoData).Wait();
+                        c.DisconnectEpgFromExtNet(epgData.SubscriptionId, epgExtInfoData).Wait();
                     }
                     else
                     {

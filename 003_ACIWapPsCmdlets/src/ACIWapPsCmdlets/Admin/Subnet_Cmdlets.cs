@@ -37,7 +37,7 @@ namespace Calranex.ACI.WAP.Powershell
                 epgInfo.Epg = epgData.Name;
                 if (String.IsNullOrEmpty(epgData.__CTX_PATH))
                 {
-                    ctxName = client.GetCtxDnFromEpgInfo(epgData.SubscriptionId, epgInfo).Result;
+                    ctxName = client.GetEPGCtxDnAsync(epgData.SubscriptionId, epgInfo).Result;
                     ctxName = ctxName.Replace('/', ' ');
                 }
                 else
@@ -46,7 +46,7 @@ namespace Calranex.ACI.WAP.Powershell
                 }
                 
                 vrfIp.EpgInfo = epgInfo;
-                client.RevokePublicIPAddress(epgData.SubscriptionId, ctxName, vrfIp).Wait();
+                client.RevokePublicIPAddressAsync(epgData.SubscriptionId, ctxName, vrfIp).Wait();
             }
             catch (Exception e)
             {

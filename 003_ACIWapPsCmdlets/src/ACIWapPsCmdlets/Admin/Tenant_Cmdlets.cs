@@ -110,7 +110,7 @@ namespace Calranex.ACI.WAP.Powershell
                     return;
                 }
                 
-                client.UpdateSharedService(subscriptionId,sharedSvc).Wait();
+                client.UpdateSharedServiceContracts(subscriptionId,sharedSvc).Wait();
             }
             catch (Exception e)
             {
@@ -201,7 +201,7 @@ namespace Calranex.ACI.WAP.Powershell
             List<ACIContractEntry> aciContractss = new List<ACIContractEntry>();
             aciContractss.Add(Contract);
             newSrvc.Rules = aciContractss;
-            client.UpdateSharedServiceRules(subscriptionId, newSrvc).Wait();
+            client.UpdateRulesSharedServiceContract(subscriptionId, newSrvc).Wait();
         }
     }
 

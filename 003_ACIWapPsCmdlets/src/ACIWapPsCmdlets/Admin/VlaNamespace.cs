@@ -13,7 +13,7 @@ namespace Calranex.ACI.WAP.Powershell
             var client = AdminUtils.GetSessionAciClient(this);
             try
             {
-                var vlanNs = client.GetVlanNs(string.Empty).Result;
+                var vlanNs = client.GetVlanNsAsync().Result;
                 WriteObject(vlanNs,true);
             }
             catch (Exception e)
@@ -41,7 +41,7 @@ namespace Calranex.ACI.WAP.Powershell
             var client = AdminUtils.GetSessionAciClient(this);
             try
             {
-                client.UpdateVlanNs(vlanns).Wait();
+                client.UpdateVlanNsAsync(vlanns).Wait();
             }
             catch (Exception e)
             {

@@ -35,7 +35,7 @@ namespace Calranex.ACI.WAP.Powershell
 
                 if(string.IsNullOrEmpty(this.epgData.__CTX_PATH))
                 {
-                    ctxDN = client.GetCtxDnFromEpgInfo(this.epgData.SubscriptionId, epgInfo).Result;
+                    ctxDN = client.GetEPGCtxDnAsync(this.epgData.SubscriptionId, epgInfo).Result;
                     ctxDN = ctxDN.Replace('/', ' ');
                 }
                 else
@@ -44,7 +44,7 @@ namespace Calranex.ACI.WAP.Powershell
                 }
 
                 var subscriptionId = this.epgData.SubscriptionId;
-                var result = client.ListPublicIPAddresses(subscriptionId, ctxDN).Result;
+                var result = client.ListPublicIPAddressesAsync(subscriptionId, ctxDN).Result;
 
                 WriteObject(result, true);
             }

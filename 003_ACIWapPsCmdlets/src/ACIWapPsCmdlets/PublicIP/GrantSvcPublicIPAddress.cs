@@ -37,7 +37,7 @@ namespace Calranex.ACI.WAP.Powershell
 
                 if (string.IsNullOrEmpty(this.epgData.__CTX_PATH))
                 {
-                    ctxDN = client.GetCtxDnFromEpgInfo(this.epgData.SubscriptionId, epgInfo).Result;
+                    ctxDN = client.GetEPGCtxDnAsync(this.epgData.SubscriptionId, epgInfo).Result;
                     ctxDN = ctxDN.Replace('/', ' ');
                 }
                 else
@@ -45,7 +45,7 @@ namespace Calranex.ACI.WAP.Powershell
                     ctxDN = this.epgData.__CTX_PATH.Replace('/', ' ');
                 }
 
-                client.GrantPublicIPAddress(this.epgData.SubscriptionId, ctxDN,  epgInfo).Wait();
+                client.GrantPublicIPAddressAsync(this.epgData.SubscriptionId, ctxDN,  epgInfo).Wait();
             }
             catch (Exception ex)
             {

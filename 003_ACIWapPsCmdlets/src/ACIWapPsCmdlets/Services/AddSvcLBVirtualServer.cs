@@ -37,7 +37,7 @@ namespace Calranex.ACI.WAP.Powershell
                 epglbVServerData.ApName = this.epgData.ApName;
                 epglbVServerData.EpgName = this.epgData.Name;
 
-                client.AddEPGLBVirtualServer(this.epgData.SubscriptionId, this.epglbVServerData).Wait();                    
+                client.AddEPGLBVirtualServerAsync(this.epgData.SubscriptionId, this.epglbVServerData).Wait();                    
             }
             catch (Exception ex)
             {

@@ -37,7 +37,7 @@ namespace Calranex.ACI.WAP.Powershell
                 epgNatRuleData.App = this.epgData.ApName;
                 epgNatRuleData.Epg = this.epgData.Name;
 
-                client.AddEPGNATRule(this.epgData.SubscriptionId, this.epgNatRuleData).Wait();
+                client.AddEPGNATRuleAsync(this.epgData.SubscriptionId, this.epgNatRuleData).Wait();
             }
             catch (Exception ex)
             {

@@ -30,7 +30,7 @@ namespace Calranex.ACI.WAP.Powershell
                 serviceRequest.ApName = this.epgData.ApName;
                 serviceRequest.EpgName = this.epgData.Name;
                 
-                var result = client.ListEPGLBVirtualServers(this.epgData.SubscriptionId, serviceRequest).Result;
+                var result = client.ListEPGLBVirtualServerAsync(this.epgData.SubscriptionId, serviceRequest).Result;
                 WriteObject(result, true);
             }
             catch (Exception ex)

@@ -30,7 +30,7 @@ namespace Calranex.ACI.WAP.Powershell
                 serviceRequest.App = this.epgData.ApName;
                 serviceRequest.Epg = this.epgData.Name;
 
-                var result = client.ListEPGNATRules(this.epgData.SubscriptionId, serviceRequest).Result;
+                var result = client.ListEPGNATRulesAsync(this.epgData.SubscriptionId, serviceRequest).Result;
                 WriteObject(result, true);
             }
             catch (Exception ex)

@@ -37,7 +37,7 @@ namespace Calranex.ACI.WAP.Powershell
                 epglbVServerData.ApName = this.epgData.ApName;
                 epglbVServerData.EpgName = this.epgData.Name;
 
-                client.RemoveEPGLBVirtualServer(this.epgData.SubscriptionId, this.epglbVServerData).Wait();
+                client.RemoveEPGLBVirtualServerAsync(this.epgData.SubscriptionId, this.epglbVServerData).Wait();
             }
             catch (Exception ex)
             {

@@ -37,7 +37,7 @@ namespace Calranex.ACI.WAP.Powershell
                 epgNatRuleData.App = this.epgData.ApName;
                 epgNatRuleData.Epg = this.epgData.Name;
 
-                client.RemoveEPGNATRule(this.epgData.SubscriptionId, this.epgNatRuleData).Wait();
+                client.RemoveEPGNATRuleAsync(this.epgData.SubscriptionId, this.epgNatRuleData).Wait();
             }
             catch (Exception ex)
             {

@@ -247,7 +247,7 @@ namespace Calranex.ACI.WAP.AdminExtension.Controllers
             Console.WriteLine("<============== GetApicVersion ==============>");
             try
             {
-                var vers = await ClientFactory.ACIClient.GetApicVersion();
+                var vers = await ClientFactory.ACIClient.GetApicVersionAsync();
                 return this.Json(vers);
             }
             catch (HttpRequestException reqe)
@@ -263,7 +263,7 @@ namespace Calranex.ACI.WAP.AdminExtension.Controllers
             Console.WriteLine("<============== GetAllEPGs ==============>");
             try
             {
-                List<EndPointGroup> epgs = await ClientFactory.ACIClient.GetTenantList();
+                List<EndPointGroup> epgs = await ClientFactory.ACIClient.GetEPgsBasedOnTyperAsync();
                 // Assign "ACI Admin" as subscription and account name where they are missing
                 foreach (EndPointGroup epg in epgs)
                 {
@@ -352,7 +352,7 @@ namespace Calranex.ACI.WAP.AdminExtension.Controllers
             ValidateVlanRange(VlanNs);
             try
             {
-                await ClientFactory.ACIClient.UpdateVlanNs(VlanNs);
+                await ClientFactory.ACIClient.UpdateVlanNsAsync(VlanNs);
                 return this.Json(VlanNs);
             }
             catch (HttpRequestException reqe)
@@ -367,7 +367,7 @@ namespace Calranex.ACI.WAP.AdminExtension.Controllers
         {
             try
             {
-                List<VlanNsUpdate> VlanNs = await ClientFactory.ACIClient.GetVlanNs(scvmm);
+                List<VlanNsUpdate> VlanNs = await ClientFactory.ACIClient.GetVlanNsAsync();
 
                 Console.WriteLine("Number of VlanNs returned is {0}", VlanNs.Count);
                 return this.JsonDataSet(VlanNs);
@@ -566,7 +566,7 @@ namespace Calranex.ACI.WAP.AdminExtension.Controllers
         {
             try
             {
-                var aciObjects = await ClientFactory.ACIClient.GetACIObjects(objectType);
+                var aciObjects = await ClientFactory.ACIClient.GetACIObjects();
                 Console.WriteLine("Number of ACISubscriptions returned is {0}", aciObjects.Count);
                 return this.JsonDataSet(aciObjects);
             }

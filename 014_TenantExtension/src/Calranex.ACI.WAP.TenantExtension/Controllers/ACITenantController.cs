@@ -39,7 +39,7 @@ namespace Calranex.ACI.WAP.TenantExtension.Controllers
                         BD bd = new BD();
                         bd.__PATH = BDDN;
                         bd.PlanId = _Subscription.PlanId;
-                        List<BDSubnet> _BDSubnet = await ClientFactory.ACIClient.ListBDSubnets(subscriptionId, bd);
+                        List<BDSubnet> _BDSubnet = await ClientFactory.ACIClient.ListBDSubnetsV2(subscriptionId, bd);
                         _BDSubnetList.AddRange(_BDSubnet);
                     }
                     else
@@ -152,7 +152,7 @@ namespace Calranex.ACI.WAP.TenantExtension.Controllers
                 foreach (string subscriptionId in subscriptionIds)
                 {
                     Subscription _Subscription = await ClientFactory.TenantManagementClient.GetSubscriptionAsync(subscriptionId);
-                    List<BD> _BD = await ClientFactory.ACIClient.ListAllBDs(subscriptionId,_Subscription.PlanId);
+                    List<BD> _BD = await ClientFactory.ACIClient.ListAllBDsInPlan(subscriptionId,_Subscription.PlanId);
                     _BDList.AddRange(_BD);
 
                 }

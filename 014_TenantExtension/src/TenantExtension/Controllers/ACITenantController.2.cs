@@ -47,8 +47,8 @@ namespace Calranex.ACI.WAP.TenantExtension.Controllers
 
                 foreach (var SubId in subscriptionIds)
                 {
-                    contractList.AddRange(await ClientFactory.ACIClient.GetContracts(SubId));
-                    epgList.AddRange((await ClientFactory.ACIClient.ListEndPointGroups(SubId)).Select(d => new EndPointGroupModel(d)));
+                    contractList.AddRange(await ClientFactory.ACIClient.GetContractsList(SubId));
+                    epgList.AddRange((await ClientFactory.ACIClient.GetEndpointGroupsInfo(SubId)).Select(d => new EndPointGroupModel(d)));
 
 
                     Dictionary<string, Dictionary<string, Dictionary<string, int>>> FromTenantList;
@@ -137,7 +137,7 @@ namespace Calranex.ACI.WAP.TenantExtension.Controllers
 
                 foreach (var SubId in subscriptionIds)
                 {
-                    outList.AddRange(await ClientFactory.ACIClient.GetL3ExtOuts(SubId));
+                    outList.AddRange(await ClientFactory.ACIClient.GetL3ExtOutsList(SubId));
                 }
 
                 return JsonDataSet(outList, "Name");
@@ -188,7 +188,7 @@ namespace Calranex.ACI.WAP.TenantExtension.Controllers
 
             try
             {
-                await ClientFactory.ACIClient.ConnectEPGToExtNet(subscriptionId, epgExtInfo);
+                await ClientFactory.ACIClient.ConnectEpgToExtNet(subscriptionId, epgExtInfo);
             }
             catch (HttpRequestException ex)
             {
@@ -211,7 +211,7 @@ namespace Calranex.ACI.WAP.TenantExtension.Controllers
 
             try
             {
-                await ClientFactory.ACIClient.DisconnectEPGFromExtNet(subscriptionId,epgExtInfo);
+                await ClientFactory.ACIClient.DisconnectEpgFromExtNet(subscriptionId,epgExtInfo);
             }
             catch (HttpRequestException ex)
             {

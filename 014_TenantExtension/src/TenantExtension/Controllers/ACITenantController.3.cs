@@ -38,7 +38,7 @@ namespace Calranex.ACI.WAP.TenantExtension.Controllers
                 epgExtInfo.PlanId = subscription.PlanId;
                 logger.Logger.Writeline("ACITC - ResourcePoolName " + epgExtInfo.PlanId);
                 logger.Logger.Writeline("ACITC - Services Mode " + epgExtInfo.ServicesMode);
-                supportLBMethods = await ClientFactory.ACIClient.ListLBMethods(subscriptionId, tenant, app, epg, epgExtInfo);
+                supportLBMethods = await ClientFactory.ACIClient.ListLBMethodsAsync(subscriptionId, tenant, app, epg, epgExtInfo);
                 logger.Logger.Writeline("ACITC - supportLBMethods " + supportLBMethods);
             }
             catch (HttpRequestException e)
@@ -91,7 +91,7 @@ namespace Calranex.ACI.WAP.TenantExtension.Controllers
            
             try
             {
-                lbVirtSvrs = await ClientFactory.ACIClient.ListEPGLBVirtualServers(subscriptionId, LBVirtSvr);
+                lbVirtSvrs = await ClientFactory.ACIClient.ListEPGLBVirtualServerAsync(subscriptionId, LBVirtSvr);
             }
             catch (HttpRequestException e)
             {
@@ -120,7 +120,7 @@ namespace Calranex.ACI.WAP.TenantExtension.Controllers
 
             try
             {
-                await ClientFactory.ACIClient.GrantPublicIPAddress(subscriptionId, EncodeDn(vrfDn), epgExtInfo);
+                await ClientFactory.ACIClient.GrantPublicIPAddressAsync(subscriptionId, EncodeDn(vrfDn), epgExtInfo);
             }
             catch (HttpRequestException e)
             {
@@ -143,7 +143,7 @@ namespace Calranex.ACI.WAP.TenantExtension.Controllers
 
             try
             {
-               ipAddrList =  await ClientFactory.ACIClient.ListPublicIPAddresses(subscriptionId, EncodeDn(vrfDn));
+               ipAddrList =  await ClientFactory.ACIClient.ListPublicIPAddressesAsync(subscriptionId, EncodeDn(vrfDn));
             }
             catch (HttpRequestException e)
             {
@@ -171,7 +171,7 @@ namespace Calranex.ACI.WAP.TenantExtension.Controllers
             try
             {
                 ipAddress.EpgInfo = epgExtInfo;
-                await ClientFactory.ACIClient.RevokePublicIPAddress(subscriptionId, EncodeDn(vrfDn), ipAddress);
+                await ClientFactory.ACIClient.RevokePublicIPAddressAsync(subscriptionId, EncodeDn(vrfDn), ipAddress);
             }
             catch (HttpRequestException e)
             {

@@ -84,7 +84,7 @@ namespace Calranex.ACI.WAP.TenantExtension.Controllers
                             if (bd.EPG_Count != "0")
                             {
                                 List<EndPointGroup> epgObject = await ClientFactory.ACIClient
-                                .ListEndPointGroups(bd.SubscriptionId, bd);
+                                .GetEndpointGroupsInfo(bd.SubscriptionId, bd);
 
                                 foreach (var epg in epgObject)
                                 {

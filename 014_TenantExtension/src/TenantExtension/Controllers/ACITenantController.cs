@@ -128,7 +128,7 @@ namespace Calranex.ACI.WAP.TenantExtension.Controllers
 
             try
             {
-                await ClientFactory.ACIClient.DeleteEndpointGroup(subscriptionId, endPointGroup);
+                await ClientFactory.ACIClient.DeleteEndPointGroup(subscriptionId, endPointGroup);
             }
             catch (HttpRequestException ex)
             {
@@ -155,7 +155,7 @@ namespace Calranex.ACI.WAP.TenantExtension.Controllers
 
                 Logger.Writeline("<==== Create ACL ====> in tenant {0} in epg {1} contract {2}", subscriptionId, ((ACIContractEntry)filter).FromEpgName, filter.ContractName);
 
-                await ClientFactory.ACIClient.UpdateSharedService(subscriptionId, filter);
+                await ClientFactory.ACIClient.UpdateSharedServiceContracts(subscriptionId, filter);
             }
             catch (HttpRequestException ex)
             {
@@ -180,7 +180,7 @@ namespace Calranex.ACI.WAP.TenantExtension.Controllers
                     throw new InvalidDataException();
                 }
 
-                await ClientFactory.ACIClient.UpdateSharedServiceRules(subscriptionId, service);
+                await ClientFactory.ACIClient.UpdateRulesSharedServiceContract(subscriptionId, service);
             }
             catch (HttpRequestException ex)
             {

@@ -35,7 +35,7 @@ namespace Calranex.ACI.WAP.TenantExtension.Controllers
 
             try
             {
-                resultepgExtInfo = await ClientFactory.ACIClient.GetEPGExtNetInfo(subscriptionId, epgExtInfo);
+                resultepgExtInfo = await ClientFactory.ACIClient.GetEpgExtInfo(subscriptionId, epgExtInfo);
                 
             }
             catch (HttpRequestException ex)
@@ -69,7 +69,7 @@ namespace Calranex.ACI.WAP.TenantExtension.Controllers
 
             try
             {
-                await ClientFactory.ACIClient.AddEPGNATRule(subscriptionId, natRule);
+                await ClientFactory.ACIClient.AddEPGNATRuleAsync(subscriptionId, natRule);
             }
 
             catch (HttpRequestException ex)
@@ -103,7 +103,7 @@ namespace Calranex.ACI.WAP.TenantExtension.Controllers
 
             try
             {
-                await ClientFactory.ACIClient.RemoveEPGNATRule(subscriptionId, natRule);
+                await ClientFactory.ACIClient.RemoveEPGNATRuleAsync(subscriptionId, natRule);
             }
 
             catch (HttpRequestException ex)
@@ -136,7 +136,7 @@ namespace Calranex.ACI.WAP.TenantExtension.Controllers
 
             try
             {
-                retNatRule = await ClientFactory.ACIClient.ListEPGNATRules(subscriptionId, natRule);
+                retNatRule = await ClientFactory.ACIClient.ListEPGNATRulesAsync(subscriptionId, natRule);
             }
 
             catch (HttpRequestException ex)
@@ -169,7 +169,7 @@ namespace Calranex.ACI.WAP.TenantExtension.Controllers
 
             try
             {
-                await ClientFactory.ACIClient.AddEPGLBVirtualServer(subscriptionId, LBVirtSvr);
+                await ClientFactory.ACIClient.AddEPGLBVirtualServerAsync(subscriptionId, LBVirtSvr);
             }
 
             catch (HttpRequestException ex)
@@ -203,7 +203,7 @@ namespace Calranex.ACI.WAP.TenantExtension.Controllers
 
             try
             {
-                await ClientFactory.ACIClient.RemoveEPGLBVirtualServer(subscriptionId, LBVirtSvr);
+                await ClientFactory.ACIClient.RemoveEPGLBVirtualServerAsync(subscriptionId, LBVirtSvr);
             }
 
             catch (HttpRequestException ex)

@@ -69,7 +69,7 @@ namespace Calranex.ACI.WAP.Powershell
                     }
                     else
                     {
-                        bdSubnets = conn.ListBDSubnets(subscriptionId, bd).Result;
+                        bdSubnets = conn.ListBDSubnetsV2(subscriptionId, bd).Result;
                     }
                     foreach (BDSubnet subnet in bdSubnets)
                     {

@@ -29,13 +29,13 @@ namespace Calranex.ACI.WAP.Powershell
                     SubscriptionList subList = TenantUtils.GetSubscriptionList(this);
                     foreach (Subscription list in subList)
                     {
-                        List<ACIContractEntry> allCons = conn.GetContracts(list.SubscriptionID).Result;
+                        List<ACIContractEntry> allCons = conn.GetContractsList(list.SubscriptionID).Result;
                         WriteObject(allCons, true);
                     }
                 }
                 else
                 {
-                    List<ACIContractEntry> cons = conn.GetContracts(subscriptionId).Result;
+                    List<ACIContractEntry> cons = conn.GetContractsList(subscriptionId).Result;
                     WriteObject(cons, true);
                 }
             }

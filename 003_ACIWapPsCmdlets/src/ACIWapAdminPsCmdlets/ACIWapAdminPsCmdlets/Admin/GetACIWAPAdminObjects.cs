@@ -15,7 +15,7 @@ namespace Calranex.ACI.WAP.Powershell
             ACIClient conn = AdminUtils.GetSessionAciClient(this);
             try
             {
-                List<ACIGenericObject> dnList = conn.GetACIObjects(String.Empty).Result;
+                List<ACIGenericObject> dnList = conn.GetACIObjects().Result;
                 WriteObject(dnList, true);
             }
             catch (Exception e)

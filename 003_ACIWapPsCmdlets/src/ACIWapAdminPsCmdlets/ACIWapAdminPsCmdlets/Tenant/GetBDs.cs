@@ -37,7 +37,7 @@ namespace Calranex.ACI.WAP.Powershell
                     SubscriptionList subList = TenantUtils.GetSubscriptionList(this);
                     foreach (Subscription item in subList)
                     {
-                        List<BD> bds = conn.ListAllBDs(item.SubscriptionID, item.PlanId).Result;
+                        List<BD> bds = conn.ListAllBDsInPlan(item.SubscriptionID, item.PlanId).Result;
                         Subscription sub = TenantUtils.GetSubscription(item.SubscriptionID, this);
                         foreach (BD bd in bds)
                         {
@@ -52,7 +52,7 @@ namespace Calranex.ACI.WAP.Powershell
                     List<BD> bds = new List<BD>();
                     if (vrf == null)
                     {
-                        bds = conn.ListAllBDs(subscriptionId, sub.PlanId).Result;
+                        bds = conn.ListAllBDsInPlan(subscriptionId, sub.PlanId).Result;
 
                     }
                     else

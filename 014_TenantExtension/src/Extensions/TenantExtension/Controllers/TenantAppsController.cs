@@ -162,7 +162,7 @@ namespace Calranex.ACI.WAP.TenantExtension.Controllers
 
                 foreach (var subscriptionId in subscriptionIds)
                 {
-                    var contracts = await ClientFactory.ACIClient.GetContracts(subscriptionId);
+                    var contracts = await ClientFactory.ACIClient.GetContractsList(subscriptionId);
                     allContracts.AddRange(contracts);
                 }
             }

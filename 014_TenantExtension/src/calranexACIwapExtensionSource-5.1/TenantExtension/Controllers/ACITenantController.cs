@@ -115,7 +115,7 @@ namespace Calranex.ACI.WAP.TenantExtension.Controllers
 
                 foreach (string id in subscriptionIds)
                 {
-                    var epList = await ClientFactory.ACIClient.ListEndpoints(id);
+                    var epList = await ClientFactory.ACIClient.GetEndPointsInfo(id);
                     endPointList.AddRange(epList);
                 }
             }
@@ -183,7 +183,7 @@ namespace Calranex.ACI.WAP.TenantExtension.Controllers
 
             try
             {
-                await ClientFactory.ACIClient.CreateEndPointGroup(subscriptionId, apiEndPointGroup);
+                await ClientFactory.ACIClient.AddEndPointGroup(subscriptionId, apiEndPointGroup);
             }
             catch (HttpRequestException exception)
             {

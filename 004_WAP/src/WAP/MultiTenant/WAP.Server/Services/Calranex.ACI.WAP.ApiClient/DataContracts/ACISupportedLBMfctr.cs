@@ -10,6 +10,10 @@ namespace Calranex.ACI.WAP.ApiClient.DataContracts
         [EnumMember]
         CITRIX = 1,
         [EnumMember]
-        F5 = 2
+        F5 = 2,
+
+        // The names the resource provider uses for the same values.
+        Invalid = UNKNOWN,
+        Citrix = CITRIX
     }
 }

@@ -269,7 +269,7 @@ namespace Calranex.ACI.WAP.TenantExtension.Controllers
             {
                 try
                 {
-                    epgs = await ClientFactory.ACIClient.ListEndPointGroups(subscriptionId);
+                    epgs = await ClientFactory.ACIClient.GetEndpointGroupsInfo(subscriptionId);
                     result.AddRange(epgs.Select(d => new EndPointGroupModel(d)));
                 }
                 catch (HttpRequestException ex)
