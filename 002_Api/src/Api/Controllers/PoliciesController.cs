@@ -11,7 +11,6 @@ using System.Management.Automation;
 using System.Net.Http.Headers;
 using System.Configuration;
 using Calranex.ACI.WAP.Api;
-using Calranex.ACI.WAP.Api.App_Start;
 using Logger = Calranex.ACI.Utils.Logger;
 using Calranex.ACI.Apic.RestClient;
 using Calranex.ACI.Utils;
@@ -498,7 +497,7 @@ namespace Calranex.ACI.WAP.Api.Controllers
             imdata infraWiNodeAddrs = ApicClient.GetInfraSubnetMo();
             if (infraWiNodeAddrs.Items != null)
             {
-                foreach (Calranex.ACI.WAP.Contracts.imdataInfraWiNode node in infraWiNodeAddrs.Items)
+                foreach (imdataInfraWiNode node in infraWiNodeAddrs.Items)
                 {
                     string nodeIp = node.addr;
                     if (String.IsNullOrEmpty(nodeIp))
@@ -535,7 +534,7 @@ namespace Calranex.ACI.WAP.Api.Controllers
             imdata imdatainfraWiNodeAddrs = ApicClient.GetInfraSubnetMo();
             if (imdatainfraWiNodeAddrs.Items != null)
             {
-                foreach (Calranex.ACI.WAP.Contracts.imdataInfraWiNode node in imdatainfraWiNodeAddrs.Items)
+                foreach (imdataInfraWiNode node in imdatainfraWiNodeAddrs.Items)
                 {
                     if (node.adminSt == "in-service")
                     {

@@ -194,7 +194,7 @@ namespace Calranex.ACI.WAP.Api
 
                     vmNetworkConfig.DisplayName = GetDisplayName(EpgName, ApName);
 
-                    vmNetworkConfig.vmmDomName = VmmDomainName;
+                    vmNetworkConfig.vmmDomName = deviceName;
                     vmNetworkConfig.UserId = fetchedAccountName;
                     vmNetworkConfig.Tenant = ApicTenantFromAcitTable.Name;
                     vmNetworkConfig.ApName = ApName;

@@ -49,9 +49,9 @@ namespace Calranex.ACI.WAP.Api
             if (!PoliciesController.StandaloneVMMOnly)
             {
                 // Read the cache config file which contains the plans
-                ACI.WAP.ApiClient.Utils.LoadCitrixTenantConfig();
-                ACI.WAP.ApiClient.Utils.LoadCitrixAsaTenantConfig();
-                ACI.WAP.ApiClient.Utils.LoadF5TenantConfig();
+                Utils.LoadCitrixTenantConfig();
+                Utils.LoadCitrixAsaTenantConfig();
+                Utils.LoadF5TenantConfig();
             }
 
             Logger.Writeline("Intializing VMM Runspace");

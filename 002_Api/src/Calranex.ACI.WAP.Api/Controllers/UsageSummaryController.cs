@@ -1,4 +1,3 @@
-using Calranex.ACI.WAP.Api.ApiClient.Controllers;
 using Calranex.ACI.WAP.Contracts.DataContracts;
 using System;
 using System.Collections.Generic;

@@ -7,6 +7,7 @@ using System.Web.Http;
 using System.Net.Mail;
 using System.Net.Sockets;
 using Calranex.ACI.Apic.RestClient;
+using Calranex.ACI.SCVMM.Contracts;
 using Calranex.ACI.Utils.Logger;
 using Calranex.ACI.WAP.ApiClient.DataContracts;
 using System.Management.Automation;

@@ -16,10 +16,8 @@ using Microsoft.SystemCenter.VirtualMachineManager;
 
 using Calranex.ACI.SCVMM.Contracts;
 using Calranex.ACI.WAP.ApiClient.DataContracts;
-using Calranex.ACI.WAP.Api.Contracts;
 using Calranex.ACI.WAP.ApiClient;
 using Calranex.ACI.WAP.Api.Controllers;
-using Calranex.ACI.WAP.Models;
 using Calranex.ACI.Utils.Logger;
 using Microsoft.CSharp;
 

@@ -5,10 +5,9 @@ using System.Net.Http;
 using System.Net.Http.Headers;
 using System.Web.Http;
 using Calranex.ACI.Apic.RestClient;
+using Calranex.ACI.SCVMM.Contracts;
 using Calranex.ACI.Utils.Logger;
-using Calranex.ACI.Utils.Parser;
 using Calranex.ACI.WAP.ApiClient.DataContracts;
-using Calranex.ACI.WAP.ApiClient.DataContracts.Desnormalized;
 
 namespace Calranex.ACI.WAP.Api.Controllers
 {
@@ -238,7 +237,7 @@ namespace Calranex.ACI.WAP.Api.Controllers
                                     extInfo.ServicesMode += "_";
                                 }
                                     
-                                extInfo.ServicesMode += EPGServicesModeType.Load_Balancer.ToString().ToLower();                                
+                                extInfo.ServicesMode += EPGServicesModeType.LB.ToString().ToLower();                                
 
                                 if(vipCfg.orchsLDevVipAttr != null)
                                 {
@@ -259,7 +258,7 @@ namespace Calranex.ACI.WAP.Api.Controllers
                                     extInfo.ServicesMode += "_";
                                 }
 
-                                extInfo.ServicesMode += EPGServicesModeType.Internal_Load_Balancer.ToString().ToLower();
+                                extInfo.ServicesMode += EPGServicesModeType.ILB.ToString().ToLower();
                             }
                         }
                     }

@@ -5,7 +5,7 @@ using System.Collections.Generic;
 using System.Net;
 using System.Net.Http;
 using System.Web.Http;
-using Utils=Calranex.ACI.WAP.ApiClient.Utils;
+using Utils=Calranex.ACI.WAP.Api.Utils;
 
 namespace Calranex.ACI.WAP.Api.Controllers
 {

@@ -70,7 +70,7 @@ namespace Calranex.ACI.WAP.Api.Controllers
                 {
                     try
                     {
-                        plan = Calranex.ACI.WAP.ApiClient.Utils.JsonDeserializeFromString<ACIPlan>(quotaSetting.Value);
+                        plan = Calranex.ACI.WAP.Api.Utils.JsonDeserializeFromString<ACIPlan>(quotaSetting.Value);
                         if (plan == null)
                         {
                             Logger.Writeline("Failed to deserialize plan data json string");
@@ -148,7 +148,7 @@ namespace Calranex.ACI.WAP.Api.Controllers
 
             ACITenantApiController.DeleteAllTenantServices(subscriptionId);
 
-            var fvTenant = new ApiClient.DataContracts.fvTenant();
+            var fvTenant = new fvTenant();
             fvTenant.name = tenantName;
 
             if (String.Compare(subscriptionId, tenantName) == 0)
@@ -157,8 +157,8 @@ namespace Calranex.ACI.WAP.Api.Controllers
             }
             else
             {
-                fvTenant.vmmOrchsExtTenant = new ApiClient.DataContracts.fvTenantVmmOrchsExtTenant[1];
-                fvTenant.vmmOrchsExtTenant[0] = new ApiClient.DataContracts.fvTenantVmmOrchsExtTenant();
+                fvTenant.vmmOrchsExtTenant = new fvTenantVmmOrchsExtTenant[1];
+                fvTenant.vmmOrchsExtTenant[0] = new fvTenantVmmOrchsExtTenant();
                 fvTenant.vmmOrchsExtTenant[0].guid = subscriptionId;
                 fvTenant.vmmOrchsExtTenant[0].status = "deleted";
             }
@@ -295,17 +295,17 @@ namespace Calranex.ACI.WAP.Api.Controllers
 
                     Logger.Writeline("Cleaning EPGs");
 
-                    var fvAp = new ApiClient.DataContracts.fvTenantFvAp();
+                    var fvAp = new fvTenantFvAp();
                     fvAp.name = "default";
 
-                    var fvAEPgs = new List<ApiClient.DataContracts.fvTenantFvApFvAEPg>();
+                    var fvAEPgs = new List<fvTenantFvApFvAEPg>();
                     var epgsInDefaultAp = ACITenantApiController.ListEndPointGroupsInt(subscriptionId);
                     foreach(EndPointGroup epg in epgsInDefaultAp)
                     {
                         if ("default".Equals(epg.ApName))
                         {
                             Logger.Writeline("Cleaning EPG {0}", epg.Name);
-                            var fvAEPg = new ApiClient.DataContracts.fvTenantFvApFvAEPg();
+                            var fvAEPg = new fvTenantFvApFvAEPg();
                             fvAEPg.name = epg.Name;
                             fvAEPg.status = "deleted";
                             fvAEPgs.Add(fvAEPg);
@@ -313,11 +313,11 @@ namespace Calranex.ACI.WAP.Api.Controllers
                     }
 
                     fvAp.fvAEPg = fvAEPgs.ToArray();
-                    fvTenant.fvAp = new ApiClient.DataContracts.fvTenantFvAp[1];
+                    fvTenant.fvAp = new fvTenantFvAp[1];
                     fvTenant.fvAp[0] = fvAp;
                 }
 
-                ApicClient.PolUpdate<ApiClient.DataContracts.fvTenant>(fvTenant);
+                ApicClient.PolUpdate<fvTenant>(fvTenant);
 
                 Logger.Writeline("Cleanup of tenant {0} done", tenantName);
             }

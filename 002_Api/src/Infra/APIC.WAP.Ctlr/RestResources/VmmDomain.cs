@@ -3,12 +3,9 @@ using System.Collections.Generic;
 using System.Linq;
 using Calranex.ACI.APIC.RestClient;
 using Calranex.ACI.WAP.Contracts;
-using Calranex.ACI.vLeaf.Contracts.WAP;
 using Calranex.ACI.APIC.RestClient.RestResources;
 using Calranex.ACI.SCVMM.Contracts;
-using Calranex.ACI.Utils.IO;
 using System.Collections.Concurrent;
-using Calranex.ACI.Utils.Locking;
 using Calranex.ACI.Utils.Logger;
 using Microsoft.Win32;
 

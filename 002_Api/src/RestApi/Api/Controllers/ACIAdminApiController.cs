@@ -52,7 +52,7 @@ namespace Calranex.ACI.WAP.Api.Controllers
             return ipConfig;
         }
 
-        [HttpPut]
+        [HttpPut, HttpPost]
         public void UpdateHAConfiguration(HAConfiguration HaConfiguration)
         {
             if (string.IsNullOrEmpty(HaConfiguration.ScvmmAddresses))
@@ -982,7 +982,7 @@ namespace Calranex.ACI.WAP.Api.Controllers
         }
 
 
-        [HttpPost]
+        [HttpPost, HttpPut]
         public void UpdateLBDevice(LBDevice Device)
         {
         }

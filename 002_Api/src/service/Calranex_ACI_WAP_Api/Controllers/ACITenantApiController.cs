@@ -4,6 +4,7 @@ using System.Linq;
 using System.Web.Http;
 
 using Calranex.ACI.Apic.RestClient;
+using Calranex.ACI.SCVMM.Contracts;
 using Calranex.ACI.Utils.Logger;
 using Calranex.ACI.WAP.ApiClient;
 using Calranex.ACI.WAP.ApiClient.DataContracts;

@@ -1,4 +1,5 @@
  using Calranex.ACI.Apic.RestClient;
+using Calranex.ACI.SCVMM.Contracts;
 using System;
 using System.Linq;
 using System.Net;
@@ -8,7 +9,6 @@ using Calranex.ACI.WAP.ApiClient.DataContracts;
 using System.Collections.Generic;
 using System.Management.Automation;
 using Calranex.ACI.Utils.Logger;
-using Utils;
 using Calranex.ACI.APIC.RestClient;
 
 namespace Calranex.ACI.WAP.Api.Controllers
@@ -327,7 +327,7 @@ namespace Calranex.ACI.WAP.Api.Controllers
                             polUniFvTenantOrchsSvcRsrcPool.dn = plan.svcRsrcPoolName;
                             string srcTenant = string.Empty;
                             string svcResourcePoolName = string.Empty;
-                            Utils.Utils.ParseTenantSrvcPool(plan.svcRsrcPoolName, out srcTenant, out svcResourcePoolName);
+                            Utils.ParseTenantSrvcPool(plan.svcRsrcPoolName, out srcTenant, out svcResourcePoolName);
                             polUniFvTenantOrchsSvcRsrcPool.name = svcResourcePoolName;
 
                             polUniFvCommonTenant.orchsSvcRsrcPool = new polUniFvTenantOrchsSvcRsrcPool[] { polUniFvTenantOrchsSvcRsrcPool };
@@ -561,7 +561,7 @@ namespace Calranex.ACI.WAP.Api.Controllers
                             string tdnBd = string.Empty;
                             var val = item as imdataFvRsBd;
                             Logger.Writeline("RsBD DN:{0}, tDn:{1}", val.dn, val.tDn);
-                            Utils.Utils.ParseRsBdDn(val.tDn, out tdnTn, out tdnBd);
+                            Utils.ParseRsBdDn(val.tDn, out tdnTn, out tdnBd);
                             bd = tdnBd;
                         }
                     }
@@ -596,7 +596,7 @@ namespace Calranex.ACI.WAP.Api.Controllers
                             string tdnBd = string.Empty;
                             var val = item as imdataFvRsBd;
                             Logger.Writeline("RsBD DN:{0}, tDn:{1}", val.dn, val.tDn);
-                            Utils.Utils.ParseRsBdDn(val.tDn, out tdnTn, out tdnBd);
+                            Utils.ParseRsBdDn(val.tDn, out tdnTn, out tdnBd);
                             bdTenant = tdnTn;
                         }
                     }

@@ -49,6 +49,12 @@ namespace Calranex.ACI.WAP.Api.Controllers
             return Request.CreateResponse(HttpStatusCode.OK, settings);
         }
 
+        [HttpPut, HttpPost]
+        public void UpdateAdminSettings(AdminSettings newSettings)
+        {
+            UpdateCredentials(newSettings);
+        }
+
 
         public static void UpdateCredentials(AdminSettings newSettings)
         {

@@ -234,7 +234,7 @@ namespace Calranex.ACI.WAP.Api
                 {
                     sw.Name = Calranex.ACI.SCVMM.Contracts.Abbreviation.PREFIX_LogicalSwitch + Calranex.ACI.SCVMM.Contracts.Abbreviation.PREFIX_LogicalSwitch_Separator + LegacyWAPSwitchSuffix;
                 }
-                sw.vmmDomName = Name;
+                sw.vmmDomName = LegacyWAPDomain ? LegacyWAPSwitchSuffix : Name; // names the uplink port profile
                 sw.LacpModeEnable = LacpModeEnabled;
                 LogicalSwitchName = sw.Name; // Update logical Switch hence the same is used for LNet config
                 logicalSwitchesAdded.Add(sw.Name);
@@ -278,7 +278,7 @@ namespace Calranex.ACI.WAP.Api
                                                               VmmStampId + Calranex.ACI.SCVMM.Contracts.Abbreviation.PREFIX_InfraVMNetwork_Separator_v1 + LegacyWAPSwitchSuffix;
                 }
                 vmNw.Cloud = CloudName;
-                vmNw.vmmDomName = Name;
+                vmNw.vmmDomName = LegacyWAPDomain ? LegacyWAPSwitchSuffix : Name;
                 if (!LegacyWAPDomain)
                 {
                     vmNw.ParentLogicalNetwork = (Calranex.ACI.SCVMM.Contracts.Abbreviation.PREFIX_LogicalNetwork + 

@@ -12,14 +12,13 @@ using System.Net;
 using System.Net.Http;
 using System.Net.Http.Headers;
 
-using Utils = Calranex.ACI.SCVMM.Contracts.Utils;
+using Utils = Calranex.ACI.WAP.Api.Utils;
 
 using Logger = Calranex.ACI.Utils.Logger.Logger;
 using Calranex.ACI.Apic.RestClient;
 using Calranex.ACI.WAP.Contracts.DataContracts;
 using Calranex.ACI.WAP.Api.Controllers;
 using Calranex.ACI.WAP.ApiClient.DataContracts;
-using Calranex.ACI.WAP.ApiClient.ServiceContracts;
 
 namespace Calranex.ACI.WAP.Api.Controllers
 {
@@ -35,16 +34,16 @@ namespace Calranex.ACI.WAP.Api.Controllers
 
     using Calranex.ACI.Apic.RestClient;
     using Calranex.ACI.WAP.ApiClient.DataContracts;
-    using Calranex.ACI.WAP.ApiClient.ServiceContracts;
     using Calranex.ACI.WAP.Api.Controllers;
     using Calranex.ACI.SCVMM.Contracts;
 
     using Microsoft.SystemCenter.VirtualMachineManager;
 
-    using Utils = Calranex.ACI.SCVMM.Contracts.Utils;
+    using Utils = Calranex.ACI.WAP.Api.Utils;
 
     public partial class ACITenantApiController : System.Web.Http.ApiController
     {
+        [NonAction]
         public fvTenantFvApFvAEPgVnsSvcPol DeleteSvcPol(string contractName, string graphName, string node, string name)
         {
 
@@ -52,6 +51,7 @@ namespace Calranex.ACI.WAP.Api.Controllers
 
         }
 
+        [NonAction]
         public fvTenantFvApFvAEPgVnsSvcPol DeleteNATPATRule(string contractName, string graphName, string node, string name)
         {
             fvTenantFvApFvAEPgVnsSvcPol svcPol = new fvTenantFvApFvAEPgVnsSvcPol();

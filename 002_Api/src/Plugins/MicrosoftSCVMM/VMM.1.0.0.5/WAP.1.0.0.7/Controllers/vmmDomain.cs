@@ -384,21 +384,21 @@ namespace Calranex.ACI.WAP.Api
         // Get Full Path as String
         public string getEpgRegistryFullPath(SCVMMVmNetworkConfig net)
         {
-            string DomEpgRegistrPath = ApicDomainsRegistryRoot + "\\" + net.vmmDomName + "\\Tenants\\" + net.Tenant + "\\Apps\\" + net.ApName + "\\EPGs\\" + net.EpgName;
+            string DomEpgRegistrPath = ApicDomainsRegistryRoot + "\\" + GetVmmDomName() + "\\Tenants\\" + net.Tenant + "\\Apps\\" + net.ApName + "\\EPGs\\" + net.EpgName;
             return DomEpgRegistrPath;
         }
 
         // Get App Container Path String
         public string getAppsContainerRegistryKeyPath(SCVMMVmNetworkConfig net)
         {
-            string domRegistryPath = ApicServiceDomainsRegistryRoot + "\\" + net.vmmDomName + "\\Tenants\\" + net.Tenant + "\\Apps\\";
+            string domRegistryPath = ApicServiceDomainsRegistryRoot + "\\" + GetVmmDomName() + "\\Tenants\\" + net.Tenant + "\\Apps\\";
             return domRegistryPath;
         }
 
         // Get EPG Container Path String
         public string getEpgContainerRegistryKeyPath(SCVMMVmNetworkConfig net)
         {
-            string domRegistryPath = ApicServiceDomainsRegistryRoot + "\\" + net.vmmDomName + "\\Tenants\\" + net.Tenant + "\\Apps\\"  + net.ApName + "\\EPGs\\" ;
+            string domRegistryPath = ApicServiceDomainsRegistryRoot + "\\" + GetVmmDomName() + "\\Tenants\\" + net.Tenant + "\\Apps\\"  + net.ApName + "\\EPGs\\" ;
             return domRegistryPath;
         }
 

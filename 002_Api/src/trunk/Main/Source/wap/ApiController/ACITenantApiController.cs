@@ -1,9 +1,9 @@
 using Calranex.ACI.WAP.ApiClient;
-using Calranex.ACI.WAP.ApiClient.Interfaces;
 using Calranex.ACI.Utils.Logger;
 using Calranex.ACI.WAP.Api;
 using Calranex.ACI.WAP.ApiClient.DataContracts;
 using Calranex.ACI.Apic.RestClient;
+using Calranex.ACI.SCVMM.Contracts;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -326,6 +326,7 @@ namespace Calranex.ACI.WAP.Api.Controllers
             return fvnsFolderInstVnsParamInst;
         }
 
+        [NonAction]
         public fvTenantFvApFvAEPgVnsSvcPol CreateNormalizedLBVserver(string node, string contractName, string graphName, string name, string lbname, string prov, string vipIp, string vipPort, string vipSvcType, string svcGrpPort, string svcGrpSvcType, string lbmethod)
         {
             var fvObj = new fvTenantFvApFvAEPgVnsSvcPol();
@@ -365,6 +366,7 @@ namespace Calranex.ACI.WAP.Api.Controllers
             return fvObj;
         }
 
+        [NonAction]
         public fvTenantFvApFvAEPgVnsSvcPol CreateNormalizedNATPATRule(string node, string contractName, string graphName, string name, string order, string protocol, string outsidePort, string insidePort, string outsideIp, string insideIp)
         {
 
@@ -669,6 +671,7 @@ namespace Calranex.ACI.WAP.Api.Controllers
             #endregion
         }
 
+        [NonAction]
         public fvTenantFvApFvAEPgVnsSvcPol DeleteNormalizedLBVserver(string contractName, string graphName, string node, string lbname)
         {
             var fvObj = new fvTenantFvApFvAEPgVnsSvcPol();

@@ -96,7 +96,7 @@ namespace Calranex.ACI.WAP.Api
                 // LEGACY CHANGE - modified logic to append vmmDomainName instead of cloudName
                 if (LegacyWAPDomain)
                 {
-                    uplinkHvExtPol.name = "apicUplinkPortProfile_" + ScvmmCloud;
+                    uplinkHvExtPol.name = "apicUplinkPortProfile_" + LegacyWAPSwitchSuffix;
                 }
                 else
                 {

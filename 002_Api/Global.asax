@@ -1,0 +1,1 @@
+<%@ Application Inherits="Calranex.ACI.WAP.Api.ACIApi" Language="C#" %>
