@@ -102,7 +102,7 @@ namespace Calranex.ACI.Tests
         {
             imdataVmmCtrlrP ctrlr = ApicClient.GetApicvmmCtrlrP().Items.Cast<imdataVmmCtrlrP>().Single();
             Assert.Equal("scvmm01.calranex.lab", ctrlr.hostOrIp);
-            Assert.Equal("Cloud01", ctrlr.rootContName);
+            Assert.Equal("Calranex Cloud", ctrlr.rootContName);
 
             imdataVmmEpPD epPD = ApicClient.GetApicEpgs("scvmmDom1").Items.Cast<imdataVmmEpPD>().Single();
             Assert.Equal("uni/tn-Tenant1/ap-App1/epg-Web", epPD.epgPKey);

@@ -1,7 +1,5 @@
 using Calranex.ACI.WAP.Api.Controllers;
 using Calranex.ACI.WAP.ApiClient;
-using Calranex.ACI.WAP.ApiClient.Policies;
-using Calranex.ACI.WAP.Infrastructure;
 using System;
 using System.IO;
 using System.Linq;

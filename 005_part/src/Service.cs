@@ -11,8 +11,6 @@ using System.Threading;
 using Calranex.ACI.WAP.Api.Controllers;
 using Calranex.ACI.WAP.ApiClient;
 using Calranex.ACI.WAP.ApiClient.DataContracts;
-using Calranex.ACI.WAP.ApiClient.Policies;
-using Calranex.ACI.WAP.Infrastructure;
 
 using System.Reflection;
 using Calranex.ACI.Utils.Logger;

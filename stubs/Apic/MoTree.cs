@@ -261,6 +261,7 @@ namespace ApicStandIn
                 pd.Attrs["customEpgName"] = att.Get("customEpgName");
                 pd.Attrs["operDelimiter"] = "|";
                 pd.Attrs["pcEnfPref"] = mos[epgDn].Get("pcEnfPref") == "" ? "unenforced" : mos[epgDn].Get("pcEnfPref");
+                pd.Attrs["crtrnEnabled"] = mos[epgDn].Get("isAttrBasedEPg") == "yes" ? "yes" : "no";
                 pd.Attrs["type"] = "Regular";
             }
             foreach (string dn in derivedEpPDs.Where(d => !wanted.Contains(d)).ToList())

@@ -19,7 +19,7 @@ $stdout = [Console]::Out
 while ($null -ne ($line = $stdin.ReadLine())) {
     $request = [Calranex.PwshHost.Wire]::Unpack($line)
     if ($request.Name.LocalName -eq 'open') {
-        [Calranex.PwshHost.Wire]::Preload($request, $PSHOME)
+        [Calranex.PwshHost.Wire]::Preload($request, $PSHOME, $env:PSModulePath)
         $reply = [Calranex.PwshHost.Wire]::Result($null, $null, $null)
     }
     else {

@@ -110,8 +110,10 @@ namespace Calranex.PwshHost
 
         // The other side's assemblies (not the framework's) are made known here, so that scripts can name
         // their types (New-Object) and their dependencies load from the same folders.
-        public static void Preload(XElement x, string skipDir)
+        // An assembly that pwsh ships, or that a module on PSModulePath brings itself, is left to them.
+        public static void Preload(XElement x, string skipDir, string moduleDirs)
         {
+            var modules = moduleDirs.Split(Path.PathSeparator).Where(Directory.Exists).ToList();
             var dirs = new List<string>();
             foreach (XElement ax in x.Elements("asm"))
             {
@@ -120,7 +122,8 @@ namespace Calranex.PwshHost
                     continue;
                 dirs.Add(Path.GetDirectoryName(path));
                 string name = Path.GetFileNameWithoutExtension(path);
-                if (Loaded(name) != null || (skipDir != null && File.Exists(Path.Combine(skipDir, name + ".dll"))))
+                if (Loaded(name) != null || (skipDir != null && File.Exists(Path.Combine(skipDir, name + ".dll")))
+                    || modules.Any(m => Directory.EnumerateFiles(m, name + ".dll", SearchOption.AllDirectories).Any()))
                     continue;
                 try { Assembly.LoadFrom(path); } catch (Exception) { }
             }

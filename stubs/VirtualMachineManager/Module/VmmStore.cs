@@ -141,11 +141,12 @@ namespace VirtualMachineManagerStandIn
             }
         }
 
-        // The VMM server a cmdlet talks to: by name, or the local one for no name or a loopback name.
+        // The VMM server a cmdlet talks to: by name, or the local one for no name, a loopback name or this machine's name.
         public ServerConnection Server(string computerName)
         {
             IPAddress address;
             if (VMMServers.Count > 0 && (string.IsNullOrEmpty(computerName) || Same(computerName, "localhost")
+                || Same(computerName.Split('.')[0], Dns.GetHostName())
                 || (IPAddress.TryParse(computerName, out address) && IPAddress.IsLoopback(address))))
             {
                 return VMMServers[0];

@@ -134,18 +134,18 @@ namespace Calranex.ACI.WAP.Api.Controllers
             IPGlobalProperties ipProperties = IPGlobalProperties.GetIPGlobalProperties(); ;
             String dnsHostName = ipProperties.HostName;
 
+            String path = @"\\" + dnsHostName + @"\root\mscluster";
+
+            // make the wmi connection
+            try
+            {
             ConnectionOptions options = new ConnectionOptions();
 
             options.Impersonation = ImpersonationLevel.Impersonate;
             options.Authentication = AuthenticationLevel.PacketPrivacy;
 
-            String path = @"\\" + dnsHostName + @"\root\mscluster";
-
             ManagementScope scope = new ManagementScope(path, options);
 
-            // make the wmi connection
-            try
-            {
                 scope.Connect();
                 if (!scope.IsConnected)
                 {

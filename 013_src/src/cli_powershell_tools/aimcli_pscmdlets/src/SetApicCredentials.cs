@@ -75,7 +75,7 @@ namespace Calranex.ACI.SCVMM.PowerShell
             get { return password; }
             set { password = value; }
         }
-        [Parameter(Mandatory = false, Position = 3, HelpMessage = "Specify Certificate subject name for APIC connection).")]
+        [Parameter(Mandatory = false, Position = 5, HelpMessage = "Specify Certificate subject name for APIC connection).")]
         public string CertificateSubjectName
         {
             get { return certificateSubjectName; }
