@@ -144,6 +144,12 @@ namespace Calranex.ACI.Tests
             }
         }
 
+        /// <summary>The SCVMM ID of the VM network named name, null when there is none.</summary>
+        public string VmNetworkId(string name)
+        {
+            return XDocument.Load(Store).Descendants("VMNetwork").Where(n => (string)n.Element("Name") == name).Select(n => (string)n.Element("ID")).FirstOrDefault();
+        }
+
         public static bool Until(Func<bool> done, int seconds = 180)
         {
             for (DateTime end = DateTime.Now.AddSeconds(seconds); DateTime.Now < end; Thread.Sleep(1000))
@@ -176,6 +182,12 @@ namespace Calranex.ACI.Tests
             Assert.True(ApicVmmServiceRun.Until(() => run.Apic("GET", ApicVmmServiceRun.Ctrlr + ".xml?query-target=subtree").Contains("name=\"hv01.calranex.local\"")));
             Assert.Contains("operSt=\"online\"", run.Apic("GET", ApicVmmServiceRun.Ctrlr + ".xml"));
             Assert.Contains("state=\"applied\"", run.Apic("GET", "mo/uni/vmmp-Microsoft/dom-scvmmDom1/ctrlr-scvmm01/plInf-[uni/tn-Tenant1/ap-App1/epg-Web].xml"));
+
+            // Later cycles keep the EPG's VM network as it is.
+            string id = run.VmNetworkId(ApicVmmServiceRun.Web);
+            int cycles = run.ApicLog("vmmCtrlrP.xml");
+            Assert.True(ApicVmmServiceRun.Until(() => run.ApicLog("vmmCtrlrP.xml") >= cycles + 2));
+            Assert.Equal(id, run.VmNetworkId(ApicVmmServiceRun.Web));
 
             run.Apic("DELETE", "mo/uni/tn-Tenant1/ap-App1/epg-Web.xml");
             Assert.True(ApicVmmServiceRun.Until(() => !run.ScvmmNames().Contains(ApicVmmServiceRun.Web)));

@@ -296,7 +296,9 @@ namespace VirtualMachineManagerStandIn
                 var vmNetwork = new VMNetwork
                 {
                     ID = Guid.NewGuid(), Name = Name, LogicalNetworkID = network.ID, IsolationType = IsolationType, Description = Description,
-                    CAIPAddressPoolType = CAIPAddressPoolType, PAIPAddressPoolType = PAIPAddressPoolType
+                    CAIPAddressPoolType = CAIPAddressPoolType, PAIPAddressPoolType = PAIPAddressPoolType,
+                    // SCVMM makes the creator's user role the owner; with no sign-in here, every caller is the administrator.
+                    UserRoleID = store.UserRoles.Where(r => r.Profile == "Administrator").Select(r => r.ID).FirstOrDefault()
                 };
                 store.VMNetworks.Add(vmNetwork);
                 return vmNetwork;
