@@ -53,7 +53,7 @@ namespace ApicStandIn
             { "vmmOrchsExtTenant", "exttenant-{guid}" },
             { "compProv", "prov-{name}" }, { "compCtrlr", "ctrlr-[{domName}]-{name}" }, { "compHv", "hv-{oid}" },
             { "compHpNic", "hpnic-{oid}" }, { "compMgmtNic", "mgmtnic-{oid}" }, { "compVm", "vm-{oid}" },
-            { "compVNic", "vnic-{oid}" }, { "compIp", "ip-[{addr}]" }, { "compLabelDef", "lbldef-{oid}" },
+            { "compVNic", "vnic-{mac}" }, { "compIp", "ip-[{addr}]" }, { "compLabelDef", "lbldef-{oid}" },
             { "compLabelVal", "lblval-{oid}" }, { "compRsHv", "rshv" }, { "compRsDlPol", "rsdlPol" },
             { "compRsUlPol", "rsulPol" }, { "compRsMgmtPol", "rsmgmtPol" }, { "compRsDef", "rsdef" },
             { "hvsLNode", "sw-{oid}" }, { "hvsExtPol", "extpol-{oid}" },
