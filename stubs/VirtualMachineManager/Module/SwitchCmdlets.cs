@@ -317,8 +317,9 @@ namespace VirtualMachineManagerStandIn
         }
     }
 
-    // A network service of a switch-extension provider brings a switch extension manager of its name with the
-    // extension the provider reports.
+    // Adding a network service loads its configuration provider's module, opens the connection string with it and keeps
+    // what it reads (system information, a switch extension manager of its name with the switch extensions it reports).
+    // A connection string the provider refuses adds nothing.
     [Cmdlet(VerbsCommon.Add, "SCNetworkService")]
     public class AddSCNetworkService : VmmCmdlet
     {
@@ -339,28 +340,28 @@ namespace VirtualMachineManagerStandIn
 
         protected override void Run()
         {
+            ConfigurationProvider provider = VmmStore.Resolve(Read().ConfigurationProviders, ConfigurationProvider);
+            NetworkServiceProvider.Reading reading = ReadProvider(this, provider, ConnectionString);
             Change("Add network service", CarmineObjectType.NetworkManager, store =>
             {
                 VmmStore.CheckUnique(store.NetworkServices, Name);
-                ConfigurationProvider provider = VmmStore.Resolve(store.ConfigurationProviders, ConfigurationProvider);
                 var service = new NetworkService
                 {
                     ID = Guid.NewGuid(), Name = Name, ConnectionString = ConnectionString, ConfigurationProviderID = provider.ID,
                     RunAsAccountID = VmmStore.Resolve(store.RunAsAccounts, RunAsAccount).ID, VMHostGroupID = VmmStore.Resolve(store.HostGroups, VMHostGroup).ID
                 };
                 store.NetworkServices.Add(service);
-                var manager = new VirtualSwitchExtensionManager { ID = Guid.NewGuid(), Name = Name, NetworkServiceID = service.ID };
-                store.VirtualSwitchExtensionManagers.Add(manager);
-                if (provider.SwitchExtensionDriverNetCfgInstanceId != Guid.Empty)
-                {
-                    store.VirtualSwitchExtensions.Add(new VirtualSwitchExtension
-                    {
-                        ID = Guid.NewGuid(), Name = provider.SwitchExtensionName, DriverNetCfgInstanceId = provider.SwitchExtensionDriverNetCfgInstanceId,
-                        VirtualSwitchExtensionManagerID = manager.ID
-                    });
-                }
+                NetworkServiceProvider.Keep(store, service, reading);
                 return service;
             });
+        }
+
+        internal static NetworkServiceProvider.Reading ReadProvider(VmmCmdlet cmdlet, ConfigurationProvider provider, string connectionString)
+        {
+            NetworkServiceProvider.Reading reading = new NetworkServiceProvider(provider).Read(connectionString);
+            cmdlet.WriteVerbose(string.Format("Network service read: {0} switch extension(s), {1} logical network(s), {2} VM network(s), {3} uplink and {4} virtual port profile(s).",
+                reading.SwitchExtensions.Count, reading.LogicalNetworks, reading.VMNetworks, reading.UplinkPortProfiles, reading.VirtualPortProfiles));
+            return reading;
         }
     }
 
@@ -381,9 +382,17 @@ namespace VirtualMachineManagerStandIn
 
         protected override void Run()
         {
+            VmmStore current = Read();
+            NetworkService found = VmmStore.Resolve(current.NetworkServices, NetworkService);
+            NetworkServiceProvider.Reading reading = ConnectionString == null ? null
+                : AddSCNetworkService.ReadProvider(this, VmmStore.Find(current.ConfigurationProviders, found.ConfigurationProviderID), ConnectionString);
             Change("Change properties of network service", CarmineObjectType.NetworkManager, store =>
             {
                 NetworkService service = VmmStore.Resolve(store.NetworkServices, NetworkService);
+                if (reading != null)
+                {
+                    NetworkServiceProvider.Keep(store, service, reading);
+                }
                 service.ConnectionString = ConnectionString ?? service.ConnectionString;
                 service.RunAsAccountID = RunAsAccount != null ? VmmStore.Resolve(store.RunAsAccounts, RunAsAccount).ID : service.RunAsAccountID;
                 return service;
@@ -391,7 +400,7 @@ namespace VirtualMachineManagerStandIn
         }
     }
 
-    // Refreshing a network service reads its provider's switch extension again.
+    // Refreshing a network service reads it again through its provider.
     [Cmdlet(VerbsCommunications.Read, "SCNetworkService")]
     public class ReadSCNetworkService : VmmCmdlet
     {
@@ -400,18 +409,13 @@ namespace VirtualMachineManagerStandIn
 
         protected override void Run()
         {
+            VmmStore current = Read();
+            NetworkService found = VmmStore.Resolve(current.NetworkServices, NetworkService);
+            NetworkServiceProvider.Reading reading = AddSCNetworkService.ReadProvider(this, VmmStore.Find(current.ConfigurationProviders, found.ConfigurationProviderID), found.ConnectionString);
             Change("Refresh network service", CarmineObjectType.NetworkManager, store =>
             {
                 NetworkService service = VmmStore.Resolve(store.NetworkServices, NetworkService);
-                ConfigurationProvider provider = VmmStore.Find(store.ConfigurationProviders, service.ConfigurationProviderID);
-                foreach (VirtualSwitchExtensionManager manager in store.VirtualSwitchExtensionManagers.Where(m => m.NetworkServiceID == service.ID))
-                {
-                    foreach (VirtualSwitchExtension extension in store.VirtualSwitchExtensions.Where(e => e.VirtualSwitchExtensionManagerID == manager.ID && provider != null))
-                    {
-                        extension.Name = provider.SwitchExtensionName;
-                        extension.DriverNetCfgInstanceId = provider.SwitchExtensionDriverNetCfgInstanceId;
-                    }
-                }
+                NetworkServiceProvider.Keep(store, service, reading);
                 return service;
             });
         }

@@ -104,6 +104,15 @@ namespace Microsoft.SystemCenter.VirtualMachineManager
     {
         public Guid DriverNetCfgInstanceId { get; set; }
         public Guid VirtualSwitchExtensionManagerID { get; set; }
+        public List<SwitchFeatureProperty> FeatureProperties { get; set; } = new List<SwitchFeatureProperty>();
+    }
+
+    // A property of the opaque data (switch feature configuration) that the network service reports for its extension and
+    // SCVMM hands to the hosts' switches.
+    public class SwitchFeatureProperty
+    {
+        public string Name { get; set; }
+        public string Value { get; set; }
     }
 
     public class VirtualSwitchExtensionManager : ClientObject
@@ -133,6 +142,9 @@ namespace Microsoft.SystemCenter.VirtualMachineManager
         public Guid ConfigurationProviderID { get; set; }
         public Guid RunAsAccountID { get; set; }
         public Guid VMHostGroupID { get; set; }
+        public string Manufacturer { get; set; }
+        public string Model { get; set; }
+        public string Version { get; set; }
     }
 
     public class RunAsAccount : ClientObject
@@ -141,13 +153,12 @@ namespace Microsoft.SystemCenter.VirtualMachineManager
         public string Description { get; set; }
     }
 
-    // A configuration provider is the network-service provider module installed on the VMM server; the switch extension
-    // it reports to SCVMM (name and filter driver id) is kept with it.
+    // A configuration provider is the network-service provider module installed on the VMM server: ModuleName names the
+    // PowerShell module (a name found on the module path, or a path) that SCVMM imports to talk to the network service.
     public class ConfigurationProvider : ClientObject
     {
         public string Manufacturer { get; set; }
         public string Model { get; set; }
-        public string SwitchExtensionName { get; set; }
-        public Guid SwitchExtensionDriverNetCfgInstanceId { get; set; }
+        public string ModuleName { get; set; }
     }
 }
