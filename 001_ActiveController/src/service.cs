@@ -510,7 +510,7 @@ namespace Calranex.ACI.Opflex.HyperV.Agent
                                                                  knownPort.Value.Name, CachedPort.Vlan, CachedPort.PvlanMode, CachedPort.SecondaryVlanId, knownPort.Value.Vlan, switchCleanEvent);
 
 
-                        broker.UpdateSwitchPortVlanID(knownPort.Value.Name,
+                        broker.UpdateSwitchPortVlanID(knownPort.Value.MacAddress,
                                             (Int16)CachedPort.Vlan,
                                             (NDIS_SWITCH_PORT_PVLAN_MODE)CachedPort.PvlanMode,
                                             (Int16)CachedPort.SecondaryVlanId);
@@ -528,7 +528,7 @@ namespace Calranex.ACI.Opflex.HyperV.Agent
                         Logger.Writeline("Update port to compEpPD VLAN MAC:{0} VLAN:{1} PVlanMode:{2} SecondaryVlan:{3} knownPortVlan:{4} switchCleanEvent:{5}",
                                                                             knownPort.Value.Name, vlan, PvlanMode, SecondaryVlan, knownPort.Value.Vlan, switchCleanEvent);
 
-                        broker.UpdateSwitchPortVlanID(knownPort.Value.Name, (Int16)vlan, (NDIS_SWITCH_PORT_PVLAN_MODE)PvlanMode, SecondaryVlan);
+                        broker.UpdateSwitchPortVlanID(knownPort.Value.MacAddress, (Int16)vlan, (NDIS_SWITCH_PORT_PVLAN_MODE)PvlanMode, SecondaryVlan);
                     }
                 }
             }
@@ -570,7 +570,7 @@ namespace Calranex.ACI.Opflex.HyperV.Agent
                                                               port.Name, CachedPort.Vlan, CachedPort.PvlanMode, CachedPort.SecondaryVlanId, port.Vlan, switchCleanEvent, port.dpAttr);
 
 
-                            broker.UpdateSwitchPortVlanID(port.Name,
+                            broker.UpdateSwitchPortVlanID(port.MacAddress,
                                                 (Int16)CachedPort.Vlan,
                                                 (NDIS_SWITCH_PORT_PVLAN_MODE)CachedPort.PvlanMode,
                                                 (Int16)CachedPort.SecondaryVlanId);
@@ -586,7 +586,7 @@ namespace Calranex.ACI.Opflex.HyperV.Agent
                             port.PvlanMode = PvlanMode;
                             port.SecondaryVlanId = (UInt16)SecondaryVlan;
                             compEpPD.Add(port.VmNetworkName, port);
-                            broker.UpdateSwitchPortVlanID(port.Name, (Int16)vlan, (NDIS_SWITCH_PORT_PVLAN_MODE)PvlanMode, SecondaryVlan);
+                            broker.UpdateSwitchPortVlanID(port.MacAddress, (Int16)vlan, (NDIS_SWITCH_PORT_PVLAN_MODE)PvlanMode, SecondaryVlan);
                         }
                     }
                 }
