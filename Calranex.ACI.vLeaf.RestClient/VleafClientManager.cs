@@ -120,8 +120,8 @@ namespace Calranex.ACI.vLeaf.RestClient
         }
 
         /// <summary>
-        /// Sends the heartbeat to every leaf when the heartbeat interval is over (always when a status is given),
-        /// and fills the status with the connection to each leaf. False when no leaf answers.
+        /// Sends the heartbeat to every leaf when the heartbeat interval (setting CALRANEX_LEAF_HB_INTERVAL, seconds) is
+        /// over, and fills the status, if given, with the connection to each leaf. False when no leaf answered the last one.
         /// </summary>
         public static bool SendHBToLeafOnHBTimeout(VLeafAgentStatus status)
         {
@@ -130,10 +130,8 @@ namespace Calranex.ACI.vLeaf.RestClient
                 ResetDiscoveryNeeded = true;
                 return false;
             }
-            bool ok = true;
-            if (status != null || (DateTime.Now - lastHbSent).TotalSeconds >= HbIntervalSeconds)
+            if ((DateTime.Now - lastHbSent).TotalSeconds >= HbIntervalSeconds)
             {
-                ok = false;
                 foreach (RestClient leaf in allLeafs.Values)
                 {
                     ILeafConnectionState state;
@@ -146,7 +144,6 @@ namespace Calranex.ACI.vLeaf.RestClient
                         RestClient.Send("POST", RestClient.LeafUrl(leaf.LeafAddr, "/api/opflexp/hb.xml"), HostODev());
                         state.State = ConnectionState.CONNECTED;
                         state.LastSuccessfulHB = DateTime.Now.ToString();
-                        ok = true;
                     }
                     catch (Exception e)
                     {
@@ -155,8 +152,9 @@ namespace Calranex.ACI.vLeaf.RestClient
                     }
                 }
                 lastHbSent = DateTime.Now;
-                ResetDiscoveryNeeded = !ok;
             }
+            bool ok = connections.Values.Any(c => c.State == ConnectionState.CONNECTED);
+            ResetDiscoveryNeeded = !ok;
             if (status != null)
             {
                 status.Connections = connections.Values.ToList();

@@ -51,7 +51,7 @@ namespace Calranex.ACI.Tests
             Environment.SetEnvironmentVariable("CALRANEX_LEAF_PORT", new Uri(LeafAddress).Port.ToString());
             Environment.SetEnvironmentVariable("CALRANEX_AGENT_HEALTH_URL", HealthUrl);
             // The Hyper-V module for the agent's runspace (other tests set CALRANEX_PSMODULEPATH to their own modules).
-            Environment.SetEnvironmentVariable("PSModulePath", Path.Combine(ApicVmmServiceRun.Root, "stubs/HyperV/bin"));
+            Environment.SetEnvironmentVariable("PSModulePath", Path.Combine(ApicVmmServiceRun.Root, "stubs/HyperV/bin") + Path.PathSeparator + Environment.GetEnvironmentVariable("PSModulePath"));
             if (string.IsNullOrEmpty(Environment.GetEnvironmentVariable("CALRANEX_PWSH")))
                 Environment.SetEnvironmentVariable("CALRANEX_PWSH", ApicVmmServiceRun.Pwsh);
             NewHost(true);

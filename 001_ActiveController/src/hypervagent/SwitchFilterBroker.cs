@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.IO;
 using System.Management.Automation;
-using System.Text;
 using System.Xml.Serialization;
 using Calranex.ACI.SCVMM.Contracts;
 
@@ -98,9 +97,9 @@ namespace Calranex.ACI.Opflex.HyperV.Agent
         public void UpdateSwitchOpflexScopeContainerData(string switchName, imdataOpflexScopeCont scopeCont)
         {
             ulong scopeId = ulong.Parse(scopeCont.dn.Substring(scopeCont.dn.LastIndexOf('-') + 1));
-            var text = new StringWriter();
-            new XmlSerializer(typeof(imdataOpflexScopeCont)).Serialize(text, scopeCont);
-            byte[] data = Encoding.UTF8.GetBytes(text.ToString());
+            var stream = new MemoryStream();
+            new XmlSerializer(typeof(imdataOpflexScopeCont)).Serialize(stream, scopeCont);
+            byte[] data = stream.ToArray();
             ps.UpdateSwitchPropertyOpflexScopeData(switchName, scopeId, data, data.Length);
         }
 
