@@ -27,11 +27,14 @@ namespace Calranex.ACI.Opflex.HyperV.Agent
         public string[] LogMessages { get; set; }
     }
 
-    /// <summary>Private VLAN mode of a switch port (NDIS).</summary>
+    /// <summary>
+    /// Private VLAN mode of a switch port as the agent programs it: a private-VLAN EPG's port is a community port, the
+    /// mode PSUtils' VLAN script puts the port in private VLAN mode for (1).
+    /// </summary>
     public enum NDIS_SWITCH_PORT_PVLAN_MODE : uint
     {
         NdisSwitchPortPvlanModeUndefined = 0,
-        NdisSwitchPortPVlanModeCommunity = 2
+        NdisSwitchPortPVlanModeCommunity = 1
     }
 
     /// <summary>The agent's PowerShell runspace on the Hyper-V host (the Hyper-V module imported).</summary>
