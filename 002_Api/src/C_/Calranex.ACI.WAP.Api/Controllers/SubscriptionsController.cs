@@ -94,6 +94,7 @@ namespace Calranex.ACI.WAP.Api.Controllers
                 throw ex;
             }
 
+            subscriptions.Add(subscription);
             if (plan.MapApicTenant == true)
             {
                 Logger.Writeline("Skipping call APIC to add Tenant, Plan requires APIC Admin to add subscriptionId:{0}", subscription.SubscriptionId);
@@ -123,6 +124,7 @@ namespace Calranex.ACI.WAP.Api.Controllers
         public HttpResponseMessage DeleteSubscription(string subscriptionId)
         {
             Logger.Writeline("DeleteSubscription({0})", subscriptionId);
+            subscriptions.RemoveAll(s => s.SubscriptionId == subscriptionId);
             HttpResponseMessage response = Request.CreateResponse(HttpStatusCode.OK);
 
             String tenantName = string.Empty;
