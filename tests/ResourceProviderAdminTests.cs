@@ -56,7 +56,7 @@ namespace Calranex.ACI.Tests
             Assert.True(summary.RetrievedSuccessfully);
             Assert.Equal(new long[] { 0, 0, 0, 0 }, summary.Usages.Select(u => u.CurrentValue));
             var records = await (await wap.GetAsync(rp + "usage?lastId=0&batchSize=20")).Content.ReadAsAsync<List<UsageRecord>>();
-            Assert.All(records, r => Assert.Equal(sub, r.SubscriptionId));
+            Assert.All(records, r => Assert.Contains(r.SubscriptionId, new[] { ResourceProviderSite.Subscription, sub }));
 
             (await wap.DeleteAsync(rp + "admin/subscriptions/" + sub)).EnsureSuccessStatusCode();
             Assert.DoesNotContain(sub, site.Apic("GET", "class/fvTenant.xml"));

@@ -11,6 +11,8 @@ using System.Threading;
 using System.Xml.Linq;
 using Calranex.ACI.WAP.ApiClient;
 using Calranex.ACI.WAP.ApiClient.DataContracts;
+using Calranex.ACI.WAP.Contracts.DataContracts;
+using Subscription = Calranex.ACI.WAP.ApiClient.DataContracts.Subscription;
 using Xunit;
 
 namespace Calranex.ACI.Tests
@@ -18,13 +20,14 @@ namespace Calranex.ACI.Tests
     /// <summary>
     /// The resource provider (002) as a site in the IIS stand-in (stubs/AspNetHost), with the APIC stand-in (seed.xml) and an SCVMM
     /// store of its own: the seed plus what the Apic VMM Service has set up for domain scvmmDom1 (its logical network, the infra
-    /// logical network definition, the APIC logical switch on hv01, the cloud on that logical network). The site has a registry of its
+    /// logical network definition and VM network, the APIC logical switch on hv01, the cloud on that logical network). The site has a registry of its
     /// own, at first empty: it finds SCVMM as the SPF stamp, and WAP's admin registration of the provider gives it the APIC
     /// credentials (UpdateAdminSettingsAsync).
     /// </summary>
     public class ResourceProviderSite : IDisposable
     {
-        public const string User = "admin", Password = "apic-pass", Cloud = "66f70819-2a3b-44c5-d6e7-f8091a2b3c58", Stamp = "vmm01.calranex.local";
+        public const string User = "admin", Password = "apic-pass", Cloud = "66f70819-2a3b-44c5-d6e7-f8091a2b3c58", Stamp = "vmm01.calranex.local",
+            Subscription = "5e0b7c1d-2f3a-4b5c-8d6e-7f8091a2b3c4", Account = "tenant@calranex.local", Plan = "Gold";
         readonly string dir = Path.Combine(Path.GetTempPath(), "aci-rp-" + Guid.NewGuid().ToString("N"));
         readonly CookieContainer cookies = new CookieContainer();
         readonly List<Process> processes = new List<Process>();
@@ -55,12 +58,19 @@ namespace Calranex.ACI.Tests
                 new XElement("LogicalNetworkDefinitions", new XElement("LogicalNetworkDefinition", new XElement("ID", Guid.NewGuid()),
                     new XElement("Name", "apicInfra|127.0.0.30|127.0.0.1|scvmmDom1_NS"), new XElement("LogicalNetworkID", ln),
                     new XElement("HostGroupIDs", new XElement("guid", "11a2b3c4-d5e6-4f70-8192-a3b4c5d6e7f2")))),
+                new XElement("VMNetworks", new XElement("VMNetwork", new XElement("ID", Guid.NewGuid()), new XElement("Name", "apicInfra|127.0.0.30|" + Stamp + "|scvmmDom1"),
+                    new XElement("LogicalNetworkID", ln), new XElement("UserRoleID", "7708192a-3b4c-45d6-e7f8-091a2b3c4d69"))),
                 new XElement("LogicalSwitches", new XElement("LogicalSwitch", new XElement("ID", ls), new XElement("Name", "apicVswitch_scvmmDom1"),
                     new XElement("Description", "APIC Logical switch for vmmDomainName scvmmDom1 vmmCtrlrName scvmm01 having CloudName Calranex Cloud"))),
                 new XElement("VirtualNetworks", new XElement("VirtualNetwork", new XElement("ID", Guid.NewGuid()), new XElement("Name", "apicVswitch_scvmmDom1"),
                     new XElement("LogicalSwitchID", ls), new XElement("VMHostID", "22b3c4d5-e6f7-4081-92a3-b4c5d6e7f803"),
                     new XElement("VMHostNetworkAdapterIDs", new XElement("guid", "33c4d5e6-f708-4192-a3b4-c5d6e7f80914")))));
             store.Root.Element("Clouds").Element("Cloud").Add(new XElement("LogicalNetworkIDs", new XElement("guid", ln)));
+            // The tenant's user role with its quota on the cloud, as WAP (through SPF) makes it for a subscription: its ID is the subscription's.
+            store.Root.Element("UserRoles").Add(new XElement("UserRole", new XElement("ID", Subscription), new XElement("Name", Account + "_" + Subscription),
+                new XElement("Profile", "TenantAdmin")));
+            store.Root.Element("UserRoleQuotas").Add(new XElement("UserRoleQuota", new XElement("ID", Guid.NewGuid()), new XElement("Name", Account + "_" + Subscription),
+                new XElement("RoleID", Subscription), new XElement("CloudID", Cloud)));
             Store = Path.Combine(dir, "scvmm.xml");
             store.Save(Store);
 
@@ -82,6 +92,12 @@ namespace Calranex.ACI.Tests
 
             Client = NewClient("aciAdmin", "aciAdmin");
             Client.UpdateAdminSettingsAsync(new AdminSettings { EndpointAddress = SiteAddress, Username = User, Password = Password, ApicAddresses = ApicAddress }).Wait();
+
+            // The WAP admin's VPC plan, and the tenant's subscription to it (WAP's notification: the provider adds the APIC tenant).
+            Client.UpdateACIPlan(new ACIPlan { ID = Plan, VmmDomain = Cloud, IsVpcEnabled = true, maxEPGAllowed = 10, maxBDAllowed = 10, maxCtxAllowed = 10 }).Wait();
+            var quota = new ServiceQuotaSetting { Key = "aciPlanData", Value = "{\"ID\":\"" + Plan + "\",\"VmmDomain\":\"" + Cloud + "\",\"MapApicTenant\":false}" };
+            Client.httpClient.PostAsJsonAsync(SiteAddress + "/admin/subscriptions", new Subscription { SubscriptionId = Subscription, SubscriptionName = "tenant",
+                AdminId = Account, QuotaSettings = new List<ServiceQuotaSetting> { quota } }).Result.EnsureSuccessStatusCode();
         }
 
         /// <summary>A stand-in program started with mono; its address from the "listening on" line it prints.</summary>
@@ -189,6 +205,7 @@ namespace Calranex.ACI.Tests
         {
             foreach (Process p in processes.Where(p => !p.HasExited))
                 p.Kill();
+            if (Environment.GetEnvironmentVariable("I10_KEEP") != null) File.WriteAllText(Environment.GetEnvironmentVariable("I10_KEEP"), Log());
             try { Directory.Delete(dir, true); } catch (Exception) { }
         }
     }

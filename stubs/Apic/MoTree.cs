@@ -122,11 +122,37 @@ namespace ApicStandIn
                 }
                 Merge(el, dn);
             }
+            ResolveRelations();
             DeriveEpPDs();
+        }
+
+        // Like the APIC, a relation that names its target (fvRsBd tnFvBDName ...) gets the target's DN: in its own tenant, else in common.
+        static readonly Dictionary<string, string[]> NamedRelations = new Dictionary<string, string[]>
+        {
+            { "fvRsBd", new[] { "tnFvBDName", "BD-" } }, { "fvRsCtx", new[] { "tnFvCtxName", "ctx-" } },
+            { "fvRsProv", new[] { "tnVzBrCPName", "brc-" } }, { "fvRsCons", new[] { "tnVzBrCPName", "brc-" } },
+            { "fvRsConsIf", new[] { "tnVzCPIfName", "cif-" } },
+        };
+
+        void ResolveRelations()
+        {
+            foreach (Mo rs in mos.Values.Where(m => NamedRelations.ContainsKey(m.Class)))
+            {
+                string[] naming = NamedRelations[rs.Class];
+                string own = string.Join("/", rs.Dn.Split('/').Take(2)) + "/" + naming[1] + rs.Get(naming[0]);
+                rs.Attrs["tDn"] = mos.ContainsKey(own) ? own : "uni/tn-common/" + naming[1] + rs.Get(naming[0]);
+            }
+        }
+
+        // Like the APIC, a plain naming value may be given in brackets: "dom-[x]" is "dom-x".
+        static string Canonical(string dn)
+        {
+            return dn == null ? null : Regex.Replace(dn, @"(?<=-)\[([A-Za-z0-9_]+)\](?=/|\]|$)", "$1");
         }
 
         void Merge(XElement el, string dn)
         {
+            dn = Canonical(dn);
             string status = Attr(el, "status") ?? "";
             if (status.Contains("deleted"))
             {
@@ -164,6 +190,7 @@ namespace ApicStandIn
 
         void Delete(string dn)
         {
+            dn = Canonical(dn);
             foreach (string key in mos.Keys.Where(k => k == dn || k.StartsWith(dn + "/")).ToList())
             {
                 mos.Remove(key);
@@ -179,6 +206,7 @@ namespace ApicStandIn
         // GET /api/mo/<dn> (cls == null) or /api/class/<cls>, then query-target, target-subtree-class, query-target-filter.
         public List<Mo> Select(string dn, string cls, string queryTarget, HashSet<string> targetClasses, Func<Mo, bool> filter)
         {
+            dn = Canonical(dn);
             IEnumerable<Mo> bases = cls == null
                 ? mos.Values.Where(m => m.Dn == dn)
                 : mos.Values.Where(m => m.Class == cls);
@@ -232,7 +260,7 @@ namespace ApicStandIn
             var wanted = new HashSet<string>();
             foreach (Mo att in mos.Values.Where(m => m.Class == "fvRsDomAtt").ToList())
             {
-                string epgDn = ParentDn(att.Dn), domDn = att.Get("tDn");
+                string epgDn = ParentDn(att.Dn), domDn = Canonical(att.Get("tDn"));
                 string[] rns = epgDn.Split('/');
                 if (rns.Length != 4 || !Exists(epgDn, "fvAEPg") || !Exists(domDn, "vmmDomP"))
                 {
