@@ -190,6 +190,25 @@ namespace Calranex.ACI.Tests
                 return reader.ReadToEnd();
         }
 
+        /// <summary>A script in pwsh with the SCVMM stand-in's module, on this site's SCVMM (as the Apic VMM Service changes it).</summary>
+        public string Scvmm(string script)
+        {
+            var psi = new ProcessStartInfo(ApicVmmServiceRun.Pwsh, "-NoProfile -NonInteractive -EncodedCommand " +
+                Convert.ToBase64String(Encoding.Unicode.GetBytes("Import-Module virtualmachinemanager; " + script)))
+            {
+                UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true
+            };
+            psi.EnvironmentVariables["CALRANEX_SCVMM_STORE"] = Store;
+            psi.EnvironmentVariables["PSModulePath"] = Path.Combine(ApicVmmServiceRun.Root, "stubs/VirtualMachineManager/bin");
+            using (Process p = Process.Start(psi))
+            {
+                var err = p.StandardError.ReadToEndAsync();
+                string output = p.StandardOutput.ReadToEnd() + err.Result;
+                p.WaitForExit();
+                return output.Trim();
+            }
+        }
+
         /// <summary>The provider's log so far.</summary>
         public string Log()
         {
@@ -205,7 +224,6 @@ namespace Calranex.ACI.Tests
         {
             foreach (Process p in processes.Where(p => !p.HasExited))
                 p.Kill();
-            if (Environment.GetEnvironmentVariable("I10_KEEP") != null) File.WriteAllText(Environment.GetEnvironmentVariable("I10_KEEP"), Log());
             try { Directory.Delete(dir, true); } catch (Exception) { }
         }
     }

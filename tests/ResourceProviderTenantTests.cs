@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Net.Http;
 using System.Threading.Tasks;
+using Calranex.ACI.SCVMM.Contracts;
 using Calranex.ACI.WAP.ApiClient;
 using Calranex.ACI.WAP.ApiClient.DataContracts;
 using Xunit;
@@ -73,6 +74,20 @@ namespace Calranex.ACI.Tests
             await client.RemoveBD(Sub, new BD { Name = "Bd1", PlanId = plan, SubscriptionId = Sub, __PATH = Tn + "/BD-Bd1" });
             await client.DeleteTenantCtx(Sub, vrf);
             Assert.DoesNotContain("Vrf1", site.Apic("GET", "mo/" + Tn + ".xml?query-target=children"));
+        }
+    
+
+        [Fact]
+        public async Task ThePolicyWorkerTakesANewEpgFromPendingToDoneOnceScvmmHasItsNetwork()
+        {
+            await client.AddEndPointGroup(Sub, Epg("App"));
+            // SCVMM gets the VM network of the tenant EPG (subscription|AP|EPG).
+            string net = Sub + "|default|App";
+            site.Scvmm("$null = New-SCVMNetwork -Name '" + net + "' -LogicalNetwork (Get-SCLogicalNetwork -Name apicLogicalNetwork_scvmmDom1)");
+
+            Func<EndPointGroup> app = () => client.GetEndpointGroupsInfo(Sub).Result.FirstOrDefault(e => e.Name == "App");
+            Assert.True(ApicVmmServiceRun.Until(() => app() != null && app().OperState == SCVMMConfigState.STATUS_COMPLETE.ToString(), 150), "state: " + app()?.OperState);
+            Assert.Contains("Pending net: " + net.ToLower() + " added to completed list", site.Log());
         }
     }
 }
