@@ -92,7 +92,6 @@ namespace Calranex.ACI.Tests
             Assert.Equal("hv01.calranex.local|127.0.0.11", host.HostName + "|" + host.VtepIpAddress);
             ACISharedServiceContractEntry entry = await client.PopulateFilterForContract(new ACISharedServiceContractQuery { Contractdn = "uni/tn-common/brc-WebSvc" });
             Assert.Equal("WebSvc tcp 80-80", entry.Name + " " + entry.Protocol + " " + entry.dFromPort + "-" + entry.dToPort);
-            Assert.Empty(await client.FindSharedServiceConsumers(new SharedService { ContractDn = "uni/tn-common/brc-WebSvc", Name = "WebSvc" }));
         }
 
         [Fact]

@@ -94,10 +94,13 @@ namespace Calranex.ACI.Tests
             Client.UpdateAdminSettingsAsync(new AdminSettings { EndpointAddress = SiteAddress, Username = User, Password = Password, ApicAddresses = ApicAddress }).Wait();
 
             // The WAP admin's VPC plan, and the tenant's subscription to it (WAP's notification: the provider adds the APIC tenant).
-            Client.UpdateACIPlan(new ACIPlan { ID = Plan, VmmDomain = Cloud, IsVpcEnabled = true, maxEPGAllowed = 10, maxBDAllowed = 10, maxCtxAllowed = 10 }).Wait();
+            Client.UpdateACIPlan(new ACIPlan { ID = Plan, VmmDomain = Cloud, IsVpcEnabled = true, maxEPGAllowed = 10, maxBDAllowed = 10, maxCtxAllowed = 10,
+                SharedServices = new List<SharedService> { new SharedService { ContractDn = "uni/tn-common/brc-WebSvc", Description = "web" } } }).Wait();
             var quota = new ServiceQuotaSetting { Key = "aciPlanData", Value = "{\"ID\":\"" + Plan + "\",\"VmmDomain\":\"" + Cloud + "\",\"MapApicTenant\":false}" };
             Client.httpClient.PostAsJsonAsync(SiteAddress + "/admin/subscriptions", new Subscription { SubscriptionId = Subscription, SubscriptionName = "tenant",
                 AdminId = Account, QuotaSettings = new List<ServiceQuotaSetting> { quota } }).Result.EnsureSuccessStatusCode();
+            // The tenant's network "Front", which the contract and external network tests use once the policy worker has it.
+            Client.AddEndPointGroup(Subscription, new EndPointGroup { Name = "Front", SubscriptionId = Subscription, AccountName = Account, PlanId = Plan }).Wait();
         }
 
         /// <summary>A stand-in program started with mono; its address from the "listening on" line it prints.</summary>
@@ -188,6 +191,12 @@ namespace Calranex.ACI.Tests
             using (WebResponse response = request.GetResponse())
             using (var reader = new StreamReader(response.GetResponseStream()))
                 return reader.ReadToEnd();
+        }
+
+        /// <summary>Waits until the provider's tenant cache (filled by the policy worker every 90 s) holds the subscription's EPG.</summary>
+        public void WaitForEpg(string name)
+        {
+            Assert.True(ApicVmmServiceRun.Until(() => Client.GetEndpointGroupsInfo(Subscription).Result.Any(e => e.Name == name), 150), name + " not listed");
         }
 
         /// <summary>A script in pwsh with the SCVMM stand-in's module, on this site's SCVMM (as the Apic VMM Service changes it).</summary>

@@ -89,5 +89,35 @@ namespace Calranex.ACI.Tests
             Assert.True(ApicVmmServiceRun.Until(() => app() != null && app().OperState == SCVMMConfigState.STATUS_COMPLETE.ToString(), 150), "state: " + app()?.OperState);
             Assert.Contains("Pending net: " + net.ToLower() + " added to completed list", site.Log());
         }
+    
+
+        [Fact]
+        public async Task ContractsL3OutsAndSharedServicesOfTheTenant()
+        {
+            site.WaitForEpg("Front");
+            // The fabric admin's L3Out in the tenant
+            site.Apic("POST", "mo/" + Tn + ".xml", "<l3extOut name='Internet'/>");
+            Assert.Equal("Internet", (await client.GetL3ExtOutsList(Sub)).Single().Name);
+
+            // Traffic from the external network to Front on tcp/80
+            var entry = new ACIContractEntry { FromEpgName = "external", ToEpgName = "Front", Protocol = "tcp", dFromPort = "80", dToPort = "80" };
+            await client.UpdateContractEntry(Sub, entry);
+            var contracts = await client.GetContractsList(Sub);
+            Assert.True(contracts.Any(c => c.ToEpgName == "Front" && c.FromEpgName == "external" && c.dFromPort == "80"),
+                string.Join(";", contracts.Select(c => c.Name + "," + c.FromEpgName + "," + c.ToEpgName + "," + c.Protocol + "," + c.dFromPort)));
+
+            // The plan offers WebSvc; Front consumes it.
+            ACITenantPlan plan = await client.FindTenantPlan(Sub, new ACITenantPlan { PlanId = ResourceProviderSite.Plan });
+            SharedService web = plan.AvailableServices.Single();
+            Assert.Equal("uni/tn-common/brc-WebSvc", web.ContractDn);
+            plan.ConsumedServices.Add(new TenantSharedService(Sub, ResourceProviderSite.Account) { ContractDn = web.ContractDn, Name = web.Name, EpgName = "Front" });
+            await client.UpdateConsumedSharedServices(Sub, plan);
+            Assert.Contains("WebSvc", site.Apic("GET", "mo/" + Tn + "/ap-default/epg-Front.xml?query-target=subtree"));
+            var consumers = await client.FindSharedServiceConsumers(new SharedService { ContractDn = web.ContractDn, Name = web.Name });
+            Assert.True(consumers.Any(c => c.SubscriptionId == Sub), string.Join(";", consumers.Select(c => c.SubscriptionId + "," + c.EpgName + "," + c.Name)));
+
+            // An entry whose EPG the tenant does not have is refused.
+            await Assert.ThrowsAnyAsync<Exception>(() => client.UpdateContractEntry(Sub, new ACIContractEntry { Name = "X", FromEpgName = "Front", ToEpgName = "NoSuchEpg", Protocol = "tcp", dFromPort = "22", dToPort = "22" }));
+        }
     }
 }

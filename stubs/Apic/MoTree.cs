@@ -131,7 +131,7 @@ namespace ApicStandIn
         {
             { "fvRsBd", new[] { "tnFvBDName", "BD-" } }, { "fvRsCtx", new[] { "tnFvCtxName", "ctx-" } },
             { "fvRsProv", new[] { "tnVzBrCPName", "brc-" } }, { "fvRsCons", new[] { "tnVzBrCPName", "brc-" } },
-            { "fvRsConsIf", new[] { "tnVzCPIfName", "cif-" } },
+            { "fvRsConsIf", new[] { "tnVzCPIfName", "cif-" } }, { "l3extRsEctx", new[] { "tnFvCtxName", "ctx-" } },
         };
 
         void ResolveRelations()
