@@ -67,12 +67,12 @@ namespace Calranex.ACI.Tests
         {
             var plan = new ACIPlan
             {
-                ID = "Silver", VmmDomain = ResourceProviderSite.Cloud, maxEPGAllowed = 5, L4L7ServicesPool = "Pool1",
+                ID = "Silver", VmmDomain = ResourceProviderSite.Cloud, maxEPGAllowed = 5, L4L7ServicesPool = "uni/tn-common/svcs-Pool1",
                 SharedServices = new List<SharedService> { new SharedService { ContractDn = "uni/tn-common/brc-WebSvc", Description = "web" } }
             };
             await site.Client.UpdateACIPlan(plan);
             ACIPlan read = (await site.Client.GetACIPlans()).Single(p => p.ID == "Silver");
-            Assert.Equal(new object[] { 5, "Pool1", "uni/tn-common/brc-WebSvc" }, new object[] { read.maxEPGAllowed, read.L4L7ServicesPool, read.SharedServices.Single().ContractDn });
+            Assert.Equal(new object[] { 5, "uni/tn-common/svcs-Pool1", "uni/tn-common/brc-WebSvc" }, new object[] { read.maxEPGAllowed, read.L4L7ServicesPool, read.SharedServices.Single().ContractDn });
 
             await site.Client.DeleteACIPlan(new ACIPlan { ID = "Silver", TenantIds = new string[0] });
             Assert.DoesNotContain((await site.Client.GetACIPlans()), p => p.ID == "Silver");

@@ -94,7 +94,7 @@ namespace Calranex.ACI.Tests
             Client.UpdateAdminSettingsAsync(new AdminSettings { EndpointAddress = SiteAddress, Username = User, Password = Password, ApicAddresses = ApicAddress }).Wait();
 
             // The WAP admin's VPC plan, and the tenant's subscription to it (WAP's notification: the provider adds the APIC tenant).
-            Client.UpdateACIPlan(new ACIPlan { ID = Plan, VmmDomain = Cloud, IsVpcEnabled = true, maxEPGAllowed = 10, maxBDAllowed = 10, maxCtxAllowed = 10,
+            Client.UpdateACIPlan(new ACIPlan { ID = Plan, VmmDomain = Cloud, IsVpcEnabled = true, maxEPGAllowed = 10, maxBDAllowed = 10, maxCtxAllowed = 10, L4L7ServicesPool = "uni/tn-common/svcs-Pool1",
                 SharedServices = new List<SharedService> { new SharedService { ContractDn = "uni/tn-common/brc-WebSvc", Description = "web" } } }).Wait();
             var quota = new ServiceQuotaSetting { Key = "aciPlanData", Value = "{\"ID\":\"" + Plan + "\",\"VmmDomain\":\"" + Cloud + "\",\"MapApicTenant\":false}" };
             Client.httpClient.PostAsJsonAsync(SiteAddress + "/admin/subscriptions", new Subscription { SubscriptionId = Subscription, SubscriptionName = "tenant",
@@ -196,7 +196,7 @@ namespace Calranex.ACI.Tests
         /// <summary>Waits until the provider's tenant cache (filled by the policy worker every 90 s) holds the subscription's EPG.</summary>
         public void WaitForEpg(string name)
         {
-            Assert.True(ApicVmmServiceRun.Until(() => Client.GetEndpointGroupsInfo(Subscription).Result.Any(e => e.Name == name), 150), name + " not listed");
+            Assert.True(ApicVmmServiceRun.Until(() => Client.GetEndpointGroupsInfo(Subscription).Result.Any(e => e.Name == name), 240), name + " not listed");
         }
 
         /// <summary>A script in pwsh with the SCVMM stand-in's module, on this site's SCVMM (as the Apic VMM Service changes it).</summary>

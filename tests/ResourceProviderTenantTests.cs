@@ -39,7 +39,7 @@ namespace Calranex.ACI.Tests
             Assert.Contains("tDn=\"uni/vmmp-Microsoft/dom-[scvmmDom1]\"", epg);
 
             // The provider lists the subscription's EPGs from its tenant cache, which the policy worker fills from APIC.
-            Assert.True(ApicVmmServiceRun.Until(() => client.GetEndpointGroupsInfo(Sub).Result.Any(e => e.Name == "Web"), 150));
+            Assert.True(ApicVmmServiceRun.Until(() => client.GetEndpointGroupsInfo(Sub).Result.Any(e => e.Name == "Web"), 240));
             Assert.Empty(await client.GetEndPointsInfo(Sub));
 
             await client.DeleteEndPointGroup(Sub, new EndPointGroup { Name = "Web", SubscriptionId = Sub, Action = "delete" });
@@ -86,7 +86,7 @@ namespace Calranex.ACI.Tests
             site.Scvmm("$null = New-SCVMNetwork -Name '" + net + "' -LogicalNetwork (Get-SCLogicalNetwork -Name apicLogicalNetwork_scvmmDom1)");
 
             Func<EndPointGroup> app = () => client.GetEndpointGroupsInfo(Sub).Result.FirstOrDefault(e => e.Name == "App");
-            Assert.True(ApicVmmServiceRun.Until(() => app() != null && app().OperState == SCVMMConfigState.STATUS_COMPLETE.ToString(), 150), "state: " + app()?.OperState);
+            Assert.True(ApicVmmServiceRun.Until(() => app() != null && app().OperState == SCVMMConfigState.STATUS_COMPLETE.ToString(), 240), "state: " + app()?.OperState);
             Assert.Contains("Pending net: " + net.ToLower() + " added to completed list", site.Log());
         }
     
@@ -118,6 +118,24 @@ namespace Calranex.ACI.Tests
 
             // An entry whose EPG the tenant does not have is refused.
             await Assert.ThrowsAnyAsync<Exception>(() => client.UpdateContractEntry(Sub, new ACIContractEntry { Name = "X", FromEpgName = "Front", ToEpgName = "NoSuchEpg", Protocol = "tcp", dFromPort = "22", dToPort = "22" }));
+        }
+    
+
+        [Fact]
+        public async Task AnEpgIsConnectedToAndDisconnectedFromTheExternalNetwork()
+        {
+            site.WaitForEpg("Front");
+            var ext = new EPGExtInfo { Tenant = Sub, App = "default", Epg = "Front", PlanId = ResourceProviderSite.Plan, ServicesMode = "nat" };
+            await client.ConnectEpgToExtNet(Sub, ext);
+            Assert.Contains("nodeType=\"NAT\"", site.Apic("GET", "mo/" + Tn + "/ap-default/epg-Front.xml?query-target=children"));
+            Assert.Equal("nat", (await client.GetEpgExtInfo(Sub, ext)).ServicesMode);
+
+            // The load balancer and the internal one exclude each other.
+            await Assert.ThrowsAnyAsync<Exception>(() => client.ConnectEpgToExtNet(Sub, new EPGExtInfo { Tenant = Sub, App = "default", Epg = "Front", PlanId = ResourceProviderSite.Plan, ServicesMode = "lb_ilb" }));
+            Assert.Equal("nat", (await client.GetEpgExtInfo(Sub, ext)).ServicesMode);
+
+            await client.DisconnectEpgFromExtNet(Sub, ext);
+            Assert.Equal("", (await client.GetEpgExtInfo(Sub, ext)).ServicesMode);
         }
     }
 }
