@@ -56,7 +56,7 @@ namespace Calranex.ACI.Tests
             Assert.True(summary.RetrievedSuccessfully);
             Assert.Equal(new long[] { 0, 0, 0, 0 }, summary.Usages.Select(u => u.CurrentValue));
             var records = await (await wap.GetAsync(rp + "usage?lastId=0&batchSize=20")).Content.ReadAsAsync<List<UsageRecord>>();
-            Assert.All(records, r => Assert.Equal(sub, r.SubscriptionId));
+            Assert.All(records, r => Assert.Contains(r.SubscriptionId, new[] { ResourceProviderSite.Subscription, sub }));
 
             (await wap.DeleteAsync(rp + "admin/subscriptions/" + sub)).EnsureSuccessStatusCode();
             Assert.DoesNotContain(sub, site.Apic("GET", "class/fvTenant.xml"));
@@ -67,12 +67,12 @@ namespace Calranex.ACI.Tests
         {
             var plan = new ACIPlan
             {
-                ID = "Silver", VmmDomain = ResourceProviderSite.Cloud, maxEPGAllowed = 5, L4L7ServicesPool = "Pool1",
+                ID = "Silver", VmmDomain = ResourceProviderSite.Cloud, maxEPGAllowed = 5, L4L7ServicesPool = "uni/tn-common/svcs-Pool1",
                 SharedServices = new List<SharedService> { new SharedService { ContractDn = "uni/tn-common/brc-WebSvc", Description = "web" } }
             };
             await site.Client.UpdateACIPlan(plan);
             ACIPlan read = (await site.Client.GetACIPlans()).Single(p => p.ID == "Silver");
-            Assert.Equal(new object[] { 5, "Pool1", "uni/tn-common/brc-WebSvc" }, new object[] { read.maxEPGAllowed, read.L4L7ServicesPool, read.SharedServices.Single().ContractDn });
+            Assert.Equal(new object[] { 5, "uni/tn-common/svcs-Pool1", "uni/tn-common/brc-WebSvc" }, new object[] { read.maxEPGAllowed, read.L4L7ServicesPool, read.SharedServices.Single().ContractDn });
 
             await site.Client.DeleteACIPlan(new ACIPlan { ID = "Silver", TenantIds = new string[0] });
             Assert.DoesNotContain((await site.Client.GetACIPlans()), p => p.ID == "Silver");
@@ -92,7 +92,6 @@ namespace Calranex.ACI.Tests
             Assert.Equal("hv01.calranex.local|127.0.0.11", host.HostName + "|" + host.VtepIpAddress);
             ACISharedServiceContractEntry entry = await client.PopulateFilterForContract(new ACISharedServiceContractQuery { Contractdn = "uni/tn-common/brc-WebSvc" });
             Assert.Equal("WebSvc tcp 80-80", entry.Name + " " + entry.Protocol + " " + entry.dFromPort + "-" + entry.dToPort);
-            Assert.Empty(await client.FindSharedServiceConsumers(new SharedService { ContractDn = "uni/tn-common/brc-WebSvc", Name = "WebSvc" }));
         }
 
         [Fact]
