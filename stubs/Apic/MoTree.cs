@@ -144,10 +144,10 @@ namespace ApicStandIn
             }
         }
 
-        // Like the APIC, a plain naming value may be given in brackets: "dom-[x]" is "dom-x".
+        // A VMM domain's name may be given in brackets: "dom-[x]" is "dom-x" (names that are bracketed by their rn, idep-[mac], stay).
         static string Canonical(string dn)
         {
-            return dn == null ? null : Regex.Replace(dn, @"(?<=-)\[([A-Za-z0-9_]+)\](?=/|\]|$)", "$1");
+            return dn == null ? null : Regex.Replace(dn, @"(?<=/dom-)\[([A-Za-z0-9_]+)\](?=/|\]|$)", "$1");
         }
 
         void Merge(XElement el, string dn)
