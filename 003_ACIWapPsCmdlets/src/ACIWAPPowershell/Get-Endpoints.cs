@@ -7,6 +7,7 @@ using System.Security.Cryptography.X509Certificates;
 using Calranex.ACI.WAP.Contracts;
 using Calranex.ACI.WAP.ApiClient.DataContracts;
 using Calranex.ACI.WAP.Contracts.DataContracts;
+using Subscription = Calranex.ACI.WAP.Contracts.DataContracts.Subscription;
 
 namespace Calranex.ACI.WAP.Powershell
 {

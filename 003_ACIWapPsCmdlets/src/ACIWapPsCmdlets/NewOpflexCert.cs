@@ -195,7 +195,7 @@ namespace Calranex.ACI.WAP.Powershell
             }
             var Assem1 = Assembly.GetExecutingAssembly();
             var exeDir = new FileInfo(Assem1.Location).DirectoryName;
-            var certFullPath = exeDir + @"\OpflexAgent" + ".pfx";
+            var certFullPath = Path.Combine(exeDir, "OpflexAgent" + ".pfx");
             byte[] certData = certificate.Export(X509ContentType.Pfx, pfxpassword);
             try
             {

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Management.Automation;
 using Calranex.ACI.WAP.Contracts.DataContracts;
+using Subscription = Calranex.ACI.WAP.Contracts.DataContracts.Subscription;
 using Calranex.ACI.WAP.ApiClient.DataContracts;
 
 namespace Calranex.ACI.WAP.Powershell

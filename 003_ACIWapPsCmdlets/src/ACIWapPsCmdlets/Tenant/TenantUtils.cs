@@ -86,7 +86,7 @@ namespace Calranex.ACI.WAP.Powershell
         public static ACIClient GetSessionAciClient(PSCmdlet cmdlet)
         {
             ACIClient client = (ACIClient)
-                cmdlet.SessionState.PSVariable.Get(ACI_CLIENT_OBJ_NAME).Value;
+                cmdlet.SessionState.PSVariable.GetValue(ACI_CLIENT_OBJ_NAME);
             if (client == null)
             {
                 throw new PSInvalidOperationException("Failed to find a connection to WAP ACI Plugin");
@@ -97,7 +97,7 @@ namespace Calranex.ACI.WAP.Powershell
         public static TenantManagementClient GetSessionTenantApiClient(PSCmdlet cmdlet)
         {
             TenantManagementClient client = (TenantManagementClient)
-                cmdlet.SessionState.PSVariable.Get(TENANT_CLIENT_OBJ_NAME).Value;
+                cmdlet.SessionState.PSVariable.GetValue(TENANT_CLIENT_OBJ_NAME);
             if (client == null)
             {
                 throw new PSInvalidOperationException("Failed to find a connection to WAP Tenant API");

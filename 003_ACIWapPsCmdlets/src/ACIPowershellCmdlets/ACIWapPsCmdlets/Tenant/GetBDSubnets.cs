@@ -4,6 +4,7 @@ using System.Management.Automation;
 using Calranex.ACI.WAP.ApiClient.DataContracts;
 using Calranex.ACI.WAP.ApiClient;
 using Calranex.ACI.WAP.Contracts.DataContracts;
+using Subscription = Calranex.ACI.WAP.Contracts.DataContracts.Subscription;
 
 namespace Calranex.ACI.WAP.Powershell
 {    
