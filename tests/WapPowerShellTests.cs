@@ -1,0 +1,133 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Security.Cryptography.X509Certificates;
+using System.Text;
+using System.Threading.Tasks;
+using Xunit;
+
+namespace Calranex.ACI.Tests
+{
+    /// <summary>The WAP stand-in over HTTPS on a free port, its certificate trusted by pwsh through SSL_CERT_FILE;
+    /// the 003 module imported into pwsh 7.6.10.</summary>
+    public class WapRun : IDisposable
+    {
+        public const string Subscription1 = "6d3c5b1e-8a2f-4c47-9e0d-1f2a3b4c5d6e";
+        public const string TenantLogin = "$p = ConvertTo-SecureString 'tenant1-pass' -AsPlainText -Force; Set-ACIWAPLogin -WapServer $wap -Username tenant1@calranex.local -Password $p; ";
+        readonly string dir = Path.Combine(Path.GetTempPath(), "wap-" + Guid.NewGuid().ToString("N"));
+        readonly List<string> wapLog = new List<string>();
+        readonly List<Process> processes = new List<Process>();
+        public string Wap, Certificate;
+
+        public WapRun()
+        {
+            try
+            {
+                Directory.CreateDirectory(dir);
+                Certificate = Path.Combine(dir, "wap.pem");
+                Wap = Start("dotnet", Path.Combine(ApicVmmServiceRun.Root, "stubs/Wap/bin/Debug/Wap.dll") + " 0 " + Path.Combine(ApicVmmServiceRun.Root, "stubs/Wap/seed.xml") + " " + Certificate, wapLog);
+            }
+            catch (Exception)
+            {
+                Dispose();
+                throw;
+            }
+        }
+
+        /// <summary>Starts a stand-in that prints "listening on &lt;url&gt;" when ready; its url.</summary>
+        string Start(string file, string args, List<string> log)
+        {
+            var psi = new ProcessStartInfo(file, args) { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true };
+            Process p = Process.Start(psi);
+            processes.Add(p);
+            p.OutputDataReceived += (s, e) => { if (e.Data != null) lock (log) log.Add(e.Data); };
+            p.ErrorDataReceived += (s, e) => { if (e.Data != null) lock (log) log.Add(e.Data); };
+            p.BeginOutputReadLine();
+            p.BeginErrorReadLine();
+            Assert.True(ApicVmmServiceRun.Until(() => { lock (log) return log.Any(l => l.StartsWith("listening on ")); }, 60), file + " " + args + " did not start");
+            lock (log) return log.First(l => l.StartsWith("listening on ")).Substring(13).TrimEnd('/');
+        }
+
+        /// <summary>A script run in a new pwsh with the 003 module imported and $wap set; its output and errors.</summary>
+        public string Ps(string script)
+        {
+            string module = Path.Combine(ApicVmmServiceRun.Root, "003_ACIWapPsCmdlets/bin/Debug/Calranex.ACI.WAP.Powershell.psd1");
+            script = "$PSStyle.OutputRendering = 'PlainText'; $ProgressPreference = 'SilentlyContinue'; Import-Module '" + module + "'; $wap = '" + Wap + "'; " + script;
+            var psi = new ProcessStartInfo(ApicVmmServiceRun.Pwsh, "-NoProfile -NonInteractive -EncodedCommand " + Convert.ToBase64String(Encoding.Unicode.GetBytes(script)))
+            {
+                UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true, WorkingDirectory = dir
+            };
+            psi.EnvironmentVariables["SSL_CERT_FILE"] = Certificate;
+            using (Process p = Process.Start(psi))
+            {
+                Task<string> err = p.StandardError.ReadToEndAsync();
+                string output = p.StandardOutput.ReadToEnd() + err.Result;
+                p.WaitForExit();
+                return output.Trim();
+            }
+        }
+
+        public string WapLog()
+        {
+            lock (wapLog) return string.Join("\n", wapLog);
+        }
+
+        public void Dispose()
+        {
+            foreach (Process p in processes.Where(p => !p.HasExited))
+                p.Kill();
+            try { Directory.Delete(dir, true); } catch (Exception) { }
+        }
+    }
+
+    public class WapPowerShellTests : IClassFixture<WapRun>
+    {
+        readonly WapRun run;
+
+        public WapPowerShellTests(WapRun run)
+        {
+            this.run = run;
+        }
+
+        [Fact]
+        public void TenantLoginListsOnlyTheSubscriptionsOfTheUser()
+        {
+            string output = run.Ps(WapRun.TenantLogin + "Get-ACIWAPSubscriptions | % { 'sub ' + $_.SubscriptionID + '|' + $_.PlanId }");
+            Assert.Equal("sub " + WapRun.Subscription1 + "|ACIPlan1", output);
+            Assert.Contains("POST /wstrust/issue/usernamemixed -> 200", run.WapLog());
+
+            output = run.Ps("$p = ConvertTo-SecureString 'wrong' -AsPlainText -Force; Set-ACIWAPLogin -WapServer $wap -Username tenant1@calranex.local -Password $p; Get-ACIWAPSubscriptions");
+            Assert.Contains("Set-ACIWAPLogin:", output);
+            Assert.Contains("Failed to find a connection to WAP Tenant API", output);
+        }
+
+        [Fact]
+        public void CmdletsRunBeforeLoginFailWithTheModulesMessage()
+        {
+            string output = run.Ps("Get-ACIWAPEndpointGroups -SubscriptionId " + WapRun.Subscription1 + "; Get-ACIWAPTenantCtx; Get-ACIWAPPlans; Get-ACIWAPVlanNamespace");
+            Assert.True(4 == output.Split(new[] { "Failed to find a connection to WAP ACI Plugin" }, StringSplitOptions.None).Length - 1, output);
+            Assert.DoesNotContain("Object reference", output);
+        }
+
+        [Fact]
+        public void NewOpflexCertMakesACertificateThatReadOpflexCertReads()
+        {
+            string output = run.Ps("$p = ConvertTo-SecureString 'pfx-pass' -AsPlainText -Force; "
+                + "$f = New-ApicOpflexCert -ValidNotBefore ([datetime]'2026-01-01') -ValidNotAfter ([datetime]'2028-01-01') -PfxPassword $p -Email ops@calranex.local -Country US -State CA -Locality 'San Jose' -Organization Calranex; "
+                + "Read-ApicOpflexCert -PfxFile $f -PfxPassword $p");
+            Assert.StartsWith("-----BEGIN CERTIFICATE-----", output);
+            string base64 = output.Replace("-----BEGIN CERTIFICATE-----", "").Replace("-----END CERTIFICATE-----", "");
+            var certificate = new X509Certificate2(Convert.FromBase64String(base64));
+            Assert.Contains("CN=OpflexAgent", certificate.Subject);
+            Assert.Contains("O=Calranex", certificate.Subject);
+            Assert.Equal(certificate.Subject, certificate.Issuer);
+            Assert.Equal(2028, certificate.NotAfter.Year);
+            Assert.Equal("sha512RSA", certificate.SignatureAlgorithm.FriendlyName);
+            var usage = certificate.Extensions.OfType<X509EnhancedKeyUsageExtension>().Single();
+            Assert.Equal("1.3.6.1.5.5.7.3.1", usage.EnhancedKeyUsages[0].Value);
+            Assert.True(certificate.Extensions.OfType<X509BasicConstraintsExtension>().Single().CertificateAuthority);
+        }
+    }
+}
