@@ -10,16 +10,18 @@ using Xunit;
 
 namespace Calranex.ACI.Tests
 {
-    /// <summary>The WAP stand-in over HTTPS on a free port, its certificate trusted by pwsh through SSL_CERT_FILE;
-    /// the 003 module imported into pwsh 7.6.10.</summary>
+    /// <summary>The WAP stand-in over HTTPS on a free port, its certificate trusted by pwsh through SSL_CERT_FILE, with the
+    /// resource provider site (and its APIC and SCVMM stand-ins) registered as ACI; the 003 module imported into pwsh 7.6.10.</summary>
     public class WapRun : IDisposable
     {
         public const string Subscription1 = "6d3c5b1e-8a2f-4c47-9e0d-1f2a3b4c5d6e";
+        public const string AdminLogin = "$p = ConvertTo-SecureString 'wap-admin-pass' -AsPlainText -Force; Set-ACIWAPAdminLogin -WapServer $wap -Domain CALRANEX -Username wapadmin -Password $p; ";
         public const string TenantLogin = "$p = ConvertTo-SecureString 'tenant1-pass' -AsPlainText -Force; Set-ACIWAPLogin -WapServer $wap -Username tenant1@calranex.local -Password $p; ";
         readonly string dir = Path.Combine(Path.GetTempPath(), "wap-" + Guid.NewGuid().ToString("N"));
         readonly List<string> wapLog = new List<string>();
         readonly List<Process> processes = new List<Process>();
         public string Wap, Certificate;
+        public ResourceProviderSite Site;
 
         public WapRun()
         {
@@ -27,7 +29,9 @@ namespace Calranex.ACI.Tests
             {
                 Directory.CreateDirectory(dir);
                 Certificate = Path.Combine(dir, "wap.pem");
-                Wap = Start("dotnet", Path.Combine(ApicVmmServiceRun.Root, "stubs/Wap/bin/Debug/Wap.dll") + " 0 " + Path.Combine(ApicVmmServiceRun.Root, "stubs/Wap/seed.xml") + " " + Certificate, wapLog);
+                Site = new ResourceProviderSite();
+                Wap = Start("dotnet", Path.Combine(ApicVmmServiceRun.Root, "stubs/Wap/bin/Debug/Wap.dll") + " 0 " + Path.Combine(ApicVmmServiceRun.Root, "stubs/Wap/seed.xml")
+                    + " " + Certificate + " ACI " + Site.SiteAddress + " aciAdmin aciAdmin", wapLog);
             }
             catch (Exception)
             {
@@ -78,6 +82,8 @@ namespace Calranex.ACI.Tests
         {
             foreach (Process p in processes.Where(p => !p.HasExited))
                 p.Kill();
+            if (Site != null)
+                Site.Dispose();
             try { Directory.Delete(dir, true); } catch (Exception) { }
         }
     }
@@ -109,6 +115,25 @@ namespace Calranex.ACI.Tests
             string output = run.Ps("Get-ACIWAPEndpointGroups -SubscriptionId " + WapRun.Subscription1 + "; Get-ACIWAPTenantCtx; Get-ACIWAPPlans; Get-ACIWAPVlanNamespace");
             Assert.True(4 == output.Split(new[] { "Failed to find a connection to WAP ACI Plugin" }, StringSplitOptions.None).Length - 1, output);
             Assert.DoesNotContain("Object reference", output);
+        }
+
+        [Fact]
+        public void AdminCmdletsManagePlansAndFabricSettingsThroughWap()
+        {
+            string output = run.Ps(WapRun.AdminLogin
+                + "$plan = [Calranex.ACI.WAP.ApiClient.DataContracts.ACIPlan]@{ ID = 'Gold'; VmmDomain = '" + ResourceProviderSite.Cloud + "'; maxEPGAllowed = 3; TenantIds = [string[]]@() }; "
+                + "Set-ACIWAPPlan -Plan $plan; Get-ACIWAPPlans | % { 'plan ' + $_.ID + ' ' + $_.maxEPGAllowed }; "
+                + "Remove-ACIWAPPlan -Plan $plan; 'plans ' + @(Get-ACIWAPPlans | ? ID -eq Gold).Count; "
+                + "Get-ACIWAPServicesResourcePools | % { 'pool ' + $_.DN }; Get-ACIWAPAdminObjects | % { 'object ' + $_.Dn }; "
+                + "Set-ACIWAPVlanNamespace -VlanNamespace ([Calranex.ACI.WAP.ApiClient.DataContracts.VlanNsUpdate]@{ SCVMMStamp = '" + ResourceProviderSite.Stamp + "'; SCVMMCloud = 'scvmmDom1'; Start = 'vlan-300'; End = 'vlan-310' }); "
+                + "Get-ACIWAPVlanNamespace | % { 'vlan ' + $_.Name + ' ' + $_.Start + ' ' + $_.End }; "
+                + "Set-ACIWAPHAConfiguration -HAConfig ([Calranex.ACI.WAP.ApiClient.DataContracts.HAConfiguration]@{ ScvmmAddresses = '" + ResourceProviderSite.Stamp + "' }); "
+                + "'ha ' + (Get-ACIWAPHAConfiguration).ScvmmAddresses; Get-ACIWAPOpflexInfo | % { 'host ' + $_.HostName + ' ' + $_.VtepIpAddress }");
+            var lines = output.Split('\n').Select(l => l.Trim()).ToList();
+            Assert.True(new[] { "plan Gold 3", "plans 0", "pool uni/tn-common/svcs-Pool1", "object uni/tn-common/lDevVip-F5-LB1", "vlan VL_scvmmDom1 vlan-300 vlan-310",
+                "ha " + ResourceProviderSite.Stamp, "host hv01.calranex.local 127.0.0.11" }.All(lines.Contains), output);
+            Assert.Contains("from=\"vlan-300\"", run.Site.Apic("GET", "mo/uni/infra/vlanns-[VL_scvmmDom1]-dynamic.xml?query-target=children"));
+            Assert.Contains("PUT /services/ACI/UpdateACIPlan -> 204", run.WapLog());
         }
 
         [Fact]

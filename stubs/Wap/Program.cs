@@ -381,7 +381,10 @@ namespace WapStandIn
                     ctx.Response.ContentType = response.Content.Headers.ContentType.ToString();
                 }
 
-                await response.Content.CopyToAsync(ctx.Response.Body);
+                if (response.StatusCode != HttpStatusCode.NoContent && response.StatusCode != HttpStatusCode.NotModified)
+                {
+                    await response.Content.CopyToAsync(ctx.Response.Body);
+                }
             }
         }
 
