@@ -11,7 +11,9 @@
 //                    trust store or SSL_CERT_FILE.
 //   name url user password   registers the resource provider <name> at <url> (e.g. ACI http://127.0.0.1:18310 user pwd):
 //                    admin endpoint <url>/admin, tenant endpoint <url>, notifications <url>/admin, usage <url>/usage,
-//                    Basic authentication with user and password.
+//                    Basic authentication with user and password. A registered provider is sent the subscriptions
+//                    whose plan offers its service (POST <notifications>/subscriptions, JSON, with the plan's quota),
+//                    so start the provider first.
 // When ready it prints "listening on https://127.0.0.1:<port>/" on stdout, then one line per request.
 //
 // Requests:
@@ -37,6 +39,7 @@ using System.Net.Http.Headers;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
+using System.Text.Json;
 using System.Threading.Tasks;
 using System.Xml.Linq;
 using Microsoft.AspNetCore.Builder;
@@ -105,9 +108,34 @@ namespace WapStandIn
                 new XElement(Wa + "AuthenticationUsername", user), new XElement(Wa + "AuthenticationPassword", password));
         }
 
+        /// <summary>Registers a resource provider and, as WAP does for the subscriptions of plans that offer its service,
+        /// sends it each such subscription with the plan's quota settings (POST <notification endpoint>/subscriptions).</summary>
         static void Register(XElement provider)
         {
-            Providers[(string)provider.Element(Wa + "Name")] = provider;
+            string name = (string)provider.Element(Wa + "Name");
+            Providers[name] = provider;
+            XElement endpoint = provider.Element(Wa + "NotificationEndpoint");
+            foreach (XElement subscription in Seed.Elements("subscription"))
+            {
+                XElement service = Seed.Elements("plan").Where(p => (string)p.Attribute("id") == (string)subscription.Attribute("plan"))
+                    .Elements("service").FirstOrDefault(v => string.Equals((string)v.Attribute("name"), name, StringComparison.OrdinalIgnoreCase));
+                if (service == null || endpoint == null)
+                {
+                    continue;
+                }
+
+                string json = JsonSerializer.Serialize(new
+                {
+                    SubscriptionId = (string)subscription.Attribute("id"), SubscriptionName = (string)subscription.Attribute("name"),
+                    State = "Active", LifecycleState = "Provisioned", AdminId = (string)subscription.Attribute("owner"),
+                    QuotaSettings = service.Elements("quota").Select(q => new { Key = (string)q.Attribute("key"), Value = (string)q.Attribute("value") }).ToList(),
+                });
+                var request = new HttpRequestMessage(HttpMethod.Post, Target(endpoint, "subscriptions")) { Content = new StringContent(json, Encoding.UTF8, "application/json") };
+                using (HttpResponseMessage response = Send(request, endpoint).Result)
+                {
+                    Console.WriteLine("notified " + name + " of subscription " + (string)subscription.Attribute("id") + " -> " + (int)response.StatusCode);
+                }
+            }
         }
 
         /// <summary>The server certificate: the one kept beside the PEM file, or a new self-signed one for 127.0.0.1 and localhost.</summary>
