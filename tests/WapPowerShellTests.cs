@@ -128,10 +128,11 @@ namespace Calranex.ACI.Tests
                 + "Set-ACIWAPVlanNamespace -VlanNamespace ([Calranex.ACI.WAP.ApiClient.DataContracts.VlanNsUpdate]@{ SCVMMStamp = '" + ResourceProviderSite.Stamp + "'; SCVMMCloud = 'scvmmDom1'; Start = 'vlan-300'; End = 'vlan-310' }); "
                 + "Get-ACIWAPVlanNamespace | % { 'vlan ' + $_.Name + ' ' + $_.Start + ' ' + $_.End }; "
                 + "Set-ACIWAPHAConfiguration -HAConfig ([Calranex.ACI.WAP.ApiClient.DataContracts.HAConfiguration]@{ ScvmmAddresses = '" + ResourceProviderSite.Stamp + "' }); "
-                + "'ha ' + (Get-ACIWAPHAConfiguration).ScvmmAddresses; Get-ACIWAPOpflexInfo | % { 'host ' + $_.HostName + ' ' + $_.VtepIpAddress }");
+                + "'ha ' + (Get-ACIWAPHAConfiguration).ScvmmAddresses; Get-ACIWAPOpflexInfo | % { 'host ' + $_.HostName + ' ' + $_.VtepIpAddress }; "
+                + "Get-ACIWAPAllEndpointGroups | % { 'epg ' + $_.TenantName + '/' + $_.Name }");
             var lines = output.Split('\n').Select(l => l.Trim()).ToList();
             Assert.True(new[] { "plan Gold 3", "plans 0", "pool uni/tn-common/svcs-Pool1", "object uni/tn-common/lDevVip-F5-LB1", "vlan VL_scvmmDom1 vlan-300 vlan-310",
-                "ha " + ResourceProviderSite.Stamp, "host hv01.calranex.local 127.0.0.11" }.All(lines.Contains), output);
+                "ha " + ResourceProviderSite.Stamp, "host hv01.calranex.local 127.0.0.11", "epg Tenant1/Web" }.All(lines.Contains), output);
             Assert.Contains("from=\"vlan-300\"", run.Site.Apic("GET", "mo/uni/infra/vlanns-[VL_scvmmDom1]-dynamic.xml?query-target=children"));
             Assert.Contains("PUT /services/ACI/UpdateACIPlan -> 204", run.WapLog());
         }
