@@ -6,6 +6,7 @@ using System.Linq;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using System.Threading.Tasks;
+using System.Xml.Linq;
 using Xunit;
 
 namespace Calranex.ACI.Tests
@@ -14,9 +15,10 @@ namespace Calranex.ACI.Tests
     /// resource provider site (and its APIC and SCVMM stand-ins) registered as ACI; the 003 module imported into pwsh 7.6.10.</summary>
     public class WapRun : IDisposable
     {
-        public const string Subscription1 = "6d3c5b1e-8a2f-4c47-9e0d-1f2a3b4c5d6e";
+        public const string OtherSubscription = "0e9f8a7b-6c5d-4e3f-a2b1-c0d9e8f7a6b5";
         public const string AdminLogin = "$p = ConvertTo-SecureString 'wap-admin-pass' -AsPlainText -Force; Set-ACIWAPAdminLogin -WapServer $wap -Domain CALRANEX -Username wapadmin -Password $p; ";
-        public const string TenantLogin = "$p = ConvertTo-SecureString 'tenant1-pass' -AsPlainText -Force; Set-ACIWAPLogin -WapServer $wap -Username tenant1@calranex.local -Password $p; ";
+        public const string TenantLogin = "$p = ConvertTo-SecureString 'tenant-pass' -AsPlainText -Force; Set-ACIWAPLogin -WapServer $wap -Username " + ResourceProviderSite.Account + " -Password $p; "
+            + "$sub = '" + ResourceProviderSite.Subscription + "'; ";
         readonly string dir = Path.Combine(Path.GetTempPath(), "wap-" + Guid.NewGuid().ToString("N"));
         readonly List<string> wapLog = new List<string>();
         readonly List<Process> processes = new List<Process>();
@@ -30,8 +32,15 @@ namespace Calranex.ACI.Tests
                 Directory.CreateDirectory(dir);
                 Certificate = Path.Combine(dir, "wap.pem");
                 Site = new ResourceProviderSite();
-                Wap = Start("dotnet", Path.Combine(ApicVmmServiceRun.Root, "stubs/Wap/bin/Debug/Wap.dll") + " 0 " + Path.Combine(ApicVmmServiceRun.Root, "stubs/Wap/seed.xml")
-                    + " " + Certificate + " ACI " + Site.SiteAddress + " aciAdmin aciAdmin", wapLog);
+                // WAP's side of the site's tenant: the user, the subscription and its plan; and another tenant's subscription.
+                string seed = Path.Combine(dir, "seed.xml");
+                new XElement("wap", new XElement("admin", new XAttribute("domain", "CALRANEX"), new XAttribute("user", "wapadmin"), new XAttribute("password", "wap-admin-pass")),
+                    new XElement("tenant", new XAttribute("user", ResourceProviderSite.Account), new XAttribute("password", "tenant-pass")),
+                    new XElement("plan", new XAttribute("id", ResourceProviderSite.Plan), new XElement("service", new XAttribute("name", "ACI"), new XElement("quota", new XAttribute("key", "aciPlanData"),
+                        new XAttribute("value", "{\"ID\":\"" + ResourceProviderSite.Plan + "\",\"VmmDomain\":\"" + ResourceProviderSite.Cloud + "\",\"MapApicTenant\":false}")))),
+                    new XElement("subscription", new XAttribute("id", ResourceProviderSite.Subscription), new XAttribute("name", "tenant"), new XAttribute("plan", ResourceProviderSite.Plan), new XAttribute("owner", ResourceProviderSite.Account)),
+                    new XElement("subscription", new XAttribute("id", OtherSubscription), new XAttribute("name", "other"), new XAttribute("plan", "Bronze"), new XAttribute("owner", "other@calranex.local"))).Save(seed);
+                Wap = Start("dotnet", Path.Combine(ApicVmmServiceRun.Root, "stubs/Wap/bin/Debug/Wap.dll") + " 0 " + seed + " " + Certificate + " ACI " + Site.SiteAddress + " aciAdmin aciAdmin", wapLog);
             }
             catch (Exception)
             {
@@ -101,10 +110,10 @@ namespace Calranex.ACI.Tests
         public void TenantLoginListsOnlyTheSubscriptionsOfTheUser()
         {
             string output = run.Ps(WapRun.TenantLogin + "Get-ACIWAPSubscriptions | % { 'sub ' + $_.SubscriptionID + '|' + $_.PlanId }");
-            Assert.Equal("sub " + WapRun.Subscription1 + "|ACIPlan1", output);
+            Assert.Equal("sub " + ResourceProviderSite.Subscription + "|" + ResourceProviderSite.Plan, output);
             Assert.Contains("POST /wstrust/issue/usernamemixed -> 200", run.WapLog());
 
-            output = run.Ps("$p = ConvertTo-SecureString 'wrong' -AsPlainText -Force; Set-ACIWAPLogin -WapServer $wap -Username tenant1@calranex.local -Password $p; Get-ACIWAPSubscriptions");
+            output = run.Ps("$p = ConvertTo-SecureString 'wrong' -AsPlainText -Force; Set-ACIWAPLogin -WapServer $wap -Username " + ResourceProviderSite.Account + " -Password $p; Get-ACIWAPSubscriptions");
             Assert.Contains("Set-ACIWAPLogin:", output);
             Assert.Contains("Failed to find a connection to WAP Tenant API", output);
         }
@@ -112,7 +121,7 @@ namespace Calranex.ACI.Tests
         [Fact]
         public void CmdletsRunBeforeLoginFailWithTheModulesMessage()
         {
-            string output = run.Ps("Get-ACIWAPEndpointGroups -SubscriptionId " + WapRun.Subscription1 + "; Get-ACIWAPTenantCtx; Get-ACIWAPPlans; Get-ACIWAPVlanNamespace");
+            string output = run.Ps("Get-ACIWAPEndpointGroups -SubscriptionId " + ResourceProviderSite.Subscription + "; Get-ACIWAPTenantCtx; Get-ACIWAPPlans; Get-ACIWAPVlanNamespace");
             Assert.True(4 == output.Split(new[] { "Failed to find a connection to WAP ACI Plugin" }, StringSplitOptions.None).Length - 1, output);
             Assert.DoesNotContain("Object reference", output);
         }
@@ -121,9 +130,9 @@ namespace Calranex.ACI.Tests
         public void AdminCmdletsManagePlansAndFabricSettingsThroughWap()
         {
             string output = run.Ps(WapRun.AdminLogin
-                + "$plan = [Calranex.ACI.WAP.ApiClient.DataContracts.ACIPlan]@{ ID = 'Gold'; VmmDomain = '" + ResourceProviderSite.Cloud + "'; maxEPGAllowed = 3; TenantIds = [string[]]@() }; "
+                + "$plan = [Calranex.ACI.WAP.ApiClient.DataContracts.ACIPlan]@{ ID = 'Silver'; VmmDomain = '" + ResourceProviderSite.Cloud + "'; maxEPGAllowed = 3; TenantIds = [string[]]@() }; "
                 + "Set-ACIWAPPlan -Plan $plan; Get-ACIWAPPlans | % { 'plan ' + $_.ID + ' ' + $_.maxEPGAllowed }; "
-                + "Remove-ACIWAPPlan -Plan $plan; 'plans ' + @(Get-ACIWAPPlans | ? ID -eq Gold).Count; "
+                + "Remove-ACIWAPPlan -Plan $plan; 'plans ' + @(Get-ACIWAPPlans | ? ID -eq Silver).Count; "
                 + "Get-ACIWAPServicesResourcePools | % { 'pool ' + $_.DN }; Get-ACIWAPAdminObjects | % { 'object ' + $_.Dn }; "
                 + "Set-ACIWAPVlanNamespace -VlanNamespace ([Calranex.ACI.WAP.ApiClient.DataContracts.VlanNsUpdate]@{ SCVMMStamp = '" + ResourceProviderSite.Stamp + "'; SCVMMCloud = 'scvmmDom1'; Start = 'vlan-300'; End = 'vlan-310' }); "
                 + "Get-ACIWAPVlanNamespace | % { 'vlan ' + $_.Name + ' ' + $_.Start + ' ' + $_.End }; "
@@ -131,7 +140,7 @@ namespace Calranex.ACI.Tests
                 + "'ha ' + (Get-ACIWAPHAConfiguration).ScvmmAddresses; Get-ACIWAPOpflexInfo | % { 'host ' + $_.HostName + ' ' + $_.VtepIpAddress }; "
                 + "Get-ACIWAPAllEndpointGroups | % { 'epg ' + $_.TenantName + '/' + $_.Name }");
             var lines = output.Split('\n').Select(l => l.Trim()).ToList();
-            Assert.True(new[] { "plan Gold 3", "plans 0", "pool uni/tn-common/svcs-Pool1", "object uni/tn-common/lDevVip-F5-LB1", "vlan VL_scvmmDom1 vlan-300 vlan-310",
+            Assert.True(new[] { "plan Silver 3", "plans 0", "pool uni/tn-common/svcs-Pool1", "object uni/tn-common/lDevVip-F5-LB1", "vlan VL_scvmmDom1 vlan-300 vlan-310",
                 "ha " + ResourceProviderSite.Stamp, "host hv01.calranex.local 127.0.0.11", "epg Tenant1/Web" }.All(lines.Contains), output);
             Assert.Contains("from=\"vlan-300\"", run.Site.Apic("GET", "mo/uni/infra/vlanns-[VL_scvmmDom1]-dynamic.xml?query-target=children"));
             Assert.Contains("PUT /services/ACI/UpdateACIPlan -> 204", run.WapLog());
