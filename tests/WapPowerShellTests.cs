@@ -118,6 +118,24 @@ namespace Calranex.ACI.Tests
             Assert.Contains("Failed to find a connection to WAP Tenant API", output);
         }
 
+        /// <summary>Waits (in pwsh) until the provider lists the EPG, which it does once its policy worker has read APIC.</summary>
+        public const string UntilListed = "for ($i = 0; $i -lt 90 -and -not (Get-ACIWAPEndpointGroups -SubscriptionId $sub | ? Name -eq '{0}'); $i++) {{ Start-Sleep 2 }}; ";
+
+        [Fact]
+        public void EndpointGroupsAreAddedListedAndRemovedThroughWap()
+        {
+            string epg = "mo/uni/tn-" + ResourceProviderSite.Subscription + "/ap-default/epg-App.xml";
+            string output = run.Ps(WapRun.TenantLogin + "Add-ACIWAPEndpointGroup -Epg ([Calranex.ACI.WAP.ApiClient.DataContracts.EndPointGroup]@{ SubscriptionId = $sub; Name = 'App' }); "
+                + string.Format(UntilListed, "App") + "Get-ACIWAPEndpointGroups | % { 'epg ' + $_.Name + ' ' + $_.BDName }; Get-ACIWAPEndpoints -SubscriptionId $sub | % { 'endpoint ' + $_.Name }");
+            Assert.Contains("epg App vpcDefault", output);
+            Assert.DoesNotContain("endpoint", output);
+            Assert.Contains("fvAEPg", run.Site.Apic("GET", epg));
+
+            output = run.Ps(WapRun.TenantLogin + "Remove-ACIWAPEndpointGroup -Epg (Get-ACIWAPEndpointGroups -SubscriptionId $sub | ? Name -eq App)");
+            Assert.Equal("", output);
+            Assert.DoesNotContain("fvAEPg", run.Site.Apic("GET", epg));
+        }
+
         [Fact]
         public void CmdletsRunBeforeLoginFailWithTheModulesMessage()
         {
