@@ -7,6 +7,7 @@ using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using System.Threading.Tasks;
 using System.Xml.Linq;
+using Calranex.ACI.WAP.ApiClient.DataContracts;
 using Xunit;
 
 namespace Calranex.ACI.Tests
@@ -41,6 +42,10 @@ namespace Calranex.ACI.Tests
                     new XElement("subscription", new XAttribute("id", ResourceProviderSite.Subscription), new XAttribute("name", "tenant"), new XAttribute("plan", ResourceProviderSite.Plan), new XAttribute("owner", ResourceProviderSite.Account)),
                     new XElement("subscription", new XAttribute("id", OtherSubscription), new XAttribute("name", "other"), new XAttribute("plan", "Bronze"), new XAttribute("owner", "other@calranex.local"))).Save(seed);
                 Wap = Start("dotnet", Path.Combine(ApicVmmServiceRun.Root, "stubs/Wap/bin/Debug/Wap.dll") + " 0 " + seed + " " + Certificate + " ACI " + Site.SiteAddress + " aciAdmin aciAdmin", wapLog);
+                // Two networks of the tenant for the contract and services jobs (the provider lists them once its policy worker has run).
+                foreach (string name in new[] { "Web", "Db" })
+                    Site.Client.AddEndPointGroup(ResourceProviderSite.Subscription, new EndPointGroup { Name = name, SubscriptionId = ResourceProviderSite.Subscription,
+                        AccountName = ResourceProviderSite.Account, PlanId = ResourceProviderSite.Plan }).Wait();
             }
             catch (Exception)
             {
@@ -134,6 +139,26 @@ namespace Calranex.ACI.Tests
             output = run.Ps(WapRun.TenantLogin + "Remove-ACIWAPEndpointGroup -Epg (Get-ACIWAPEndpointGroups -SubscriptionId $sub | ? Name -eq App)");
             Assert.Equal("", output);
             Assert.DoesNotContain("fvAEPg", run.Site.Apic("GET", epg));
+        }
+
+        [Fact]
+        public void ContractsSharedServicesAndTheTenantPlanThroughWap()
+        {
+            const string Dc = "Calranex.ACI.WAP.ApiClient.DataContracts.";
+            string output = run.Ps(WapRun.TenantLogin + string.Format(UntilListed, "Web") + string.Format(UntilListed, "Db")
+                + "Set-ACIWAPStatelessFirewall -SubscriptionId $sub -Contract ([" + Dc + "ACIContractEntry]@{ FromEpgName = 'Web'; ToEpgName = 'Db'; Protocol = '6'; dFromPort = '80'; dToPort = '80' }); "
+                + "Get-ACIWAPStatelessFirewall -SubscriptionId $sub | % { 'contract ' + $_.Name + ' ' + $_.Protocol }; "
+                + "Set-ACIWAPTenantSharedService -SubscriptionId $sub -SharedSvc ([" + Dc + "ACISharedServiceContractEntry]@{ ContractName = 'Svc1'; Description = 'web'; ToEpgName = 'Web'; Protocol = '6'; dFromPort = '443'; dToPort = '443' }); "
+                + "Get-ACIWAPTenantSharedService -SubscriptionId $sub | % { 'shared ' + $_.Name + ' ' + $_.Type }; "
+                + "Set-ACIWAPAclForSharedService -SubscriptionId $sub -ServiceName Svc1 -AciContract ([" + Dc + "ACIContractEntry]@{ FromEpgName = 'external'; ToEpgName = 'Web'; Protocol = 'tcp'; dFromPort = '8443'; dToPort = '8443' }); "
+                + "Get-ACIWAPAclForSharedService -SubscriptionId $sub -Service Svc1 | % { 'acl ' + $_.Protocol + ' ' + $_.dFromPort }; "
+                + "Get-ACIWAPConsumersForSharedService -SubscriptionId $sub -ServiceName Svc1 | % { 'consumer ' + $_.Name }; "
+                + "$plan = Get-ACIWAPTenantPlan -SubscriptionId $sub; 'tenant plan ' + $plan.PlanId + ' ' + $plan.IsVpcEnabled; Set-ACIWAPUpdateShareServiceConsumption -SubscriptionId $sub -Plan $plan");
+            var lines = output.Split('\n').Select(l => l.Trim()).ToList();
+            Assert.True(new[] { "contract Web_Db_tcp_80_80 tcp", "shared Svc1 Provider", "acl tcp 8443", "tenant plan " + ResourceProviderSite.Plan + " True" }.All(lines.Contains), output);
+            Assert.DoesNotContain("consumer", output);
+            Assert.DoesNotContain("rror", output);
+            Assert.Contains("vzBrCP", run.Site.Apic("GET", "mo/uni/tn-" + ResourceProviderSite.Subscription + "/brc-Svc1.xml"));
         }
 
         [Fact]
