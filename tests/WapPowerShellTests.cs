@@ -142,6 +142,28 @@ namespace Calranex.ACI.Tests
         }
 
         [Fact]
+        public void VrfsBridgeDomainsAndSubnetsThroughWap()
+        {
+            const string Dc = "Calranex.ACI.WAP.ApiClient.DataContracts.";
+            string tn = "uni/tn-" + ResourceProviderSite.Subscription, objects = "$tn = 'uni/tn-' + $sub; "
+                + "$ctx = [" + Dc + "Ctx]@{ Name = 'Vrf2'; SubscriptionId = $sub; PlanId = '" + ResourceProviderSite.Plan + "'; __PATH = \"$tn/ctx-Vrf2\" }; "
+                + "$bd = [" + Dc + "BD]@{ Name = 'Bd2'; SubscriptionId = $sub; PlanId = '" + ResourceProviderSite.Plan + "'; __PATH = \"$tn/BD-Bd2\" }; ";
+            string output = run.Ps(WapRun.TenantLogin + objects + "Add-ACIWAPTenantCtx -SubscriptionId $sub -ContextName Vrf2; "
+                + "Add-ACIWAPBD -SubscriptionId $sub -TenantCtx $ctx -BDName Bd2 -BDSubnet 10.40.1.1/24; "
+                + "Set-ACIWAPBDSubnets -SubscriptionId $sub -Subnet ([" + Dc + "BDSubnet]@{ BDName = 'Bd2'; Ctx = 'Vrf2'; Subnet = '10.41.1.1/24'; BdDn = $bd.__PATH }); "
+                + "Get-ACIWAPBDSubnets -SubscriptionId $sub | % { 'subnet ' + $_.BDName + ' ' + $_.Subnet }");
+            var lines = output.Split('\n').Select(l => l.Trim()).ToList();
+            Assert.True(new[] { "Tenant context 'Vrf2' added successfully.", "subnet Bd2 10.40.1.1/24", "subnet Bd2 10.41.1.1/24" }.All(lines.Contains), output);
+            Assert.Contains("tnFvCtxName=\"Vrf2\"", run.Site.Apic("GET", "mo/" + tn + "/BD-Bd2.xml?rsp-subtree=children"));
+
+            output = run.Ps(WapRun.TenantLogin + objects + "Remove-ACIWAPBD -SubscriptionId $sub -TenantBD $bd; Remove-ACIWAPTenantCtx -SubscriptionId $sub -TenantContext $ctx");
+            Assert.Equal("Tenant context 'Vrf2' removed successfully.", output);
+            string children = run.Site.Apic("GET", "mo/" + tn + ".xml?query-target=children");
+            Assert.DoesNotContain("Vrf2", children);
+            Assert.DoesNotContain("Bd2", children);
+        }
+
+        [Fact]
         public void ContractsSharedServicesAndTheTenantPlanThroughWap()
         {
             const string Dc = "Calranex.ACI.WAP.ApiClient.DataContracts.";
