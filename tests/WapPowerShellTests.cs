@@ -78,6 +78,8 @@ namespace Calranex.ACI.Tests
                 UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true, WorkingDirectory = dir
             };
             psi.EnvironmentVariables["SSL_CERT_FILE"] = Certificate;
+            // pwsh's startup cache of its own: pwsh processes of other runs writing the shared one at once can leave it unreadable.
+            psi.EnvironmentVariables["XDG_CACHE_HOME"] = dir;
             using (Process p = Process.Start(psi))
             {
                 Task<string> err = p.StandardError.ReadToEndAsync();
