@@ -186,26 +186,31 @@ namespace Calranex.ACI.Tests
         }
 
         [Fact]
-        public void EpgServicesNatRulesAndVirtualServersThroughWap()
+        public void EpgServicesNatRulesVirtualServersAndLBConfigurationThroughWap()
         {
             const string Dc = "Calranex.ACI.WAP.ApiClient.DataContracts.";
             // The plan gets the services resource pool (as the WAP admin gives it), keeping its shared service.
             string output = run.Ps(WapRun.AdminLogin + "Set-ACIWAPPlan -Plan ([" + Dc + "ACIPlan]@{ ID = '" + ResourceProviderSite.Plan + "'; VmmDomain = '" + ResourceProviderSite.Cloud
                 + "'; IsVpcEnabled = $true; maxEPGAllowed = 10; maxBDAllowed = 10; maxCtxAllowed = 10; maxPublicIPAllowed = 4; L4L7ServicesPool = 'uni/tn-common/svcs-Pool1'; "
+                + "LbDeviceID = 'uni/tn-common/lDevVip-F5-LB1'; LbVipRange = '10.1.1.10-10.1.1.50'; "
                 + "SharedServices = [System.Collections.Generic.List[" + Dc + "SharedService]]@([" + Dc + "SharedService]@{ ContractDn = 'uni/tn-common/brc-WebSvc'; Description = 'web' }) }); "
                 + WapRun.TenantLogin + string.Format(UntilListed, "Web") + "$web = Get-ACIWAPEndpointGroups -SubscriptionId $sub | ? Name -eq Web; "
                 + "Set-ACIWAPEPGServices -EndpointGroup $web -EPGExtInfo ([" + Dc + "EPGExtInfo]@{ Tenant = $sub; App = 'default'; Epg = 'Web'; ServicesMode = 'LB' }); "
                 + "Get-ACIWAPEPGServices -EndpointGroup $web | % { 'services ' + $_.ServicesMode }; "
                 + "Add-ACIWAPSvcNATRule -EndpointGroup $web -NATRule ([" + Dc + "EPG_NAT_Rule]@{ RuleName = 'ssh'; Protocol = 'tcp'; SourcePort = '2222'; DestIP = '10.0.0.5'; DestPort = '22' }); "
                 + "@(Get-ACIWAPSvcNATRule -EndpointGroup $web).Count | % { 'nat rules ' + $_ }; "
+                + "Remove-ACIWAPSvcNATRule -EndpointGroup $web -NATRule ([" + Dc + "EPG_NAT_Rule]@{ RuleName = 'ssh'; Protocol = 'tcp'; SourcePort = '2222'; DestIP = '10.0.0.5'; DestPort = '22' }); "
+                + "@(Get-ACIWAPSvcNATRule -EndpointGroup $web).Count | % { 'nat rules after ' + $_ }; "
+                + "Set-ACIWAPLBConfiguration -SubscriptionId $sub -Config ([" + Dc + "LBConfiguration]@{ Name = 'cfg1'; TenantName = $sub; ApName = 'default'; EpgName = 'Web'; Vip = '10.1.1.20'; Port = '80'; Protocol = 'tcp'; Act = 'add' }); "
                 + "Add-ACIWAPSvcLBVirtualServer -EndpointGroup $web -VirtualServer ([" + Dc + "LBConfiguration]@{ Name = 'vs1'; Vip = '10.1.1.10'; Port = '80'; SvrPort = '8080'; Protocol = 'tcp'; Method = 'RoundRobin'; "
                 + "Dips = [System.Collections.Generic.List[string]]@('10.0.0.5') })");
             var lines = output.Split('\n').Select(l => l.Trim()).ToList();
-            Assert.True(new[] { "services lb", "nat rules 1" }.All(lines.Contains), output);
+            Assert.True(new[] { "services lb", "nat rules 1", "nat rules after 0" }.All(lines.Contains), output);
+            Assert.DoesNotContain("rror", output);
             string web = run.Site.Apic("GET", "mo/uni/tn-" + ResourceProviderSite.Subscription + "/ap-default/epg-Web.xml?rsp-subtree=full");
             Assert.Contains("nodeType=\"LB\"", web);
-            Assert.Contains("vnsFolderInst-ssh", web);
             Assert.Contains("value=\"10.1.1.10\"", web);
+            Assert.Contains("graphNameOrLbl=\"F5-LB1\"", run.Site.Apic("GET", "mo/uni/tn-" + ResourceProviderSite.Subscription + ".xml?query-target=children"));
         }
 
         [Fact]
