@@ -1,7 +1,6 @@
 using Calranex.ACI.WAP.ApiClient.DataContracts;
 using Calranex.ACI.WAP.Common;
 using Calranex.ACI.WAP.Contracts.DataContracts;
-using Calranex.ACI.WAP.RestApiProxy;
 using Calranex.ACI.Utils.Logger;
 using System;
 using System.Collections.Generic;
@@ -9,6 +8,7 @@ using System.Net.Http;
 using System.Threading.Tasks;
 using System.Web;
 using System.Web.Mvc;
+using Subscription = Calranex.ACI.WAP.Contracts.DataContracts.Subscription;
 
 namespace Calranex.ACI.WAP.TenantExtension.Controllers
 {

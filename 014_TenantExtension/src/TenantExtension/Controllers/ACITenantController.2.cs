@@ -10,6 +10,7 @@ using System.Net.Http;
 using System.Threading.Tasks;
 using System.Web;
 using System.Web.Mvc;
+using Subscription = Calranex.ACI.WAP.Contracts.DataContracts.Subscription;
 
 namespace Calranex.ACI.WAP.TenantExtension.Controllers
 {
@@ -18,6 +19,17 @@ namespace Calranex.ACI.WAP.TenantExtension.Controllers
     [OutputCache(Location = System.Web.UI.OutputCacheLocation.None)]
     public sealed partial class ACITenantController : ExtensionController
     {
+        private static bool bLogInitialized = false;
+
+        public ACITenantController()
+        {
+            if (ACITenantController.bLogInitialized == false)
+            {
+                Logger.Init(Logger.eLogSource.LOG_SOURCE_WAP_TENANT_EXTN, System.Reflection.Assembly.GetExecutingAssembly());
+                ACITenantController.bLogInitialized = true;
+            }
+        }
+
         public async Task<JsonResult> EpgContractMapping(string[] subscriptionIds)
         {
             List<ACIContractEntry> contractList;

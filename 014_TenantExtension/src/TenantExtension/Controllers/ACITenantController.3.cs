@@ -1,7 +1,6 @@
 using mdl = Calranex.ACI.WAP.ApiClient.DataContracts;
 using Contract = Calranex.ACI.WAP.Contracts.DataContracts;
 using logger = Calranex.ACI.Utils.Logger;
-using Microsoft.WindowsAzure.Management.Utilities.WebFarm;
 using System.Threading.Tasks;
 using System;
 using System.Net.Http;

@@ -256,7 +256,7 @@ namespace Calranex.ACI.WAP.TenantExtension.Controllers
 
             try
             {
-                list = await ClientFactory.ACIClient.GetAcisByCotractList(subscriptionId, contractName);
+                list = await ClientFactory.ACIClient.GetAclsForSharedServices(subscriptionId, contractName);
                 Logger.Writeline("ACI per contract count is {0}", list.Count);
             }
             catch (HttpRequestException ex)

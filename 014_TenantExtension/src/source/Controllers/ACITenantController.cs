@@ -3,13 +3,11 @@ using Calranex.ACI.WAP.ApiClient;
 using Calranex.ACI.WAP.ApiClient.DataContracts;
 using Calranex.ACI.WAP.Common;
 using Calranex.ACI.WAP.Contracts.DataContracts;
-using Calranex.ACI.WAP.Contracts.ServiceLayer;
 using System;
 using System.Collections.Generic;
 using System.Net.Http;
 using System.Threading.Tasks;
 using System.Web.Mvc;
-using Calranex.ACI.WAP.Contracts.Infrastructure;
 
 namespace Calranex.ACI.WAP.TenantExtension.Controllers
 {

@@ -1,7 +1,6 @@
 using Calranex.ACI.WAP.ApiClient.DataContracts;
 using Calranex.ACI.WAP.Common;
 using Calranex.ACI.WAP.Contracts.DataContracts;
-using Calranex.ACI.WAP.TenantExtension.ApiRoutes;
 using Calranex.ACI.WAP.TenantExtension.Models;
 using System;
 using System.Collections.Generic;

@@ -7,7 +7,7 @@ using System.Threading.Tasks;
 using System.Web;
 using System.Web.Mvc;
 using System.Web.UI;
-using Calranex.ACI.Utils;
+using Logger = Calranex.ACI.Utils.Logger;
 using Calranex.ACI.WAP.ApiClient.DataContracts;
 using Calranex.ACI.WAP.Common;
 using Calranex.ACI.WAP.TenantExtension.Models;

@@ -1,0 +1,1 @@
+<%@ Application Inherits="WapPortalSite.PortalApplication" Language="C#" %>
