@@ -1,27 +1,20 @@
 // Stand-in for the Windows Azure Pack portal framework's AuthenticationHelper (Microsoft.WindowsAzure.Management):
-// the bearer token of the signed-in portal user, which the extensions hand on to the WAP APIs. The portal's sign-in is
-// not rebuilt: the token the WAP sign-in site issued comes with each request to the portal site, in its Authorization
-// header ("Bearer <token>").
-using System;
-using System.Web;
+// the bearer token of the signed-in portal user, which the extensions hand on to the WAP APIs. As in the portal, it is
+// the bootstrap token of the user's claims identity, which the portal's sign-in puts on the request's principal.
+using System.Linq;
+using System.Security.Claims;
+using System.Threading;
 
 namespace Microsoft.WindowsAzure.Management
 {
     public static class AuthenticationHelper
     {
-        private const string BearerScheme = "Bearer ";
-
-        /// <summary>The bearer token of the user of the current portal request, or null when there is none.</summary>
+        /// <summary>The bearer token of the signed-in user of the current portal request, or null when there is none.</summary>
         public static string GetPrincipalBearerToken()
         {
-            HttpContext context = HttpContext.Current;
-            string header = context == null ? null : context.Request.Headers["Authorization"];
-            if (header == null || !header.StartsWith(BearerScheme, StringComparison.OrdinalIgnoreCase))
-            {
-                return null;
-            }
-
-            return header.Substring(BearerScheme.Length).Trim();
+            var principal = Thread.CurrentPrincipal as ClaimsPrincipal;
+            ClaimsIdentity identity = principal == null ? null : principal.Identities.FirstOrDefault();
+            return identity == null ? null : identity.BootstrapContext as string;
         }
     }
 }

@@ -1,6 +1,9 @@
 // Stand-in for the Windows Azure Pack admin and tenant portal sites: the HttpApplication that loads the portal
 // extensions' controllers (the ACIAdmin and ACITenant controllers in bin/) under the portal's URL pattern
-// /<extension controller>/<action>, to which the portal's scripts POST their JSON.
+// /<extension controller>/<action>, to which the portal's scripts POST their JSON. The portal's sign-in is not rebuilt:
+// the token that the WAP sign-in site issued comes with each request ("Authorization: Bearer <token>") and becomes the
+// bootstrap token of the request's user, where the portal framework's AuthenticationHelper finds it.
+using System.Security.Claims;
 using System.Threading;
 using System.Web;
 using System.Web.Mvc;
@@ -13,6 +16,16 @@ namespace WapPortalSite
         protected void Application_Start()
         {
             RouteTable.Routes.MapRoute("Extensions", "{controller}/{action}");
+        }
+
+        protected void Application_AuthenticateRequest()
+        {
+            string header = this.Request.Headers["Authorization"];
+            if (header != null && header.StartsWith("Bearer "))
+            {
+                var identity = new ClaimsIdentity("Bearer") { BootstrapContext = header.Substring(7).Trim() };
+                this.Context.User = Thread.CurrentPrincipal = new ClaimsPrincipal(identity);
+            }
         }
 
         protected void Application_PreRequestHandlerExecute()
