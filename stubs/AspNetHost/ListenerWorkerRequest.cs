@@ -36,6 +36,7 @@ namespace AspNetHostStandIn
         public override string GetLocalAddress() { return context.Request.LocalEndPoint.Address.ToString(); }
         public override int GetLocalPort() { return context.Request.LocalEndPoint.Port; }
         public override string GetServerName() { return context.Request.Url.Host; }
+        public override bool IsSecure() { return context.Request.IsSecureConnection; }
 
         public override string GetKnownRequestHeader(int index)
         {

@@ -6,6 +6,8 @@
 //
 // Usage:  mono stubs/AspNetHost/bin/Debug/AspNetHost.exe <port> <site folder>
 //   port   TCP port on 127.0.0.1; 0 picks a free one.
+//   https  (optional third argument) serve HTTPS, as an IIS https binding: Mono's HttpListener takes the certificate
+//          and key from ~/.config/.mono/httplistener/<port>.cer and <port>.pvk (e.g. made with Mono's makecert).
 // When ready it prints "listening on http://127.0.0.1:<port>/" on stdout; it runs until it is killed.
 // ApplicationHost loads the host type from the site's bin/, so AspNetHost.exe copies itself there.
 using System;
@@ -46,7 +48,7 @@ namespace AspNetHostStandIn
             }
 
             var host = (SiteHost)ApplicationHost.CreateApplicationHost(typeof(SiteHost), "/", site);
-            string prefix = "http://127.0.0.1:" + port + "/";
+            string prefix = (args.Length > 2 && args[2] == "https" ? "https" : "http") + "://127.0.0.1:" + port + "/";
             host.Start(prefix);
             Console.WriteLine("listening on " + prefix);
             Thread.Sleep(Timeout.Infinite);
