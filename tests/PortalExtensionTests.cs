@@ -4,8 +4,11 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net;
+using System.Net.Http;
 using System.Net.Sockets;
 using System.Text;
+using System.Xml.Linq;
+using Calranex.ACI.WAP.ApiClient.DataContracts;
 using Calranex.ACI.WAP.Contracts.DataContracts;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
@@ -14,15 +17,16 @@ using Xunit;
 namespace Calranex.ACI.Tests
 {
     /// <summary>The WAP portal site (stubs/Wap/Portal/Site with the 006 and 014 extensions) over HTTPS in AspNetHost, the WAP
-    /// stand-in, the resource provider (002) in AspNetHost and the seeded APIC stand-in, each process with its own home,
-    /// registry and SCVMM store. The resource provider is registered and given its APIC as the admin portal does it.</summary>
+    /// stand-in, and the resource provider site with its APIC and SCVMM (ResourceProviderSite). The resource provider is
+    /// registered and given its APIC as the admin portal does it.</summary>
     public class PortalRun : IDisposable
     {
         static readonly string Root = ApicVmmServiceRun.Root;
         public const string ApicUser = "admin", ApicPassword = "apic-pass", RpUser = "aciAdmin", RpPassword = "aciAdmin";
-        public const string Sub1 = "6d3c5b1e-8a2f-4c47-9e0d-1f2a3b4c5d6e";
+        public const string Sub1 = "6d3c5b1e-8a2f-4c47-9e0d-1f2a3b4c5d6e", Plan = "ACIPlan1";
         readonly string dir = Path.Combine(Path.GetTempPath(), "portal-" + Guid.NewGuid().ToString("N"));
         readonly List<Process> processes = new List<Process>();
+        public ResourceProviderSite Provider;
         public string ApicAddress, RpAddress, WapAddress, PortalAddress, AdminToken, TenantToken, Home;
 
         public PortalRun()
@@ -40,24 +44,24 @@ namespace Calranex.ACI.Tests
 
         void Setup()
         {
+            Provider = new ResourceProviderSite();
+            // SPF made tenant1's subscription an SCVMM user role of that ID, with a quota on the cloud of the plan's domain.
+            XDocument store = XDocument.Load(Provider.Store);
+            store.Root.Element("UserRoles").Add(new XElement("UserRole", new XElement("ID", Sub1), new XElement("Name", "tenant1@calranex.local_" + Sub1), new XElement("Profile", "TenantAdmin")));
+            store.Root.Element("UserRoleQuotas").Add(new XElement("UserRoleQuota", new XElement("ID", Guid.NewGuid()), new XElement("Name", Sub1),
+                new XElement("RoleID", Sub1), new XElement("CloudID", ResourceProviderSite.Cloud)));
+            store.Save(Provider.Store);
+            ApicAddress = Provider.ApicAddress;
+            RpAddress = Provider.SiteAddress;
             Home = Path.Combine(dir, "home");
             Directory.CreateDirectory(Path.Combine(Home, ".local/share"));
-            string store = Path.Combine(dir, "store.xml");
-            File.Copy(Path.Combine(Root, "stubs/VirtualMachineManager/seed.xml"), store);
-            var env = new Dictionary<string, string>
-            {
-                { "HOME", Home }, { "MONO_REGISTRY_PATH", Path.Combine(dir, "registry") }, { "CALRANEX_SCVMM_STORE", store },
-                { "CALRANEX_PWSH", ApicVmmServiceRun.Pwsh }, { "CALRANEX_PSMODULEPATH", Path.Combine(Root, "stubs/VirtualMachineManager/bin") }
-            };
+            var env = new Dictionary<string, string> { { "HOME", Home } };
             string host = Path.Combine(Root, "stubs/AspNetHost/bin/Debug/AspNetHost.exe");
-
-            ApicAddress = Start("mono", Path.Combine(Root, "stubs/Apic/bin/Debug/Apic.exe") + " 0 " + ApicUser + " " + ApicPassword + " " + Path.Combine(Root, "stubs/Apic/seed.xml"), env);
-            RpAddress = Start("mono", host + " 0 " + Path.Combine(Root, "002_Api"), env);
             string pem = Path.Combine(dir, "wap.pem");
             WapAddress = Start("dotnet", Path.Combine(Root, "stubs/Wap/bin/Debug/Wap.dll") + " 0 " + Path.Combine(Root, "stubs/Wap/seed.xml") + " " + pem, env);
             // The portal's Mono trusts the WAP stand-in's certificate; Mono's TLS matches a certificate's DNS name, not its IP address.
             Run("cert-sync", "--user " + pem, env);
-            string wapForPortal = WapAddress.Replace("127.0.0.1", "localhost");
+            string wapForPortal = WapAddress.Replace("127.0.0.1", "localhost") + "/";
 
             // The portal site: a copy of the site folder with its settings pointing at the WAP stand-in, served over HTTPS
             // with a certificate of its own (Mono's HttpListener takes it from ~/.config/.mono/httplistener/<port>.cer|pvk).
@@ -67,7 +71,13 @@ namespace Calranex.ACI.Tests
             probe.Stop();
             string certs = Path.Combine(Home, ".config/.mono/httplistener");
             Directory.CreateDirectory(certs);
-            Run("makecert", "-r -n CN=127.0.0.1 -sv " + Path.Combine(certs, port + ".pvk") + " " + Path.Combine(certs, port + ".cer"), env);
+            string pvk = Path.Combine(certs, port + ".pvk");
+            do
+            {
+                File.Delete(pvk);
+                Run("makecert", "-r -n CN=127.0.0.1 -sv " + pvk + " " + Path.Combine(certs, port + ".cer"), env);
+            }
+            while (HasShortKeyPart(File.ReadAllBytes(pvk)));
             string site = Path.Combine(dir, "portal");
             Copy(Path.Combine(Root, "stubs/Wap/Portal/Site"), site);
             string config = File.ReadAllText(Path.Combine(site, "Web.config"));
@@ -81,6 +91,25 @@ namespace Calranex.ACI.Tests
             // The admin's settings page: first where the resource provider is (registers it in WAP), then its APIC.
             Admin("UpdateAdminSettings", new { EndpointAddress = RpAddress, Username = RpUser, Password = RpPassword, adminSettingsFlags = 1 });
             Admin("UpdateAdminSettings", new { EndpointAddress = RpAddress, Username = ApicUser, Password = ApicPassword, ApicAddresses = ApicAddress, adminSettingsFlags = 2 });
+            // The tenant's plan, and WAP's notification that tenant1 subscribed to it (the WAP stand-in's subscriptions are seeded).
+            Admin("ACIPlanUpdate", new ACIPlan { ID = Plan, VmmDomain = ResourceProviderSite.Cloud, IsVpcEnabled = true, maxEPGAllowed = 5, maxBDAllowed = 5, maxCtxAllowed = 5, L4L7ServicesPool = "Pool1" });
+            var quota = new ServiceQuotaSetting { Key = "aciPlanData", Value = JsonConvert.SerializeObject(new { ID = Plan, VmmDomain = ResourceProviderSite.Cloud }) };
+            var subscription = new Calranex.ACI.WAP.ApiClient.DataContracts.Subscription { SubscriptionId = Sub1, SubscriptionName = "Tenant1 networks", AdminId = "tenant1@calranex.local", QuotaSettings = new List<ServiceQuotaSetting> { quota } };
+            Provider.Client.httpClient.PostAsJsonAsync(RpAddress + "/admin/subscriptions", subscription).Result.EnsureSuccessStatusCode();
+        }
+
+        /// <summary>Mono's TLS fails with a key one of whose numbers is a byte shorter than its size (its top byte zero in the
+        /// PVK's private key blob: modulus, primes, exponents, coefficient, private exponent, little-endian).</summary>
+        static bool HasShortKeyPart(byte[] pvk)
+        {
+            int bits = BitConverter.ToInt32(pvk, 24 + 8 + 4), n = bits / 8, h = n / 2, at = 24 + 8 + 12;
+            foreach (int size in new[] { n, h, h, h, h, h, n })
+            {
+                if (pvk[at + size - 1] == 0)
+                    return true;
+                at += size;
+            }
+            return false;
         }
 
         /// <summary>Starts a stand-in and waits for its "listening on <address>" line.</summary>
@@ -186,6 +215,8 @@ namespace Calranex.ACI.Tests
         {
             foreach (Process p in processes.Where(p => !p.HasExited))
                 p.Kill();
+            if (Provider != null)
+                Provider.Dispose();
             try { Directory.Delete(dir, true); } catch (Exception) { }
         }
     }
@@ -197,6 +228,63 @@ namespace Calranex.ACI.Tests
         public PortalExtensionTests(PortalRun run)
         {
             this.run = run;
+        }
+
+        static JArray Data(JToken dataSet)
+        {
+            return (JArray)dataSet["data"];
+        }
+
+        [Fact]
+        public void AdminRegistersTheProviderInWapAndGivesItsSettingsToTheProvider()
+        {
+            // Registered by the fixture through UpdateAdminSettings: WAP's registration answers the provider's address,
+            // the provider answers the APIC it was given (and logged in to).
+            JToken settings = run.Admin("AdminSettings", new { })["data"];
+            Assert.Equal(run.RpAddress, (string)settings["EndpointAddress"]);
+            Assert.Equal(run.ApicAddress, (string)settings["ApicAddresses"]);
+            Assert.Equal("2.2(1n)", (string)run.Admin("GetApicVersion", new { }));
+        }
+
+        [Fact]
+        public void AdminPlansAreWrittenListedAndDeleted()
+        {
+            run.Admin("ACIPlanUpdate", new ACIPlan { ID = "Gold", VmmDomain = ResourceProviderSite.Cloud, maxEPGAllowed = 3 });
+            Assert.Equal(3, (int)Data(run.Admin("ACIPlans", new { })).Single(p => (string)p["ID"] == "Gold")["maxEPGAllowed"]);
+            run.Admin("ACIPlanDelete", new ACIPlan { ID = "Gold" });
+            Assert.DoesNotContain(Data(run.Admin("ACIPlans", new { })), p => (string)p["ID"] == "Gold");
+        }
+
+        [Fact]
+        public void AdminVlanNamespaceRangeIsAddedToTheDomainsPool()
+        {
+            run.Admin("VlanNsUpdate", new VlanNsUpdate { SCVMMStamp = ResourceProviderSite.Stamp, SCVMMCloud = "scvmmDom1", Start = "300", End = "310" });
+            Assert.Contains(Data(run.Admin("VlanNs", new { scvmm = ResourceProviderSite.Stamp })), v => (string)v["Start"] == "vlan-300" && (string)v["End"] == "vlan-310");
+        }
+
+        [Fact]
+        public void AdminOpflexHostsAreListed()
+        {
+            JToken host = Data(run.Admin("Products", new { })).Single();
+            Assert.Equal("hv01.calranex.local 127.0.0.11", (string)host["HostName"] + " " + (string)host["VtepIpAddress"]);
+        }
+
+        [Fact]
+        public void AdminLBDeviceUpdateAndServicePoolsAndObjects()
+        {
+            Assert.NotNull(run.Admin("UpdateLBDevice", new { }));
+            Assert.Equal("uni/tn-common/svcs-Pool1", (string)Data(run.Admin("ACIServicesResourcePools", new { })).Single()["DN"]);
+            Assert.Contains(Data(run.Admin("GetACIObjects", new { objectType = "8" })), o => (string)o["Dn"] == "uni/tn-common/lDevVip-F5-LB1");
+        }
+
+        [Fact]
+        public void AdminSharedServicesAreReadAndTenantsConsumedServicesUpdated()
+        {
+            JToken filters = run.Admin("GetContractFilters", new { Contractdn = "uni/tn-common/brc-WebSvc" })["data"];
+            Assert.Equal("WebSvc tcp 80-80", (string)filters["Name"] + " " + (string)filters["Protocol"] + " " + (string)filters["dFromPort"] + "-" + (string)filters["dToPort"]);
+            Assert.Empty(Data(run.Admin("ACIGetConsumersForSharedService", new { subscriptionId = PortalRun.Sub1, srvcName = "WebSvc" })));
+            Assert.Empty(Data(run.Admin("GetSharedServiceProviders", new { })));
+            run.Admin("ACIUpdateTenantSharedServices", new[] { new ACITenantPlan { SubscriptionId = PortalRun.Sub1, PlanId = PortalRun.Plan } });
         }
 
         [Fact]
