@@ -249,10 +249,10 @@ namespace Calranex.ACI.Tests
         [Fact]
         public void AdminPlansAreWrittenListedAndDeleted()
         {
-            run.Admin("ACIPlanUpdate", new ACIPlan { ID = "Gold", VmmDomain = ResourceProviderSite.Cloud, maxEPGAllowed = 3 });
-            Assert.Equal(3, (int)Data(run.Admin("ACIPlans", new { })).Single(p => (string)p["ID"] == "Gold")["maxEPGAllowed"]);
-            run.Admin("ACIPlanDelete", new ACIPlan { ID = "Gold" });
-            Assert.DoesNotContain(Data(run.Admin("ACIPlans", new { })), p => (string)p["ID"] == "Gold");
+            run.Admin("ACIPlanUpdate", new ACIPlan { ID = "Bronze", VmmDomain = ResourceProviderSite.Cloud, maxEPGAllowed = 3 });
+            Assert.Equal(3, (int)Data(run.Admin("ACIPlans", new { })).Single(p => (string)p["ID"] == "Bronze")["maxEPGAllowed"]);
+            run.Admin("ACIPlanDelete", new ACIPlan { ID = "Bronze" });
+            Assert.DoesNotContain(Data(run.Admin("ACIPlans", new { })), p => (string)p["ID"] == "Bronze");
         }
 
         [Fact]
@@ -285,6 +285,74 @@ namespace Calranex.ACI.Tests
             Assert.Empty(Data(run.Admin("ACIGetConsumersForSharedService", new { subscriptionId = PortalRun.Sub1, srvcName = "WebSvc" })));
             Assert.Empty(Data(run.Admin("GetSharedServiceProviders", new { })));
             run.Admin("ACIUpdateTenantSharedServices", new[] { new ACITenantPlan { SubscriptionId = PortalRun.Sub1, PlanId = PortalRun.Plan } });
+        }
+
+        const string Sub = PortalRun.Sub1, Tn = "uni/tn-" + PortalRun.Sub1;
+
+        [Fact]
+        public void TenantVrfsAreAddedAndDeleted()
+        {
+            run.Tenant("AddTenantCtx", new { subscriptionId = Sub, vrf = new Ctx { Name = "Vrf1", SubscriptionId = Sub } });
+            Assert.Contains("fvCtx", run.Provider.Apic("GET", "mo/" + Tn + "/ctx-Vrf1.xml"));
+            run.Tenant("DeleteTenantCtx", new { subscriptionId = Sub, ctx = new Ctx { Name = "Vrf1", SubscriptionId = Sub, __PATH = Tn + "/ctx-Vrf1" } });
+            Assert.DoesNotContain("ctx-Vrf1", run.Provider.Apic("GET", "mo/" + Tn + ".xml?query-target=children"));
+        }
+
+        [Fact]
+        public void TenantBridgeDomainsAndSubnetsAreAddedListedAndRemoved()
+        {
+            run.Tenant("AddTenantCtx", new { subscriptionId = Sub, vrf = new Ctx { Name = "Vrf2", SubscriptionId = Sub } });
+            run.Tenant("AddBD", new { subscriptionId = Sub, bd = new BD { Name = "Bd1", SubscriptionId = Sub, Ctx = "Vrf2", __PATH = Tn + "/ctx-Vrf2" } });
+            Assert.Contains("tnFvCtxName=\"Vrf2\"", run.Provider.Apic("GET", "mo/" + Tn + "/BD-Bd1.xml?rsp-subtree=children"));
+            run.Tenant("UpdateBDSubnet", new { subscriptionId = Sub, subnet = new BDSubnet { BDName = "Bd1", Subnet = "10.20.1.1/24", SubscriptionId = Sub, BdDn = Tn + "/BD-Bd1" } });
+            Assert.Contains(Data(run.Tenant("ListBDSubnets", new { subscriptionIds = new[] { Sub }, BDDN = "", target = "" })),
+                s => (string)s["BDName"] == "Bd1" && (string)s["Subnet"] == "10.20.1.1/24");
+            run.Tenant("RemoveBD", new { subscriptionId = Sub, BD = new BD { Name = "Bd1", SubscriptionId = Sub, __PATH = Tn + "/BD-Bd1" } });
+            run.Tenant("DeleteTenantCtx", new { subscriptionId = Sub, ctx = new Ctx { Name = "Vrf2", SubscriptionId = Sub, __PATH = Tn + "/ctx-Vrf2" } });
+            Assert.DoesNotContain("BD-Bd1", run.Provider.Apic("GET", "mo/" + Tn + ".xml?query-target=children"));
+        }
+
+        [Fact]
+        public void TenantEpgsAreCreatedListedAndDeleted()
+        {
+            run.Tenant("CreateEndPointGroup", new { subscriptionId = Sub, endPointGroupToCreate = new { SubscriptionId = Sub, Name = "Web" } });
+            Assert.Contains("tDn=\"uni/vmmp-Microsoft/dom-[scvmmDom1]\"", run.Provider.Apic("GET", "mo/" + Tn + "/ap-default/epg-Web.xml?rsp-subtree=full"));
+            // The provider lists a subscription's EPGs from its tenant cache, which its policy worker fills from APIC.
+            Assert.True(ApicVmmServiceRun.Until(() => Data(run.Tenant("ListEndPointGroups", new { subscriptionIds = new[] { Sub } })).Any(e => (string)e["Name"] == "Web"), 150));
+            run.Tenant("DeleteEndPointGroup", new { subscriptionId = Sub, endPointGroupToDelete = new { SubscriptionId = Sub, Name = "Web" } });
+            Assert.DoesNotContain("epg-Web", run.Provider.Apic("GET", "mo/" + Tn + ".xml?query-target=subtree&target-subtree-class=fvAEPg"));
+        }
+
+        [Fact]
+        public void TenantConsumesASharedServiceAndSeesItsContracts()
+        {
+            run.Tenant("CreateEndPointGroup", new { subscriptionId = Sub, endPointGroupToCreate = new { SubscriptionId = Sub, Name = "Shop" } });
+            var consumed = new TenantSharedService { Name = "WebSvc", ContractDn = "uni/tn-common/brc-WebSvc", EpgName = "Shop" };
+            run.Tenant("UpdateTenantPlan", new { subscriptionId = Sub, plan = new ACITenantPlan { SubscriptionId = Sub, ConsumedServices = new List<TenantSharedService> { consumed } } });
+            Assert.Contains(Data(run.Tenant("FindTenantSharedServices", new { subscriptionIds = new[] { Sub } })),
+                s => (string)s["Type"] == "Consumer" && (string)s["Name"] == "WebSvc" && (string)s["EpgName"] == "Shop");
+            // The shared service's consumers and rules, looked up by the contract's DN
+            foreach (string action in new[] { "UpdateConsumersForSharedServices", "GetAcisByCotractList", "FindACLsForSharedServices" })
+                Assert.NotNull(Data(run.Tenant(action, new { subscriptionId = Sub, svcDn = "uni/tn-common/brc-WebSvc" })));
+            Assert.False((bool)run.Tenant("EpgContractMapping", new { subscriptionIds = new[] { Sub } })["data"]["ContractsPresent"]);
+        }
+
+        [Fact]
+        public void TenantServicesNatLoadBalancersAndPublicAddressesAreRead()
+        {
+            var epg = new EPGExtInfo { Tenant = Sub, App = "default", Epg = "Web" };
+            Assert.Equal("Web", (string)run.Tenant("GetEPGExtNetInfo", new { subscriptionId = Sub, epgExtInfo = epg })["Epg"]);
+            Assert.Empty(Data(run.Tenant("ListEPGNATRules", new { subscriptionId = Sub, natRule = new EPG_NAT_Rule { Tenant = Sub, App = "default", Epg = "Web" } })));
+            var server = new LBConfiguration { TenantName = Sub, ApName = "default", EpgName = "Web" };
+            Assert.Equal(PortalRun.Plan, (string)run.Tenant("AddEPGLBVirtualServer", new { subscriptionId = Sub, LBVirtSvr = server })["PlanId"]);
+            Assert.Empty(Data(run.Tenant("ListPublicIPAddresses", new { subscriptionId = Sub, vrfDn = Tn + "/ctx-vpcDefault" })));
+        }
+
+        [Fact]
+        public void TenantPlanIsTheSubscriptionsVpcPlan()
+        {
+            JToken plan = Data(run.Tenant("FindTenantPlan", new { subscriptionIds = new[] { Sub } })).Single();
+            Assert.Equal(PortalRun.Plan + " True 5 Pool1", (string)plan["PlanId"] + " " + (bool)plan["IsVpcEnabled"] + " " + (int)plan["maxEPGAllowed"] + " " + (string)plan["L4L7ServicesPool"]);
         }
 
         [Fact]
