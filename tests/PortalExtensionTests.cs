@@ -324,17 +324,22 @@ namespace Calranex.ACI.Tests
         }
 
         [Fact]
-        public void TenantConsumesASharedServiceAndSeesItsContracts()
+        public void TenantContractsBetweenEpgsAndSharedServices()
         {
-            run.Tenant("CreateEndPointGroup", new { subscriptionId = Sub, endPointGroupToCreate = new { SubscriptionId = Sub, Name = "Shop" } });
+            foreach (string name in new[] { "Shop", "Db" })
+                run.Tenant("CreateEndPointGroup", new { subscriptionId = Sub, endPointGroupToCreate = new { SubscriptionId = Sub, Name = name } });
+            Assert.True(ApicVmmServiceRun.Until(() => Data(run.Tenant("ListEndPointGroups", new { subscriptionIds = new[] { Sub } })).Count(e => (string)e["Name"] == "Shop" || (string)e["Name"] == "Db") == 2, 150));
+            run.Tenant("CreateEpgAcls", new { subscriptionId = Sub, filter = new ACIContractEntry { FromEpgName = "Shop", ToEpgName = "Db", ToTenant = Sub, Protocol = "6", dFromPort = "1433", dToPort = "1433", EntryStatus = "created" } });
+            Assert.Contains(Data(run.Tenant("ListContract", new { subscriptionIds = new[] { Sub } })), c => (string)c["FromEpgName"] == "Shop" && (string)c["ToEpgName"] == "Db");
+            Assert.True((bool)run.Tenant("EpgContractMapping", new { subscriptionIds = new[] { Sub } })["data"]["ContractsPresent"]);
+
+            // A shared service of the common tenant, consumed by Shop
             var consumed = new TenantSharedService { Name = "WebSvc", ContractDn = "uni/tn-common/brc-WebSvc", EpgName = "Shop" };
             run.Tenant("UpdateTenantPlan", new { subscriptionId = Sub, plan = new ACITenantPlan { SubscriptionId = Sub, ConsumedServices = new List<TenantSharedService> { consumed } } });
             Assert.Contains(Data(run.Tenant("FindTenantSharedServices", new { subscriptionIds = new[] { Sub } })),
                 s => (string)s["Type"] == "Consumer" && (string)s["Name"] == "WebSvc" && (string)s["EpgName"] == "Shop");
-            // The shared service's consumers and rules, looked up by the contract's DN
             foreach (string action in new[] { "UpdateConsumersForSharedServices", "GetAcisByCotractList", "FindACLsForSharedServices" })
                 Assert.NotNull(Data(run.Tenant(action, new { subscriptionId = Sub, svcDn = "uni/tn-common/brc-WebSvc" })));
-            Assert.False((bool)run.Tenant("EpgContractMapping", new { subscriptionIds = new[] { Sub } })["data"]["ContractsPresent"]);
         }
 
         [Fact]
