@@ -321,6 +321,10 @@ namespace Calranex.ACI.Tests
             Assert.True(ApicVmmServiceRun.Until(() => Data(run.Tenant("ListEndPointGroups", new { subscriptionIds = new[] { Sub } })).Any(e => (string)e["Name"] == "Web"), 150));
             run.Tenant("DeleteEndPointGroup", new { subscriptionId = Sub, endPointGroupToDelete = new { SubscriptionId = Sub, Name = "Web" } });
             Assert.DoesNotContain("epg-Web", run.Provider.Apic("GET", "mo/" + Tn + ".xml?query-target=subtree&target-subtree-class=fvAEPg"));
+
+            // The tenant's configuration of applications and their EPGs, as APIC's fvTenant
+            run.Tenant("UpdateTenant", new { subscriptionId = Sub, tenant = "<fvTenant name=\"t\"><fvAp name=\"Shop\"><fvAEPg name=\"Front\"/></fvAp></fvTenant>" });
+            Assert.Contains("tDn=\"uni/vmmp-Microsoft/dom-[scvmmDom1]\"", run.Provider.Apic("GET", "mo/" + Tn + "/ap-Shop/epg-Front.xml?rsp-subtree=full"));
         }
 
         [Fact]
