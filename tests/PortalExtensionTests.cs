@@ -347,12 +347,18 @@ namespace Calranex.ACI.Tests
         }
 
         [Fact]
-        public void TenantServicesNatLoadBalancersAndPublicAddressesAreRead()
+        public void TenantNatRulesLoadBalancersAndPublicAddresses()
         {
-            var epg = new EPGExtInfo { Tenant = Sub, App = "default", Epg = "Web" };
-            Assert.Equal("Web", (string)run.Tenant("GetEPGExtNetInfo", new { subscriptionId = Sub, epgExtInfo = epg })["Epg"]);
-            Assert.Empty(Data(run.Tenant("ListEPGNATRules", new { subscriptionId = Sub, natRule = new EPG_NAT_Rule { Tenant = Sub, App = "default", Epg = "Web" } })));
-            var server = new LBConfiguration { TenantName = Sub, ApName = "default", EpgName = "Web" };
+            run.Tenant("CreateEndPointGroup", new { subscriptionId = Sub, endPointGroupToCreate = new { SubscriptionId = Sub, Name = "Api" } });
+            var rule = new EPG_NAT_Rule { Tenant = Sub, App = "default", Epg = "Api", RuleName = "ssh", Protocol = "tcp", SourcePort = "2222", DestPort = "22" };
+            run.Tenant("AddEPGNATRule", new { subscriptionId = Sub, natRule = rule });
+            Assert.Contains(Data(run.Tenant("ListEPGNATRules", new { subscriptionId = Sub, natRule = new EPG_NAT_Rule { Tenant = Sub, App = "default", Epg = "Api" } })), r => (string)r["Epg"] == "Api");
+            run.Tenant("RemoveEPGNATRule", new { subscriptionId = Sub, natRule = rule });
+            Assert.Empty(Data(run.Tenant("ListEPGNATRules", new { subscriptionId = Sub, natRule = new EPG_NAT_Rule { Tenant = Sub, App = "default", Epg = "Api" } })));
+
+            var epg = new EPGExtInfo { Tenant = Sub, App = "default", Epg = "Api" };
+            Assert.Equal("Api", (string)run.Tenant("GetEPGExtNetInfo", new { subscriptionId = Sub, epgExtInfo = epg })["Epg"]);
+            var server = new LBConfiguration { TenantName = Sub, ApName = "default", EpgName = "Api" };
             Assert.Equal(PortalRun.Plan, (string)run.Tenant("AddEPGLBVirtualServer", new { subscriptionId = Sub, LBVirtSvr = server })["PlanId"]);
             Assert.Empty(Data(run.Tenant("ListPublicIPAddresses", new { subscriptionId = Sub, vrfDn = Tn + "/ctx-vpcDefault" })));
         }
