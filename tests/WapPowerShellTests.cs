@@ -1,0 +1,186 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Security.Cryptography.X509Certificates;
+using System.Text;
+using System.Threading.Tasks;
+using System.Xml.Linq;
+using Xunit;
+
+namespace Calranex.ACI.Tests
+{
+    /// <summary>The WAP stand-in over HTTPS on a free port, its certificate trusted by pwsh through SSL_CERT_FILE, with the
+    /// resource provider site (and its APIC and SCVMM stand-ins) registered as ACI; the 003 module imported into pwsh 7.6.10.</summary>
+    public class WapRun : IDisposable
+    {
+        public const string OtherSubscription = "0e9f8a7b-6c5d-4e3f-a2b1-c0d9e8f7a6b5";
+        public const string AdminLogin = "$p = ConvertTo-SecureString 'wap-admin-pass' -AsPlainText -Force; Set-ACIWAPAdminLogin -WapServer $wap -Domain CALRANEX -Username wapadmin -Password $p; ";
+        public const string TenantLogin = "$p = ConvertTo-SecureString 'tenant-pass' -AsPlainText -Force; Set-ACIWAPLogin -WapServer $wap -Username " + ResourceProviderSite.Account + " -Password $p; "
+            + "$sub = '" + ResourceProviderSite.Subscription + "'; ";
+        readonly string dir = Path.Combine(Path.GetTempPath(), "wap-" + Guid.NewGuid().ToString("N"));
+        readonly List<string> wapLog = new List<string>();
+        readonly List<Process> processes = new List<Process>();
+        public string Wap, Certificate;
+        public ResourceProviderSite Site;
+
+        public WapRun()
+        {
+            try
+            {
+                Directory.CreateDirectory(dir);
+                Certificate = Path.Combine(dir, "wap.pem");
+                Site = new ResourceProviderSite();
+                // WAP's side of the site's tenant: the user, the subscription and its plan; and another tenant's subscription.
+                string seed = Path.Combine(dir, "seed.xml");
+                new XElement("wap", new XElement("admin", new XAttribute("domain", "CALRANEX"), new XAttribute("user", "wapadmin"), new XAttribute("password", "wap-admin-pass")),
+                    new XElement("tenant", new XAttribute("user", ResourceProviderSite.Account), new XAttribute("password", "tenant-pass")),
+                    new XElement("plan", new XAttribute("id", ResourceProviderSite.Plan), new XElement("service", new XAttribute("name", "ACI"), new XElement("quota", new XAttribute("key", "aciPlanData"),
+                        new XAttribute("value", "{\"ID\":\"" + ResourceProviderSite.Plan + "\",\"VmmDomain\":\"" + ResourceProviderSite.Cloud + "\",\"MapApicTenant\":false}")))),
+                    new XElement("subscription", new XAttribute("id", ResourceProviderSite.Subscription), new XAttribute("name", "tenant"), new XAttribute("plan", ResourceProviderSite.Plan), new XAttribute("owner", ResourceProviderSite.Account)),
+                    new XElement("subscription", new XAttribute("id", OtherSubscription), new XAttribute("name", "other"), new XAttribute("plan", "Bronze"), new XAttribute("owner", "other@calranex.local"))).Save(seed);
+                Wap = Start("dotnet", Path.Combine(ApicVmmServiceRun.Root, "stubs/Wap/bin/Debug/Wap.dll") + " 0 " + seed + " " + Certificate + " ACI " + Site.SiteAddress + " aciAdmin aciAdmin", wapLog);
+            }
+            catch (Exception)
+            {
+                Dispose();
+                throw;
+            }
+        }
+
+        /// <summary>Starts a stand-in that prints "listening on &lt;url&gt;" when ready; its url.</summary>
+        string Start(string file, string args, List<string> log)
+        {
+            var psi = new ProcessStartInfo(file, args) { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true };
+            Process p = Process.Start(psi);
+            processes.Add(p);
+            p.OutputDataReceived += (s, e) => { if (e.Data != null) lock (log) log.Add(e.Data); };
+            p.ErrorDataReceived += (s, e) => { if (e.Data != null) lock (log) log.Add(e.Data); };
+            p.BeginOutputReadLine();
+            p.BeginErrorReadLine();
+            Assert.True(ApicVmmServiceRun.Until(() => { lock (log) return log.Any(l => l.StartsWith("listening on ")); }, 60), file + " " + args + " did not start");
+            lock (log) return log.First(l => l.StartsWith("listening on ")).Substring(13).TrimEnd('/');
+        }
+
+        /// <summary>A script run in a new pwsh with the 003 module imported and $wap set; its output and errors.</summary>
+        public string Ps(string script)
+        {
+            string module = Path.Combine(ApicVmmServiceRun.Root, "003_ACIWapPsCmdlets/bin/Debug/Calranex.ACI.WAP.Powershell.psd1");
+            script = "$PSStyle.OutputRendering = 'PlainText'; $ProgressPreference = 'SilentlyContinue'; Import-Module '" + module + "'; $wap = '" + Wap + "'; " + script;
+            var psi = new ProcessStartInfo(ApicVmmServiceRun.Pwsh, "-NoProfile -NonInteractive -EncodedCommand " + Convert.ToBase64String(Encoding.Unicode.GetBytes(script)))
+            {
+                UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true, WorkingDirectory = dir
+            };
+            psi.EnvironmentVariables["SSL_CERT_FILE"] = Certificate;
+            using (Process p = Process.Start(psi))
+            {
+                Task<string> err = p.StandardError.ReadToEndAsync();
+                string output = p.StandardOutput.ReadToEnd() + err.Result;
+                p.WaitForExit();
+                return output.Trim();
+            }
+        }
+
+        public string WapLog()
+        {
+            lock (wapLog) return string.Join("\n", wapLog);
+        }
+
+        public void Dispose()
+        {
+            foreach (Process p in processes.Where(p => !p.HasExited))
+                p.Kill();
+            if (Site != null)
+                Site.Dispose();
+            try { Directory.Delete(dir, true); } catch (Exception) { }
+        }
+    }
+
+    public class WapPowerShellTests : IClassFixture<WapRun>
+    {
+        readonly WapRun run;
+
+        public WapPowerShellTests(WapRun run)
+        {
+            this.run = run;
+        }
+
+        [Fact]
+        public void TenantLoginListsOnlyTheSubscriptionsOfTheUser()
+        {
+            string output = run.Ps(WapRun.TenantLogin + "Get-ACIWAPSubscriptions | % { 'sub ' + $_.SubscriptionID + '|' + $_.PlanId }");
+            Assert.Equal("sub " + ResourceProviderSite.Subscription + "|" + ResourceProviderSite.Plan, output);
+            Assert.Contains("POST /wstrust/issue/usernamemixed -> 200", run.WapLog());
+
+            output = run.Ps("$p = ConvertTo-SecureString 'wrong' -AsPlainText -Force; Set-ACIWAPLogin -WapServer $wap -Username " + ResourceProviderSite.Account + " -Password $p; Get-ACIWAPSubscriptions");
+            Assert.Contains("Set-ACIWAPLogin:", output);
+            Assert.Contains("Failed to find a connection to WAP Tenant API", output);
+        }
+
+        /// <summary>Waits (in pwsh) until the provider lists the EPG, which it does once its policy worker has read APIC.</summary>
+        public const string UntilListed = "for ($i = 0; $i -lt 90 -and -not (Get-ACIWAPEndpointGroups -SubscriptionId $sub | ? Name -eq '{0}'); $i++) {{ Start-Sleep 2 }}; ";
+
+        [Fact]
+        public void EndpointGroupsAreAddedListedAndRemovedThroughWap()
+        {
+            string epg = "mo/uni/tn-" + ResourceProviderSite.Subscription + "/ap-default/epg-App.xml";
+            string output = run.Ps(WapRun.TenantLogin + "Add-ACIWAPEndpointGroup -Epg ([Calranex.ACI.WAP.ApiClient.DataContracts.EndPointGroup]@{ SubscriptionId = $sub; Name = 'App' }); "
+                + string.Format(UntilListed, "App") + "Get-ACIWAPEndpointGroups | % { 'epg ' + $_.Name + ' ' + $_.BDName }; Get-ACIWAPEndpoints -SubscriptionId $sub | % { 'endpoint ' + $_.Name }");
+            Assert.Contains("epg App vpcDefault", output);
+            Assert.DoesNotContain("endpoint", output);
+            Assert.Contains("fvAEPg", run.Site.Apic("GET", epg));
+
+            output = run.Ps(WapRun.TenantLogin + "Remove-ACIWAPEndpointGroup -Epg (Get-ACIWAPEndpointGroups -SubscriptionId $sub | ? Name -eq App)");
+            Assert.Equal("", output);
+            Assert.DoesNotContain("fvAEPg", run.Site.Apic("GET", epg));
+        }
+
+        [Fact]
+        public void CmdletsRunBeforeLoginFailWithTheModulesMessage()
+        {
+            string output = run.Ps("Get-ACIWAPEndpointGroups -SubscriptionId " + ResourceProviderSite.Subscription + "; Get-ACIWAPTenantCtx; Get-ACIWAPPlans; Get-ACIWAPVlanNamespace");
+            Assert.True(4 == output.Split(new[] { "Failed to find a connection to WAP ACI Plugin" }, StringSplitOptions.None).Length - 1, output);
+            Assert.DoesNotContain("Object reference", output);
+        }
+
+        [Fact]
+        public void AdminCmdletsManagePlansAndFabricSettingsThroughWap()
+        {
+            string output = run.Ps(WapRun.AdminLogin
+                + "$plan = [Calranex.ACI.WAP.ApiClient.DataContracts.ACIPlan]@{ ID = 'Silver'; VmmDomain = '" + ResourceProviderSite.Cloud + "'; maxEPGAllowed = 3; TenantIds = [string[]]@() }; "
+                + "Set-ACIWAPPlan -Plan $plan; Get-ACIWAPPlans | % { 'plan ' + $_.ID + ' ' + $_.maxEPGAllowed }; "
+                + "Remove-ACIWAPPlan -Plan $plan; 'plans ' + @(Get-ACIWAPPlans | ? ID -eq Silver).Count; "
+                + "Get-ACIWAPServicesResourcePools | % { 'pool ' + $_.DN }; Get-ACIWAPAdminObjects | % { 'object ' + $_.Dn }; "
+                + "Set-ACIWAPVlanNamespace -VlanNamespace ([Calranex.ACI.WAP.ApiClient.DataContracts.VlanNsUpdate]@{ SCVMMStamp = '" + ResourceProviderSite.Stamp + "'; SCVMMCloud = 'scvmmDom1'; Start = 'vlan-300'; End = 'vlan-310' }); "
+                + "Get-ACIWAPVlanNamespace | % { 'vlan ' + $_.Name + ' ' + $_.Start + ' ' + $_.End }; "
+                + "Set-ACIWAPHAConfiguration -HAConfig ([Calranex.ACI.WAP.ApiClient.DataContracts.HAConfiguration]@{ ScvmmAddresses = '" + ResourceProviderSite.Stamp + "' }); "
+                + "'ha ' + (Get-ACIWAPHAConfiguration).ScvmmAddresses; Get-ACIWAPOpflexInfo | % { 'host ' + $_.HostName + ' ' + $_.VtepIpAddress }; "
+                + "Get-ACIWAPAllEndpointGroups | % { 'epg ' + $_.TenantName + '/' + $_.Name }");
+            var lines = output.Split('\n').Select(l => l.Trim()).ToList();
+            Assert.True(new[] { "plan Silver 3", "plans 0", "pool uni/tn-common/svcs-Pool1", "object uni/tn-common/lDevVip-F5-LB1", "vlan VL_scvmmDom1 vlan-300 vlan-310",
+                "ha " + ResourceProviderSite.Stamp, "host hv01.calranex.local 127.0.0.11", "epg Tenant1/Web" }.All(lines.Contains), output);
+            Assert.Contains("from=\"vlan-300\"", run.Site.Apic("GET", "mo/uni/infra/vlanns-[VL_scvmmDom1]-dynamic.xml?query-target=children"));
+            Assert.Contains("PUT /services/ACI/UpdateACIPlan -> 204", run.WapLog());
+        }
+
+        [Fact]
+        public void NewOpflexCertMakesACertificateThatReadOpflexCertReads()
+        {
+            string output = run.Ps("$p = ConvertTo-SecureString 'pfx-pass' -AsPlainText -Force; "
+                + "$f = New-ApicOpflexCert -ValidNotBefore ([datetime]'2026-01-01') -ValidNotAfter ([datetime]'2028-01-01') -PfxPassword $p -Email ops@calranex.local -Country US -State CA -Locality 'San Jose' -Organization Calranex; "
+                + "Read-ApicOpflexCert -PfxFile $f -PfxPassword $p");
+            Assert.StartsWith("-----BEGIN CERTIFICATE-----", output);
+            string base64 = output.Replace("-----BEGIN CERTIFICATE-----", "").Replace("-----END CERTIFICATE-----", "");
+            var certificate = new X509Certificate2(Convert.FromBase64String(base64));
+            Assert.Contains("CN=OpflexAgent", certificate.Subject);
+            Assert.Contains("O=Calranex", certificate.Subject);
+            Assert.Equal(certificate.Subject, certificate.Issuer);
+            Assert.Equal(2028, certificate.NotAfter.Year);
+            Assert.Equal("sha512RSA", certificate.SignatureAlgorithm.FriendlyName);
+            var usage = certificate.Extensions.OfType<X509EnhancedKeyUsageExtension>().Single();
+            Assert.Equal("1.3.6.1.5.5.7.3.1", usage.EnhancedKeyUsages[0].Value);
+            Assert.True(certificate.Extensions.OfType<X509BasicConstraintsExtension>().Single().CertificateAuthority);
+        }
+    }
+}
