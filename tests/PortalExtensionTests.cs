@@ -4,10 +4,8 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net;
-using System.Net.Http;
 using System.Net.Sockets;
 using System.Text;
-using System.Xml.Linq;
 using Calranex.ACI.WAP.ApiClient.DataContracts;
 using Calranex.ACI.WAP.Contracts.DataContracts;
 using Newtonsoft.Json;
@@ -23,7 +21,7 @@ namespace Calranex.ACI.Tests
     {
         static readonly string Root = ApicVmmServiceRun.Root;
         public const string ApicUser = "admin", ApicPassword = "apic-pass", RpUser = "aciAdmin", RpPassword = "aciAdmin";
-        public const string Sub1 = "6d3c5b1e-8a2f-4c47-9e0d-1f2a3b4c5d6e", Plan = "ACIPlan1";
+        public const string Sub1 = "88192a3b-4c5d-46e7-f809-1a2b3c4d5e7a", Plan = "ACIPlan1";
         readonly string dir = Path.Combine(Path.GetTempPath(), "portal-" + Guid.NewGuid().ToString("N"));
         readonly List<Process> processes = new List<Process>();
         public ResourceProviderSite Provider;
@@ -45,12 +43,6 @@ namespace Calranex.ACI.Tests
         void Setup()
         {
             Provider = new ResourceProviderSite();
-            // SPF made tenant1's subscription an SCVMM user role of that ID, with a quota on the cloud of the plan's domain.
-            XDocument store = XDocument.Load(Provider.Store);
-            store.Root.Element("UserRoles").Add(new XElement("UserRole", new XElement("ID", Sub1), new XElement("Name", "tenant1@calranex.local_" + Sub1), new XElement("Profile", "TenantAdmin")));
-            store.Root.Element("UserRoleQuotas").Add(new XElement("UserRoleQuota", new XElement("ID", Guid.NewGuid()), new XElement("Name", Sub1),
-                new XElement("RoleID", Sub1), new XElement("CloudID", ResourceProviderSite.Cloud)));
-            store.Save(Provider.Store);
             ApicAddress = Provider.ApicAddress;
             RpAddress = Provider.SiteAddress;
             Home = Path.Combine(dir, "home");
@@ -91,11 +83,8 @@ namespace Calranex.ACI.Tests
             // The admin's settings page: first where the resource provider is (registers it in WAP), then its APIC.
             Admin("UpdateAdminSettings", new { EndpointAddress = RpAddress, Username = RpUser, Password = RpPassword, adminSettingsFlags = 1 });
             Admin("UpdateAdminSettings", new { EndpointAddress = RpAddress, Username = ApicUser, Password = ApicPassword, ApicAddresses = ApicAddress, adminSettingsFlags = 2 });
-            // The tenant's plan, and WAP's notification that tenant1 subscribed to it (the WAP stand-in's subscriptions are seeded).
+            // The plan of tenant1's subscription, made a VPC plan (WAP notified the provider of the subscription when it was registered).
             Admin("ACIPlanUpdate", new ACIPlan { ID = Plan, VmmDomain = ResourceProviderSite.Cloud, IsVpcEnabled = true, maxEPGAllowed = 5, maxBDAllowed = 5, maxCtxAllowed = 5, L4L7ServicesPool = "Pool1" });
-            var quota = new ServiceQuotaSetting { Key = "aciPlanData", Value = JsonConvert.SerializeObject(new { ID = Plan, VmmDomain = ResourceProviderSite.Cloud }) };
-            var subscription = new Calranex.ACI.WAP.ApiClient.DataContracts.Subscription { SubscriptionId = Sub1, SubscriptionName = "Tenant1 networks", AdminId = "tenant1@calranex.local", QuotaSettings = new List<ServiceQuotaSetting> { quota } };
-            Provider.Client.httpClient.PostAsJsonAsync(RpAddress + "/admin/subscriptions", subscription).Result.EnsureSuccessStatusCode();
         }
 
         /// <summary>Mono's TLS fails with a key one of whose numbers is a byte shorter than its size (its top byte zero in the
