@@ -388,6 +388,9 @@ namespace Calranex.ACI.Apic.RestClient
             return "rsp-subtree=children&rsp-subtree-class=" + classes;
         }
 
+        // The APIC adds each MO's healthInst child (its health score, cur) only when asked for it.
+        const string Health = "rsp-subtree-include=health";
+
         static string Filter(string filter)
         {
             return "query-target-filter=" + Uri.EscapeDataString(filter);
@@ -639,7 +642,7 @@ namespace Calranex.ACI.Apic.RestClient
         /// <summary>Bridge domains of a tenant with their subnets and context relation.</summary>
         public static imdata GetApicTenantSubnets(string tenant)
         {
-            return Query(MoPath(TenantDn(tenant), Children("fvBD"), RspChildren("fvSubnet,fvRsCtx")));
+            return Query(MoPath(TenantDn(tenant), Children("fvBD"), RspChildren("fvSubnet,fvRsCtx"), Health));
         }
 
         public static imdata GetTenantSubnetbyDnFromApic(string dn)
@@ -654,7 +657,7 @@ namespace Calranex.ACI.Apic.RestClient
 
         public static imdata GetTenantEpgsDetailsFromApic(string tenant)
         {
-            return Query(MoPath(TenantDn(tenant), Subtree("fvAEPg"), "rsp-subtree=full&rsp-subtree-class=fvSubnet,fvCepNetCfgPol,healthInst"));
+            return Query(MoPath(TenantDn(tenant), Subtree("fvAEPg"), "rsp-subtree=full&rsp-subtree-class=fvSubnet,fvCepNetCfgPol", Health));
         }
 
         public static imdata GetTenantBDsFromApic(string tenant)
@@ -664,12 +667,12 @@ namespace Calranex.ACI.Apic.RestClient
 
         public static imdata GetTenantBDbyDnFromApic(string dn)
         {
-            return Query(MoPath(dn, RspChildren("fvRsCtx,fvSubnet,healthInst")));
+            return Query(MoPath(dn, RspChildren("fvRsCtx,fvSubnet"), Health));
         }
 
         public static imdata GetTenantCtxsFromApic(string tenant)
         {
-            return Query(MoPath(TenantDn(tenant), Children("fvCtx")));
+            return Query(MoPath(TenantDn(tenant), Children("fvCtx"), Health));
         }
 
         public static imdata GetTenantSingleCtxFromApic(string tenant, string ctx)
@@ -679,7 +682,7 @@ namespace Calranex.ACI.Apic.RestClient
 
         public static imdata GetTenantCtxbyDnFromApic(string dn)
         {
-            return Query(MoPath(dn, RspChildren("healthInst")));
+            return Query(MoPath(dn, Health));
         }
 
         public static imdata GetApicTenantRsCtx(string tenant)
@@ -954,24 +957,23 @@ namespace Calranex.ACI.Apic.RestClient
             return Query(MoPath(EpgDn(tenant, ap, epg), Children("vnsNATPATReq"), Filter(Eq("vnsNATPATReq", "natRule", rule))));
         }
 
-        /// <summary>Folder instances of the EPG's service policy of one contract, graph and node (one per rule).</summary>
+        /// <summary>The static NAT rules (folders "static", one per rule) of the EPG's service policy of one contract, graph and node.</summary>
         public static imdata GetPatRuleCount(string tenant, string ap, string epg, string contract, string graph, string node)
         {
-            XElement reply = QueryXml(MoPath(EpgDn(tenant, ap, epg), Children("vnsSvcPol"),
-                Filter("and(" + Eq("vnsSvcPol", "ctrct", contract) + "," + Eq("vnsSvcPol", "graph", graph) + "," + Eq("vnsSvcPol", "node", node) + ")"),
-                RspChildren("vnsFolderInst")));
-            return ChildrenOf(reply, "vnsFolderInst");
+            return Query(MoPath(EpgDn(tenant, ap, epg), Subtree("vnsFolderInst"), Filter("and(" + Eq("vnsFolderInst", "key", "static") + "," +
+                Eq("vnsFolderInst", "ctrctNameOrLbl", contract) + "," + Eq("vnsFolderInst", "graphNameOrLbl", graph) + "," + Eq("vnsFolderInst", "nodeNameOrLbl", node) + ")")));
         }
 
-        /// <summary>Folder instances (with their nested folders and parameters) of the EPG's service policies.</summary>
+        /// <summary>The EPG's static NAT rules: the folders "static" of its service policies, with their folders and parameters.</summary>
         public static imdata GetNATPATRulesNormalized(string epgDn)
         {
-            return ChildrenOf(QueryXml(MoPath(epgDn, Children("vnsSvcPol"), "rsp-subtree=full")), "vnsFolderInst");
+            return Query(MoPath(epgDn, Subtree("vnsFolderInst"), Filter(Eq("vnsFolderInst", "key", "static")), "rsp-subtree=full"));
         }
 
+        /// <summary>The EPG's LB virtual servers: the folders "service" of its service policies, with their vip folders.</summary>
         public static imdata GetLBVirtualServersNormalized(string epgDn)
         {
-            return GetNATPATRulesNormalized(epgDn);
+            return Query(MoPath(epgDn, Subtree("vnsFolderInst"), Filter(Eq("vnsFolderInst", "key", "service")), "rsp-subtree=full"));
         }
 
         public static imdata GetLBVirtualServers(string epgDn)

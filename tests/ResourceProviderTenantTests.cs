@@ -41,6 +41,7 @@ namespace Calranex.ACI.Tests
             // The provider lists the subscription's EPGs from its tenant cache, which the policy worker fills from APIC.
             Assert.True(ApicVmmServiceRun.Until(() => client.GetEndpointGroupsInfo(Sub).Result.Any(e => e.Name == "Web"), 240));
             Assert.Empty(await client.GetEndPointsInfo(Sub));
+            Assert.Contains(await client.GetEndpointGroupsInfo(Sub, new BD { Name = "vpcDefault", PlanId = ResourceProviderSite.Plan, __PATH = "uni/tn-common/BD-vpcDefault" }), e => e.Name == "Web");
 
             await client.DeleteEndPointGroup(Sub, new EndPointGroup { Name = "Web", SubscriptionId = Sub, Action = "delete" });
             Assert.DoesNotContain("epg-Web", site.Apic("GET", "mo/" + Tn + ".xml?query-target=subtree&target-subtree-class=fvAEPg"));
@@ -57,11 +58,22 @@ namespace Calranex.ACI.Tests
             var vrf = new Ctx { Name = "Vrf1", PlanId = plan, SubscriptionId = Sub, __PATH = Tn + "/ctx-Vrf1" };
             Assert.Contains("fvCtx", site.Apic("GET", "mo/" + vrf.__PATH + ".xml"));
 
-            await client.AddBD(Sub, new BD { Name = "Bd1", PlanId = plan, SubscriptionId = Sub, Ctx = "Vrf1", __PATH = vrf.__PATH });
+            await client.AddBD(Sub, new BD { Name = "Bd1", PlanId = plan, SubscriptionId = Sub, Ctx = "Vrf1", __PATH = vrf.__PATH,
+                SubnetGatewayList = new List<BDSubnet> { new BDSubnet { BDName = "Bd1", Subnet = "10.20.1.1/24", SubscriptionId = Sub } } });
             Assert.Contains("tnFvCtxName=\"Vrf1\"", site.Apic("GET", "mo/" + Tn + "/BD-Bd1.xml?rsp-subtree=children"));
 
-            await client.UpdateBDSubnet(Sub, new BDSubnet { PlanId = plan, BDName = "Bd1", Subnet = "10.20.1.1/24", SubscriptionId = Sub, BdDn = Tn + "/BD-Bd1" });
-            Assert.Contains(await client.ListAllBDSubnets(Sub, plan), s => s.BDName == "Bd1" && s.Subnet == "10.20.1.1/24");
+            await client.UpdateBDSubnet(Sub, new BDSubnet { PlanId = plan, BDName = "Bd1", Subnet = "10.20.3.1/24", SubscriptionId = Sub, BdDn = Tn + "/BD-Bd1", Ctx = "Vrf1" });
+            Assert.Contains(await client.ListAllBDSubnets(Sub, plan), s => s.BDName == "Bd1" && s.Subnet == "10.20.3.1/24");
+            Assert.Contains(await client.ListTenantCtxes(Sub, plan), c => c.Name == "Vrf1" && c.Health == "100");
+            Assert.Contains(await client.ListAllBDsInPlan(Sub, plan), b => b.Name == "Bd1");
+            Assert.Contains(await client.ListBDs(Sub, vrf), b => b.Name == "Bd1" && b.SubnetGatewayList.Count == 2);
+
+            var epgSubnet = new EpgSubnet { EpgName = "Front", BDName = "Bd1", Subnet = "10.20.2.1/24", PlanId = plan, SubscriptionId = Sub };
+            await client.UpdateEpgSubnet(Sub, epgSubnet);
+            Assert.Contains(await client.ListEpgSubnets(Sub), s => s.EpgName == "Front" && s.Subnet == "10.20.2.1/24");
+            epgSubnet.Status = "deleted";
+            await client.UpdateEpgSubnet(Sub, epgSubnet);
+            Assert.Empty(await client.ListEpgSubnets(Sub));
 
             // A subnet overlapping the VPC plan's BD is refused, and so is a change of that BD.
             await Assert.ThrowsAnyAsync<Exception>(() => client.UpdateBDSubnet(Sub, new BDSubnet { PlanId = plan, BDName = "Bd1", Subnet = "192.168.100.129/25", SubscriptionId = Sub }));
@@ -116,6 +128,13 @@ namespace Calranex.ACI.Tests
             var consumers = await client.FindSharedServiceConsumers(new SharedService { ContractDn = web.ContractDn, Name = web.Name });
             Assert.True(consumers.Any(c => c.SubscriptionId == Sub), string.Join(";", consumers.Select(c => c.SubscriptionId + "," + c.EpgName + "," + c.Name)));
 
+            // Front offers the tenant's own shared service Api on tcp/443 and tcp/8443; its ACLs are the rules.
+            await client.UpdateSharedServiceContracts(Sub, new ACISharedServiceContractEntry { ContractName = "Api", ToEpgName = "Front", Protocol = "tcp", dFromPort = "443", dToPort = "443" });
+            await client.UpdateRulesSharedServiceContract(Sub, new SharedService { Name = "Api", Rules = new List<ACIContractEntry> { new ACIContractEntry { Protocol = "tcp", dFromPort = "8443", dToPort = "8443" } } });
+            Assert.Equal(new[] { "443", "8443" }, (await client.GetAclsForSharedServices(Sub, "Api")).Select(a => a.dFromPort).OrderBy(p => p));
+            await client.UpdateSharedServiceContracts(Sub, new ACISharedServiceContractEntry { ContractName = "Api", ToEpgName = "Front", Protocol = "tcp", dFromPort = "443", dToPort = "443", Status = "deleted" });
+            Assert.Empty(await client.GetAclsForSharedServices(Sub, "Api"));
+
             // An entry whose EPG the tenant does not have is refused.
             await Assert.ThrowsAnyAsync<Exception>(() => client.UpdateContractEntry(Sub, new ACIContractEntry { Name = "X", FromEpgName = "Front", ToEpgName = "NoSuchEpg", Protocol = "tcp", dFromPort = "22", dToPort = "22" }));
         }
@@ -125,14 +144,34 @@ namespace Calranex.ACI.Tests
         public async Task AnEpgIsConnectedToAndDisconnectedFromTheExternalNetwork()
         {
             site.WaitForEpg("Front");
-            var ext = new EPGExtInfo { Tenant = Sub, App = "default", Epg = "Front", PlanId = ResourceProviderSite.Plan, ServicesMode = "nat" };
+            var ext = new EPGExtInfo { Tenant = Sub, App = "default", Epg = "Front", PlanId = ResourceProviderSite.Plan, ServicesMode = "nat_lb" };
             await client.ConnectEpgToExtNet(Sub, ext);
             Assert.Contains("nodeType=\"NAT\"", site.Apic("GET", "mo/" + Tn + "/ap-default/epg-Front.xml?query-target=children"));
-            Assert.Equal("nat", (await client.GetEpgExtInfo(Sub, ext)).ServicesMode);
+            Assert.Equal("lb_nat", (await client.GetEpgExtInfo(Sub, ext)).ServicesMode);
+            Assert.Equal("no", await client.IsSharedServicesSupported(Sub, ext));
+            Assert.Equal(new[] { "LEAST_CONNECTIONS" }, await client.ListLBMethodsAsync(Sub, Sub, "default", "Front", new EPGExtInfo { PlanId = ResourceProviderSite.Plan, ServicesMode = "lb" }));
+
+            // Port 2222 of the NAT address to ssh, port 80 of the load balancer to 8080 of the EPG's VMs
+            var nat = new EPG_NAT_Rule { Tenant = Sub, App = "default", Epg = "Front", PlanId = ResourceProviderSite.Plan, RuleName = "ssh", Protocol = "tcp", SourcePort = "2222", DestPort = "22" };
+            await client.AddEPGNATRuleAsync(Sub, nat);
+            Assert.Equal("2222>22", string.Join(",", (await client.ListEPGNATRulesAsync(Sub, nat)).Select(r => r.SourcePort + ">" + r.DestPort)));
+            var lb = new LBConfiguration { subscriptionId = Sub, PlanId = ResourceProviderSite.Plan, TenantName = Sub, ApName = "default", EpgName = "Front", Name = "web", Port = "80", SvrPort = "8080", Protocol = "tcp", Method = "LEAST_CONNECTIONS" };
+            await client.AddEPGLBVirtualServerAsync(Sub, lb);
+            Assert.Equal("web:80", string.Join(",", (await client.ListEPGLBVirtualServerAsync(Sub, lb)).Select(v => v.Name + ":" + v.Port)));
+            await client.RemoveEPGLBVirtualServerAsync(Sub, lb);
+            await client.RemoveEPGNATRuleAsync(Sub, nat);
+            Assert.Empty(await client.ListEPGLBVirtualServerAsync(Sub, lb));
+            Assert.Empty(await client.ListEPGNATRulesAsync(Sub, nat));
+
+            // The plan's load balancer (F5-LB1, managed by APIC) serves Front on port 80: its virtual server goes to APIC; the
+            // provider lists only the load-balancer configurations it manages itself.
+            Assert.Empty(await client.GetLBConfigurations(Sub));
+            await client.UpdateLBConfiguration(Sub, lb);
+            Assert.Contains("name=\"80_TCP\"", site.Apic("GET", "class/vnsFolderInst.xml?query-target-filter=eq(vnsFolderInst.key,\"VirtualServer\")"));
 
             // The load balancer and the internal one exclude each other.
             await Assert.ThrowsAnyAsync<Exception>(() => client.ConnectEpgToExtNet(Sub, new EPGExtInfo { Tenant = Sub, App = "default", Epg = "Front", PlanId = ResourceProviderSite.Plan, ServicesMode = "lb_ilb" }));
-            Assert.Equal("nat", (await client.GetEpgExtInfo(Sub, ext)).ServicesMode);
+            Assert.Equal("lb_nat", (await client.GetEpgExtInfo(Sub, ext)).ServicesMode);
 
             await client.DisconnectEpgFromExtNet(Sub, ext);
             Assert.Equal("", (await client.GetEpgExtInfo(Sub, ext)).ServicesMode);

@@ -58,7 +58,9 @@ namespace ApicStandIn
             { "compRsUlPol", "rsulPol" }, { "compRsMgmtPol", "rsmgmtPol" }, { "compRsDef", "rsdef" },
             { "hvsLNode", "sw-{oid}" }, { "hvsExtPol", "extpol-{oid}" },
             { "aaaUser", "user-{name}" }, { "aaaUserCert", "usercert-{name}" }, { "aaaVMMCertificateRule", "vmmcertrule-{name}" },
-            { "vnsParamInst", "param-{name}" },
+            { "vnsParamInst", "param-{name}" }, { "orchsLDevVipCfg", "ldevvipcfg-{nodeType}" }, { "orchsLDevVipAttr", "ldevvipattr-{nodeAttr}" },
+            { "vnsSvcPol", "svcPol-C-{ctrct}-G-{graph}-F-{node}" },
+            { "vnsFolderInst", "FI_C-{ctrctNameOrLbl}-G-{graphNameOrLbl}-F-{nodeNameOrLbl}-N-{key}-{name}" },
         };
 
         readonly SortedDictionary<string, Mo> mos = new SortedDictionary<string, Mo>(StringComparer.Ordinal);

@@ -16,7 +16,8 @@
 //   Every other request needs the APIC-cookie of a login (403 otherwise), or certificate cookies
 //   APIC-Certificate-DN + APIC-Request-Signature naming an aaaUserCert that exists in the tree (the signature is not checked).
 //   GET /api/mo/<dn>.xml, GET /api/class/<class>.xml with query-target=self|children|subtree, target-subtree-class=a,b,
-//        query-target-filter=eq|ne|wcard|and|or|not(...), rsp-subtree=no|children|full, rsp-subtree-class=a,b.
+//        query-target-filter=eq|ne|wcard|and|or|not(...), rsp-subtree=no|children|full, rsp-subtree-class=a,b,
+//        rsp-subtree-include=health.
 //   POST /api/mo/<dn>.xml   merge the posted XML tree (status="deleted" removes) -> <imdata totalCount="0"/>; bad XML -> 400.
 //   DELETE /api/mo/<dn>.xml removes the MO and its subtree.
 using System;
@@ -151,7 +152,17 @@ namespace ApicStandIn
                 List<Mo> found = Tree.Select(dn, cls, req.QueryString["query-target"] ?? "self", ClassList(req.QueryString["target-subtree-class"]), filter);
                 string rspSubtree = req.QueryString["rsp-subtree"] ?? "no";
                 HashSet<string> rspClasses = ClassList(req.QueryString["rsp-subtree-class"]);
-                Reply(ctx, 200, Imdata(found.Select(m => Tree.ToXml(m, rspSubtree, rspClasses)).ToArray()), json);
+                XElement[] items = found.Select(m => Tree.ToXml(m, rspSubtree, rspClasses)).ToArray();
+                if ((req.QueryString["rsp-subtree-include"] ?? "").Split(',').Contains("health"))
+                {
+                    // Each MO's health score as its healthInst child; this fabric raises no faults, so every MO is at 100.
+                    foreach (XElement mo in items.SelectMany(i => i.DescendantsAndSelf()).ToList())
+                    {
+                        mo.Add(new XElement("healthInst", new XAttribute("dn", (string)mo.Attribute("dn") + "/health"),
+                            new XAttribute("cur", "100"), new XAttribute("prev", "100"), new XAttribute("maxSev", "cleared")));
+                    }
+                }
+                Reply(ctx, 200, Imdata(items), json);
             }
             else if (req.HttpMethod == "POST" && dn != null)
             {
