@@ -173,6 +173,15 @@ namespace Calranex.ACI.Tests
             await Assert.ThrowsAnyAsync<Exception>(() => client.ConnectEpgToExtNet(Sub, new EPGExtInfo { Tenant = Sub, App = "default", Epg = "Front", PlanId = ResourceProviderSite.Plan, ServicesMode = "lb_ilb" }));
             Assert.Equal("lb_nat", (await client.GetEpgExtInfo(Sub, ext)).ServicesMode);
 
+            // NAT with the internal load balancer, then in their place the load balancer allowing outbound connections (RNAT)
+            await client.DisconnectEpgFromExtNet(Sub, ext);
+            ext.ServicesMode = "nat_ilb";
+            await client.ConnectEpgToExtNet(Sub, ext);
+            Assert.Equal("ilb_nat", (await client.GetEpgExtInfo(Sub, ext)).ServicesMode);
+            ext.ServicesMode = "lb_rnat";
+            await client.ConnectEpgToExtNet(Sub, ext);
+            Assert.Equal("lb_rnat", (await client.GetEpgExtInfo(Sub, ext)).ServicesMode);
+
             await client.DisconnectEpgFromExtNet(Sub, ext);
             Assert.Equal("", (await client.GetEpgExtInfo(Sub, ext)).ServicesMode);
         }
