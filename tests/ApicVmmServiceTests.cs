@@ -112,7 +112,13 @@ namespace Calranex.ACI.Tests
 
         public string Apic(string method, string path, string body = null)
         {
-            var request = (HttpWebRequest)WebRequest.Create(ApicAddress + "/api/" + path);
+            return Apic(ApicAddress, cookies, method, path, body);
+        }
+
+        /// <summary>A request to the APIC stand-in at address with the login's cookies.</summary>
+        public static string Apic(string apicAddress, CookieContainer cookies, string method, string path, string body = null)
+        {
+            var request = (HttpWebRequest)WebRequest.Create(apicAddress + "/api/" + path);
             request.Method = method;
             request.CookieContainer = cookies;
             if (body != null)

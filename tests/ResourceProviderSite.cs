@@ -180,18 +180,7 @@ namespace Calranex.ACI.Tests
         /// <summary>A request straight to the APIC stand-in (logged in as the admin).</summary>
         public string Apic(string method, string path, string body = null)
         {
-            var request = (HttpWebRequest)WebRequest.Create(ApicAddress + "/api/" + path);
-            request.Method = method;
-            request.CookieContainer = cookies;
-            if (body != null)
-            {
-                byte[] data = Encoding.UTF8.GetBytes(body);
-                using (Stream s = request.GetRequestStream())
-                    s.Write(data, 0, data.Length);
-            }
-            using (WebResponse response = request.GetResponse())
-            using (var reader = new StreamReader(response.GetResponseStream()))
-                return reader.ReadToEnd();
+            return ApicVmmServiceRun.Apic(ApicAddress, cookies, method, path, body);
         }
 
         /// <summary>Waits until the provider's tenant cache (filled by the policy worker every 90 s) holds the subscription's EPG.</summary>

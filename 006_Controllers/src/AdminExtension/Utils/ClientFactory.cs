@@ -3,6 +3,7 @@ using Calranex.ACI.WAP.ApiClient;
 using System;
 using System.Threading;
 using Calranex.ACI.WAP.Contracts;
+using BearerMessageProcessingHandler = Calranex.ACI.WAP.TenantExtension.BearerMessageProcessingHandler;
 
 namespace Calranex.ACI.WAP.AdminExtension
 {
