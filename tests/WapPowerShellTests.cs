@@ -153,9 +153,13 @@ namespace Calranex.ACI.Tests
             string output = run.Ps(WapRun.TenantLogin + objects + "Add-ACIWAPTenantCtx -SubscriptionId $sub -ContextName Vrf2; "
                 + "Add-ACIWAPBD -SubscriptionId $sub -TenantCtx $ctx -BDName Bd2 -BDSubnet 10.40.1.1/24; "
                 + "Set-ACIWAPBDSubnets -SubscriptionId $sub -Subnet ([" + Dc + "BDSubnet]@{ BDName = 'Bd2'; Ctx = 'Vrf2'; Subnet = '10.41.1.1/24'; BdDn = $bd.__PATH }); "
-                + "Get-ACIWAPBDSubnets -SubscriptionId $sub | % { 'subnet ' + $_.BDName + ' ' + $_.Subnet }");
+                + "Get-ACIWAPBDSubnets -SubscriptionId $sub | % { 'subnet ' + $_.BDName + ' ' + $_.Subnet }; "
+                + "Get-ACIWAPBDSubnets -SubscriptionId $sub -TenantBd $bd | % { 'bd subnet ' + $_.Subnet }; Get-ACIWAPTenantCtx -SubscriptionId $sub | % { 'vrf ' + $_.Name }; "
+                + "Get-ACIWAPBDs -SubscriptionId $sub | % { 'bd ' + $_.Name }; Get-ACIWAPBDs -SubscriptionId $sub -TenantCtx $ctx | % { 'vrf bd ' + $_.Name + ' ' + $_.SubnetGatewayList.Count }");
             var lines = output.Split('\n').Select(l => l.Trim()).ToList();
-            Assert.True(new[] { "Tenant context 'Vrf2' added successfully.", "subnet Bd2 10.40.1.1/24", "subnet Bd2 10.41.1.1/24" }.All(lines.Contains), output);
+            Assert.True(new[] { "Tenant context 'Vrf2' added successfully.", "subnet Bd2 10.40.1.1/24", "subnet Bd2 10.41.1.1/24", "bd subnet 10.40.1.1/24", "bd subnet 10.41.1.1/24",
+                "vrf Vrf2", "bd Bd2", "vrf bd Bd2 2" }.All(lines.Contains), output);
+            Assert.Equal(2, lines.Count(l => l.StartsWith("bd subnet ")));
             Assert.Contains("tnFvCtxName=\"Vrf2\"", run.Site.Apic("GET", "mo/" + tn + "/BD-Bd2.xml?rsp-subtree=children"));
 
             output = run.Ps(WapRun.TenantLogin + objects + "Remove-ACIWAPBD -SubscriptionId $sub -TenantBD $bd; Remove-ACIWAPTenantCtx -SubscriptionId $sub -TenantContext $ctx");
@@ -203,14 +207,22 @@ namespace Calranex.ACI.Tests
                 + "@(Get-ACIWAPSvcNATRule -EndpointGroup $web).Count | % { 'nat rules after ' + $_ }; "
                 + "Set-ACIWAPLBConfiguration -SubscriptionId $sub -Config ([" + Dc + "LBConfiguration]@{ Name = 'cfg1'; TenantName = $sub; ApName = 'default'; EpgName = 'Web'; Vip = '10.1.1.20'; Port = '80'; Protocol = 'tcp'; Act = 'add' }); "
                 + "Add-ACIWAPSvcLBVirtualServer -EndpointGroup $web -VirtualServer ([" + Dc + "LBConfiguration]@{ Name = 'vs1'; Vip = '10.1.1.10'; Port = '80'; SvrPort = '8080'; Protocol = 'tcp'; Method = 'RoundRobin'; "
-                + "Dips = [System.Collections.Generic.List[string]]@('10.0.0.5') })");
+                + "Dips = [System.Collections.Generic.List[string]]@('10.0.0.5') }); Get-ACIWAPSvcLBVirtualServer -EndpointGroup $web | % { 'vs ' + $_.Name + ' ' + $_.Port }; "
+                + "'lb configurations ' + @(Get-ACIWAPLBConfiguration -SubscriptionId $sub).Count");
             var lines = output.Split('\n').Select(l => l.Trim()).ToList();
-            Assert.True(new[] { "services lb", "nat rules 1", "nat rules after 0" }.All(lines.Contains), output);
+            // The plan's load balancer is managed by APIC: the provider lists only the configurations it manages itself.
+            Assert.True(new[] { "services lb", "nat rules 1", "nat rules after 0", "vs vs1 80", "lb configurations 0" }.All(lines.Contains), output);
             Assert.DoesNotContain("rror", output);
             string web = run.Site.Apic("GET", "mo/uni/tn-" + ResourceProviderSite.Subscription + "/ap-default/epg-Web.xml?rsp-subtree=full");
             Assert.Contains("nodeType=\"LB\"", web);
             Assert.Contains("value=\"10.1.1.10\"", web);
             Assert.Contains("graphNameOrLbl=\"F5-LB1\"", run.Site.Apic("GET", "mo/uni/tn-" + ResourceProviderSite.Subscription + ".xml?query-target=children"));
+
+            output = run.Ps(WapRun.TenantLogin + "$web = Get-ACIWAPEndpointGroups -SubscriptionId $sub | ? Name -eq Web; "
+                + "Remove-ACIWAPSvcLBVirtualServer -EndpointGroup $web -VirtualServer ([" + Dc + "LBConfiguration]@{ Name = 'vs1'; Vip = '10.1.1.10'; Port = '80'; Protocol = 'tcp' }); "
+                + "'vs after ' + @(Get-ACIWAPSvcLBVirtualServer -EndpointGroup $web).Count");
+            Assert.Equal("vs after 0", output);
+            Assert.DoesNotContain("value=\"10.1.1.10\"", run.Site.Apic("GET", "mo/uni/tn-" + ResourceProviderSite.Subscription + "/ap-default/epg-Web.xml?rsp-subtree=full"));
         }
 
         [Fact]

@@ -193,7 +193,7 @@ namespace Calranex.ACI.WAP.Api.Controllers
         public List<BDSubnet> ListAllBDSubnets(String subscriptionId, String planId)
         {
             Logger.Writeline("<=== ListAllBDSubnets ===>");
-            return ListBDSubnetsV2(subscriptionId, planId);
+            return ListBDSubnetsV2(subscriptionId, planId, null);
         }
 
         [HttpGet]
@@ -273,7 +273,7 @@ namespace Calranex.ACI.WAP.Api.Controllers
         }
 
         [HttpPost]
-        public List<BDSubnet> ListBDSubnetsV2(String subscriptionId, String planId, BD TenantBd = null)
+        public List<BDSubnet> ListBDSubnetsV2(String subscriptionId, String planId, BD TenantBd)
         {
             Logger.Writeline(String.Format("<=== ListBDSubnets ===>"));
             String tenantName = PoliciesController.GetApicTenantName(subscriptionId);
