@@ -1033,9 +1033,23 @@ namespace Calranex.ACI.Apic.RestClient
             ServiceUpdate(mo, add, "vnsLBRNatReq");
         }
 
+        /// <summary>
+        /// With add, each EPG of the tree asks the APIC for a public IP (an orchsSvcsIp without address) from the services
+        /// resource pool posted with it; else the public IPs named in the tree are deleted.
+        /// </summary>
         public static void PublicIPUpdate<T>(T mo, bool add)
         {
-            ServiceUpdate(mo, add, "orchsSvcsIp");
+            if (!add)
+            {
+                ServiceUpdate(mo, add, "orchsSvcsIp");
+                return;
+            }
+            XElement tree = XElement.Parse(Serialize(mo));
+            foreach (XElement epg in tree.Descendants("fvAEPg"))
+            {
+                epg.Add(new XElement("orchsSvcsIp"));
+            }
+            Post(DnOf(mo) ?? "uni", tree.ToString(SaveOptions.DisableFormatting));
         }
 
         /// <summary>Removes every service request (external network, NAT, load balancer, public IP) of the tenants posted.</summary>

@@ -94,7 +94,7 @@ namespace Calranex.ACI.Tests
             Client.UpdateAdminSettingsAsync(new AdminSettings { EndpointAddress = SiteAddress, Username = User, Password = Password, ApicAddresses = ApicAddress }).Wait();
 
             // The WAP admin's VPC plan, and the tenant's subscription to it (WAP's notification: the provider adds the APIC tenant).
-            Client.UpdateACIPlan(new ACIPlan { ID = Plan, VmmDomain = Cloud, IsVpcEnabled = true, maxEPGAllowed = 10, maxBDAllowed = 10, maxCtxAllowed = 10, L4L7ServicesPool = "uni/tn-common/svcs-Pool1",
+            Client.UpdateACIPlan(new ACIPlan { ID = Plan, VmmDomain = Cloud, IsVpcEnabled = true, maxEPGAllowed = 10, maxBDAllowed = 10, maxCtxAllowed = 10, maxPublicIPAllowed = 1, L4L7ServicesPool = "uni/tn-common/svcs-Pool1",
                 LbDeviceID = "uni/tn-common/lDevVip-F5-LB1", LbVipRange = "10.50.0.10-10.50.0.20",
                 SharedServices = new List<SharedService> { new SharedService { ContractDn = "uni/tn-common/brc-WebSvc", Description = "web" } } }).Wait();
             var quota = new ServiceQuotaSetting { Key = "aciPlanData", Value = "{\"ID\":\"" + Plan + "\",\"VmmDomain\":\"" + Cloud + "\",\"MapApicTenant\":false}" };

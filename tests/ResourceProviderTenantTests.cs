@@ -141,6 +141,31 @@ namespace Calranex.ACI.Tests
     
 
         [Fact]
+        public async Task APublicIpOfTheServicesPoolIsGrantedListedAndRevoked()
+        {
+            string plan = ResourceProviderSite.Plan, vrfDn = Tn + "/ctx-PubVrf", urlVrf = vrfDn.Replace('/', ' ');
+            await client.AddTenantCtx(Sub, new Ctx { Name = "PubVrf", PlanId = plan, SubscriptionId = Sub });
+            await client.AddBD(Sub, new BD { Name = "PubBd", PlanId = plan, SubscriptionId = Sub, Ctx = "PubVrf", __PATH = vrfDn,
+                SubnetGatewayList = new List<BDSubnet> { new BDSubnet { BDName = "PubBd", Subnet = "10.40.1.1/24", SubscriptionId = Sub } } });
+            await client.AddEndPointGroup(Sub, Epg("Pub", "PubBd", "10.40.1.1/24"));
+            var ext = new EPGExtInfo { Tenant = Sub, App = "default", Epg = "Pub", PlanId = plan };
+
+            await client.GrantPublicIPAddressAsync(Sub, urlVrf, ext);
+            PublicIPAddress ip = Assert.Single(await client.ListPublicIPAddressesAsync(Sub, urlVrf));
+            Assert.Equal("203.0.113.10", ip.IPAddress);
+            Assert.Equal("PubVrf", ip.VRF);
+
+            // The plan allows one public IP per tenant.
+            await Assert.ThrowsAnyAsync<Exception>(() => client.GrantPublicIPAddressAsync(Sub, urlVrf, ext));
+            Assert.Single(await client.ListPublicIPAddressesAsync(Sub, urlVrf));
+
+            ip.EpgInfo = ext;
+            await client.RevokePublicIPAddressAsync(Sub, urlVrf, ip);
+            Assert.Empty(await client.ListPublicIPAddressesAsync(Sub, urlVrf));
+            Assert.DoesNotContain("203.0.113.10", site.Apic("GET", "class/orchsSvcsIp.xml"));
+        }
+
+        [Fact]
         public async Task AnEpgIsConnectedToAndDisconnectedFromTheExternalNetwork()
         {
             site.WaitForEpg("Front");

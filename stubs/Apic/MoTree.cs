@@ -2,7 +2,8 @@
 // POSTed XML trees are merged into it (attributes by DN, children by rn, status="deleted" removes the MO
 // and its subtree); queries select MOs by DN or class with the APIC query options the project's ApicClient sends.
 // Like the APIC, it keeps one vmmEpPD per EPG attached (fvRsDomAtt) to a VMM domain, its VLAN taken from the
-// domain's VLAN pool (vmmDomP/infraRsVlanNs -> fvnsVlanInstP/fvnsEncapBlk).
+// domain's VLAN pool (vmmDomP/infraRsVlanNs -> fvnsVlanInstP/fvnsEncapBlk), and gives an EPG asking for a public IP
+// an address of the services resource pool.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -61,6 +62,12 @@ namespace ApicStandIn
             { "vnsParamInst", "param-{name}" }, { "orchsLDevVipCfg", "ldevvipcfg-{nodeType}" }, { "orchsLDevVipAttr", "ldevvipattr-{nodeAttr}" },
             { "vnsSvcPol", "svcPol-C-{ctrct}-G-{graph}-F-{node}" },
             { "vnsFolderInst", "FI_C-{ctrctNameOrLbl}-G-{graphNameOrLbl}-F-{nodeNameOrLbl}-N-{key}-{name}" },
+        };
+
+        // Like the APIC, an MO reports the properties of its class that were never set, as empty values.
+        static readonly Dictionary<string, string[]> EmptyProperties = new Dictionary<string, string[]>
+        {
+            { "fvCepNetCfgPol", new[] { "startIp", "endIp", "dnsServers", "winsServers", "dnsSuffix", "dnsSearchSuffix" } },
         };
 
         readonly SortedDictionary<string, Mo> mos = new SortedDictionary<string, Mo>(StringComparer.Ordinal);
@@ -125,7 +132,57 @@ namespace ApicStandIn
                 Merge(el, dn);
             }
             ResolveRelations();
+            AllocatePublicIps(root);
             DeriveEpPDs();
+        }
+
+        // The APIC's own work on a public IP request (an orchsSvcsIp without address under an EPG): the first free address of
+        // the services resource pool posted with it (its fvnsUcastAddrBlk ranges) is kept under the EPG's VRF as
+        // <ctx>/orchsConfig-orchconfig/orchsSvcsIp-<ap>_<epg>_<address>, and the request is dropped.
+        void AllocatePublicIps(XElement root)
+        {
+            foreach (Mo request in mos.Values.Where(m => m.Class == "orchsSvcsIp" && m.Get("address") == "").ToList())
+            {
+                string epgDn = ParentDn(request.Dn);
+                mos.Remove(request.Dn);
+                if (!Exists(epgDn, "fvAEPg"))
+                {
+                    continue;
+                }
+                Mo rsBd = Children(epgDn).FirstOrDefault(m => m.Class == "fvRsBd");
+                Mo rsCtx = rsBd == null ? null : Children(rsBd.Get("tDn")).FirstOrDefault(m => m.Class == "fvRsCtx");
+                XElement pool = root.DescendantsAndSelf("orchsSvcRsrcPool").FirstOrDefault();
+                if (rsCtx == null || pool == null)
+                {
+                    throw new InvalidOperationException("no VRF or services resource pool for a public IP of " + epgDn);
+                }
+                var used = new HashSet<string>(mos.Values.Where(m => m.Class == "orchsSvcsIp").Select(m => m.Get("address")));
+                string address = mos.Values.Where(m => m.Class == "fvnsUcastAddrBlk" && m.Dn.StartsWith(Attr(pool, "dn") + "/"))
+                    .SelectMany(b => Addresses(b.Get("from"), b.Get("to"))).FirstOrDefault(a => !used.Contains(a));
+                if (address == null)
+                {
+                    throw new InvalidOperationException("no free public IP address in " + Attr(pool, "dn"));
+                }
+                string[] rns = epgDn.Split('/');
+                string configDn = rsCtx.Get("tDn") + "/orchsConfig-orchconfig", name = rns[2].Substring(3) + "_" + rns[3].Substring(4) + "_" + address;
+                mos[configDn] = new Mo { Class = "orchsConfig", Dn = configDn, Attrs = { { "name", "orchconfig" } } };
+                mos[configDn + "/orchsSvcsIp-" + name] = new Mo { Class = "orchsSvcsIp", Dn = configDn + "/orchsSvcsIp-" + name, Attrs = { { "name", name }, { "address", address } } };
+            }
+        }
+
+        static IEnumerable<string> Addresses(string from, string to)
+        {
+            uint first = ToUInt(from), last = ToUInt(to);
+            for (uint a = first; a <= last && a != 0; a++)
+            {
+                yield return String.Join(".", BitConverter.GetBytes(a).Reverse());
+            }
+        }
+
+        static uint ToUInt(string ip)
+        {
+            System.Net.IPAddress parsed;
+            return System.Net.IPAddress.TryParse(ip, out parsed) ? BitConverter.ToUInt32(parsed.GetAddressBytes().Reverse().ToArray(), 0) : 0;
         }
 
         // Like the APIC, a relation that names its target (fvRsBd tnFvBDName ...) gets the target's DN: in its own tenant, else in common.
@@ -168,6 +225,14 @@ namespace ApicStandIn
                 mos[dn] = mo;
             }
             mo.Class = el.Name.LocalName;
+            string[] empty;
+            if (EmptyProperties.TryGetValue(mo.Class, out empty))
+            {
+                foreach (string name in empty.Where(n => !mo.Attrs.ContainsKey(n)))
+                {
+                    mo.Attrs[name] = "";
+                }
+            }
             foreach (XAttribute a in el.Attributes())
             {
                 string name = a.Name.LocalName;
