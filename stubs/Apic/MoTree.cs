@@ -73,6 +73,24 @@ namespace ApicStandIn
         readonly SortedDictionary<string, Mo> mos = new SortedDictionary<string, Mo>(StringComparer.Ordinal);
         readonly HashSet<string> derivedEpPDs = new HashSet<string>();
 
+        // The stand-ins' HTTP listener on 127.0.0.1 (port 0: a free one), announced on stdout when ready.
+        public static System.Net.HttpListener Listen(int port)
+        {
+            if (port == 0)
+            {
+                var probe = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+                probe.Start();
+                port = ((System.Net.IPEndPoint)probe.LocalEndpoint).Port;
+                probe.Stop();
+            }
+            string prefix = "http://127.0.0.1:" + port + "/";
+            var listener = new System.Net.HttpListener();
+            listener.Prefixes.Add(prefix);
+            listener.Start();
+            Console.WriteLine("listening on " + prefix);
+            return listener;
+        }
+
         public bool Exists(string dn, string cls)
         {
             Mo mo;
