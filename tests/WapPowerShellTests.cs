@@ -223,6 +223,19 @@ namespace Calranex.ACI.Tests
                 + "'vs after ' + @(Get-ACIWAPSvcLBVirtualServer -EndpointGroup $web).Count");
             Assert.Equal("vs after 0", output);
             Assert.DoesNotContain("value=\"10.1.1.10\"", run.Site.Apic("GET", "mo/uni/tn-" + ResourceProviderSite.Subscription + "/ap-default/epg-Web.xml?rsp-subtree=full"));
+
+            // A public IP of the services pool for an EPG in a VRF of the tenant's own
+            string pub = "$pub = [" + Dc + "EndPointGroup]@{ SubscriptionId = $sub; TenantName = $sub; ApName = 'default'; Name = 'Pub' }; ";
+            output = run.Ps(WapRun.TenantLogin + pub + "Add-ACIWAPTenantCtx -SubscriptionId $sub -ContextName PubVrf; "
+                + "Add-ACIWAPBD -SubscriptionId $sub -TenantCtx ([" + Dc + "Ctx]@{ Name = 'PubVrf'; __PATH = \"uni/tn-$sub/ctx-PubVrf\" }) -BDName PubBd -BDSubnet 10.42.1.1/24; "
+                + "Add-ACIWAPEndpointGroup -Epg ([" + Dc + "EndPointGroup]@{ SubscriptionId = $sub; Name = 'Pub'; BDName = 'PubBd'; Subnet = '10.42.1.1/24' }); "
+                + "Grant-ACIWAPSvcPublicIPAddress -EndpointGroup $pub; Get-ACIWAPSvcPublicIPAddress -EndpointGroup $pub | % { 'public ip ' + $_.IPAddress + ' ' + $_.VRF }");
+            Assert.EndsWith("\npublic ip 203.0.113.10 PubVrf", output);
+            Assert.Contains("203.0.113.10", run.Site.Apic("GET", "class/orchsSvcsIp.xml"));
+            output = run.Ps(WapRun.TenantLogin + pub + "Get-ACIWAPSvcPublicIPAddress -EndpointGroup $pub | % { Revoke-ACIWAPSvcPublicIPAddress -EndpointGroup $pub -PublicIP $_ }; "
+                + "'public ips after ' + @(Get-ACIWAPSvcPublicIPAddress -EndpointGroup $pub).Count");
+            Assert.Equal("public ips after 0", output);
+            Assert.DoesNotContain("203.0.113.10", run.Site.Apic("GET", "class/orchsSvcsIp.xml"));
         }
 
         [Fact]
