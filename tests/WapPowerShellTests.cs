@@ -258,10 +258,13 @@ namespace Calranex.ACI.Tests
                 + "Get-ACIWAPVlanNamespace | % { 'vlan ' + $_.Name + ' ' + $_.Start + ' ' + $_.End }; "
                 + "Set-ACIWAPHAConfiguration -HAConfig ([Calranex.ACI.WAP.ApiClient.DataContracts.HAConfiguration]@{ ScvmmAddresses = '" + ResourceProviderSite.Stamp + "' }); "
                 + "'ha ' + (Get-ACIWAPHAConfiguration).ScvmmAddresses; Get-ACIWAPOpflexInfo | % { 'host ' + $_.HostName + ' ' + $_.VtepIpAddress }; "
-                + "Get-ACIWAPAllEndpointGroups | % { 'epg ' + $_.TenantName + '/' + $_.Name }");
+                + "Get-ACIWAPAllEndpointGroups | % { 'epg ' + $_.TenantName + '/' + $_.Name }; "
+                + "Set-ACIWAPOpflexOperation -Operation ([Calranex.ACI.WAP.ApiClient.DataContracts.OpflexOperation]@{ HostName = 'hv01.calranex.local'; Operation = 'Uninstall' }) 2>&1 | % { 'opflex ' + $_ }");
             var lines = output.Split('\n').Select(l => l.Trim()).ToList();
             Assert.True(new[] { "plan Silver 3", "plans 0", "pool uni/tn-common/svcs-Pool1", "object uni/tn-common/lDevVip-F5-LB1", "vlan VL_scvmmDom1 vlan-300 vlan-310",
                 "ha " + ResourceProviderSite.Stamp, "host hv01.calranex.local 127.0.0.11", "epg Tenant1/Web" }.All(lines.Contains), output);
+            // The provider uninstalls the host's opflex agent through WMI, which Mono lacks: its own error comes back through WAP.
+            Assert.Contains("opflex One or more errors occurred. (The method or operation is not implemented.)", lines);
             Assert.Contains("from=\"vlan-300\"", run.Site.Apic("GET", "mo/uni/infra/vlanns-[VL_scvmmDom1]-dynamic.xml?query-target=children"));
             Assert.Contains("PUT /services/ACI/UpdateACIPlan -> 204", run.WapLog());
         }
