@@ -211,13 +211,19 @@ namespace ApicStandIn
             { "fvRsConsIf", new[] { "tnVzCPIfName", "cif-" } }, { "l3extRsEctx", new[] { "tnFvCtxName", "ctx-" } },
         };
 
+        // A BD posted without its VRF relation gets one naming none, which the APIC resolves to common's "default".
         void ResolveRelations()
         {
+            foreach (Mo bd in mos.Values.Where(m => m.Class == "fvBD" && !mos.ContainsKey(m.Dn + "/rsctx")).ToList())
+            {
+                mos[bd.Dn + "/rsctx"] = new Mo { Class = "fvRsCtx", Dn = bd.Dn + "/rsctx", Attrs = { { "tnFvCtxName", "" } } };
+            }
             foreach (Mo rs in mos.Values.Where(m => NamedRelations.ContainsKey(m.Class)))
             {
                 string[] naming = NamedRelations[rs.Class];
-                string own = string.Join("/", rs.Dn.Split('/').Take(2)) + "/" + naming[1] + rs.Get(naming[0]);
-                rs.Attrs["tDn"] = mos.ContainsKey(own) ? own : "uni/tn-common/" + naming[1] + rs.Get(naming[0]);
+                string name = rs.Get(naming[0]) == "" ? "default" : rs.Get(naming[0]);
+                string own = string.Join("/", rs.Dn.Split('/').Take(2)) + "/" + naming[1] + name;
+                rs.Attrs["tDn"] = mos.ContainsKey(own) ? own : "uni/tn-common/" + naming[1] + name;
             }
         }
 
