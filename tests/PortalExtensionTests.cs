@@ -83,8 +83,10 @@ namespace Calranex.ACI.Tests
             // The admin's settings page: first where the resource provider is (registers it in WAP), then its APIC.
             Admin("UpdateAdminSettings", new { EndpointAddress = RpAddress, Username = RpUser, Password = RpPassword, adminSettingsFlags = 1 });
             Admin("UpdateAdminSettings", new { EndpointAddress = RpAddress, Username = ApicUser, Password = ApicPassword, ApicAddresses = ApicAddress, adminSettingsFlags = 2 });
-            // The plan of tenant1's subscription, made a VPC plan (WAP notified the provider of the subscription when it was registered).
-            Admin("ACIPlanUpdate", new ACIPlan { ID = Plan, VmmDomain = ResourceProviderSite.Cloud, IsVpcEnabled = true, maxEPGAllowed = 5, maxBDAllowed = 5, maxCtxAllowed = 5, L4L7ServicesPool = "Pool1" });
+            // The plan of tenant1's subscription, made a VPC plan (WAP notified the provider of the subscription when it was registered),
+            // with the services pool and the load balancer (and its management address) the admin page offers.
+            Admin("ACIPlanUpdate", new ACIPlan { ID = Plan, VmmDomain = ResourceProviderSite.Cloud, IsVpcEnabled = true, maxEPGAllowed = 5, maxBDAllowed = 5, maxCtxAllowed = 5,
+                L4L7ServicesPool = "uni/tn-common/svcs-Pool1", LbDeviceID = "uni/tn-common/lDevVip-F5-LB1", LbMgmtIp = "127.0.0.41", LbVipRange = "10.50.0.10-10.50.0.20" });
         }
 
         /// <summary>Mono's TLS fails with a key one of whose numbers is a byte shorter than its size (its top byte zero in the
@@ -272,7 +274,6 @@ namespace Calranex.ACI.Tests
             JToken filters = run.Admin("GetContractFilters", new { Contractdn = "uni/tn-common/brc-WebSvc" })["data"];
             Assert.Equal("WebSvc tcp 80-80", (string)filters["Name"] + " " + (string)filters["Protocol"] + " " + (string)filters["dFromPort"] + "-" + (string)filters["dToPort"]);
             Assert.Empty(Data(run.Admin("ACIGetConsumersForSharedService", new { subscriptionId = PortalRun.Sub1, srvcName = "WebSvc" })));
-            Assert.Empty(Data(run.Admin("GetSharedServiceProviders", new { })));
             run.Admin("ACIUpdateTenantSharedServices", new[] { new ACITenantPlan { SubscriptionId = PortalRun.Sub1, PlanId = PortalRun.Plan } });
         }
 
@@ -283,6 +284,7 @@ namespace Calranex.ACI.Tests
         {
             run.Tenant("AddTenantCtx", new { subscriptionId = Sub, vrf = new Ctx { Name = "Vrf1", SubscriptionId = Sub } });
             Assert.Contains("fvCtx", run.Provider.Apic("GET", "mo/" + Tn + "/ctx-Vrf1.xml"));
+            Assert.Contains(Data(run.Tenant("ListTenantCtxes", new { subscriptionIds = new[] { Sub } })), c => (string)c["Name"] == "Vrf1" && (string)c["Health"] == "100");
             run.Tenant("DeleteTenantCtx", new { subscriptionId = Sub, ctx = new Ctx { Name = "Vrf1", SubscriptionId = Sub, __PATH = Tn + "/ctx-Vrf1" } });
             Assert.DoesNotContain("ctx-Vrf1", run.Provider.Apic("GET", "mo/" + Tn + ".xml?query-target=children"));
         }
@@ -291,11 +293,14 @@ namespace Calranex.ACI.Tests
         public void TenantBridgeDomainsAndSubnetsAreAddedListedAndRemoved()
         {
             run.Tenant("AddTenantCtx", new { subscriptionId = Sub, vrf = new Ctx { Name = "Vrf2", SubscriptionId = Sub } });
-            run.Tenant("AddBD", new { subscriptionId = Sub, bd = new BD { Name = "Bd1", SubscriptionId = Sub, Ctx = "Vrf2", __PATH = Tn + "/ctx-Vrf2" } });
+            run.Tenant("AddBD", new { subscriptionId = Sub, bd = new BD { Name = "Bd1", SubscriptionId = Sub, Ctx = "Vrf2", __PATH = Tn + "/ctx-Vrf2",
+                SubnetGatewayList = new List<BDSubnet> { new BDSubnet { BDName = "Bd1", Subnet = "10.20.1.1/24", SubscriptionId = Sub } } } });
             Assert.Contains("tnFvCtxName=\"Vrf2\"", run.Provider.Apic("GET", "mo/" + Tn + "/BD-Bd1.xml?rsp-subtree=children"));
-            run.Tenant("UpdateBDSubnet", new { subscriptionId = Sub, subnet = new BDSubnet { BDName = "Bd1", Subnet = "10.20.1.1/24", SubscriptionId = Sub, BdDn = Tn + "/BD-Bd1" } });
+            run.Tenant("UpdateBDSubnet", new { subscriptionId = Sub, subnet = new BDSubnet { BDName = "Bd1", Subnet = "10.20.3.1/24", SubscriptionId = Sub, BdDn = Tn + "/BD-Bd1", Ctx = "Vrf2" } });
             Assert.Contains(Data(run.Tenant("ListBDSubnets", new { subscriptionIds = new[] { Sub }, BDDN = "", target = "" })),
-                s => (string)s["BDName"] == "Bd1" && (string)s["Subnet"] == "10.20.1.1/24");
+                s => (string)s["BDName"] == "Bd1" && (string)s["Subnet"] == "10.20.3.1/24");
+            Assert.Contains(Data(run.Tenant("ListBDs", new { subscriptionIds = new[] { Sub }, VRFDN = Tn + "/ctx-Vrf2" })), b => (string)b["Name"] == "Bd1" && ((JArray)b["SubnetGatewayList"]).Count == 2);
+            Assert.Contains(Data(run.Tenant("ListAllBDs", new { subscriptionIds = new[] { Sub } })), b => (string)b["Name"] == "Bd1");
             run.Tenant("RemoveBD", new { subscriptionId = Sub, BD = new BD { Name = "Bd1", SubscriptionId = Sub, __PATH = Tn + "/BD-Bd1" } });
             run.Tenant("DeleteTenantCtx", new { subscriptionId = Sub, ctx = new Ctx { Name = "Vrf2", SubscriptionId = Sub, __PATH = Tn + "/ctx-Vrf2" } });
             Assert.DoesNotContain("BD-Bd1", run.Provider.Apic("GET", "mo/" + Tn + ".xml?query-target=children"));
@@ -333,22 +338,45 @@ namespace Calranex.ACI.Tests
                 s => (string)s["Type"] == "Consumer" && (string)s["Name"] == "WebSvc" && (string)s["EpgName"] == "Shop");
             foreach (string action in new[] { "UpdateConsumersForSharedServices", "GetAcisByCotractList", "FindACLsForSharedServices" })
                 Assert.NotNull(Data(run.Tenant(action, new { subscriptionId = Sub, svcDn = "uni/tn-common/brc-WebSvc" })));
+
+            // Db offers the tenant's own shared service Api on tcp/443, and its rules add tcp/8443.
+            run.Tenant("ACISharedServiceContractEntry", new { subscriptionId = Sub, filter = new ACISharedServiceContractEntry { ContractName = "Api", ToEpgName = "Db", Protocol = "tcp", dFromPort = "443", dToPort = "443" } });
+            Assert.Contains("brc-Api", run.Provider.Apic("GET", "mo/" + Tn + ".xml?query-target=children"));
+            JArray providers = Data(run.Admin("GetSharedServiceProviders", new { }));
+            Assert.True(providers.Any(o => (string)o["Dn"] == Tn + "/brc-Api") && !providers.Any(o => ((string)o["Dn"]).Contains("WebSvc")), providers.ToString(Formatting.None));
+            run.Tenant("UpdateSharedServiceRules", new { subscriptionId = Sub, service = new SharedService { Name = "Api", Rules = new List<ACIContractEntry> { new ACIContractEntry { Protocol = "tcp", dFromPort = "8443", dToPort = "8443" } } } });
+            Assert.Equal(new[] { "443", "8443" }, Data(run.Tenant("FindACLsForSharedServices", new { subscriptionId = Sub, svcDn = Tn + "/brc-Api" })).Select(a => (string)a["dFromPort"]).OrderBy(p => p));
         }
 
         [Fact]
         public void TenantNatRulesLoadBalancersAndPublicAddresses()
         {
             run.Tenant("CreateEndPointGroup", new { subscriptionId = Sub, endPointGroupToCreate = new { SubscriptionId = Sub, Name = "Api" } });
+            Assert.True(ApicVmmServiceRun.Until(() => Data(run.Tenant("ListEndPointGroups", new { subscriptionIds = new[] { Sub } })).Any(e => (string)e["Name"] == "Api"), 150));
+            var epg = new EPGExtInfo { Tenant = Sub, App = "default", Epg = "Api", ServicesMode = "nat_lb" };
+            run.Tenant("ConnectEPGToExtNet", new { subscriptionId = Sub, epgExtInfo = epg });
+            Assert.Contains("nodeType=\"NAT\"", run.Provider.Apic("GET", "mo/" + Tn + "/ap-default/epg-Api.xml?query-target=children"));
+            Assert.Equal("lb_nat", (string)run.Tenant("GetEPGExtNetInfo", new { subscriptionId = Sub, epgExtInfo = epg })["ServicesMode"]);
+            Assert.Equal("LEAST_CONNECTIONS", (string)Data(run.Tenant("ListLBMethods", new { subscriptionId = Sub, tenant = Sub, app = "default", epg = "Api", epgExtInfo = new EPGExtInfo { ServicesMode = "lb" } })).Single());
             var rule = new EPG_NAT_Rule { Tenant = Sub, App = "default", Epg = "Api", RuleName = "ssh", Protocol = "tcp", SourcePort = "2222", DestPort = "22" };
             run.Tenant("AddEPGNATRule", new { subscriptionId = Sub, natRule = rule });
             Assert.Contains(Data(run.Tenant("ListEPGNATRules", new { subscriptionId = Sub, natRule = new EPG_NAT_Rule { Tenant = Sub, App = "default", Epg = "Api" } })), r => (string)r["Epg"] == "Api");
             run.Tenant("RemoveEPGNATRule", new { subscriptionId = Sub, natRule = rule });
             Assert.Empty(Data(run.Tenant("ListEPGNATRules", new { subscriptionId = Sub, natRule = new EPG_NAT_Rule { Tenant = Sub, App = "default", Epg = "Api" } })));
 
-            var epg = new EPGExtInfo { Tenant = Sub, App = "default", Epg = "Api" };
-            Assert.Equal("Api", (string)run.Tenant("GetEPGExtNetInfo", new { subscriptionId = Sub, epgExtInfo = epg })["Epg"]);
-            var server = new LBConfiguration { TenantName = Sub, ApName = "default", EpgName = "Api" };
+            var server = new LBConfiguration { subscriptionId = Sub, TenantName = Sub, ApName = "default", EpgName = "Api", Name = "web", Port = "80", SvrPort = "8080", Protocol = "tcp", Method = "LEAST_CONNECTIONS" };
             Assert.Equal(PortalRun.Plan, (string)run.Tenant("AddEPGLBVirtualServer", new { subscriptionId = Sub, LBVirtSvr = server })["PlanId"]);
+            foreach (string action in new[] { "ListLBVirtualServer", "ListEPGLBVirtualServers" })
+                Assert.Equal("web:80", string.Join(",", Data(run.Tenant(action, new { subscriptionId = Sub, LBVirtSvr = server })).Select(v => (string)v["Name"] + ":" + (string)v["Port"])));
+            run.Tenant("RemoveEPGLBVirtualServer", new { subscriptionId = Sub, LBVirtSvr = server });
+            Assert.Empty(Data(run.Tenant("ListLBVirtualServer", new { subscriptionId = Sub, LBVirtSvr = server })));
+
+            // The plan's load balancer (F5-LB1, managed by APIC) serves Api on port 80; the provider lists only those it manages itself.
+            run.Tenant("UpdateLBConfig", new { subscriptionId = Sub, lbConfig = server });
+            Assert.Contains("name=\"80_TCP\"", run.Provider.Apic("GET", "class/vnsFolderInst.xml?query-target-filter=eq(vnsFolderInst.key,\"VirtualServer\")"));
+            Assert.Empty(Data(run.Tenant("ListLBConfiguration", new { subscriptionIds = new[] { Sub } })));
+            run.Tenant("DisconnectEPGFromExtNet", new { subscriptionId = Sub, epgExtInfo = epg });
+            Assert.Equal("", (string)run.Tenant("GetEPGExtNetInfo", new { subscriptionId = Sub, epgExtInfo = epg })["ServicesMode"]);
             Assert.Empty(Data(run.Tenant("ListPublicIPAddresses", new { subscriptionId = Sub, vrfDn = Tn + "/ctx-vpcDefault" })));
         }
 
@@ -356,7 +384,7 @@ namespace Calranex.ACI.Tests
         public void TenantPlanIsTheSubscriptionsVpcPlan()
         {
             JToken plan = Data(run.Tenant("FindTenantPlan", new { subscriptionIds = new[] { Sub } })).Single();
-            Assert.Equal(PortalRun.Plan + " True 5 Pool1", (string)plan["PlanId"] + " " + (bool)plan["IsVpcEnabled"] + " " + (int)plan["maxEPGAllowed"] + " " + (string)plan["L4L7ServicesPool"]);
+            Assert.Equal(PortalRun.Plan + " True 5 uni/tn-common/svcs-Pool1", (string)plan["PlanId"] + " " + (bool)plan["IsVpcEnabled"] + " " + (int)plan["maxEPGAllowed"] + " " + (string)plan["L4L7ServicesPool"]);
         }
 
         [Fact]
