@@ -85,7 +85,7 @@ namespace Calranex.ACI.Tests
             Admin("UpdateAdminSettings", new { EndpointAddress = RpAddress, Username = ApicUser, Password = ApicPassword, ApicAddresses = ApicAddress, adminSettingsFlags = 2 });
             // The plan of tenant1's subscription, made a VPC plan (WAP notified the provider of the subscription when it was registered),
             // with the services pool and the load balancer (and its management address) the admin page offers.
-            Admin("ACIPlanUpdate", new ACIPlan { ID = Plan, VmmDomain = ResourceProviderSite.Cloud, IsVpcEnabled = true, maxEPGAllowed = 5, maxBDAllowed = 5, maxCtxAllowed = 5,
+            Admin("ACIPlanUpdate", new ACIPlan { ID = Plan, VmmDomain = ResourceProviderSite.Cloud, IsVpcEnabled = true, maxEPGAllowed = 5, maxBDAllowed = 5, maxCtxAllowed = 5, maxPublicIPAllowed = 1,
                 L4L7ServicesPool = "uni/tn-common/svcs-Pool1", LbDeviceID = "uni/tn-common/lDevVip-F5-LB1", LbMgmtIp = "127.0.0.41", LbVipRange = "10.50.0.10-10.50.0.20" });
         }
 
@@ -377,7 +377,19 @@ namespace Calranex.ACI.Tests
             Assert.Empty(Data(run.Tenant("ListLBConfiguration", new { subscriptionIds = new[] { Sub } })));
             run.Tenant("DisconnectEPGFromExtNet", new { subscriptionId = Sub, epgExtInfo = epg });
             Assert.Equal("", (string)run.Tenant("GetEPGExtNetInfo", new { subscriptionId = Sub, epgExtInfo = epg })["ServicesMode"]);
-            Assert.Empty(Data(run.Tenant("ListPublicIPAddresses", new { subscriptionId = Sub, vrfDn = Tn + "/ctx-vpcDefault" })));
+
+            // A public IP of the services pool for an EPG of the tenant's own VRF
+            string vrfDn = Tn + "/ctx-PubVrf";
+            run.Tenant("AddTenantCtx", new { subscriptionId = Sub, vrf = new Ctx { Name = "PubVrf", SubscriptionId = Sub } });
+            run.Tenant("AddBD", new { subscriptionId = Sub, bd = new BD { Name = "PubBd", SubscriptionId = Sub, Ctx = "PubVrf", __PATH = vrfDn,
+                SubnetGatewayList = new List<BDSubnet> { new BDSubnet { BDName = "PubBd", Subnet = "10.40.1.1/24", SubscriptionId = Sub } } } });
+            run.Tenant("CreateEndPointGroup", new { subscriptionId = Sub, endPointGroupToCreate = new { SubscriptionId = Sub, Name = "Pub", Subnet = "PubBd", EpgSubnet = "10.40.1.1/24" } });
+            var pub = new EPGExtInfo { Tenant = Sub, App = "default", Epg = "Pub" };
+            run.Tenant("GrantPublicIPAddress", new { subscriptionId = Sub, vrfDn, epgExtInfo = pub });
+            JToken ip = Data(run.Tenant("ListPublicIPAddresses", new { subscriptionId = Sub, vrfDn })).Single();
+            Assert.Equal("203.0.113.10 PubVrf", (string)ip["IPAddress"] + " " + (string)ip["VRF"]);
+            run.Tenant("RevokePublicIPAddress", new { subscriptionId = Sub, vrfDn, epgExtInfo = pub, ipAddress = ip });
+            Assert.Empty(Data(run.Tenant("ListPublicIPAddresses", new { subscriptionId = Sub, vrfDn })));
         }
 
         [Fact]
