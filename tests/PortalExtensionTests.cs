@@ -299,6 +299,7 @@ namespace Calranex.ACI.Tests
             run.Tenant("UpdateBDSubnet", new { subscriptionId = Sub, subnet = new BDSubnet { BDName = "Bd1", Subnet = "10.20.3.1/24", SubscriptionId = Sub, BdDn = Tn + "/BD-Bd1", Ctx = "Vrf2" } });
             Assert.Contains(Data(run.Tenant("ListBDSubnets", new { subscriptionIds = new[] { Sub }, BDDN = "", target = "" })),
                 s => (string)s["BDName"] == "Bd1" && (string)s["Subnet"] == "10.20.3.1/24");
+            Assert.Equal(2, Data(run.Tenant("ListBDSubnets", new { subscriptionIds = new[] { Sub }, BDDN = Tn + "/BD-Bd1", target = "" })).Count);
             Assert.Contains(Data(run.Tenant("ListBDs", new { subscriptionIds = new[] { Sub }, VRFDN = Tn + "/ctx-Vrf2" })), b => (string)b["Name"] == "Bd1" && ((JArray)b["SubnetGatewayList"]).Count == 2);
             Assert.Contains(Data(run.Tenant("ListAllBDs", new { subscriptionIds = new[] { Sub } })), b => (string)b["Name"] == "Bd1");
             run.Tenant("RemoveBD", new { subscriptionId = Sub, BD = new BD { Name = "Bd1", SubscriptionId = Sub, __PATH = Tn + "/BD-Bd1" } });
