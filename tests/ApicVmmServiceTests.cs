@@ -23,7 +23,8 @@ namespace Calranex.ACI.Tests
         readonly string dir = Path.Combine(Path.GetTempPath(), "apicvmm-" + Guid.NewGuid().ToString("N"));
         readonly CookieContainer cookies = new CookieContainer();
         readonly List<string> apicLog = new List<string>();
-        Process apic, service;
+        readonly List<Process> apic = new List<Process>();
+        Process service;
         public string ApicAddress, Store;
 
         public ApicVmmServiceRun()
@@ -48,12 +49,7 @@ namespace Calranex.ACI.Tests
             Store = Path.Combine(dir, "store.xml");
             File.Copy(Path.Combine(Root, "stubs/VirtualMachineManager/seed.xml"), Store);
 
-            apic = Start("mono", Path.Combine(Root, "stubs/Apic/bin/Debug/Apic.exe") + " 0 " + User + " " + Password + " " + Path.Combine(Root, "stubs/Apic/seed.xml"), null);
-            apic.OutputDataReceived += (s, e) => { if (e.Data != null) lock (apicLog) apicLog.Add(e.Data); };
-            apic.BeginOutputReadLine();
-            apic.BeginErrorReadLine();
-            Assert.True(Until(() => ApicLog("listening on ") > 0, 30), "APIC stand-in did not start");
-            lock (apicLog) ApicAddress = apicLog.First(l => l.StartsWith("listening on ")).Substring(13).TrimEnd('/');
+            ApicAddress = StartStandIn(new ProcessStartInfo("mono", Path.Combine(Root, "stubs/Apic/bin/Debug/Apic.exe") + " 0 " + User + " " + Password + " " + Path.Combine(Root, "stubs/Apic/seed.xml")), apic, apicLog, 30);
             Apic("POST", "aaaLogin.xml", "<aaaUser name='" + User + "' pwd='" + Password + "'/>");
             // This SCVMM as the domain's controller.
             Apic("POST", "mo/uni/vmmp-Microsoft/dom-scvmmDom1/ctrlr-scvmm01.xml", "<vmmCtrlrP name='scvmm01' hostOrIp='" + fqdn + "'/>");
@@ -156,6 +152,23 @@ namespace Calranex.ACI.Tests
             return XDocument.Load(Store).Descendants("VMNetwork").Where(n => (string)n.Element("Name") == name).Select(n => (string)n.Element("ID")).FirstOrDefault();
         }
 
+        /// <summary>Starts a stand-in that prints "listening on &lt;url&gt;" when ready, its output lines kept in log; its url.</summary>
+        public static string StartStandIn(ProcessStartInfo psi, List<Process> started, List<string> log, int seconds = 60)
+        {
+            psi.UseShellExecute = false;
+            psi.RedirectStandardOutput = psi.RedirectStandardError = true;
+            Process p = Process.Start(psi);
+            started.Add(p);
+            DataReceivedEventHandler keep = (s, e) => { if (e.Data != null) lock (log) log.Add(e.Data); };
+            p.OutputDataReceived += keep;
+            p.ErrorDataReceived += keep;
+            p.BeginOutputReadLine();
+            p.BeginErrorReadLine();
+            Func<string> listening = () => { lock (log) return log.FirstOrDefault(l => l.StartsWith("listening on ")); };
+            Assert.True(Until(() => listening() != null, seconds), psi.FileName + " " + psi.Arguments + " did not start");
+            return listening().Substring(13).TrimEnd('/');
+        }
+
         public static bool Until(Func<bool> done, int seconds = 180)
         {
             for (DateTime end = DateTime.Now.AddSeconds(seconds); DateTime.Now < end; Thread.Sleep(1000))
@@ -166,7 +179,7 @@ namespace Calranex.ACI.Tests
 
         public void Dispose()
         {
-            foreach (Process p in new[] { service, apic }.Where(p => p != null && !p.HasExited))
+            foreach (Process p in apic.Concat(new[] { service }).Where(p => p != null && !p.HasExited))
                 p.Kill();
             try { Directory.Delete(dir, true); } catch (Exception) { }
         }

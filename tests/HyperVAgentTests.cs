@@ -26,7 +26,7 @@ namespace Calranex.ACI.Tests
         static readonly Type ServiceType = typeof(PortInfo).Assembly.GetType("Calranex.ACI.Opflex.HyperV.Agent.Service");
         readonly string dir = Path.Combine(Path.GetTempPath(), "hvagent-" + Guid.NewGuid().ToString("N"));
         readonly object service;
-        Process leaf;
+        readonly List<Process> leaf = new List<Process>();
         public readonly string Store, LeafAddress, HealthUrl, Fqdn = VleafClientManager.GetFQDN();
 
         // The poll loop's state (StartWMIPolling's locals).
@@ -38,13 +38,7 @@ namespace Calranex.ACI.Tests
         {
             Directory.CreateDirectory(dir);
             Store = Path.Combine(dir, "hyperv.xml");
-            var lines = new List<string>();
-            var psi = new ProcessStartInfo("mono", Path.Combine(ApicVmmServiceRun.Root, "stubs/VLeaf/bin/Debug/VLeaf.exe") + " 0") { UseShellExecute = false, RedirectStandardOutput = true };
-            leaf = Process.Start(psi);
-            leaf.OutputDataReceived += (s, e) => { if (e.Data != null) lock (lines) lines.Add(e.Data); };
-            leaf.BeginOutputReadLine();
-            Assert.True(ApicVmmServiceRun.Until(() => { lock (lines) return lines.Any(l => l.StartsWith("listening on ")); }, 30), "leaf stand-in did not start");
-            lock (lines) LeafAddress = lines.First(l => l.StartsWith("listening on ")).Substring(13).TrimEnd('/');
+            LeafAddress = ApicVmmServiceRun.StartStandIn(new ProcessStartInfo("mono", Path.Combine(ApicVmmServiceRun.Root, "stubs/VLeaf/bin/Debug/VLeaf.exe") + " 0"), leaf, new List<string>(), 30);
             HealthUrl = "http://127.0.0.1:" + FreePort() + "/Vleaf/Health";
 
             Environment.SetEnvironmentVariable("CALRANEX_HYPERV_STORE", Store);
@@ -189,8 +183,8 @@ namespace Calranex.ACI.Tests
 
         public void Dispose()
         {
-            if (leaf != null && !leaf.HasExited)
-                leaf.Kill();
+            foreach (Process p in leaf.Where(p => !p.HasExited))
+                p.Kill();
             Directory.Delete(dir, true);
         }
     }

@@ -106,22 +106,7 @@ namespace Calranex.ACI.Tests
         /// <summary>Starts a stand-in and waits for its "listening on <address>" line.</summary>
         string Start(string file, string args, Dictionary<string, string> env)
         {
-            Process p = Process.Start(Info(file, args, env));
-            processes.Add(p);
-            string address = null;
-            var ready = new System.Threading.ManualResetEventSlim();
-            p.OutputDataReceived += (s, e) =>
-            {
-                if (e.Data != null && e.Data.StartsWith("listening on ") && address == null)
-                {
-                    address = e.Data.Substring(13).TrimEnd('/');
-                    ready.Set();
-                }
-            };
-            p.BeginOutputReadLine();
-            p.BeginErrorReadLine();
-            Assert.True(ready.Wait(TimeSpan.FromSeconds(60)), file + " " + args + " did not start");
-            return address;
+            return ApicVmmServiceRun.StartStandIn(Info(file, args, env), processes, new List<string>());
         }
 
         static void Run(string file, string args, Dictionary<string, string> env)

@@ -107,36 +107,10 @@ namespace Calranex.ACI.Tests
         /// <summary>A stand-in program started with mono; its address from the "listening on" line it prints.</summary>
         string Start(Dictionary<string, string> env, string exe, params string[] args)
         {
-            var psi = new ProcessStartInfo("mono", "\"" + exe + "\" " + string.Join(" ", args.Select(a => "\"" + a + "\"")))
-            {
-                UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true
-            };
+            var psi = new ProcessStartInfo("mono", "\"" + exe + "\" " + string.Join(" ", args.Select(a => "\"" + a + "\"")));
             foreach (var kv in env ?? new Dictionary<string, string>())
                 psi.EnvironmentVariables[kv.Key] = kv.Value;
-            Process p = Process.Start(psi);
-            processes.Add(p);
-            var listening = new TaskCompletionSourceLine();
-            p.OutputDataReceived += (s, e) => { if (e.Data != null && e.Data.StartsWith("listening on ")) listening.Set(e.Data.Substring(13).TrimEnd('/')); };
-            p.BeginOutputReadLine();
-            p.BeginErrorReadLine();
-            return listening.Wait(60) ?? throw new InvalidOperationException(exe + " did not start");
-        }
-
-        class TaskCompletionSourceLine
-        {
-            readonly ManualResetEventSlim set = new ManualResetEventSlim();
-            string value;
-
-            public void Set(string line)
-            {
-                value = line;
-                set.Set();
-            }
-
-            public string Wait(int seconds)
-            {
-                return set.Wait(TimeSpan.FromSeconds(seconds)) ? value : null;
-            }
+            return ApicVmmServiceRun.StartStandIn(psi, processes, new List<string>());
         }
 
         /// <summary>An ACIClient whose requests go as WAP forwards them: services/ACI/x to the provider's admin/x,

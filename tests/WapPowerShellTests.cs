@@ -41,7 +41,7 @@ namespace Calranex.ACI.Tests
                         new XAttribute("value", "{\"ID\":\"" + ResourceProviderSite.Plan + "\",\"VmmDomain\":\"" + ResourceProviderSite.Cloud + "\",\"MapApicTenant\":false}")))),
                     new XElement("subscription", new XAttribute("id", ResourceProviderSite.Subscription), new XAttribute("name", "tenant"), new XAttribute("plan", ResourceProviderSite.Plan), new XAttribute("owner", ResourceProviderSite.Account)),
                     new XElement("subscription", new XAttribute("id", OtherSubscription), new XAttribute("name", "other"), new XAttribute("plan", "Bronze"), new XAttribute("owner", "other@calranex.local"))).Save(seed);
-                Wap = Start("dotnet", Path.Combine(ApicVmmServiceRun.Root, "stubs/Wap/bin/Debug/Wap.dll") + " 0 " + seed + " " + Certificate + " ACI " + Site.SiteAddress + " aciAdmin aciAdmin", wapLog);
+                Wap = ApicVmmServiceRun.StartStandIn(new ProcessStartInfo("dotnet", Path.Combine(ApicVmmServiceRun.Root, "stubs/Wap/bin/Debug/Wap.dll") + " 0 " + seed + " " + Certificate + " ACI " + Site.SiteAddress + " aciAdmin aciAdmin"), processes, wapLog);
                 // Two networks of the tenant for the contract and services jobs (the provider lists them once its policy worker has run).
                 foreach (string name in new[] { "Web", "Db" })
                     Site.Client.AddEndPointGroup(ResourceProviderSite.Subscription, new EndPointGroup { Name = name, SubscriptionId = ResourceProviderSite.Subscription,
@@ -52,20 +52,6 @@ namespace Calranex.ACI.Tests
                 Dispose();
                 throw;
             }
-        }
-
-        /// <summary>Starts a stand-in that prints "listening on &lt;url&gt;" when ready; its url.</summary>
-        string Start(string file, string args, List<string> log)
-        {
-            var psi = new ProcessStartInfo(file, args) { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true };
-            Process p = Process.Start(psi);
-            processes.Add(p);
-            p.OutputDataReceived += (s, e) => { if (e.Data != null) lock (log) log.Add(e.Data); };
-            p.ErrorDataReceived += (s, e) => { if (e.Data != null) lock (log) log.Add(e.Data); };
-            p.BeginOutputReadLine();
-            p.BeginErrorReadLine();
-            Assert.True(ApicVmmServiceRun.Until(() => { lock (log) return log.Any(l => l.StartsWith("listening on ")); }, 60), file + " " + args + " did not start");
-            lock (log) return log.First(l => l.StartsWith("listening on ")).Substring(13).TrimEnd('/');
         }
 
         /// <summary>A script run in a new pwsh with the 003 module imported and $wap set; its output and errors.</summary>
