@@ -84,7 +84,19 @@ namespace Calranex.ACI.Tests
             var env = new Dictionary<string, string> { { "CALRANEX_SCVMM_STORE", Store }, { "PSModulePath", Path.Combine(Root, "stubs/VirtualMachineManager/bin") } };
             string module = Path.Combine(Root, "013_src/bin/Debug/Calranex.ACI.SCVMM.PowerShell.psd1");
             script = "$PSStyle.OutputRendering = 'PlainText'; $ProgressPreference = 'SilentlyContinue'; Import-Module '" + module + "'; " + script;
-            using (Process p = Start(Pwsh, "-NoProfile -NonInteractive -EncodedCommand " + Convert.ToBase64String(Encoding.Unicode.GetBytes(script)), env))
+            return RunPwsh(script, env);
+        }
+
+        /// <summary>A script run in a new pwsh with these environment variables (and working folder); its output and errors.</summary>
+        public static string RunPwsh(string script, Dictionary<string, string> env, string workingDirectory = "")
+        {
+            var psi = new ProcessStartInfo(Pwsh, "-NoProfile -NonInteractive -EncodedCommand " + Convert.ToBase64String(Encoding.Unicode.GetBytes(script)))
+            {
+                UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true, WorkingDirectory = workingDirectory
+            };
+            foreach (var kv in env)
+                psi.EnvironmentVariables[kv.Key] = kv.Value;
+            using (Process p = Process.Start(psi))
             {
                 Task<string> err = p.StandardError.ReadToEndAsync();
                 string output = p.StandardOutput.ReadToEnd() + err.Result;

@@ -7,7 +7,6 @@ using System.Net;
 using System.Reflection;
 using System.Text;
 using System.Threading;
-using System.Threading.Tasks;
 using System.Xml.Linq;
 using Calranex.ACI.Opflex.HyperV.Agent;
 using Calranex.ACI.vLeaf.Contracts;
@@ -153,17 +152,10 @@ namespace Calranex.ACI.Tests
         /// <summary>A script run in pwsh with the Hyper-V stand-in module, on this host.</summary>
         public string HyperV(string script)
         {
-            var psi = new ProcessStartInfo(ApicVmmServiceRun.Pwsh, "-NoProfile -NonInteractive -EncodedCommand " + Convert.ToBase64String(Encoding.Unicode.GetBytes(script)))
-            { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true };
-            psi.EnvironmentVariables["PSModulePath"] = Path.Combine(ApicVmmServiceRun.Root, "stubs/HyperV/bin");
-            psi.EnvironmentVariables["CALRANEX_HYPERV_STORE"] = Store;
-            using (Process p = Process.Start(psi))
+            return ApicVmmServiceRun.RunPwsh(script, new Dictionary<string, string>
             {
-                Task<string> err = p.StandardError.ReadToEndAsync();
-                string output = p.StandardOutput.ReadToEnd() + err.Result;
-                p.WaitForExit();
-                return output.Trim();
-            }
+                { "PSModulePath", Path.Combine(ApicVmmServiceRun.Root, "stubs/HyperV/bin") }, { "CALRANEX_HYPERV_STORE", Store }
+            });
         }
 
         /// <summary>A VM on the APIC switch in a VM network (the port profile SCVMM sets); its MAC.</summary>

@@ -1,9 +1,7 @@
 using System;
-using System.Diagnostics;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Text;
-using System.Threading.Tasks;
 using Calranex.ACI.SCVMM.Contracts;
 using Calranex.ACI.WAP.Api;
 using Xunit;
@@ -37,17 +35,8 @@ namespace Calranex.ACI.Tests
         // A script run in pwsh with the SCVMM stand-in's modules on the module path, on the fixture's store; output and errors.
         static string Ps(string script)
         {
-            var psi = new ProcessStartInfo(Environment.GetEnvironmentVariable("CALRANEX_PWSH"),
-                "-NoProfile -NonInteractive -EncodedCommand " + Convert.ToBase64String(Encoding.Unicode.GetBytes("$PSStyle.OutputRendering = 'PlainText'; " + Setup + script)))
-            { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true };
-            psi.EnvironmentVariables["PSModulePath"] = Path.Combine(Root, "stubs/VirtualMachineManager/bin");
-            using (Process p = Process.Start(psi))
-            {
-                Task<string> err = p.StandardError.ReadToEndAsync();
-                string output = p.StandardOutput.ReadToEnd() + err.Result;
-                p.WaitForExit();
-                return output.Trim();
-            }
+            return ApicVmmServiceRun.RunPwsh("$PSStyle.OutputRendering = 'PlainText'; " + Setup + script,
+                new Dictionary<string, string> { { "PSModulePath", Path.Combine(Root, "stubs/VirtualMachineManager/bin") } });
         }
 
         static string Add(string name, string connection)

@@ -166,20 +166,10 @@ namespace Calranex.ACI.Tests
         /// <summary>A script in pwsh with the SCVMM stand-in's module, on this site's SCVMM (as the Apic VMM Service changes it).</summary>
         public string Scvmm(string script)
         {
-            var psi = new ProcessStartInfo(ApicVmmServiceRun.Pwsh, "-NoProfile -NonInteractive -EncodedCommand " +
-                Convert.ToBase64String(Encoding.Unicode.GetBytes("Import-Module virtualmachinemanager; " + script)))
+            return ApicVmmServiceRun.RunPwsh("Import-Module virtualmachinemanager; " + script, new Dictionary<string, string>
             {
-                UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true
-            };
-            psi.EnvironmentVariables["CALRANEX_SCVMM_STORE"] = Store;
-            psi.EnvironmentVariables["PSModulePath"] = Path.Combine(ApicVmmServiceRun.Root, "stubs/VirtualMachineManager/bin");
-            using (Process p = Process.Start(psi))
-            {
-                var err = p.StandardError.ReadToEndAsync();
-                string output = p.StandardOutput.ReadToEnd() + err.Result;
-                p.WaitForExit();
-                return output.Trim();
-            }
+                { "CALRANEX_SCVMM_STORE", Store }, { "PSModulePath", Path.Combine(ApicVmmServiceRun.Root, "stubs/VirtualMachineManager/bin") }
+            });
         }
 
         /// <summary>The provider's log so far.</summary>

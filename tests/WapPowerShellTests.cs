@@ -4,8 +4,6 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Security.Cryptography.X509Certificates;
-using System.Text;
-using System.Threading.Tasks;
 using System.Xml.Linq;
 using Calranex.ACI.WAP.ApiClient.DataContracts;
 using Xunit;
@@ -59,20 +57,8 @@ namespace Calranex.ACI.Tests
         {
             string module = Path.Combine(ApicVmmServiceRun.Root, "003_ACIWapPsCmdlets/bin/Debug/Calranex.ACI.WAP.Powershell.psd1");
             script = "$PSStyle.OutputRendering = 'PlainText'; $ProgressPreference = 'SilentlyContinue'; Import-Module '" + module + "'; $wap = '" + Wap + "'; " + script;
-            var psi = new ProcessStartInfo(ApicVmmServiceRun.Pwsh, "-NoProfile -NonInteractive -EncodedCommand " + Convert.ToBase64String(Encoding.Unicode.GetBytes(script)))
-            {
-                UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true, WorkingDirectory = dir
-            };
-            psi.EnvironmentVariables["SSL_CERT_FILE"] = Certificate;
-            // pwsh's startup cache of its own: pwsh processes of other runs writing the shared one at once can leave it unreadable.
-            psi.EnvironmentVariables["XDG_CACHE_HOME"] = dir;
-            using (Process p = Process.Start(psi))
-            {
-                Task<string> err = p.StandardError.ReadToEndAsync();
-                string output = p.StandardOutput.ReadToEnd() + err.Result;
-                p.WaitForExit();
-                return output.Trim();
-            }
+            // pwsh's startup cache of its own (XDG_CACHE_HOME): pwsh processes of other runs writing the shared one at once can leave it unreadable.
+            return ApicVmmServiceRun.RunPwsh(script, new Dictionary<string, string> { { "SSL_CERT_FILE", Certificate }, { "XDG_CACHE_HOME", dir } }, dir);
         }
 
         public string WapLog()
