@@ -159,6 +159,7 @@ namespace ApicStandIn
         // <ctx>/orchsConfig-orchconfig/orchsSvcsIp-<ap>_<epg>_<address>, and the request is dropped.
         void AllocatePublicIps(XElement root)
         {
+            XElement pool = root.DescendantsAndSelf("orchsSvcRsrcPool").FirstOrDefault();
             foreach (Mo request in mos.Values.Where(m => m.Class == "orchsSvcsIp" && m.Get("address") == "").ToList())
             {
                 string epgDn = ParentDn(request.Dn);
@@ -169,7 +170,6 @@ namespace ApicStandIn
                 }
                 Mo rsBd = Children(epgDn).FirstOrDefault(m => m.Class == "fvRsBd");
                 Mo rsCtx = rsBd == null ? null : Children(rsBd.Get("tDn")).FirstOrDefault(m => m.Class == "fvRsCtx");
-                XElement pool = root.DescendantsAndSelf("orchsSvcRsrcPool").FirstOrDefault();
                 if (rsCtx == null || pool == null)
                 {
                     throw new InvalidOperationException("no VRF or services resource pool for a public IP of " + epgDn);
