@@ -988,7 +988,7 @@ namespace Calranex.ACI.Apic.RestClient
 
         public static imdata GetLBVirtualServerByName(string tenant, string ap, string epg, string name)
         {
-            return Query(MoPath(EpgDn(tenant, ap, epg), Children("vnsLBVSvrReq"), Filter(Eq("vnsLBVSvrReq", "name", name))));
+            return Query(MoPath(EpgDn(tenant, ap, epg), Children("vnsLBVSvrReq"), Filter(Eq("vnsLBVSvrReq", "lbName", name))));
         }
 
         #endregion

@@ -83,6 +83,11 @@ namespace Calranex.ACI.Tests
             // The plan's default objects are not the tenant's to change.
             await Assert.ThrowsAnyAsync<Exception>(() => client.AddTenantCtx(Sub, new Ctx { Name = "vpcDefault", PlanId = plan, SubscriptionId = Sub }));
 
+            // A VRF that a BD still uses is not deleted.
+            var inUse = await Assert.ThrowsAnyAsync<Exception>(() => client.DeleteTenantCtx(Sub, vrf));
+            Assert.Contains("Bd1", inUse.Message);
+            Assert.Contains("fvCtx", site.Apic("GET", "mo/" + vrf.__PATH + ".xml"));
+
             await client.RemoveBD(Sub, new BD { Name = "Bd1", PlanId = plan, SubscriptionId = Sub, __PATH = Tn + "/BD-Bd1" });
             await client.DeleteTenantCtx(Sub, vrf);
             Assert.DoesNotContain("Vrf1", site.Apic("GET", "mo/" + Tn + ".xml?query-target=children"));
@@ -141,7 +146,7 @@ namespace Calranex.ACI.Tests
     
 
         [Fact]
-        public async Task APublicIpOfTheServicesPoolIsGrantedListedAndRevoked()
+        public async Task AnEpgInAVrfOfTheTenantsOwnHasNatRulesLbVirtualServersAndAPublicIp()
         {
             string plan = ResourceProviderSite.Plan, vrfDn = Tn + "/ctx-PubVrf", urlVrf = vrfDn.Replace('/', ' ');
             await client.AddTenantCtx(Sub, new Ctx { Name = "PubVrf", PlanId = plan, SubscriptionId = Sub });
@@ -163,6 +168,23 @@ namespace Calranex.ACI.Tests
             await client.RevokePublicIPAddressAsync(Sub, urlVrf, ip);
             Assert.Empty(await client.ListPublicIPAddressesAsync(Sub, urlVrf));
             Assert.DoesNotContain("203.0.113.10", site.Apic("GET", "class/orchsSvcsIp.xml"));
+
+            // Its NAT rules and LB virtual servers are requests on the EPG, one each, removed by name.
+            var ssh = new EPG_NAT_Rule { Tenant = Sub, App = "default", Epg = "Pub", PlanId = plan, RuleName = "ssh", Protocol = "tcp", SourcePort = "2222", DestIP = "10.40.1.10", DestPort = "22" };
+            var rdp = new EPG_NAT_Rule { Tenant = Sub, App = "default", Epg = "Pub", PlanId = plan, RuleName = "rdp", Protocol = "tcp", SourcePort = "3390", DestIP = "10.40.1.11", DestPort = "3389" };
+            await client.AddEPGNATRuleAsync(Sub, ssh);
+            await client.AddEPGNATRuleAsync(Sub, rdp);
+            Assert.Equal("rdp 3390>3389,ssh 2222>22", string.Join(",", (await client.ListEPGNATRulesAsync(Sub, ssh)).Select(r => r.RuleName + " " + r.SourcePort + ">" + r.DestPort).OrderBy(r => r)));
+            await client.RemoveEPGNATRuleAsync(Sub, ssh);
+            Assert.Equal("rdp", Assert.Single(await client.ListEPGNATRulesAsync(Sub, rdp)).RuleName);
+
+            var http = new LBConfiguration { subscriptionId = Sub, PlanId = plan, TenantName = Sub, ApName = "default", EpgName = "Pub", Name = "http", Vip = "203.0.113.11", Port = "80", Protocol = "tcp", Method = "LEAST_CONNECTIONS" };
+            var https = new LBConfiguration { subscriptionId = Sub, PlanId = plan, TenantName = Sub, ApName = "default", EpgName = "Pub", Name = "https", Vip = "203.0.113.11", Port = "443", Protocol = "tcp", Method = "LEAST_CONNECTIONS" };
+            await client.AddEPGLBVirtualServerAsync(Sub, http);
+            await client.AddEPGLBVirtualServerAsync(Sub, https);
+            await client.RemoveEPGLBVirtualServerAsync(Sub, https);
+            Assert.Equal("http:80", string.Join(",", (await client.ListEPGLBVirtualServerAsync(Sub, http)).Select(v => v.Name + ":" + v.Port)));
+            Assert.DoesNotContain("default_Pub_https", site.Apic("GET", "mo/" + Tn + "/ap-default/epg-Pub.xml?query-target=children"));
         }
 
         [Fact]

@@ -60,7 +60,7 @@ namespace ApicStandIn
             { "hvsLNode", "sw-{oid}" }, { "hvsExtPol", "extpol-{oid}" },
             { "aaaUser", "user-{name}" }, { "aaaUserCert", "usercert-{name}" }, { "aaaVMMCertificateRule", "vmmcertrule-{name}" },
             { "vnsParamInst", "param-{name}" }, { "orchsLDevVipCfg", "ldevvipcfg-{nodeType}" }, { "orchsLDevVipAttr", "ldevvipattr-{nodeAttr}" },
-            { "vnsSvcPol", "svcPol-C-{ctrct}-G-{graph}-F-{node}" },
+            { "vnsSvcPol", "svcPol-C-{ctrct}-G-{graph}-F-{node}" }, { "vnsNATPATReq", "natpatreq-{natRule}" }, { "vnsLBVSvrReq", "lbvsvrreq-{lbName}" },
             { "vnsFolderInst", "FI_C-{ctrctNameOrLbl}-G-{graphNameOrLbl}-F-{nodeNameOrLbl}-N-{key}-{name}" },
         };
 
@@ -203,7 +203,8 @@ namespace ApicStandIn
             return System.Net.IPAddress.TryParse(ip, out parsed) ? BitConverter.ToUInt32(parsed.GetAddressBytes().Reverse().ToArray(), 0) : 0;
         }
 
-        // Like the APIC, a relation that names its target (fvRsBd tnFvBDName ...) gets the target's DN: in its own tenant, else in common.
+        // Like the APIC, a relation that names its target (fvRsBd tnFvBDName ...) gets the target's DN: in its own tenant, else in common;
+        // its state is "formed" while the target exists, else "missing-target".
         static readonly Dictionary<string, string[]> NamedRelations = new Dictionary<string, string[]>
         {
             { "fvRsBd", new[] { "tnFvBDName", "BD-" } }, { "fvRsCtx", new[] { "tnFvCtxName", "ctx-" } },
@@ -224,6 +225,7 @@ namespace ApicStandIn
                 string name = rs.Get(naming[0]) == "" ? "default" : rs.Get(naming[0]);
                 string own = string.Join("/", rs.Dn.Split('/').Take(2)) + "/" + naming[1] + name;
                 rs.Attrs["tDn"] = mos.ContainsKey(own) ? own : "uni/tn-common/" + naming[1] + name;
+                rs.Attrs["state"] = mos.ContainsKey(rs.Attrs["tDn"]) ? "formed" : "missing-target";
             }
         }
 
@@ -276,6 +278,7 @@ namespace ApicStandIn
         public void DeleteMo(string dn)
         {
             Delete(dn);
+            ResolveRelations();
             DeriveEpPDs();
         }
 
