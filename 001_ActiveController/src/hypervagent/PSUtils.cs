@@ -620,7 +620,7 @@ namespace Calranex.ACI.Opflex.HyperV.Agent
         public void EnableSwitchExtension(string switchName)
         {   
             //https://social.technet.microsoft.com/Forums/ie/en-US/5e266cd5-246b-447b-9d53-fe13aff3d1e9/trying-to-enable-the-vm-switch-extension?forum=winserverhyperv
-            String cmd = "Get-VMSwitchExtension -VMSwitchName '" + CodeGeneration.EscapeSingleQuotedStringContent(switchName ?? String.Empty) + "' | Where-Object {$_.ID -eq '5BF5F809-67E3-403D-9A90-D924E1927213' -and $_.Enabled -eq $false } | % {Enable-VMSwitchExtension $_ }";
+            String cmd = "Get-VMSwitchExtension -VMSwitchName '" + CodeGeneration.EscapeSingleQuotedStringContent(switchName ?? String.Empty) + "' | Where-Object {$_.ID -eq 'b21fc3b3-f6b1-4dba-be2b-a2df747a7293' -and $_.Enabled -eq $false } | % {Enable-VMSwitchExtension $_ }";
             
             Collection<PSObject> result = RunCmd(cmd);
             if(result.Count > 0) {
