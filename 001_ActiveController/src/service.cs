@@ -472,9 +472,12 @@ namespace Calranex.ACI.Opflex.HyperV.Agent
                             knownPort.Value.Vlan, port.Vlan, knownPort.Value.PvlanMode, port.PvlanMode,
                                     knownPort.Value.SecondaryVlanId, port.SecondaryVlanId);
 
-                        knownPort.Value.Vlan = port.Vlan;
-                        knownPort.Value.PvlanMode = port.PvlanMode;
-                        knownPort.Value.SecondaryVlanId = port.SecondaryVlanId;
+                        if (knownPort.Value.Vlan == port.Vlan)
+                        {
+                            knownPort.Value.Vlan = port.Vlan;
+                            knownPort.Value.PvlanMode = port.PvlanMode;
+                            knownPort.Value.SecondaryVlanId = port.SecondaryVlanId;
+                        }
                     }
 
                     if (knownPort.Value.VmNetworkName != port.VmNetworkName || knownPort.Value.VmName != port.VmName)
