@@ -1682,7 +1682,8 @@ namespace Calranex.ACI.WAP.Api
             CommandParameter networkSvcName = new CommandParameter("Name", NetworkServiceName);
             getSvcCommand.Parameters.Add(vmmServer);
             getSvcCommand.Parameters.Add(networkSvcName);
-            NetworkService networkSvc = this.GetSingleObj(psHelper.ExecutePScommand(getSvcCommand)).BaseObject as NetworkService;
+            PSObject networkSvcObj = this.GetSingleObj(psHelper.ExecutePScommand(getSvcCommand));
+            NetworkService networkSvc = (networkSvcObj == null) ? null : networkSvcObj.BaseObject as NetworkService;
             
             if (networkSvc != null) 
             {
@@ -2578,9 +2579,9 @@ namespace Calranex.ACI.WAP.Api
 
                 getCmd = getCmd + "Set-SCUserRole " + GetSCVMMArg() + " -UserRole $role -AddMember " + AppendQuotes(user) + "\n";
                 getCmd = getCmd + "Set-SCVMNetwork " + GetSCVMMArg() + " $vmNetwork -UserRole $role";
-            }
 
-            psHelper.ExecutePScommand(getCmd, false);
+                psHelper.ExecutePScommand(getCmd, false);
+            }
         }
 
         private void AddNvgreSubnet(SCVMMVmNetworkConfig vmNet)
@@ -2804,7 +2805,7 @@ namespace Calranex.ACI.WAP.Api
             }
             else
             {
-                getCmd = getCmd + "New-SCStaticIPAddressPool -LogicalNetworkDefinition $logicalNetworkDefinition " + GetSCVMMArg() + " -Name " + AppendQuotes(ipPoolName) + " -DefaultGateway $allGateways -DNSServer $allDnsServer -WINSServer $allWinsServers -DNSSearchSuffix $allDnsSuffixes " + comand;
+                getCmd = getCmd + GetSCVMMArg() + " -Name " + AppendQuotes(ipPoolName) + " -DefaultGateway $allGateways -DNSServer $allDnsServer -WINSServer $allWinsServers -DNSSearchSuffix $allDnsSuffixes " + comand;
             }
 
             psHelper.ExecutePScommand(getCmd, false);
@@ -3126,7 +3127,7 @@ namespace Calranex.ACI.WAP.Api
             string getCmd = string.Empty;
             foreach (LogicalNetworkDefinition lnd in list)
             {
-                getCmd = getCmd + "$logicalNetwork = Get-SCLogicalNetwork " + GetSCVMMArg() + "-Name " + AppendQuotes(logicalNetwork) + "\n";
+                getCmd = "$logicalNetwork = Get-SCLogicalNetwork " + GetSCVMMArg() + "-Name " + AppendQuotes(logicalNetwork) + "\n";
                 getCmd = getCmd + "$logicalNetworkDefinition = Get-SCLogicalNetworkDefinition  " + GetSCVMMArg() + " -Name " + AppendQuotes(lnd.Name) + " -LogicalNetwork $logicalNetwork \n";
                 getCmd = getCmd + "Remove-SCLogicalNetworkDefinition " + GetSCVMMArg() + " -LogicalNetworkDefinition $logicalNetworkDefinition";
                 psHelper.ExecutePScommand(getCmd, false);
@@ -3329,11 +3330,11 @@ namespace Calranex.ACI.WAP.Api
                             {
                                 if ($clId)
                                 {
-                                    $cl = Get-SCCloud -ID '$clId';
+                                    $cl = Get-SCCloud -ID $clId;
                                 }
                                 else
                                 {
-                                    $cl = Get-SCCloud -Name '$clName';
+                                    $cl = Get-SCCloud -Name $clName;
                                 }
                                 $allHostGroups = $cl.HostGroup;
                                 $allSubnetVlan = @();
