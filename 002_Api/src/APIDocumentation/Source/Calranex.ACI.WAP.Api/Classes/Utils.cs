@@ -125,6 +125,11 @@ namespace Calranex.ACI.WAP.Api
                             if (uninstResult != null)
                             {
                                 String retVal = uninstResult["ReturnValue"].ToString();
+                                if (retVal != "0")
+                                {
+                                    Logger.Writeline("Failed to Run: Operation: {0} on product {1} ReturnValue: {2}", request.Operation, request.ProductName, retVal);
+                                    break; //for some sort of failure.
+                                }
                             }
                             break; //For successful operation.
                         }
