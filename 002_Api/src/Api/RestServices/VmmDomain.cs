@@ -144,7 +144,8 @@ namespace Calranex.ACI.WAP.Api
                 }
                 if (!PoliciesController.StandaloneVMMOnly)
                 {
-                    ApicTenantFromAcitTable.VmNetworks.TryGetValue(VmNetworkName, out vmNetworkConfig);
+                    if (vmNetworkConfig == null)
+                        ApicTenantFromAcitTable.VmNetworks.TryGetValue(VmNetworkName, out vmNetworkConfig);
                 }
                 else
                 {
@@ -560,7 +561,7 @@ namespace Calranex.ACI.WAP.Api
 
                                 if ((vNicSet == null) || (vNicSet.Contains(vnicTmp.VMNicName) == false))
                                 {
-                                    if (vnicTmp.Status != ServiceEPGStatus.DELETE_PENDING && vnicTmp.Status != ServiceEPGStatus.DETACH_PENDING)
+                                    if (vnicTmp.Status == ServiceEPGStatus.DELETE_PENDING)
                                     {
                                         Logger.Writeline("Deleting cached vnic for Services EPG : name {0} encap {1} " +
                                         "vmName {2} VnicName {3} vm.dn {4}",
