@@ -94,6 +94,11 @@ namespace Calranex.ACI.WAP.Api.Controllers
                 throw ex;
             }
 
+            if (plan == null)
+            {
+                throw new HttpResponseException(Request.CreateResponse(HttpStatusCode.BadRequest));
+            }
+
             subscriptions.Add(subscription);
             if (plan.MapApicTenant == true)
             {
