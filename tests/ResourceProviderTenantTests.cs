@@ -41,7 +41,11 @@ namespace Calranex.ACI.Tests
             // The provider lists the subscription's EPGs from its tenant cache, which the policy worker fills from APIC.
             Assert.True(ApicVmmServiceRun.Until(() => client.GetEndpointGroupsInfo(Sub).Result.Any(e => e.Name == "Web"), 240));
             Assert.Empty(await client.GetEndPointsInfo(Sub));
-            Assert.Contains(await client.GetEndpointGroupsInfo(Sub, new BD { Name = "vpcDefault", PlanId = ResourceProviderSite.Plan, __PATH = "uni/tn-common/BD-vpcDefault" }), e => e.Name == "Web");
+            // An EPG of the BD that is not in the VMM domain is listed with the others.
+            site.Apic("POST", "mo/" + Tn + ".xml", "<fvAp name='default'><fvAEPg name='Solo'><fvRsBd tnFvBDName='vpcDefault'/></fvAEPg></fvAp>");
+            var inBd = await client.GetEndpointGroupsInfo(Sub, new BD { Name = "vpcDefault", PlanId = ResourceProviderSite.Plan, __PATH = "uni/tn-common/BD-vpcDefault" });
+            site.Apic("DELETE", "mo/" + Tn + "/ap-default/epg-Solo.xml");
+            Assert.True(inBd.Any(e => e.Name == "Web") && inBd.Any(e => e.Name == "Solo"), string.Join(";", inBd.Select(e => e.Name)));
 
             await client.DeleteEndPointGroup(Sub, new EndPointGroup { Name = "Web", SubscriptionId = Sub, Action = "delete" });
             Assert.DoesNotContain("epg-Web", site.Apic("GET", "mo/" + Tn + ".xml?query-target=subtree&target-subtree-class=fvAEPg"));
@@ -123,13 +127,18 @@ namespace Calranex.ACI.Tests
             Assert.True(contracts.Any(c => c.ToEpgName == "Front" && c.FromEpgName == "external" && c.dFromPort == "80"),
                 string.Join(";", contracts.Select(c => c.Name + "," + c.FromEpgName + "," + c.ToEpgName + "," + c.Protocol + "," + c.dFromPort)));
 
-            // The plan offers WebSvc; Front consumes it.
+            // The plan offers WebSvc; Front and Back consume it.
+            site.Apic("POST", "mo/" + Tn + ".xml", "<fvAp name='default'><fvAEPg name='Back'><fvRsBd tnFvBDName='vpcDefault'/></fvAEPg></fvAp>");
             ACITenantPlan plan = await client.FindTenantPlan(Sub, new ACITenantPlan { PlanId = ResourceProviderSite.Plan });
             SharedService web = plan.AvailableServices.Single();
             Assert.Equal("uni/tn-common/brc-WebSvc", web.ContractDn);
             plan.ConsumedServices.Add(new TenantSharedService(Sub, ResourceProviderSite.Account) { ContractDn = web.ContractDn, Name = web.Name, EpgName = "Front" });
+            plan.ConsumedServices.Add(new TenantSharedService(Sub, ResourceProviderSite.Account) { ContractDn = web.ContractDn, Name = web.Name, EpgName = "Back" });
             await client.UpdateConsumedSharedServices(Sub, plan);
-            Assert.Contains("WebSvc", site.Apic("GET", "mo/" + Tn + "/ap-default/epg-Front.xml?query-target=subtree"));
+            string back = site.Apic("GET", "mo/" + Tn + "/ap-default/epg-Back.xml?query-target=subtree");
+            site.Apic("DELETE", "mo/" + Tn + "/ap-default/epg-Back.xml");
+            Assert.Contains("WebSvc_Back", back);
+            Assert.Contains("WebSvc_Front", site.Apic("GET", "mo/" + Tn + "/ap-default/epg-Front.xml?query-target=subtree"));
             var consumers = await client.FindSharedServiceConsumers(new SharedService { ContractDn = web.ContractDn, Name = web.Name });
             Assert.True(consumers.Any(c => c.SubscriptionId == Sub), string.Join(";", consumers.Select(c => c.SubscriptionId + "," + c.EpgName + "," + c.Name)));
 

@@ -176,6 +176,10 @@ namespace Calranex.ACI.WAP.Api.Controllers
                                     }
                                 }
                             }
+                            if (foundContractGraph)
+                            {
+                                break;
+                            }
                         }
                         if (!foundContractGraph)
                         {
