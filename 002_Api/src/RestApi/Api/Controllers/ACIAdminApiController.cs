@@ -574,7 +574,7 @@ namespace Calranex.ACI.WAP.Api.Controllers
         public List<ACIPlan> GetACIPlanById(string planId)
         {
             Logger.Writeline("<====== GetACIPlanById {0} ======>", planId);
-            return GetACIPlans();
+            return GetACIPlans().Where(p => p.ID == planId).ToList();
         }
 
         [HttpPut]
@@ -686,6 +686,7 @@ namespace Calranex.ACI.WAP.Api.Controllers
             catch (Exception ex)
             {
                 Logger.Writeline("Exception while trying to delete plan: {0}\n{1}", ex.Message, ex.StackTrace);
+                throw;
             }
         }
 
