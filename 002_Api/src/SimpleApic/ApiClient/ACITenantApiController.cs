@@ -161,6 +161,7 @@ namespace Calranex.ACI.WAP.Api.Controllers
                 string message = string.Format("AddBD failed due to exception {0} \n {1}", e.Message,
                                      e.ToString());
                 Logger.Writeline(message);
+                throw;
             }
         }
 
@@ -186,6 +187,7 @@ namespace Calranex.ACI.WAP.Api.Controllers
                 string message = string.Format("RemoveBD failed due to exception {0} \n {1}", e.Message,
                                      e.ToString());
                 Logger.Writeline(message);
+                throw;
             }
         }
 
@@ -431,7 +433,7 @@ namespace Calranex.ACI.WAP.Api.Controllers
                 }
 
                 // Check against existing network subnets
-                List<EpgSubnet> epgSubnetList = ListEpgSubnets(tenantName);
+                List<EpgSubnet> epgSubnetList = ListEpgSubnets(subscriptionId);
                 foreach (EpgSubnet networkSubnet in epgSubnetList)
                 {
                     if (sameCtxBd.Contains(networkSubnet.BDName) && CheckNetworkOverlap(netMask, mask, networkSubnet.Subnet))
