@@ -550,7 +550,7 @@ namespace Calranex.ACI.WAP.Api
         {
             var cmd = "Get-SCCloud " + GetSCVMMArg() + " -ID " + id.ToString();
 
-            var results = ThreadExecutePScommand(vmmStampRunspace , cmd);
+            var results = ExecutePScommand(cmd);
 
             foreach (PSObject pso in results)
             {
@@ -571,7 +571,7 @@ namespace Calranex.ACI.WAP.Api
 
             //Get a list of all clouds and check the UserRole quota to see if one if the clouds has been mapped to the provided subscription/roleId
             var cmd = "Get-SCUserRoleQuota " + GetSCVMMArg();
-            var results = ThreadExecutePScommand(vmmStampRunspace , cmd);
+            var results = ExecutePScommand(cmd);
             
             foreach (PSObject pso in results)
             {
