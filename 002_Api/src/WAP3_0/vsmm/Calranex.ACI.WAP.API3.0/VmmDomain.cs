@@ -280,6 +280,8 @@ namespace Calranex.ACI.WAP.Api
             Logger.Writeline("VMMdomainName {0} cloud {1}: Deleting Logical Network {2}", Name, CloudName, LogicalNetworkName);
             Proxy.RemoveLogicalNetwork(LogicalNetworkName);
 
+            Vmmcurrent_inventory = Proxy.GetCurrentInventory(this);
+
             foreach (var item in Vmmcurrent_inventory.CurrentConfigItems)
             {
                 if (item.Type == SCVMMConfigType.VMNetwork)
