@@ -239,8 +239,12 @@ namespace Calranex.ACI.WAP.Api.Controllers
                                 myepg.TenantName = apicTenantName;
                                 myepg.BDName = bd.Name;
                                 myepg.Health = epg.healthInst[0].cur.ToString();
-                                myepg.Vlan = VmNetworks[epg.dn].Vlan;
-                                myepg.IsolationEnforced = VmNetworks[epg.dn].IsolationEnforced;
+                                EndPointGroup vmNet = null;
+                                if (VmNetworks.TryGetValue(epg.dn, out vmNet))
+                                {
+                                    myepg.Vlan = vmNet.Vlan;
+                                    myepg.IsolationEnforced = vmNet.IsolationEnforced;
+                                }
                                 myepg.__BD_PATH = bd.__PATH;
                                 myepg.__PATH = epg.dn;
                                 myepg.FeaturesSupported = 1u;
