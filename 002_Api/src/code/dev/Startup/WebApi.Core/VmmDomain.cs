@@ -250,7 +250,7 @@ namespace Calranex.ACI.WAP.Api
                 {
                     sw.Name = Calranex.ACI.SCVMM.Contracts.Abbreviation.PREFIX_LogicalSwitch + Calranex.ACI.SCVMM.Contracts.Abbreviation.PREFIX_LogicalSwitch_Separator + LegacyWAPSwitchSuffix;
                 }
-                sw.vmmDomName = Name;
+                sw.vmmDomName = LegacyWAPDomain ? LegacyWAPSwitchSuffix : Name;
                 sw.LacpModeEnable = LacpModeEnabled;
                 LogicalSwitchName = sw.Name;
                 logicalSwitchesExtAdded.Add(sw.Name);
