@@ -79,27 +79,29 @@ namespace Calranex.ACI.WAP.Api.Controllers
             {
                 fvTenant tenant = new fvTenant() { name = tenantName };
                 fvTenantFvAp tenantApp = new fvTenantFvAp();
-                fvTenantFvApFvAEPg epg = new fvTenantFvApFvAEPg();
-                epg.status = "modified";
-                var fvOrchsInfo = new fvTenantFvApFvAEPgFvOrchsInfo();
-                var fvOptedPlanSrvcList = new List<fvTenantFvApFvAEPgFvOrchsInfoFvOptedPlanSrvc>();
+                var epgMap = new Dictionary<string, fvTenantFvApFvAEPg>();
+                var fvOptedPlanSrvcMap = new Dictionary<string, List<fvTenantFvApFvAEPgFvOrchsInfoFvOptedPlanSrvc>>();
                 var tenantVzCPIfList = new List<fvTenantVzCPIf>();
-                List<fvRsConsIf> fvRsConsIfList = new List<fvRsConsIf>();
+                var fvRsConsIfMap = new Dictionary<string, List<fvRsConsIf>>();
                 foreach (TenantSharedService sservice in tenantPlan.ConsumedServices)
                 {
                     Logger.Writeline("Processing EPG {0} consuming shared service {1}", sservice.EpgName, sservice.ContractDn);
                     string epgName = sservice.EpgName;
                     string apName = PoliciesController.DEFAULT_AP_NAME;
                     tenantApp.name = apName;
-                    epg.name = epgName;
+                    if (!epgMap.ContainsKey(epgName))
+                    {
+                        epgMap[epgName] = new fvTenantFvApFvAEPg() { name = epgName, status = "modified" };
+                        fvOptedPlanSrvcMap[epgName] = new List<fvTenantFvApFvAEPgFvOrchsInfoFvOptedPlanSrvc>();
+                        fvRsConsIfMap[epgName] = new List<fvRsConsIf>();
+                    }
 
-                    fvOrchsInfo.name = epgName;
                     fvTenantFvApFvAEPgFvOrchsInfoFvOptedPlanSrvc fvOptedPlanSrvc = new fvTenantFvApFvAEPgFvOrchsInfoFvOptedPlanSrvc();
                     fvOptedPlanSrvc.srvcDn = sservice.ContractDn;
                     fvOptedPlanSrvc.name = Utils.GetContractFromDn(sservice.ContractDn);
                     fvOptedPlanSrvc.status = sservice.Status;
                     fvOptedPlanSrvc.descr = sservice.Description;
-                    fvOptedPlanSrvcList.Add(fvOptedPlanSrvc);
+                    fvOptedPlanSrvcMap[epgName].Add(fvOptedPlanSrvc);
 
                     string subjName = "Cs_" + Utils.GetTenantFromContractDn(sservice.ContractDn) + "_" + fvOptedPlanSrvc.name + "_" + epgName;
                     var tnVzRsIf = new fvTenantVzCPIfVzRsIf() { tDn = fvOptedPlanSrvc.srvcDn };
@@ -109,12 +111,17 @@ namespace Calranex.ACI.WAP.Api.Controllers
                     fvRsConsIf rfvRsConsIf = new fvRsConsIf();
                     rfvRsConsIf.tnVzCPIfName = tVzCPIf.name;
                     rfvRsConsIf.status = sservice.Status;
-                    fvRsConsIfList.Add(rfvRsConsIf);
+                    fvRsConsIfMap[epgName].Add(rfvRsConsIf);
                 }
-                fvOrchsInfo.fvOptedPlanSrvc = fvOptedPlanSrvcList.ToArray();
-                epg.fvOrchsInfo = new fvTenantFvApFvAEPgFvOrchsInfo[] { fvOrchsInfo };
-                epg.fvRsConsIf = fvRsConsIfList.ToArray();
-                tenantApp.fvAEPg = new fvTenantFvApFvAEPg[] { epg };
+                foreach (fvTenantFvApFvAEPg epg in epgMap.Values)
+                {
+                    var fvOrchsInfo = new fvTenantFvApFvAEPgFvOrchsInfo();
+                    fvOrchsInfo.name = epg.name;
+                    fvOrchsInfo.fvOptedPlanSrvc = fvOptedPlanSrvcMap[epg.name].ToArray();
+                    epg.fvOrchsInfo = new fvTenantFvApFvAEPgFvOrchsInfo[] { fvOrchsInfo };
+                    epg.fvRsConsIf = fvRsConsIfMap[epg.name].ToArray();
+                }
+                tenantApp.fvAEPg = epgMap.Values.ToArray();
                 tenant.fvAp = new fvTenantFvAp[] { tenantApp };
                 tenant.vzCPIf = tenantVzCPIfList.ToArray();
 
