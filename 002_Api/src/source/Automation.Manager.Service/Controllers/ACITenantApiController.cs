@@ -349,10 +349,13 @@ namespace Calranex.ACI.WAP.Api.Controllers
                             Logger.Writeline(reason);
                             throw ex;
                         }
-                        break;
+                        return;
                     }
                 }
-                return;
+                string planReason = string.Format("Requested plan was not found.");
+                HttpResponseMessage planResponse = Request.CreateErrorResponse(HttpStatusCode.NotFound,
+                    planReason);
+                throw new HttpResponseException(planResponse);
             }
             else
             {
