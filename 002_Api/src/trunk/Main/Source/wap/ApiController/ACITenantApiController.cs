@@ -153,6 +153,8 @@ namespace Calranex.ACI.WAP.Api.Controllers
             catch (Exception e)
             {
                 string errorMessage = string.Format("Tenant Update in APIC for Epg Subnet failed due to exception {0}, skipping deletion", e.ToString());
+                Calranex.ACI.Utils.Logger.Logger.Writeline(e);
+                throw;
             }
         }
 
