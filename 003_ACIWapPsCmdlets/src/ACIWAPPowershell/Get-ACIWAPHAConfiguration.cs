@@ -19,6 +19,7 @@ namespace Calranex.ACI.WAP.Powershell
             catch (Exception e)
             {
                 Console.WriteLine("Failed to get HA configuration {0}", e);
+                WriteError(new ErrorRecord(e, "GetACIWAPHAConfigurationFailed", ErrorCategory.NotSpecified, null));
             }
         }
     }
