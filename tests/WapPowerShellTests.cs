@@ -251,6 +251,7 @@ namespace Calranex.ACI.Tests
             string base64 = output.Replace("-----BEGIN CERTIFICATE-----", "").Replace("-----END CERTIFICATE-----", "");
             var certificate = new X509Certificate2(Convert.FromBase64String(base64));
             Assert.Contains("CN=OpflexAgent", certificate.Subject);
+            Assert.Contains("L=San Jose", certificate.Subject);
             Assert.Contains("O=Calranex", certificate.Subject);
             Assert.Equal(certificate.Subject, certificate.Issuer);
             Assert.Equal(2028, certificate.NotAfter.Year);

@@ -27,7 +27,7 @@ namespace Calranex.ACI.WAP.Powershell
         }
         private DateTime validnotafter;
         [ValidateNotNullOrEmpty()]
-        [Parameter(Mandatory = true, Position = 0, HelpMessage = "Specify date when the SSL certificate is considered expired.")]
+        [Parameter(Mandatory = true, Position = 1, HelpMessage = "Specify date when the SSL certificate is considered expired.")]
         public DateTime ValidNotAfter
         {
             get
@@ -40,7 +40,7 @@ namespace Calranex.ACI.WAP.Powershell
             }
         }
         private SecureString pfxpassword;
-        [Parameter(Mandatory = true, Position = 0, HelpMessage = "Specify PFX password).")]
+        [Parameter(Mandatory = true, Position = 2, HelpMessage = "Specify PFX password).")]
         public SecureString PfxPassword
         {
             get
@@ -54,7 +54,7 @@ namespace Calranex.ACI.WAP.Powershell
         }
         private string email;
         [ValidateNotNullOrEmpty()]
-        [Parameter(Mandatory = true, Position = 0, HelpMessage = "Specify the email address used in the certificate. This cmdlet will create a certificate and private key pair packaged in a PFX file for use on your APIC.")]
+        [Parameter(Mandatory = true, Position = 3, HelpMessage = "Specify the email address used in the certificate. This cmdlet will create a certificate and private key pair packaged in a PFX file for use on your APIC.")]
         public string Email
         {
             get
@@ -68,7 +68,7 @@ namespace Calranex.ACI.WAP.Powershell
         }
         private string country;
         [ValidateNotNullOrEmpty()]
-        [Parameter(Mandatory = true, Position = 0, HelpMessage = "Specify the Country field in the subject of the SSL certificate.")]
+        [Parameter(Mandatory = true, Position = 4, HelpMessage = "Specify the Country field in the subject of the SSL certificate.")]
         public string Country
         {
             get
@@ -82,7 +82,7 @@ namespace Calranex.ACI.WAP.Powershell
         }
         private string state;
         [ValidateNotNullOrEmpty()]
-        [Parameter(Mandatory = true, Position = 0, HelpMessage = "Specify the State field in the subject of the SSL certificate.")]
+        [Parameter(Mandatory = true, Position = 5, HelpMessage = "Specify the State field in the subject of the SSL certificate.")]
         public string State
         {
             get
@@ -95,7 +95,7 @@ namespace Calranex.ACI.WAP.Powershell
             }
         }
         private string locality;
-        [Parameter(Mandatory = true, Position = 0, HelpMessage = "Specify the Locality/City field in the subject of the SSL certificate.")]
+        [Parameter(Mandatory = true, Position = 6, HelpMessage = "Specify the Locality/City field in the subject of the SSL certificate.")]
         [ValidateNotNullOrEmpty()]
         public string Locality
         {
@@ -109,7 +109,7 @@ namespace Calranex.ACI.WAP.Powershell
             }
         }
         private string organization;
-        [Parameter(Mandatory = true, Position = 0, HelpMessage = "Specify the Organization field in the subject of the SSL certificate.")]
+        [Parameter(Mandatory = true, Position = 7, HelpMessage = "Specify the Organization field in the subject of the SSL certificate.")]
         [ValidateNotNullOrEmpty()]
         public string Organization
         {
@@ -127,6 +127,7 @@ namespace Calranex.ACI.WAP.Powershell
             string subject = "CN = OpflexAgent, " +
                              "C = " + country + ", " +
                              "S = " + state + ", " +
+                             "L = " + locality + ", " +
                              "O = " + organization + ", " +
                              "E = " + email;
 
