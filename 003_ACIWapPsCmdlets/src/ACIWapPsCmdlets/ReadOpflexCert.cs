@@ -23,7 +23,7 @@ namespace Calranex.ACI.WAP.Powershell
             }
         }
         private SecureString pfxpassword;
-        [Parameter(Mandatory = true, Position = 0, HelpMessage = "Specify PFX password.")]
+        [Parameter(Mandatory = true, Position = 1, HelpMessage = "Specify PFX password.")]
         public SecureString PfxPassword
         {
             get
