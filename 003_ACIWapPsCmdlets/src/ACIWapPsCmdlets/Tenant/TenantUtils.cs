@@ -107,7 +107,7 @@ namespace Calranex.ACI.WAP.Powershell
 
         public static string GetAuthToken(string username, string password)
         { 
-            string token = TokenIssuer.GetMembershipAuthToken(TenantUtils.tenantAuthEndpoint, username, password, CertificateValidation.Disabled);
+            string token = TokenIssuer.GetMembershipAuthToken(TenantUtils.tenantAuthEndpoint, username, password, CertificateValidation.Enabled);
             return token;
         }
 
