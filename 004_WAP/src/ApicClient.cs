@@ -60,6 +60,7 @@ namespace Calranex.ACI.WAP.ApiClient
             else
             {
                 Logger.GetInstance("BDSubnetListParser").LogTrace("API response is NULL");
+                return bdsubnets;
             }
 
             bdsubnets = GetBDSubnetsFromJson(response.imdata, TenantBD);
@@ -81,6 +82,7 @@ namespace Calranex.ACI.WAP.ApiClient
             else
             {
                 Logger.GetInstance("BDSubnetListParser").LogTrace("API response is NULL");
+                return bdsubnets;
             }
 
             bdsubnets = GetBDSubnetsFromJson(response.imdata);
@@ -111,6 +113,7 @@ namespace Calranex.ACI.WAP.ApiClient
             else
             {
                 Logger.GetInstance("BDSubnetListParser").LogTrace("API response is NULL");
+                return bds;
             }
 
             // now return the BDs list which got filled in above while parsing..
@@ -499,7 +502,7 @@ namespace Calranex.ACI.WAP.ApiClient
             }
             else
             {
-                return fvRsConsIfList[0]; //if nothing found, return first item from list (pre-array item)
+                return fvRsConsIfList.FirstOrDefault(); //if nothing found, return first item from list (pre-array item)
             }
         }
 
@@ -556,7 +559,8 @@ namespace Calranex.ACI.WAP.ApiClient
             requestUrl = VersionUtil.GetApiConnector().BuildQueryCollectionApiUrl(subscriptionId);
             LBConfigurationList lbConfigList = await GetAsync<LBConfigurationList>(requestUrl);
 
-            return Calranex.ACI.WAP.ApiClient.DataContracts.EPG_NAT_Rule.CreateLBList(lbConfigList.imdata);
+            return Calranex.ACI.WAP.ApiClient.DataContracts.EPG_NAT_Rule.CreateLBList(lbConfigList.imdata)
+                .Where(l => l.ApplicationName == LBVirtSvr.ApplicationName && l.EPGName == LBVirtSvr.EPGName).ToList();
         }
 
         public async Task<string> GetCtxDnFromEpgInfo(string subscriptionId, EPGExtInfo epgExtInfo)
