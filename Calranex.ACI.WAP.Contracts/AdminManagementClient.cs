@@ -32,6 +32,11 @@ namespace Calranex.ACI.WAP.Contracts
             return this.SendAsync<ResourceProvider, ResourceProvider>(this.CreateRequestUri("resourceproviders"), HttpMethod.Post, resourceProvider);
         }
 
+        public Task<ResourceProvider> UpdateResourceProviderAsync(string name, string instanceId, ResourceProvider resourceProvider)
+        {
+            return this.SendAsync<ResourceProvider, ResourceProvider>(this.CreateRequestUri(string.Format(CultureInfo.InvariantCulture, "resourceproviders/{0}/{1}", name, instanceId)), HttpMethod.Put, resourceProvider);
+        }
+
         public Task<QueryResult<Subscription>> ListSubscriptionsAsync(Query query)
         {
             return this.GetAsync<QueryResult<Subscription>>(this.CreateRequestUri("subscriptions"));

@@ -220,6 +220,16 @@ namespace Calranex.ACI.Tests
             Assert.Equal(run.RpAddress, (string)settings["EndpointAddress"]);
             Assert.Equal(run.ApicAddress, (string)settings["ApicAddresses"]);
             Assert.Equal("2.2(1n)", (string)run.Admin("GetApicVersion", new { }));
+
+            // Saving the provider's part of the page again changes its registration in WAP.
+            run.Admin("UpdateAdminSettings", new { EndpointAddress = run.RpAddress, Username = "aciOperator", Password = PortalRun.RpPassword, adminSettingsFlags = 1 });
+            using (var wap = new WebClient())
+            {
+                wap.Headers["Authorization"] = "Bearer " + run.AdminToken;
+                string registration = wap.DownloadString(run.WapAddress + "/resourceproviders/ACI/" + Guid.Empty);
+                run.Admin("UpdateAdminSettings", new { EndpointAddress = run.RpAddress, Username = PortalRun.RpUser, Password = PortalRun.RpPassword, adminSettingsFlags = 1 });
+                Assert.Contains(">aciOperator<", registration);
+            }
         }
 
         [Fact]

@@ -16,6 +16,9 @@ namespace Calranex.ACI.WAP.Contracts.DataContracts
         [DataMember(Order = 1)]
         public string DisplayName { get; set; }
 
+        [DataMember(Order = 2)]
+        public string InstanceId { get; set; }
+
         [DataMember(Order = 3)]
         public bool Enabled { get; set; }
 

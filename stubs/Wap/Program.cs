@@ -113,6 +113,12 @@ namespace WapStandIn
         static void Register(XElement provider)
         {
             string name = (string)provider.Element(Wa + "Name");
+            if (string.IsNullOrEmpty((string)provider.Element(Wa + "InstanceId")))
+            {
+                // registered without an instance: the single instance, whose id is the empty GUID
+                provider.Elements(Wa + "InstanceId").Remove();
+                (provider.Element(Wa + "DisplayName") ?? provider.Element(Wa + "Name")).AddAfterSelf(new XElement(Wa + "InstanceId", Guid.Empty));
+            }
             Providers[name] = provider;
             XElement endpoint = provider.Element(Wa + "NotificationEndpoint");
             foreach (XElement subscription in Seed.Elements("subscription"))

@@ -216,6 +216,10 @@ namespace Calranex.ACI.WAP.AdminExtension.Controllers
                         oldRp.TenantEndpoint = newSettings.ToTenantEndpoint(resourceProvider, resourcePlanID);
                         oldRp.NotificationEndpoint = newSettings.ToNotificationEndpoint(resourceProvider, resourcePlanID);
                         oldRp.UsageEndpoint = newSettings.ToUsageEndpoint(resourceProvider, resourcePlanID);
+                        if (newSettings.adminSettingsFlags == (int)0x01)
+                        {
+                            await ClientFactory.AdminManagementClient.UpdateResourceProviderAsync(oldRp.Name, oldRp.InstanceId, oldRp);
+                        }
                     }
                 }
 
