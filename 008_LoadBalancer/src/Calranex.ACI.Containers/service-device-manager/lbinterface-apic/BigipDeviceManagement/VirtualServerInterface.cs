@@ -65,7 +65,7 @@ namespace Calranex.ACI.LoadBalancer.DeviceManager.BigIP
 
                     LocalLBVirtualServerVirtualServerProfile profile = new LocalLBVirtualServerVirtualServerProfile();
                     profile.profile_context = LocalLBProfileContextType.PROFILE_CONTEXT_TYPE_ALL;
-                    profile.profile_name = "tcp";
+                    profile.profile_name = def.protocol == CommonProtocolType.PROTOCOL_UDP ? "udp" : "tcp";
 
                     LocalLBVirtualServerVirtualServerProfile[][] profile_list = new LocalLBVirtualServerVirtualServerProfile[][]
                     {
