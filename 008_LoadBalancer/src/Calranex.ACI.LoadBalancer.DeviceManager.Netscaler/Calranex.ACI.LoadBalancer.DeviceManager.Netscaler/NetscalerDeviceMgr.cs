@@ -164,7 +164,7 @@ namespace Calranex.ACI.LoadBalancer.DeviceManager.Netscaler
                         allDipKeys.Add(dipKey);
                     }
 
-                    if (!CurrentDeviceDips.ContainsKey(dipKey))
+                    if (!CurrentDeviceDips.ContainsKey(dipKey) && !diff.dipsToAdd.Any(d => d.name == dipKey))
                     {
                         diff.dipsToAdd.Add(GetDipServer(dip, endpoint.Port, endpoint.Protocol));
                     }
@@ -413,7 +413,7 @@ namespace Calranex.ACI.LoadBalancer.DeviceManager.Netscaler
                         // If the object exists on the device for some odd reason that we didnt detect, cache it
                         if (me.getErrorCode() == 273)
                         {
-                            CurrentDeviceVips.Add(vip.name, vip);
+                            CurrentDeviceVips[vip.name] = vip;
                         }
                     }
                     else
@@ -448,7 +448,7 @@ namespace Calranex.ACI.LoadBalancer.DeviceManager.Netscaler
                         // If the object exists on the device for some odd reason that we didnt detect, cache it
                         if (me.getErrorCode() == 273)
                         {
-                            CurrentDeviceBindings.Add(key, b);
+                            CurrentDeviceBindings[key] = b;
                         }
                     }
                     else
