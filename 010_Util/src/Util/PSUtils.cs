@@ -24,7 +24,6 @@ namespace Calranex.ACI.vSwitch.Util {
             RunspaceConfiguration rsConfig = RunspaceConfiguration.Create();
             Collection<PSObject> psObjColl = new Collection<PSObject>();
 
-            runspace = RunspaceFactory.CreateRunspace();
             runspace = RunspaceFactory.CreateRunspace(rsConfig);
             runspace.Open();
             Pipeline pipeline = runspace.CreatePipeline();
@@ -40,6 +39,7 @@ namespace Calranex.ACI.vSwitch.Util {
             } finally{
                 pipeline.Stop();
                 pipeline.Dispose();
+                runspace.Dispose();
             }
             return(psObjColl);
         }
@@ -51,7 +51,6 @@ namespace Calranex.ACI.vSwitch.Util {
             RunspaceConfiguration rsConfig = RunspaceConfiguration.Create();
             Collection<PSObject> psObjColl = new Collection<PSObject>();
 
-            runspace = RunspaceFactory.CreateRunspace();
             runspace = RunspaceFactory.CreateRunspace(rsConfig);
             runspace.Open();
             Pipeline pipeline = runspace.CreatePipeline();
@@ -72,6 +71,7 @@ namespace Calranex.ACI.vSwitch.Util {
             {
                 pipeline.Stop();
                 pipeline.Dispose();
+                runspace.Dispose();
             }
             return (psObjColl);
         }
@@ -125,6 +125,7 @@ namespace Calranex.ACI.vSwitch.Util {
                 cmd.Parameters.Add(cmdParam1);
 
                 ICollection<PSObject> results = RunCmd(cmd);
+                runSpace.Dispose();
 
                 foreach (var r in results) { 
                     if (r.BaseObject is PSScriptResult) {
@@ -220,6 +221,7 @@ namespace Calranex.ACI.vSwitch.Util {
                         }
                     }                    
                 }
+                runSpace.Dispose();
                 Console.WriteLine("ACIConfig: Scope Updated Switch:{0} DFW:{1} uSeg:{2}" ,SwitchName, DFWEnable, uSegEnable );
             }
             catch (Exception e){
@@ -244,7 +246,7 @@ namespace Calranex.ACI.vSwitch.Util {
                                     foreach( $scopeFeature in $scopeFeatures ){
                                         if( $scopeFeature.SettingData['scopeid'] -eq $ScopeId ){           
                                             break;
-                                        else
+                                        } else {
                                             $scopeFeature = $null;
                                         }
                                     }
@@ -287,6 +289,7 @@ namespace Calranex.ACI.vSwitch.Util {
                         }
                     }                    
                 }
+                runSpace.Dispose();
                 Console.WriteLine("ScopeUpdate: Scope Updated Switch: {0} Scope Cont: {1}", SwitchName,ScopeId);
 
                 UpdateSwitchPropertyACIConfigData(SwitchName, 2, 0, 1);
@@ -320,7 +323,6 @@ namespace Calranex.ACI.vSwitch.Util {
                                                 break;
                                                 $exitCode = 0;
                                             }           
-                                            break; 
                                         }
                                     }
                                     else {
@@ -353,6 +355,7 @@ namespace Calranex.ACI.vSwitch.Util {
                         }
                     }
                 }
+                runSpace.Dispose();
                 Console.WriteLine("ScopeUpdate: Scope Updated Switch: {0} Scope Cont: {1}", SwitchName, ScopeId);
             }
             catch (Exception e)
@@ -415,6 +418,7 @@ namespace Calranex.ACI.vSwitch.Util {
                         }
                     }
                 }
+                runSpace.Dispose();
                 Console.WriteLine("PortUpdate: ScopeID Changed MAC: {0} ScopeID: {1}", MacAddress, ScopeId);
             }
             catch (Exception e)
@@ -466,6 +470,7 @@ namespace Calranex.ACI.vSwitch.Util {
                         }
                     }
                 }
+                runSpace.Dispose();
                 Console.WriteLine("PortUpdate: ScopeID removed MAC: {0}", MacAddress);
             }
             catch (Exception e)
@@ -542,6 +547,7 @@ namespace Calranex.ACI.vSwitch.Util {
                         }
                     }                    
                 }                
+                runSpace.Dispose();
                 Console.WriteLine("PortUpdate: Vlan Changed MAC: {0} VLAN: {1}", MacAddress, vlan );
             }
             catch (Exception e)
