@@ -130,7 +130,7 @@ namespace Calranex.ACI.Utils.Logger
                 ELogFilePath = LogFilePath;
                 ELogSourceType = (short)eLogSource.LOG_SOURCE_SCVMM_SERVICE_ERROR;
                 ELogCurrentFileMaxSize = (CurrentFileMaxSize / 2);
-                ELogCurrentFileMaxCount = (CurrentFileMaxCount / 5);
+                ELogCurrentFileMaxCount = Math.Max(MinAllowedLogFileCount, (CurrentFileMaxCount / 5));
 
                 
                 Logger.Writeline("ELogCurrentFileMaxSize:{0}, ELogCurrentFileMaxCount:{1}}", ELogCurrentFileMaxSize, ELogCurrentFileMaxCount);
