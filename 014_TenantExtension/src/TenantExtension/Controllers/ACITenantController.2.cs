@@ -59,6 +59,8 @@ namespace Calranex.ACI.WAP.TenantExtension.Controllers
 
                 foreach (var SubId in subscriptionIds)
                 {
+                    contractList.Clear();
+                    epgList.Clear();
                     contractList.AddRange(await ClientFactory.ACIClient.GetContractsList(SubId));
                     epgList.AddRange((await ClientFactory.ACIClient.GetEndpointGroupsInfo(SubId)).Select(d => new EndPointGroupModel(d)));
 
