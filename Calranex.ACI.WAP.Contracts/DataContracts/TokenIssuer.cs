@@ -34,7 +34,7 @@ namespace Calranex.ACI.WAP.Contracts.DataContracts
                 ? new NetworkCredential(userName, password, domainName)
                 : CredentialCache.DefaultNetworkCredentials;
             string envelope = CreateEnvelope(address, "http://azureservices/AdminSite", null, string.Empty);
-            return Issue(address, envelope, credentials, false);
+            return Issue(address, envelope, credentials, true);
         }
 
         /// <summary>
