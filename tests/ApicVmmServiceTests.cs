@@ -54,7 +54,7 @@ namespace Calranex.ACI.Tests
             // This SCVMM as the domain's controller.
             Apic("POST", "mo/uni/vmmp-Microsoft/dom-scvmmDom1/ctrlr-scvmm01.xml", "<vmmCtrlrP name='scvmm01' hostOrIp='" + fqdn + "'/>");
 
-            service = Start("mono", Path.Combine(Root, "005_part/bin/Debug/ApicVMMService.exe") + " run", new Dictionary<string, string>
+            service = Start("mono", Path.Combine(Root, "ApicVMMService/bin/Debug/ApicVMMService.exe") + " run", new Dictionary<string, string>
             {
                 { "MONO_REGISTRY_PATH", Path.Combine(dir, "registry") }, { "HOME", dir }, { "CALRANEX_SCVMM_STORE", Store },
                 { "CALRANEX_PWSH", Pwsh }, { "CALRANEX_PSMODULEPATH", Path.Combine(Root, "stubs/VirtualMachineManager/bin") }
@@ -82,7 +82,7 @@ namespace Calranex.ACI.Tests
         public string Ps(string script)
         {
             var env = new Dictionary<string, string> { { "CALRANEX_SCVMM_STORE", Store }, { "PSModulePath", Path.Combine(Root, "stubs/VirtualMachineManager/bin") } };
-            string module = Path.Combine(Root, "013_src/bin/Debug/Calranex.ACI.SCVMM.PowerShell.psd1");
+            string module = Path.Combine(Root, "Calranex.ACI.SCVMM.PowerShell/bin/Debug/Calranex.ACI.SCVMM.PowerShell.psd1");
             script = "$PSStyle.OutputRendering = 'PlainText'; $ProgressPreference = 'SilentlyContinue'; Import-Module '" + module + "'; " + script;
             return RunPwsh(script, env);
         }

@@ -81,8 +81,8 @@ namespace Calranex.ACI.Tests
             string site = Path.Combine(dir, "site");
             Directory.CreateDirectory(Path.Combine(site, "bin"));
             foreach (string f in new[] { "Global.asax", "Web.config" })
-                File.Copy(Path.Combine(root, "002_Api", f), Path.Combine(site, f));
-            foreach (string f in Directory.GetFiles(Path.Combine(root, "002_Api/bin")))
+                File.Copy(Path.Combine(root, "Calranex.ACI.WAP.Api", f), Path.Combine(site, f));
+            foreach (string f in Directory.GetFiles(Path.Combine(root, "Calranex.ACI.WAP.Api/bin")))
                 File.Copy(f, Path.Combine(site, "bin", Path.GetFileName(f)));
             SiteAddress = Start(new Dictionary<string, string>
             {

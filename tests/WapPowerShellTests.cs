@@ -55,7 +55,7 @@ namespace Calranex.ACI.Tests
         /// <summary>A script run in a new pwsh with the 003 module imported and $wap set; its output and errors.</summary>
         public string Ps(string script)
         {
-            string module = Path.Combine(ApicVmmServiceRun.Root, "003_ACIWapPsCmdlets/bin/Debug/Calranex.ACI.WAP.Powershell.psd1");
+            string module = Path.Combine(ApicVmmServiceRun.Root, "Calranex.ACI.WAP.Powershell/bin/Debug/Calranex.ACI.WAP.Powershell.psd1");
             script = "$PSStyle.OutputRendering = 'PlainText'; $ProgressPreference = 'SilentlyContinue'; Import-Module '" + module + "'; $wap = '" + Wap + "'; " + script;
             // pwsh's startup cache of its own (XDG_CACHE_HOME): pwsh processes of other runs writing the shared one at once can leave it unreadable.
             return ApicVmmServiceRun.RunPwsh(script, new Dictionary<string, string> { { "SSL_CERT_FILE", Certificate }, { "XDG_CACHE_HOME", dir } }, dir);
