@@ -1,471 +1,697 @@
+using Calranex.ACI.APIC.RestClient;
+using Calranex.ACI.APIC.RestClient.Args.ConnectionArgs;
+using Calranex.ACI.SCVMM.Contracts;
+using Calranex.ACI.Utils;
+using Calranex.ACI.Utils.Logger;
+using Calranex.ACI.vLeaf.Contracts;
+using Calranex.ACI.WAP.Api.Controllers;
+using Calranex.ACI.WAP.ApiClient.DataContracts;
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
-using System.Management.Automation;
-using System.Security.Cryptography;
-using System.Text;
-using System.Threading;
-using Calranex.ACI.Utils.Logger;
-using Calranex.ACI.WAP.Api.Controllers;
-using Calranex.ACI.WAP.ApiClient;
-using System.Collections.Concurrent;
-using Calranex.ACI.SCVMM.Contracts;
-using System.Threading.Tasks;
 
 namespace Calranex.ACI.WAP.Api
 {
     public partial class VmmDomain
     {
-        /// <summary>
-        /// Processes the information received by Reconcilation thread
-        /// Following tasks are handled in this:
-        /// 1) Create ApicTenants in memory and popultate VM networks in them
-        /// 2) Create VM networks which exist in APIC but not in Network controller
-        /// 3) Delete VM networks which exist in Network controller but not APIC
-        /// </summary>
-        /// <returns></returns>
-        private Dictionary<string, SCVMMConfigStatus> ReconcileTenantTable(
-            imdata dataVmmEpPD, Dictionary<string, imdataFvSubnet> allSubnets, Dictionary<string, imdataFvCepNetCfgPol> allcepNetCfg, Dictionary<string, imdataFvTenant> apicTenants)
+        public bool bApicInfraVMNW_noDelim = true;
+        public const int msftConfigIssue_not_applicable = 0x0;
+        public const int msftConfigIssue_invalid_rootContName = 0x1;
+        public const int msftConfigIssue_duplicate_rootContName = 0x2;
+        public const int msftConfigIssue_missing_hostGroup_in_cloud = 0x4;
+        public const int msftConfigIssue_missing_rootContName = 0x8;
+        public const int msftConfigIssue_aaacert_invalid = 0x10;
+        public const int msftConfigIssue_inventory_failed = 0x20;
+        public const int msftConfigIssue_invalid_object_in_inventory = 0x40;
+        public const int msftConfigIssue_duplicate_mac_in_inventory = 0x80;
+        public const int msftConfigIssue_zero_mac_in_inventory = 0x100;
+
+        public string ScvmmCloud;
+
+        public string VmmCtrlrName;
+
+        public int Count_FailedDeletion = 0;
+        public int Count_FailedCleanup = 0;
+        public int Count_FailedProcessing = 0;
+        public int Count_FailedVMNetwork = 0;
+        public bool IsVMMInfraConfigApplied = false;
+
+        private SCVMMConfigUpdate ApicVmmInfraConfig;
+        public string VmmStampId;
+
+        private IfcProxyCore Proxy;
+
+        public bool bServiceStartUpdate = false; //one time Update all leaf node info with missing scvmm nodes
+
+        public string Name;
+        private string ID;
+        private string VlanNsName;
+
+        public bool PendingCleanup ;
+
+        public bool LegacyWAPDomain;
+        public string LegacyWAPSwitchSuffix;
+
+        private string UniqueID;
+
+        public bool ReconcileResyncNeeded;
+
+        public int vmmCtrlr_msftConfigIssues = 0;
+        public string vmmCtrlr_msftConfigErrMsg = string.Empty;
+        public List<string> HostGroupList;
+
+        public ConcurrentDictionary<String, Calranex.ACI.WAP.Api.ApicTenant> CurrentTenants = new ConcurrentDictionary<string, Calranex.ACI.WAP.Api.ApicTenant>();
+        public ConcurrentDictionary<String, SCVMMVmNetworkConfig> VMNetworksByGuid = new ConcurrentDictionary<string, SCVMMVmNetworkConfig>();
+
+        public SCVMMLacpMode LacpModeEnabled = SCVMMLacpMode.Off; //for LACP - enable 
+        private DateTime CtrlrHBStartTime = DateTime.MinValue;
+        private DateTime ReconcileLacpModeStartTime = DateTime.Now;
+        private DateTime SetAllowDynamicVlanOnVnicModeStartTime = DateTime.Now;
+
+        private string uplinkPortProfileName;
+        private string LogicalNetworkName;
+        private string InfraVmNetworkName;
+        private string InfraVmOid;
+        private uint InfraVmNetworkVlanId;
+        private string LogicalSwitchName;
+
+        private uint HBCount = 1;
+        private List<IEnumerable<polUniVmmProvPVmmDomPVmmCtrlrPVmmPlInf>> LastFailedvmmPlInfo_List = new List<IEnumerable<polUniVmmProvPVmmDomPVmmCtrlrPVmmPlInf>>();
+
+        private string ApicInfraUserRole;
+
+        public VmmDomain(string name, string id, string stampId, string uniqueId, IfcProxyCore proxy, bool LegacyWAPOnlyDomain, string LegacyWAPOnlySwitchSuffix)
         {
-
-            Dictionary<string, SCVMMConfigStatus> fabricVMNetInEpg =
-                new Dictionary<string, SCVMMConfigStatus>(StringComparer.InvariantCultureIgnoreCase);
-            //add only the VMNetwork that are in our cache
-            ConcurrentDictionary<string, ACI.SCVMM.Contracts.SCVMMVmNetworkConfig> vmNetsInCache = new ConcurrentDictionary<string, ACI.SCVMM.Contracts.SCVMMVmNetworkConfig>();
-
-            HashSet<string> vmNetsInFabric = new HashSet<string>();
-
-            try
+            this.Name = name;
+            this.ID = id;
+            this.UniqueID = uniqueId;
+            this.VmmStampId = stampId;
+            this.VlanNsName = GetVlanNsFromVmmDom(GetVmmDomName());
+            Proxy = proxy;
+            if (Proxy == null)
             {
-                    HashSet<string> currentNetsInApic = new HashSet<string>();
-
-                    if (dataVmmEpPD.Items != null)
-                    {
-                        foreach (imdataVmmEpPD epg in dataVmmEpPD.Items)   // from the in-memory list stored
-                        {
-                            try
-                            {
-                                //Update tenants and vmnetworks
-                                //search by clients own subnets
-                                if (string.Equals(epg.crtrnEnabled, "no", StringComparison.OrdinalIgnoreCase))
-                                {
-                                    imdataFvCepNetCfgPol cepNetCfgPol = null;
-
-                                    string apicSubnet = "10.0.1.0/24"; //dummy
-                                    string apicNextHop = "10.0.1.1"; //dummy
-                                    if (allSubnets.ContainsKey(epg.epgPKey))
-                                    {
-                                        string gatewayAttr = allSubnets[epg.epgPKey].ip;
-                                        apicSubnet = GetSubnetIpFromGatewayIp(gatewayAttr, out apicNextHop);
-                                        if (allcepNetCfg.ContainsKey(allSubnets[epg.epgPKey].dn))
-                                        {
-                                            cepNetCfgPol = allcepNetCfg[allSubnets[epg.epgPKey].dn];
-                                            if (DEBUG_TENANT_MAPPING)
-                                            {
-                                                Logger.Writeline("Using Subnet {0} For APIC GatewaySubnet {1} cepNetCfg: {2}, Range: {3}-{4}", gatewayAttr, apicSubnet, cepNetCfgPol.name, cepNetCfgPol.startIp, cepNetCfgPol.endIp);
-                                            }
-                                        }
-                                        else
-                                        {
-                                            if (DEBUG_TENANT_MAPPING)
-                                            {
-                                                Logger.Writeline("Using converted Subnet {0} For APIC GatewaySubnet {1} without cepNetCfg", gatewayAttr, apicSubnet);
-                                            }
-                                        }
-                                    }
-
-                                    //Fills the tenants and their VmNetworks
-                                    ReconcileTenantTablePerEpg(epg, currentNetsInApic,
-                                        apicSubnet, apicNextHop, cepNetCfgPol, apicTenants, true);
-                                }
-                            }
-                            catch (Exception ex)
-                            {
-                                Logger.Writeline("Failed to update vmmEpPD {0} with exception {1}", epg.epgPKey, ex);
-                            }
-                        }// for each VMM Domain in APIC
-                    }
-                    else
-                    {
-                        if (PoliciesController.IsClusterDegraded())
-                        {
-                            var msg = "Cluster is in a degraded state - Skipping vmmEpPD Processing";
-                            Logger.Writeline(msg);
-                            // This is to simulate API timeout/exception on degraded cluster
-                            throw new Exception(msg);
-                        }
-                    }
-
-                    Parallel.ForEach(CurrentTenants.Values, (t) =>
-                    {
-                        if (DEBUG_TENANT_MAPPING)
-                        {
-                            Logger.Writeline("Tenant:{0}, VMNetworkCount:{1}", t.Name, t.VmNetworks.Count);
-                        }
-
-                        foreach (KeyValuePair<String, ACI.SCVMM.Contracts.SCVMMVmNetworkConfig> p in t.VmNetworks)
-                        {
-                            var net = p.Value;
-                            string dn = ApicTenant.GetEpgDnFromVmNetwork(net);
-                            if (DEBUG_TENANT_MAPPING)
-                            {
-                                Logger.Writeline("Searching for epgPKey:{0}", dn);
-
-                            }
-                            if (!currentNetsInApic.Contains(dn))
-                            {
-                                Logger.Writeline(string.Format("Marking vmnet for deletion: {0}", p.Key));
-                                p.Value.Status = SCVMMConfigState.PendingDelete;
-                                //invalidate the GUID, but leave in cache for reconcile delete process
-                                p.Value.GUID = string.Empty;
-                            }
-
-                            {
-                                if (DEBUG_TENANT_MAPPING)
-                                {
-                                    Logger.Writeline(string.Format("Caching vmnet {0}", p.Key));
-                                }
-
-                                vmNetsInCache.TryAdd(p.Key, p.Value);
-                            }
-                        }
-                    });
+                Proxy = new IfcProxyCore();
+                Proxy.Init(VmmStampId, SCVMMEncapType.VLAN);
             }
-            catch (ApplicationException e)
+            this.uplinkPortProfileName = IfcProxyCore.GetUplinkPortProfileName(Name);
+            this.ScvmmCloud = string.Empty;
+            this.VmmCtrlrName = string.Empty;
+            this.HBCount = 1;
+            this.LastFailedvmmPlInfo_List = new List<IEnumerable<polUniVmmProvPVmmDomPVmmCtrlrPVmmPlInf>>();
+            this.HostGroupList = new List<string>();
+            this.CtrlrHBStartTime = DateTime.MinValue;
+            this.ReconcileLacpModeStartTime = DateTime.Now;
+
+            LegacyWAPDomain = LegacyWAPOnlyDomain;
+            LegacyWAPSwitchSuffix = LegacyWAPOnlySwitchSuffix;
+
+            this.uplinkPortProfileName = IfcProxyCore.GetUplinkPortProfileName((LegacyWAPDomain ? LegacyWAPSwitchSuffix : Name));
+        }
+
+        public string GetApicInfraUserRole()
+        {
+            if (this.ApicInfraUserRole == null)
             {
-                Logger.Writeline("Failed to acquire Lock in ReconciletenantTable API {0}", e);
-                throw e;
+                this.ApicInfraUserRole = this.Proxy.GetInfraUserRoleByInfraNetworkName();
+                Logger.Writeline(string.Format("UserRole of VMM Domain {0} apicInfra: {1}", Name, this.ApicInfraUserRole));
             }
 
-            // Query current SCVMM inventory, and push down any configuration changes currently pending.
-            bool logicalSwitchFound = false;
-            bool logicalNetworkFound = false;
-            bool bInfraVmNetworkFound = false;
+            return this.ApicInfraUserRole;
+        }
 
-            IfcProxyCore proxy = Proxy;
+        public bool Cleanup()
+        {
+            if (!PendingCleanup)
+            {
+                PendingCleanup = true;
+            }
+
+            SCVMMNetworkInventory Vmmcurrent_inventory = Proxy.GetCurrentInventory(this);
+            SCVMMConfigStatus InfraNw = null;
 
             uint removeCount = 0;
-            Dictionary<String, polUniVmmProvPVmmDomPVmmCtrlrPVmmPlInf> currentFailedVmmPlInfoList
-                = new Dictionary<String, polUniVmmProvPVmmDomPVmmCtrlrPVmmPlInf>();
 
-            // Check from the SCVMM which are all the VMNetworks are existing
-            SCVMMNetworkInventory inventory = proxy.GetCurrentInventory(this, true);
-
-            SCVMMVmNetworkConfig cachedNetwork = null;
-            foreach (SCVMMConfigStatus config in inventory.CurrentConfigItems)
+            foreach (var item in Vmmcurrent_inventory.CurrentConfigItems)
             {
-                if (config.Type == SCVMMConfigType.VmNetwork)
+                if (item.Type != SCVMMConfigType.VMNetwork) continue;
+                if (item.ParentLogicalNetworkname != LogicalNetworkName) continue;
+                if (item.Name.Contains(Abbreviation.PREFIX_InfraVMNetwork_1) || item.Name.Contains(Abbreviation.PREFIX_InfraVMNetwork_2))
                 {
-                    if (PoliciesController.StandaloneVMMOnly)
-                    {
-                        fabricVMNetInEpg.Add(config.Name, config);
-                    }
-                    else
-                    {
-                        fabricVMNetInEpg.Add(config.Name.ToLower(), config);
-                    }
-
+                    Logger.Writeline("Found Infra Network {0} for vmmdomain : {1}", item.Name, Name);
+                    InfraNw = item;
+                    continue;
                 }
-
-                if (!PoliciesController.StandaloneVMMOnly)
+                if (DEBUG_TENANT_MAPPING)
+                    Logger.Writeline("Looking for Network in Cache:{0}", item.Name);
+                SCVMMVmNetworkConfig vmNw;
+                if (item.guid != null && item.guid != string.Empty && VMNetworksByGuid.TryGetValue(item.guid, out vmNw))
                 {
-                    if (config.Type == SCVMMConfigType.VmNetwork)
-                    {
-                        if (vmNetsInCache.TryGetValue(config.Name, out cachedNetwork))
-                        {
-                            vmNetsInFabric.Add(config.Name);
-                        }
-                    }
+
+                    if (DEBUG_TENANT_MAPPING)
+                        Logger.Writeline("Found in Cache by GUID:{0}", item.guid);
                 }
                 else
                 {
-                    // The below for loop will process all the networks that are present in the SCVMM 
-                    // but not in the CachedApic tenants
-                    // For VMM Controller integration mode, this kind of failure in deleting a vmnetwork (which is not found in cache)
-                    // will be ignored (treated as benign exception), since the operation is based on npernetwork state in the cache and not
-                    // on a per tenant/epg context
-                    if (currentFailedVmmPlInfoList.Count >= 15)
+                    if (LegacyWAPDomain)
+                        vmNw = ApicTenant.GetVmNetworkFromEpPD(
+                                                item.Name,
+                                                "0",
+                                                String.Empty,
+                                                this.CloudName,
+                                                LegacyWAPSwitchSuffix,
+                                                Abbreviation.ipPool_IpSubnetAddr,
+                                                "unenforced", "access", "unknown");
+                    else
+                        vmNw = ApicTenant.GetVmNetworkFromEpPD(item.Name,
+                                                "0",//Vlan is not relevant,
+                                                String.Empty,//SubscriptionID not known
+                                                CloudName, Name,//vmmCtrlr Name not known
+                                                Abbreviation.ipPool_IpSubnetAddr,//unknown IP Subent seen in inventory
+                                                "unenforced", "access", "unknown");//Don't know actuals
+
+                }
+                Logger.Writeline("in cleanup, Deleting existing vmnet {0} for FOR vmmdomain : {1}, removeCount {2} out of total {3}",
+                                          item.Name, Name, removeCount, Vmmcurrent_inventory.CurrentConfigItems.Count);
+                try
+                {
+                    if (vmNw.IsServiceEpg)
                     {
-                        // call update to post remote errors into APIC
-                        UpdateStatusInApic(currentFailedVmmPlInfoList.Values);
-                        // clear the failed list and start over
-                        currentFailedVmmPlInfoList.Clear();
+                        ProcessServiceVmNetworkAttachDetach(vmNw, true);
                     }
 
+                    Proxy.RemoveVmNetwork(vmNw);
+                    removeEpgInRegistry(vmNw);
+                }
+                catch (Exception e)
+                {
+                    Logger.Writeline("During cleanup remove vmnetwork threw an exception {0}", e);
+                }
 
-                    if (config.Type == SCVMMConfigType.LogicalSwitch && string.Compare(config.Name, LogicalSwitchName, true) == 0)
+                removeCount++;
+                if (removeCount >= 10)
+                {
+                    if (removeCount == 10)
                     {
-                        logicalSwitchFound = true;
+                        Logger.Writeline("vmmDomP {0} Will Process removing rest VMNEt next time, total count reached {1} out of {2}", this.Name, removeCount, Vmmcurrent_inventory.CurrentConfigItems.Count);
+                        removeCount++;
                     }
-                    if (config.Type == SCVMMConfigType.LogicalNetwork && string.Compare(config.Name, LogicalNetworkName, true) == 0)
+                    return false;
+                }
+            }
+
+            Vmmcurrent_inventory = Proxy.GetCurrentInventory(this); // Retrieve again to ensure that all the VM Network was properly removed FROM the vMMcontroller BEFORE removing VM Network from Logical Network
+            foreach (var item in Vmmcurrent_inventory.CurrentConfigItems)
+            {
+                if (item.Type != SCVMMConfigType.VMNetwork) continue;
+                if ((item.Name.Contains(Abbreviation.PREFIX_InfraVMNetwork_1) == false) && (item.Name.Contains(Abbreviation.PREFIX_InfraVMNetwork_2) == false))
+                {
+                    if (item.ParentLogicalNetworkname != LogicalNetworkName) continue;
                     {
-                        logicalNetworkFound = true;
-                    }
-                    // only delete networks that belong to this domain, else we will accidentally cross delete when returning more than one domain
-                    if (config.Type == SCVMMConfigType.VmNetwork && config.ParentLogicalNetworkname == LogicalNetworkName)
-                    {
-                        // 1. The tenant network for the infra VM must also be excluded (this enables the infra VM to reach the agents)
-                        //    The GUID only exists when found to exist during Reconcile before it performs a full PowerShell command to update the pending state to applied.
-                        //    The GetVMNetworkOfSpecifiedNameFromSCVMM should only be returning excluded networks, hence they would have been given a valid GUID
-                        //    If the infra vm entry is found, we can skip it during reconcile
-                        if (string.Compare(config.Name, InfraVmNetworkName, true) == 0)
-                        {
-                            InfraVmOid = config.guid;
-                            bInfraVmNetworkFound = true;
-                        }
-
-                        // 2. the uplinks used to escape the fabric must be excluded (these will become used by external connections such as storage and value added rendering networks
-                        if (!config.Name.Contains(Abbreviation.PREFIX_InfraVMNetwork_1) && !config.Name.Contains(Abbreviation.PREFIX_InfraVMNetwork_2))
-                        {
-                            var nameMatch = false;
-
-                            if (DEBUG_TENANT_MAPPING)
-                            {
-                                Logger.Writeline("Looking for Network in Cache:{0}", config.Name);
-                            }
-
-                            if (vmNetsInCache.TryGetValue(config.Name, out cachedNetwork))
-                            {
-                                nameMatch = true;
-                                if (DEBUG_TENANT_MAPPING)
-                                {
-                                    Logger.Writeline("Found in Cache by Name:{0}", config.Name);
-                                }
-                            }
-                            else if (!string.IsNullOrEmpty(config.guid) && VMNetworksByGuid.TryGetValue(config.guid, out cachedNetwork))
-                            {
-                                nameMatch = true;
-                                if (DEBUG_TENANT_MAPPING)
-                                {
-                                    Logger.Writeline("Found in Cache by GUID:{0}", config.guid);
-                                }
-                            }
-                            else
-                            {
-                                if (DEBUG_TENANT_MAPPING)
-                                {
-                                    Logger.Writeline("NOT Found in Cache:{0}", config.Name);
-                                }
-                            }
-
-                            if (!nameMatch)
-                            {
-                                //3. Network must be deleted on SCVMM - they weren't found in APIC, but exist on SCVMM
-                                if (removeCount >= 15)
-                                {
-                                    Logger.Writeline("Max Remove count {0} reached.  Will proccess remaining Remove Operation on the next ReconcileTenantTable loop", removeCount.ToString());
-                                }
-                                else
-                                {
-                                    removeCount++;
-                                    var tmpNet =
-                                        ApicTenant.GetVmNetworkFromEpPD(config.Name, "0", string.Empty,
-                                            CloudName,
-                                            LegacyWAPDomain
-                                                ? LegacyWAPSwitchSuffix
-                                                : Name,
-                                            Abbreviation.ipPool_IpSubnetAddr, "unenforced", "access", "unknown");
-
-                                    string desciption = string.Format("Delete extraneous VMNetwork {0}", config.Name);
-
-                                    Logger.Writeline(desciption);
-
-                                    var dn = ApicTenant.GetEpgDnFromVmNetwork(tmpNet.Name);
-                                    polUniVmmProvPVmmDomPVmmCtrlrPVmmPlInf failedInfo = null;
-                                    if (!string.IsNullOrEmpty(dn))
-                                    {
-                                        failedInfo = new polUniVmmProvPVmmDomPVmmCtrlrPVmmPlInf();
-                                        failedInfo.name = tmpNet.Name;
-                                        failedInfo.epgPKey = dn;
-                                        failedInfo.remoteOperIssues = "";
-                                        failedInfo.remoteErrMsg = "";
-                                    }
-
-                                    try
-                                    {
-                                        removeCount++;
-                                        proxy.RemoveVmNetwork(tmpNet, false);
-                                        // remove from registry
-                                        removeEpgInRegistry(tmpNet);
-
-                                        if (!string.IsNullOrEmpty(dn))
-                                        {
-                                            failedInfo.status = "deleted";
-                                        }
-                                    }
-                                    catch (Exception e)
-                                    {
-                                        // This is a benign exception, because also happens when we can't find the the
-                                        // vmnetwork in cache FOR VMM Controller mode, which indeed is already removed from SCVMM so goes again in the reconcile process on SCVMM
-                                        // We also still need to remove the extra VM Network have removed them
-                                        Logger.Writeline("Vmmdomain {0} Failed to Delete extraneous VMNetwork {1} {2} due to exception Message: {3} \n Exception Details {4} will try again. FailedCount {5}", Name, tmpNet.Name, desciption, e.Message, e.ToString(), Count_FailedVMNetwork);
-
-                                        if (!string.IsNullOrEmpty(dn))
-                                        {
-                                            failedInfo.remoteOperIssues = "ps-error";
-                                            var errMsg = e.Message.Replace('"', '\'');
-                                            var reErrMsg = "Powershell call failed. Error Message: " +
-                                                           Logger.GetEnglishString(errMsg, false, "");
-                                            if (reErrMsg.Length > Remote_ErrMsg_MaxSize)
-                                            {
-                                                failedInfo.remoteErrMsg = reErrMsg.Substring(0, Remote_ErrMsg_MaxSize);
-                                            }
-                                            else
-                                            {
-                                                failedInfo.remoteErrMsg = reErrMsg;
-                                            }
-
-                                        }
-                                    }
-
-                                    if (!string.IsNullOrEmpty(dn))
-                                    {
-                                        currentFailedVmmPlInfoList[failedInfo.epgPKey] = failedInfo;
-                                    }
-                                }
-                            }
-                            else
-                            {
-                                vmNetsInFabric.Add(config.Name);
-
-
-                                // Updates vmnetworkguid to both dictionaries, vmnetworksbyguid and vmnetworksbyname
-                                //   CachedApicTenant.VMNetwork.GUID will be used during an PowerShell operation
-                                //   VMNetworksByGUID will then be used to get the CachedApicTenant.VMNetwork
-                                if (string.IsNullOrEmpty(cachedNetwork.GUID))
-                                {
-                                    try
-                                    {
-                                        cachedNetwork.GUID = config.guid;
-                                        Logger.Writeline("VM Network {0} Added GUID: {1}", cachedNetwork.Name, cachedNetwork.GUID);
-
-                                        ReconcileResyncNeeded = true;
-                                    }
-                                    catch (Exception e)
-                                    {
-                                        Logger.Writeline("Failed to get the GUID, network {0} does not exist : {1}", cachedNetwork.Name, e);
-                                    }
-                                }
-                            }
-                        }
+                        Logger.Writeline("Failed: Found VM Network {0} currentLN {1} FOR vmmdomain : {2}", item.Name, item.ParentLogicalNetworkname, Name);
+                        return false;
                     }
                 }
             }
 
-            //add to fabricVMNetInEpg, the VMNetwork that are in our cache
-            MarkPendingVmnetworks(vmNetsInFabric);//was previousl VMNetsInInventory
-
-            // one last update to flush out any remaining failed entries
-            if (currentFailedVmmPlInfoList.Count > 0)
+            //Check if Logical Switch has hosts attached in it. If yes, do not clean anything.
+            if (Proxy.LogicalSwitchHasHostsAttached(LogicalSwitchName))
             {
-                UpdateStatusInApic(currentFailedVmmPlInfoList.Values);
+                Logger.Writeline("Unable to clean up LogicalSwitch, Logical Switch has Hosts Attached");
+                return false;
+            }
+
+            if (InfraNw != null)
+            {
+                SCVMMVmNetworkConfig nwInfo = new SCVMMVmNetworkConfig();
+                nwInfo.Name = InfraNw.Name;
+                nwInfo.IpPools = new List<SCVMMIPPool>();
+                SCVMMIPPool ip = new SCVMMIPPool();
+                ip.Name = "InfraIpPool";
+                ip.IpSubnetAddr = "10.1.1.0/24";
+                ip.IpSubnetMask = "255.255.255.0";
+                ip.DefaultGateway = "10.1.1.1";
+                ip.StartIp = ip.EndIp = ip.ACIPoolName = String.Empty;
+                ip.DnsServers = ip.WinsServers = ip.DnsSuffix = ip.dnsSearchSuffix = String.Empty;
+                nwInfo.IpPools.Add(ip);
+
+                nwInfo.Cloud = CloudName;
+
+                if (LegacyWAPDomain == true)
+                    nwInfo.vmmDomName = LegacyWAPSwitchSuffix;
+                else
+                    nwInfo.vmmDomName = Name;
+                nwInfo.ParentLogicalNetwork = LogicalNetworkName;
+                try
+                {
+                    Proxy.RemoveVmNetwork(nwInfo);
+                }
+                catch (Exception e)
+                {
+                    Logger.Writeline("During cleanup remove infra vmnetwork threw an exception {0}", e);
+                }
+
+                Vmmcurrent_inventory = Proxy.GetCurrentInventory(this);
+                foreach (var item in Vmmcurrent_inventory.CurrentConfigItems)
+                {
+                    if (item.Type != SCVMMConfigType.VMNetwork) continue;
+                    if (item.ParentLogicalNetworkname != LogicalNetworkName) continue;
+                    {
+                        Logger.Writeline("Failed: Found VM Network {0} currentLN {1} FOR vmmdomain : {2}", item.Name, item.ParentLogicalNetworkname, Name);
+                        return false;
+                    }
+                }
+            }
+
+            //Following is where it cleans up infraVmNW and logicalSwitch as well
+            SCVMMConfigUpdate config = new SCVMMConfigUpdate();
+            SCVMMLogicalSwitchConfig logicalSwitch = new SCVMMLogicalSwitchConfig();
+            logicalSwitch.Name = LogicalSwitchName;
+            config.LogicalSwsToRemove.Add(logicalSwitch);
+
+            Logger.Writeline("VMMdomainName {0} cloud {1}: Deleting LogicalSwitch {2}", Name, CloudName, LogicalSwitchName);
+            string errCode = string.Empty;
+            Proxy.UpdateConfig(config, this, out errCode);
+
+            Logger.Writeline("VMMdomainName {0} cloud {1}: Deleting Uplink port profile", Name, CloudName);
+            //WA legacy domains used Cloudname instead of vmmDomain Name
+            Proxy.RemoveUplinkPortProfile((LegacyWAPDomain ? CloudName : Name));
+
+            Logger.Writeline("VMMdomainName {0} cloud {1}: Deleting Logical Network {2}", Name, CloudName, LogicalNetworkName);
+            Proxy.RemoveLogicalNetwork(LogicalNetworkName);
+
+            Vmmcurrent_inventory = Proxy.GetCurrentInventory(this);
+
+            foreach (var item in Vmmcurrent_inventory.CurrentConfigItems)
+            {
+                if (item.Type == SCVMMConfigType.VMNetwork)
+                {
+                    if (item.ParentLogicalNetworkname != LogicalNetworkName) continue;
+                    {
+                        Logger.Writeline("Failed: Found VM Network {0} currentLN {1} for VMMdomainName {2}", item.Name, item.ParentLogicalNetworkname, Name);
+                        return false;
+                    }
+                }
+
+                if (item.Type == SCVMMConfigType.LogicalSwitch)
+                {
+                    if (item.Name == LogicalSwitchName)
+                    {
+                        Logger.Writeline("Failed: Found Logical Switch {0} for vmmDomainName {1}", item.Name, Name);
+                        return false;
+                    }
+                }
+
+                if (item.Type == SCVMMConfigType.LogicalNetwork)
+                {
+                    if (item.Name == LogicalNetworkName)
+                    {
+                        Logger.Writeline("Failed: Found Logical Network {0} for vmmdomainName {1}", item.Name, Name);
+                        return false;
+                    }
+                }
+            }
+
+            //Remove Port Profile in the last step once everything else is cleaned up successfully
+            bool bStatus = Proxy.RemoveUplinkPortProfile(LegacyWAPDomain ? LegacyWAPSwitchSuffix : Name);
+
+            if (bStatus == true)
+            {
+                removeDomainInRegistry();
+            }
+            return bStatus;
+        }
+
+        public void UpdateCtrlrPInfo(imdataVmmCtrlrP vmmCtrlrP)
+        {
+            if (LegacyWAPDomain == false)
+            {
+                if (this.ScvmmCloud != vmmCtrlrP.rootContName)
+                {
+                    {
+                        Logger.Writeline(" Updating vmmDomain {0} : old cloud: {1} with new cloud {2}, ", this.Name, this.ScvmmCloud,
+                            vmmCtrlrP.rootContName);
+                        this.ScvmmCloud = vmmCtrlrP.rootContName;
+                    }
+                }
+            }
+            if (this.VmmStampId != vmmCtrlrP.hostOrIp)
+            {
+                Logger.Writeline(" Updating vmmDomain {0} : old vmmStampId: {1} with new hostOrIp {2}, ", this.Name, this.VmmStampId,
+                    vmmCtrlrP.hostOrIp);
+                this.VmmStampId = vmmCtrlrP.hostOrIp;
+
+            }
+            if (this.VmmCtrlrName != vmmCtrlrP.name)
+            {
+                Logger.Writeline(" Updating vmmDomain {0} : old ctrlrName: {1} with new ctrlrName {2}, ", this.Name, this.VmmCtrlrName,
+                    vmmCtrlrP.name);
+                this.VmmCtrlrName = vmmCtrlrP.name;
+
+            }
+
+        }
+
+
+        //We don't want to cleanup LogicalSwitch and logicalNetwork if its Hardware or WebScaleSvcNode domain
+        //hence we need to update it here from the XML file
+        public void UpdateLogicalNetworkName(SCVMMConfigUpdate config)
+        {
+            if (config != null)
+            {
+                foreach (SCVMMLogicalSwitchConfig ls in config.LogicalSwsToAdd)
+                {
+                    LogicalSwitchName = ls.Name + "_" + Name;
+                    Logger.Writeline("Updating: XML based vmmDomain Name= {0}, LogicalSwitchName= {1}", Name, LogicalSwitchName);
+                }
+
+                foreach (SCVMMVmNetworkConfig vmNetwork in config.VmNetworksToAdd)
+                {
+                    LogicalNetworkName = vmNetwork.ParentLogicalNetwork + "_" + Name;
+                    Logger.Writeline("Updating: XML based vmmDomain Name= {0}, LogicalNetworkName= {1}", Name, LogicalNetworkName);
+                }
             }
             else
             {
-                // if last iteration had errors and this one does not, then there is still need to
-                // update the vmmplinf in APIC else the APIC will think it is stuck witht the error
-                if (LastFailedvmmPlInfo_List.Count > 0)
-                {
-                    UpdateStatusInApic(null);
-                }
-            }
+                this.LogicalSwitchName = Abbreviation.PREFIX_LogicalSwitch + Abbreviation.PREFIX_LogicalSwitch_Separator + Name;
+                Logger.Writeline("Updating: vmmDomain Name= {0}, LogicalSwitchName= {1}", Name, LogicalSwitchName);
+                this.LogicalNetworkName = Abbreviation.PREFIX_LogicalNetwork + Abbreviation.PREFIX_LogicalNetwork_Separator + Name;
+                Logger.Writeline("Updating: vmmDomain Name= {0}, LogicalNetworkName= {1}", Name, LogicalNetworkName);
 
-            if (!logicalSwitchFound && PoliciesController.StandaloneVMMOnly)
-            {
-                Logger.Writeline("For VmmDomain {0}, Logical Switch Name {1} Not found, Marking infraConfigApplied {2} flag to false.", Name, LogicalSwitchName, IsVMMInfraConfigApplied);
-                IsVMMInfraConfigApplied = false;
             }
-            if (!logicalNetworkFound && PoliciesController.StandaloneVMMOnly)
-            {
-                Logger.Writeline("For VmmDomain {0}, Logical Network Name {1} Not found, Marking infraConfigApplied {2} flag to false.", Name, LogicalNetworkName, IsVMMInfraConfigApplied);
-                IsVMMInfraConfigApplied = false;
-            }
-            if (!bInfraVmNetworkFound && PoliciesController.StandaloneVMMOnly)
-            {
-                Logger.Writeline("For VmmDomain {0}, infra VM Network Name {1} Not found, Marking infraConfigApplied {2} flag to false.", Name, InfraVmNetworkName, IsVMMInfraConfigApplied);
-                IsVMMInfraConfigApplied = false;
-            }
-
-            return fabricVMNetInEpg;
         }
-
-        /// <summary>
-        /// Updates a SCVMMIPPool from changes to an APIC CepNetCfgPol, marking as pending the network when differences are detected 
-        /// </summary>
-        /// <param name="scvmmIpPool">SCVMM IPPool to update</param>
-        /// <param name="cepNetCfgPol">APIC CepNetCfgPol changes</param>
-        /// <param name="net">Optional: SCVMM VmNetwork to flag as pending when changes are detected</param>
-        public void updateScvmmIPPoolFromCepNetCfgPol(SCVMMIPPool scvmmIpPool, imdataFvCepNetCfgPol cepNetCfgPol, SCVMMVmNetworkConfig net = null)
+        public void UpdateLegacyWAPLogicalNetworkName(SCVMMConfigUpdate config)
         {
-            if (cepNetCfgPol == null)
+            if (config != null)
             {
-                scvmmIpPool.StartIp = scvmmIpPool.EndIp
-                    = scvmmIpPool.ACIPoolName = String.Empty;
-                scvmmIpPool.DnsServers = scvmmIpPool.WinsServers
-                    = scvmmIpPool.DnsSuffix = scvmmIpPool.dnsSearchSuffix = string.Empty;
-                return;
-            }
-
-            if (net != null)
-            {
-                StringBuilder updatedDetails = new StringBuilder();
-                updatedDetails.Append(string.Format("APIC change on cepNetCfgPol {0} for VMNetwork {1} detected, marking pending.",
-                    scvmmIpPool.ACIPoolName, net.Name));
-
-                if (String.Compare(cepNetCfgPol.startIp, scvmmIpPool.StartIp, true) != 0)
+                foreach (SCVMMLogicalSwitchConfig ls in config.LogicalSwsToAdd)
                 {
-                    updatedDetails.Append(string.Format(" StartIp: {0} to {1}", scvmmIpPool.StartIp, cepNetCfgPol.startIp));
-                    net.ModifiedIpPool = true;
-                    net.Status = SCVMMConfigState.PendingModify;
-                }
-                if (String.Compare(cepNetCfgPol.endIp, scvmmIpPool.EndIp, true) != 0)
-                {
-                    updatedDetails.Append(string.Format(" EndIp: {0} to {1}", scvmmIpPool.EndIp, cepNetCfgPol.endIp));
-                    net.ModifiedIpPool = true;
-                    net.Status = SCVMMConfigState.PendingModify;
-                }
-                if (String.Compare(cepNetCfgPol.dnsServers.Replace(";", ","), scvmmIpPool.DnsServers, true) != 0)
-                {
-                    updatedDetails.Append(string.Format(" dnsServers: {0} to {1}", scvmmIpPool.DnsServers, cepNetCfgPol.dnsServers));
-                    net.ModifiedIpPool = true;
-                    net.Status = SCVMMConfigState.PendingModify;
-                }
-                if (String.Compare(cepNetCfgPol.winsServers.Replace(";", ","), scvmmIpPool.WinsServers, true) != 0)
-                {
-                    updatedDetails.Append(string.Format(" winsServers: {0} to {1}", scvmmIpPool.WinsServers, cepNetCfgPol.winsServers));
-                    net.ModifiedIpPool = true;
-                    net.Status = SCVMMConfigState.PendingModify;
-                }
-                if (String.Compare(cepNetCfgPol.dnsSearchSuffix.Replace(";", ","), scvmmIpPool.dnsSearchSuffix, true) != 0)
-                {
-                    updatedDetails.Append(string.Format(" dnsSearchSuffix: {0} to {1}", scvmmIpPool.dnsSearchSuffix, cepNetCfgPol.dnsSearchSuffix));
-                    net.ModifiedIpPool = true;
-                    net.Status = SCVMMConfigState.PendingModify;
-                }
-                if (String.Compare(cepNetCfgPol.dnsSuffix.Replace(";", ","), scvmmIpPool.DnsSuffix, true) != 0)
-                {
-                    updatedDetails.Append(string.Format(" dnsSuffix: {0} to {1}", scvmmIpPool.DnsSuffix, cepNetCfgPol.dnsSuffix));
-                    net.ModifiedIpPool = true;
-                    net.Status = SCVMMConfigState.PendingModify;
+                    LogicalSwitchName = ls.Name + "_" + LegacyWAPSwitchSuffix;
+                    Logger.Writeline("Updating: XML based vmmDomain Name= {0}, LogicalSwitchName= {1}", this.Name, LogicalSwitchName);
                 }
 
-                if (net.Status == SCVMMConfigState.PendingModify)
+                foreach (SCVMMVmNetworkConfig vmNetwork in config.VmNetworksToAdd)
                 {
-                    Logger.Writeline("{0}", updatedDetails.ToString());
+                    LogicalNetworkName = vmNetwork.ParentLogicalNetwork + "_" + LegacyWAPSwitchSuffix;
+                    Logger.Writeline("Updating: XML based vmmDomain Name= {0}, LogicalNetworkName= {1}", this.Name, LogicalNetworkName);
                 }
             }
+            else
+            {
+                this.LogicalSwitchName = Abbreviation.PREFIX_LogicalSwitch + Abbreviation.PREFIX_LogicalSwitch_Separator + LegacyWAPSwitchSuffix;
+                Logger.Writeline("Updating: vmmDomain Name= {0}, LogicalSwitchName= {1}", this.Name, LogicalSwitchName);
+                this.LogicalNetworkName = Abbreviation.PREFIX_LogicalNetwork + Abbreviation.PREFIX_LogicalNetwork_Separator + LegacyWAPSwitchSuffix;
+                Logger.Writeline("Updating: vmmDomain Name= {0}, LogicalNetworkName= {1}", this.Name, LogicalNetworkName);
 
+            }
+        }
 
-            scvmmIpPool.ACIPoolName = cepNetCfgPol.name;
-            scvmmIpPool.StartIp = cepNetCfgPol.startIp;
-            scvmmIpPool.EndIp = cepNetCfgPol.endIp;
-            scvmmIpPool.DnsServers = cepNetCfgPol.dnsServers.Replace(";", ",");
-            scvmmIpPool.WinsServers = cepNetCfgPol.winsServers.Replace(";", ",");
-            scvmmIpPool.dnsSearchSuffix = cepNetCfgPol.dnsSearchSuffix.Replace(";", ",");
-            scvmmIpPool.DnsSuffix = cepNetCfgPol.dnsSuffix.Replace(";", ",");
+        public void UpdateScvmmCloudName()
+        {
+            if (!string.IsNullOrEmpty(LogicalNetworkName))
+            {
+                string ScvmmCloudName = Proxy.GetCloudbyLogicalNetworkName(LogicalNetworkName);
+                if (!string.IsNullOrEmpty(ScvmmCloudName))
+                {
+                    ScvmmCloud = ScvmmCloudName;
+                    Logger.Writeline("Updating: vmmDomain Name= {0}, LogicalNetworkName= {1} ScvmmCloudName= {2}", this.Name, LogicalNetworkName, ScvmmCloud);
+                }
+                else
+                {
+                    Logger.Writeline("No Cloud Found for: vmmDomain Name= {0}, LogicalNetworkName= {1}", this.Name, LogicalNetworkName);
+
+                }
+            }
+            else
+                Logger.Writeline("No LogicalNetwork Found: vmmDomain Name= {0}", this.Name);
+        }
+
+        public void UpdateVmmStampId()
+        {
+            SCVMMNetworkInventory Vmmcurrent_inventory = Proxy.GetCurrentInventory(this);
+
+            foreach (var item in Vmmcurrent_inventory.CurrentConfigItems)
+            {
+                if (item.Type != SCVMMConfigType.VMNetwork) continue;
+                if (item.ParentLogicalNetworkname != LogicalNetworkName) continue;
+
+                if (item.Name.Contains(Abbreviation.PREFIX_InfraVMNetwork_1) || item.Name.Contains(Abbreviation.PREFIX_InfraVMNetwork_2))
+                {
+                    Logger.Writeline("Found Infra Network {0} for vmmdomain : {1}", item.Name, Name);
+                    string[] vmNwNames = item.Name.Split(new char[] { '|' });
+
+                    if (vmNwNames.Count() == 4)
+                    {
+                        if (!string.IsNullOrEmpty(vmNwNames[2]))
+                        {
+                            VmmStampId = vmNwNames[2];
+                            bApicInfraVMNW_noDelim = false;
+
+                            Logger.Writeline("Updating: vmmdomain: {0}, VmmStampId: {1}, bApicInfraVMNW_noDelim:{2}", Name, VmmStampId, bApicInfraVMNW_noDelim);
+                        }
+                    }
+                    else
+                    {
+                        // The infra VM network name carries no delimited host, so the VmmStampID
+                        // is taken from the hostOrIp stored in the switch's opaque data
+                        Dictionary<string, string> switchData = Proxy.GetSwitchOpaqueData(this, LogicalSwitchName);
+
+                        if (switchData == null)
+                        {
+                            Logger.Writeline("UpdateVmmStampId: Network service not found, skip vmmStampID retrieval");
+                            return;
+                        }
+
+                        string hostOrIp = string.Empty;
+                        switchData.TryGetValue("HOSTORIP", out hostOrIp);
+
+                        if (string.IsNullOrEmpty(hostOrIp))
+                        {
+                            Logger.Writeline("UpdateVmmStampId: HOSTORIP not found, skip vmmStampID retrieval");
+                            return;
+                        }
+
+                        VmmStampId = hostOrIp;
+                        bApicInfraVMNW_noDelim = true;
+
+                        Logger.Writeline("Updating: vmmdomain: {0}, VmmStampId: {1}, bApicInfraVMNW_noDelim:{2}", Name, VmmStampId, bApicInfraVMNW_noDelim);
+
+                    }
+                }
+            }
+        }
+
+        public string CloudName
+        {
+            get
+            {
+                if (PoliciesController.StandaloneVMMOnly)
+                {
+                    return ScvmmCloud;
+                }
+                else
+                {
+                    return Name;
+                }
+            }
+        }
+        //
+        // Summary:
+        //     Gets or sets the vMMController attribute
+        //
+        // Remarks:
+        //     Refers the Address, or hostname, and port of the VM Manager server
+        public string CtlrlrName
+        {
+            get
+            {
+                if (PoliciesController.StandaloneVMMOnly == true)
+                    return VmmCtrlrName;
+                else
+                    return VmmStampId;
+            }
+        }
+
+        public string GetName()
+        {
+            return Name;
+        }
+        public string GetLogicalSwitchName()
+        {
+            return LogicalSwitchName;
+        }
+
+        public string GetLogicalNetworkName()
+        {
+            return LogicalNetworkName;
+        }
+
+        public string GetUniqueId()
+        {
+            return UniqueID;
+        }
+        public static string GetVlanNsFromVmmDom(string vmmDom)
+        {
+            return VLAN_NS_PREFIX + vmmDom;
+        }
+        public string GetVmmDomName()
+        {
+            return Name;
+        }
+        public string GetVlanNsName()
+        {
+            return VlanNsName;
+        }
+
+        public Guid FindCloudIdForSubscription(string subscription)
+        {
+            return Proxy.FindCloudIdForSubscription(subscription);
+        }
+
+        public string getVmNetworkNameFromEpg(string subscritionId, string tenantName, EndPointGroup epg, String epgDelim)
+        {
+            String vmmName = String.Empty;
+            Guid testGuid;
+
+            //Actual Virtual TenantId will be passed by calling code
+            if (Guid.TryParse(tenantName, out testGuid))
+            {
+                return ApicTenant.GetVmNetworkName(tenantName, epg.ApName, epg.Name, epgDelim, "", "");
+            }
+
+            if (LegacyWAPDomain)
+                vmmName = LegacyWAPSwitchSuffix;
+            else
+                vmmName = Name;
+
+            return ApicTenant.GetVmNetworkName(tenantName, epg.ApName, epg.Name, epgDelim, vmmName, "");
+        }
+
+        public bool EndPointGroupHasVmAttached(String subscriptionId, string tenantName, EndPointGroup epg)
+        {
+            foreach (ApicTenant ten in CurrentTenants.Values)
+            {
+                if ((ten.SubscriptionId == subscriptionId) || String.IsNullOrEmpty(subscriptionId))
+                {
+                    foreach (SCVMMVmNetworkConfig vmNwForEpg in ten.VmNetworks.Values)
+                    {
+                        String scvmmVmNetworkName = this.getVmNetworkNameFromEpg(subscriptionId, tenantName, epg, vmNwForEpg.epgDelimiter);
+                        if (vmNwForEpg.Name == scvmmVmNetworkName)
+                            return Proxy.VmNetworkHasVmAttached(vmNwForEpg);
+                    }
+                }
+            }
+
+            return true;
+        }
+
+        public void ListEndPointGroups(String subscriptionId, List<Calranex.ACI.WAP.ApiClient.DataContracts.EndPointGroup> eps)
+        {
+            string subscriptionName = string.Empty;
+            if (!string.IsNullOrEmpty(subscriptionId))
+            {
+                subscriptionName = PoliciesController.GetApicTenantName(subscriptionId);
+            }
+
+            try
+            {
+                foreach (var ten in CurrentTenants)
+                {
+                    if (DEBUG_TENANT_MAPPING)
+                        Logger.Writeline(String.Format("Looking at cached Tenant {0} with sub ID {1} (required Sub id is {2})",
+                            ten.Value.Name, ten.Value.SubscriptionId, subscriptionId));
+                    if ((ten.Value.SubscriptionId == subscriptionId) || String.IsNullOrEmpty(subscriptionId))
+                    {
+                        foreach (var vmmNw in ten.Value.VmNetworks.Values)
+                        {
+                            //Resource is returned to contractor, if this VM is from different SubscriptionID, skip it
+                            if (!String.IsNullOrEmpty(subscriptionId) && !String.IsNullOrEmpty(vmmNw.UserRole) &&
+                                !vmmNw.UserRole.EndsWith(subscriptionId))
+                            {
+                                if (DEBUG_TENANT_MAPPING)
+                                    Logger.Writeline(String.Format("Skipping EPG {0} from Tenant {1} because VMNetwork userRole is {2} while Subscription ID is {3}",
+                                    vmmNw.DisplayName, (ten.Value).Name, vmmNw.UserRole, subscriptionId));
+                                continue;
+                            }
+
+                            EndPointGroup epg = new EndPointGroup
+                            {
+                                Name = vmmNw.DisplayName,
+                                ApName = vmmNw.ApName,
+                                SubscriptionId = (ten.Value).SubscriptionId,
+                                TenantName = (ten.Value).Name,
+                                AccountName = vmmNw.UserId,
+                                Vlan = int.Parse(vmmNw.EncapId),
+                                BDName = vmmNw.BridgeDomain,
+                                OperState = vmmNw.Status.ToString(),
+                                IsolationEnforced = vmmNw.pcEnfPref,
+                                FeaturesSupported = (uint)(String.Compare(vmmNw.BridgeDomain, "vpcDefault", StringComparison.CurrentCulture) == 0 || String.Compare(vmmNw.BridgeDomain, "default", StringComparison.CurrentCulture) == 0 ? 1 : 1),
+                                Subnet = (String.Compare(vmmNw.BridgeDomain, "vpcDefault", StringComparison.CurrentCulture) == 0 || String.Compare(vmmNw.BridgeDomain, "default", StringComparison.CurrentCulture) == 0 || (String.IsNullOrEmpty(vmmNw.BridgeDomain) == true) ? "default" : vmmNw.IpPools.FirstOrDefault().IpSubnetAddr)
+                            };
+
+                            // Retrieve info from faulty epgs::
+                            string fltBDName = string.Empty;
+                            string fltApicEpgname = string.Empty;
+                            WAPACIEPGType fltEpType = WAPACIEPGType.CrudServiceDomain0;
+                            GetBDName(subscriptionName, vmmNw.ApName, vmmNw.DisplayName, out fltBDName, out fltApicEpgname, out fltEpType);
+
+                            if (!string.IsNullOrEmpty(fltBDName) && !fltBDName.Equals(epg.BDName))
+                            {
+                                Logger.Writeline("Updating BD for EPG {0} from {1} to {2}", epg.Name, epg.BDName, fltBDName);
+                                epg.BDName = fltBDName;
+                                epg.FeaturesSupported = (uint)(String.Compare(epg.BDName, "vpcDefault", StringComparison.CurrentCulture) == 0 || String.Compare(epg.BDName, "default", StringComparison.CurrentCulture) == 0 ? 1 : 1);
+                                vmmNw.BridgeDomain = fltBDName;
+                                epg.Subnet = String.Compare(vmmNw.BridgeDomain, "vpcDefault", StringComparison.CurrentCulture) == 0 || String.Compare(vmmNw.BridgeDomain, "default", StringComparison.CurrentCulture) == 0 || (String.IsNullOrEmpty(vmmNw.BridgeDomain) == true) ? "default" : vmmNw.IpPools.FirstOrDefault().IpSubnetAddr;
+                            }
+
+                            eps.Add(epg);
+                        }
+                    }
+                }
+            }
+            catch (ApplicationException e)
+            {
+                Logger.Writeline("Failed in List EPGs while trying to acquiring lock {0}", e);
+                throw e;
+            }
+        }
+
+        public string GetSubscriptionIdForCachedTenant(string tenantName)
+        {
+            try
+            {
+                if (CurrentTenants.ContainsKey(tenantName))
+                {
+                    return CurrentTenants[tenantName].SubscriptionId;
+                }
+            }
+            catch (ApplicationException e)
+            {
+                Logger.Writeline("Failed to acquire GetUsernameForCachedTenant {0}", e);
+                throw e;
+            }
+            Logger.Writeline(string.Format("Failed to find a subscription ID for cached Tenant {0}", tenantName));
+            return string.Empty;
 
         }
 
+        public string GetUsernameForCachedTenant(string tenantName)
+        {
+            string userName = string.Empty;
+            try
+            {
+                if (CurrentTenants.ContainsKey(tenantName))
+                {
+                    userName = CurrentTenants[tenantName].AccountName;
+                }
+            }
+            catch (ApplicationException e)
+            {
+                Logger.Writeline("Failed to acquire lock in GetUsernameForCachedTenant {0}", e);
+                throw e;
+            }
 
+            return userName;
+        }
     }
 }
