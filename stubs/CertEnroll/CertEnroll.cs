@@ -1,6 +1,6 @@
 // Stand-in for the Windows CERTENROLL COM classes (CertEnroll.dll, interop namespace CERTENROLLLib) that
 // New-ApicOpflexCert (003 NewOpflexCert.cs) uses. Like the embedded interop types of the real library, these files
-// are compiled into the assembly that uses them (Calranex.ACI.WAP.Powershell/src/ACIWapPsCmdlets/Admin/PostCertReq.cs holds the rest of the
+// are compiled into the assembly that uses them (Calranex.ACI.WAP.Powershell/src/Admin/PostCertReq.cs holds the rest of the
 // embedded types: IX500DistinguishedName and the enums). The work is done with .NET cryptography: an RSA key,
 // a self-signed certificate signed with it, and a PFX of the installed certificate with its key.
 // Only the members the callers use are here. The certificate is kept by the enrollment object, not put in a
