@@ -216,14 +216,14 @@ namespace Calranex.ACI.WAP.AdminExtension.Controllers
                         oldRp.TenantEndpoint = newSettings.ToTenantEndpoint(resourceProvider, resourcePlanID);
                         oldRp.NotificationEndpoint = newSettings.ToNotificationEndpoint(resourceProvider, resourcePlanID);
                         oldRp.UsageEndpoint = newSettings.ToUsageEndpoint(resourceProvider, resourcePlanID);
-                        if (newSettings.adminSettingsFlags == (int)0x01)
+                        if (newSettings.adminSettingsFlags == 0x01)
                         {
                             await ClientFactory.AdminManagementClient.UpdateResourceProviderAsync(oldRp.Name, oldRp.InstanceId, oldRp);
                         }
                     }
                 }
 
-                if (newSettings.adminSettingsFlags == (int)0x02)
+                if (newSettings.adminSettingsFlags == 0x02)
                 {
                     System.Console.WriteLine("ACI client call");
                     AdminSettings adminSettings = new AdminSettings();
