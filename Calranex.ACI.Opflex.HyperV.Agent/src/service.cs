@@ -474,7 +474,6 @@ namespace Calranex.ACI.Opflex.HyperV.Agent
 
                         if (knownPort.Value.Vlan == port.Vlan)
                         {
-                            knownPort.Value.Vlan = port.Vlan;
                             knownPort.Value.PvlanMode = port.PvlanMode;
                             knownPort.Value.SecondaryVlanId = port.SecondaryVlanId;
                         }

@@ -128,7 +128,6 @@ namespace Calranex.ACI.WAP.Api
                                 if (retVal != "0")
                                 {
                                     Logger.Writeline("Failed to Run: Operation: {0} on product {1} ReturnValue: {2}", request.Operation, request.ProductName, retVal);
-                                    break; //for some sort of failure.
                                 }
                             }
                             break; //For successful operation.
