@@ -54,6 +54,17 @@ namespace Calranex.ACI.Tests
             // This SCVMM as the domain's controller.
             Apic("POST", "mo/uni/vmmp-Microsoft/dom-scvmmDom1/ctrlr-scvmm01.xml", "<vmmCtrlrP name='scvmm01' hostOrIp='" + fqdn + "'/>");
 
+            // The service's HTTPS certificate (Mono's HttpListener takes it from ~/.config/.mono/httplistener/8730.cer|pvk); pwsh trusts it.
+            string certs = Path.Combine(dir, ".config/.mono/httplistener"), pvk = Path.Combine(certs, "8730.pvk"), cer = Path.Combine(certs, "8730.cer");
+            Directory.CreateDirectory(certs);
+            do
+            {
+                File.Delete(pvk);
+                PortalRun.Run("makecert", "-r -n CN=127.0.0.1 -sv " + pvk + " " + cer, new Dictionary<string, string> { { "HOME", dir } });
+            }
+            while (PortalRun.HasShortKeyPart(File.ReadAllBytes(pvk)));
+            File.WriteAllText(Path.Combine(dir, "service.pem"), "-----BEGIN CERTIFICATE-----\n" + Convert.ToBase64String(File.ReadAllBytes(cer), Base64FormattingOptions.InsertLineBreaks) + "\n-----END CERTIFICATE-----\n");
+
             service = Start("mono", Path.Combine(Root, "ApicVMMService/bin/Debug/ApicVMMService.exe") + " run", new Dictionary<string, string>
             {
                 { "MONO_REGISTRY_PATH", Path.Combine(dir, "registry") }, { "HOME", dir }, { "CALRANEX_SCVMM_STORE", Store },
@@ -61,7 +72,7 @@ namespace Calranex.ACI.Tests
             });
             service.BeginOutputReadLine();
             service.BeginErrorReadLine();
-            Assert.True(Until(() => Answers("http://127.0.0.1:8730/ApicVMMService/GetApicCredentials"), 60), "Apic VMM Service did not answer");
+            Assert.True(Until(() => Answers("https://127.0.0.1:8730/ApicVMMService/GetApicCredentials"), 60), "Apic VMM Service did not answer");
             Assert.Contains("successfully set", Ps("$p = ConvertTo-SecureString '" + Password + "' -AsPlainText -Force; Set-ApicCredentials 127.0.0.1 " + ApicAddress + " -UserName " + User + " -Password $p"));
         }
 
@@ -81,7 +92,7 @@ namespace Calranex.ACI.Tests
         /// <summary>A script run in pwsh with the 013 module (and the SCVMM stand-in's module) imported; its output and errors.</summary>
         public string Ps(string script)
         {
-            var env = new Dictionary<string, string> { { "CALRANEX_SCVMM_STORE", Store }, { "PSModulePath", Path.Combine(Root, "stubs/VirtualMachineManager/bin") } };
+            var env = new Dictionary<string, string> { { "CALRANEX_SCVMM_STORE", Store }, { "PSModulePath", Path.Combine(Root, "stubs/VirtualMachineManager/bin") }, { "SSL_CERT_FILE", Path.Combine(dir, "service.pem") } };
             string module = Path.Combine(Root, "Calranex.ACI.SCVMM.PowerShell/bin/Debug/Calranex.ACI.SCVMM.PowerShell.psd1");
             script = "$PSStyle.OutputRendering = 'PlainText'; $ProgressPreference = 'SilentlyContinue'; Import-Module '" + module + "'; " + script;
             return RunPwsh(script, env);
@@ -105,11 +116,13 @@ namespace Calranex.ACI.Tests
             }
         }
 
-        static bool Answers(string url)
+        internal static bool Answers(string url)
         {
             try
             {
-                WebRequest.Create(url).GetResponse().Close();
+                var request = (HttpWebRequest)WebRequest.Create(url);
+                request.ServerCertificateValidationCallback = (s, c, ch, e) => true;
+                request.GetResponse().Close();
                 return true;
             }
             catch (WebException e)
@@ -236,6 +249,8 @@ namespace Calranex.ACI.Tests
             string settings = "% { $_.Username + '|' + $_.ApicAddresses + '|' + $_.ConnectionStatus }";
             Assert.Equal(ApicVmmServiceRun.User + "|" + run.ApicAddress + "|Connected", run.Ps("Get-ApicCredentials 127.0.0.1 | " + settings));
             Assert.Equal(ApicVmmServiceRun.User + "|" + run.ApicAddress + "|Connected", run.Ps("Get-ApicConnInfo | " + settings));
+            // The settings, with the APIC password, go over TLS only.
+            Assert.False(ApicVmmServiceRun.Answers("http://127.0.0.1:8730/ApicVMMService/GetApicCredentials"));
 
             // hv01 gets a virtual switch from the APIC logical switch, as when the switch is deployed to the host.
             Assert.True(ApicVmmServiceRun.Until(() => run.ScvmmNames().Contains("apicVswitch_scvmmDom1")));
@@ -247,7 +262,7 @@ namespace Calranex.ACI.Tests
             Assert.Contains("hv01.calranex.local|127.0.0.11|00:15:5D:0A:01:01", opflex);
             Assert.Contains("No OpflexInfo found on HostName nosuchhost", opflex);
 
-            string post = "Invoke-WebRequest -Method Post http://127.0.0.1:8730/ApicVMMService/{0}/scvmmDom1 | % StatusCode";
+            string post = "Invoke-WebRequest -Method Post https://127.0.0.1:8730/ApicVMMService/{0}/scvmmDom1 | % StatusCode";
             Assert.Equal("200", run.Ps(string.Format(post, "AddToExcludedClouds")));
             run.Apic("POST", "mo/uni.xml", "<fvAEPg dn='uni/tn-Tenant1/ap-App1/epg-Db'><fvRsBd tnFvBDName='BD1'/><fvRsDomAtt tDn='uni/vmmp-Microsoft/dom-scvmmDom1'/></fvAEPg>");
             int cycles = run.ApicLog("vmmCtrlrP.xml");

@@ -168,6 +168,7 @@ namespace Calranex.ACI.WAP.Api
         {
             // Open service connection
             var host = new ServiceHost(typeof(Service));
+            host.AddServiceEndpoint(typeof(IApicVMMService), new WebHttpBinding(WebHttpSecurityMode.Transport), "").Behaviors.Add(new System.ServiceModel.Description.WebHttpBehavior());
             host.Open();
 
             Logger.Writeline("Apic VMM Service is up and running...");

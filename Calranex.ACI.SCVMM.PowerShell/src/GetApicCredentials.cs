@@ -43,7 +43,7 @@ namespace Calranex.ACI.SCVMM.PowerShell
             try
             {
                 // Create the web request
-                string connectionString = "Http://" + scvmm.Trim() + ":8730/ApicVMMService/GetApicCredentials";
+                string connectionString = "https://" + scvmm.Trim() + ":8730/ApicVMMService/GetApicCredentials";
 
                 // Create the web request  - hardcning as there is no way to get the settings from the SCVMM agent!!
                 Uri myUri = new Uri(connectionString);

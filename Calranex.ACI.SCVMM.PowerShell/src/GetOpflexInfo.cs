@@ -120,7 +120,7 @@ namespace Calranex.ACI.SCVMM.PowerShell
             foreach (var name in hostNameArray)
             {
                 // Create the web request
-                string connectionString = "Http://" + scvmm + ":8730/ApicVMMService/GetAciScvmmOpflexInfo/"+name.Trim() ;
+                string connectionString = "https://" + scvmm + ":8730/ApicVMMService/GetAciScvmmOpflexInfo/"+name.Trim() ;
                 try
                 {
                     // Create the web request  - hardcning as there is no way to get the settings from the SCVMM agent!!

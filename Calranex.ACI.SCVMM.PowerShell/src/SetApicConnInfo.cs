@@ -78,7 +78,7 @@ namespace Calranex.ACI.SCVMM.PowerShell
             {
 
                 // Create the web request
-                string connectionString = "http://" + scvmm + ":8730/ApicVMMService/SetApicCredentials";
+                string connectionString = "https://" + scvmm + ":8730/ApicVMMService/SetApicCredentials";
                 Uri myUri = new Uri(connectionString);
                 HttpWebRequest request = WebRequest.Create(myUri) as HttpWebRequest;
                 request.Method = "POST";
