@@ -616,8 +616,10 @@ namespace Calranex.ACI.WAP.Api
 
                 if (psObjColl.Count == 0)
                 {
-                    /* Create a new run as account */
-                    foreach (char c in runAsAccountName)
+                    /* Create a new run as account, with a random password */
+                    byte[] randomPassword = new byte[24];
+                    new System.Security.Cryptography.RNGCryptoServiceProvider().GetBytes(randomPassword);
+                    foreach (char c in Convert.ToBase64String(randomPassword))
                     {
                         secStringPassword.AppendChar(c);
                     }
