@@ -91,7 +91,7 @@ namespace Calranex.ACI.Tests
 
         /// <summary>Mono's TLS fails with a key one of whose numbers is a byte shorter than its size (its top byte zero in the
         /// PVK's private key blob: modulus, primes, exponents, coefficient, private exponent, little-endian).</summary>
-        static bool HasShortKeyPart(byte[] pvk)
+        internal static bool HasShortKeyPart(byte[] pvk)
         {
             int bits = BitConverter.ToInt32(pvk, 24 + 8 + 4), n = bits / 8, h = n / 2, at = 24 + 8 + 12;
             foreach (int size in new[] { n, h, h, h, h, h, n })
@@ -109,7 +109,7 @@ namespace Calranex.ACI.Tests
             return ApicVmmServiceRun.StartStandIn(Info(file, args, env), processes, new List<string>());
         }
 
-        static void Run(string file, string args, Dictionary<string, string> env)
+        internal static void Run(string file, string args, Dictionary<string, string> env)
         {
             using (Process p = Process.Start(Info(file, args, env)))
             {
@@ -342,6 +342,11 @@ namespace Calranex.ACI.Tests
             Assert.True(providers.Any(o => (string)o["Dn"] == Tn + "/brc-Api") && !providers.Any(o => ((string)o["Dn"]).Contains("WebSvc")), providers.ToString(Formatting.None));
             run.Tenant("UpdateSharedServiceRules", new { subscriptionId = Sub, service = new SharedService { Name = "Api", Rules = new List<ACIContractEntry> { new ACIContractEntry { Protocol = "tcp", dFromPort = "8443", dToPort = "8443" } } } });
             Assert.Equal(new[] { "443", "8443" }, Data(run.Tenant("FindACLsForSharedServices", new { subscriptionId = Sub, svcDn = Tn + "/brc-Api" })).Select(a => (string)a["dFromPort"]).OrderBy(p => p));
+
+            // An EPG named Shop in another application of the tenant: the mapping still has Shop's contract.
+            run.Tenant("UpdateTenant", new { subscriptionId = Sub, tenant = "<fvTenant name=\"t\"><fvAp name=\"Store\"><fvAEPg name=\"Shop\"/></fvAp></fvTenant>" });
+            Assert.True(ApicVmmServiceRun.Until(() => Data(run.Tenant("ListEndPointGroups", new { subscriptionIds = new[] { Sub } })).Count(e => (string)e["Name"] == "Shop") == 2, 150));
+            Assert.True((bool)run.Tenant("EpgContractMapping", new { subscriptionIds = new[] { Sub } })["data"]["ContractsPresent"]);
         }
 
         [Fact]

@@ -74,7 +74,7 @@ namespace Calranex.ACI.WAP.TenantExtension.Controllers
                     {
                         Dictionary<string, Dictionary<string, int>> FromEPGList;
                         FromEPGList = new Dictionary<string, Dictionary<string, int>>();
-                        MainList[SubId].Add(EPG.Name, FromEPGList);
+                        MainList[SubId][EPG.Name] = FromEPGList;
                         Logger.Writeline("Created ToTenant dictionary");
                     }
                 
