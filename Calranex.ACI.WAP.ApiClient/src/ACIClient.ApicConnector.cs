@@ -603,7 +603,7 @@ namespace Calranex.ACI.WAP.ApiClient
             Uri requestUrl;
             requestUrl = VersionUtil.GetApiConnector().BuildQueryCollectionApiUrl(subscriptionId);
             PublicIPAddressList publicIpPoolList = await GetAsync<PublicIPAddressList>(requestUrl);
-            return PublicIPAddress.CreateList(publicIpPoolList.imdata);
+            return PublicIPAddress.CreateList(publicIpPoolList.imdata).Where(p => p.VrfName == vrfDn).ToList();
         }
 
         public async Task<List<string>> ListLBMethods(string subscriptionId, string tenant, string app, string epg, EPGExtInfo epgInfo)
