@@ -57,12 +57,7 @@ namespace Calranex.ACI.Tests
             // The service's HTTPS certificate (Mono's HttpListener takes it from ~/.config/.mono/httplistener/8730.cer|pvk); pwsh trusts it.
             string certs = Path.Combine(dir, ".config/.mono/httplistener"), pvk = Path.Combine(certs, "8730.pvk"), cer = Path.Combine(certs, "8730.cer");
             Directory.CreateDirectory(certs);
-            do
-            {
-                File.Delete(pvk);
-                PortalRun.Run("makecert", "-r -n CN=127.0.0.1 -sv " + pvk + " " + cer, new Dictionary<string, string> { { "HOME", dir } });
-            }
-            while (PortalRun.HasShortKeyPart(File.ReadAllBytes(pvk)));
+            PortalRun.MakeCertificate(pvk, cer, new Dictionary<string, string> { { "HOME", dir } });
             File.WriteAllText(Path.Combine(dir, "service.pem"), "-----BEGIN CERTIFICATE-----\n" + Convert.ToBase64String(File.ReadAllBytes(cer), Base64FormattingOptions.InsertLineBreaks) + "\n-----END CERTIFICATE-----\n");
 
             service = Start("mono", Path.Combine(Root, "ApicVMMService/bin/Debug/ApicVMMService.exe") + " run", new Dictionary<string, string>

@@ -63,13 +63,7 @@ namespace Calranex.ACI.Tests
             probe.Stop();
             string certs = Path.Combine(Home, ".config/.mono/httplistener");
             Directory.CreateDirectory(certs);
-            string pvk = Path.Combine(certs, port + ".pvk");
-            do
-            {
-                File.Delete(pvk);
-                Run("makecert", "-r -n CN=127.0.0.1 -sv " + pvk + " " + Path.Combine(certs, port + ".cer"), env);
-            }
-            while (HasShortKeyPart(File.ReadAllBytes(pvk)));
+            MakeCertificate(Path.Combine(certs, port + ".pvk"), Path.Combine(certs, port + ".cer"), env);
             string site = Path.Combine(dir, "portal");
             Copy(Path.Combine(Root, "stubs/Wap/Portal/Site"), site);
             string config = File.ReadAllText(Path.Combine(site, "Web.config"));
@@ -89,9 +83,20 @@ namespace Calranex.ACI.Tests
                 L4L7ServicesPool = "uni/tn-common/svcs-Pool1", LbDeviceID = "uni/tn-common/lDevVip-F5-LB1", LbMgmtIp = "127.0.0.41", LbVipRange = "10.50.0.10-10.50.0.20" });
         }
 
+        /// <summary>A self-signed certificate for 127.0.0.1 (makecert), made again until Mono's TLS can use its key.</summary>
+        internal static void MakeCertificate(string pvk, string cer, Dictionary<string, string> env)
+        {
+            do
+            {
+                File.Delete(pvk);
+                Run("makecert", "-r -n CN=127.0.0.1 -sv " + pvk + " " + cer, env);
+            }
+            while (HasShortKeyPart(File.ReadAllBytes(pvk)));
+        }
+
         /// <summary>Mono's TLS fails with a key one of whose numbers is a byte shorter than its size (its top byte zero in the
         /// PVK's private key blob: modulus, primes, exponents, coefficient, private exponent, little-endian).</summary>
-        internal static bool HasShortKeyPart(byte[] pvk)
+        static bool HasShortKeyPart(byte[] pvk)
         {
             int bits = BitConverter.ToInt32(pvk, 24 + 8 + 4), n = bits / 8, h = n / 2, at = 24 + 8 + 12;
             foreach (int size in new[] { n, h, h, h, h, h, n })
@@ -109,7 +114,7 @@ namespace Calranex.ACI.Tests
             return ApicVmmServiceRun.StartStandIn(Info(file, args, env), processes, new List<string>());
         }
 
-        internal static void Run(string file, string args, Dictionary<string, string> env)
+        static void Run(string file, string args, Dictionary<string, string> env)
         {
             using (Process p = Process.Start(Info(file, args, env)))
             {
